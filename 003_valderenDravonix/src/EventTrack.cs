@@ -1,0 +1,77 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace valderen.Dravonix
+{
+	/// <summary>
+	/// Reports whether the last m_bMaxCount calls of IsRepeated came within m_bTimeLimit minutes of
+	/// each other.
+	/// </summary>
+	public class EventTrack
+	{
+		System.Collections.Generic.List<System.DateTime> m_vAllTracks = new System.Collections.Generic.List<System.DateTime>();
+
+		public EventTrack()
+		{
+			Duration = new System.TimeSpan();
+		}
+
+		private int m_bMaxCount = 3;
+		public void SetMaxCount(int count)
+		{
+			m_bMaxCount = count;
+		}
+		private double m_bTimeLimit = 1.0;
+		public void SetTimeLimit(double limit)
+		{
+			m_bTimeLimit = limit;
+		}
+		public System.TimeSpan Duration
+		{
+			get;set;
+		}
+
+		public void Release()
+		{
+			m_vAllTracks.Clear();
+			// After Release, Clear and IsRepeated throw because the list is null.
+			m_vAllTracks = null;
+		}
+
+		public void Clear()
+		{
+			m_vAllTracks.Clear();
+		}
+
+		public bool IsRepeated()
+		{
+			bool bResult = false;
+			m_vAllTracks.Add(System.DateTime.UtcNow);
+			if (m_vAllTracks.Count >= m_bMaxCount)
+			{
+				Duration = new TimeSpan();
+				// Sums the gaps between the newest m_bMaxCount timestamps, which is the span from
+				// the oldest of them to the newest.
+				for (int i = m_vAllTracks.Count - 1; i > m_vAllTracks.Count - m_bMaxCount; i--)
+				{
+					Duration += m_vAllTracks[i] - m_vAllTracks[i - 1];
+				}
+
+				if (Config.Instance.Data.ShowAdvanceMode)
+					RuntimeLog.Instance.Log(LogStatus.Info, string.Format("Event check repeated, count: {0}, time: {1}.", m_vAllTracks.Count, Duration.ToString()));
+
+				// With the defaults, three calls at 0 s, 20 s and 50 s give 50 s, under one
+				// minute, so the event counts as repeated.
+				if (Duration.TotalMinutes < m_bTimeLimit)
+					bResult = true;
+			}
+
+			//safe logic
+			if (m_vAllTracks.Count > 100)
+				Clear();
+
+			return bResult;
+		}
+	}
+}

@@ -1,0 +1,483 @@
+namespace ClientAP.Hardware
+{
+    using valderen.Dravonix;
+    using valderen.Dravonix.Model;
+    using System;
+    using System.Collections.Generic;
+
+    public class VenusComputerProvider : ComputerProvider
+    {
+        private List<float> m_vPowerMonitor = new List<float>();
+        private float m_chargerWatt;
+        /// <summary>
+        /// This is the starting charge current in mA, used until sampling settles. Some spec types
+        /// lower it to 500 in Initial.
+        /// </summary>
+        private float m_previousEstimateCurrent = 1900f;
+
+        public override void Initial()
+        {
+            if (Collector.Plugged)
+            {
+                string str = Collector.Get(0, PowerDeviceProperty.ComputerSN) as string;
+                // str is trimmed without a null check, so this requires the SDK to return a string
+                // for the serial.
+                VerifyComputerSN(str.Trim());
+                Info.Name = SimulateHelper.GetHostName(0);
+                string str2 = Collector.Get(0, PowerDeviceProperty.ProductName) as string;
+                if (string.IsNullOrEmpty(str2))
+                {
+                    str2 = "valderenDevice";
+                }
+                else
+                {
+                    RuntimeLog.Instance.Log(LogStatus.Debug, "Query product name by SDK: " + str2);
+                }
+                Info.ProductName = str2;
+                string str3 = Collector.Get(0, PowerDeviceProperty.PlatformName) as string;
+                Info.PlatformName = str3;
+                RuntimeLog.Instance.Log(LogStatus.Debug, "Query platform name by SDK: " + str3);
+                valderenPlatform platform = (valderenPlatform) Collector.Get(0, PowerDeviceProperty.Platform);
+                Info.SDKPlatform = platform;
+                RuntimeLog.Instance.Log(LogStatus.Debug, "Query platform type: " + platform.ToString());
+                Info.BIOSVersion = Collector.Get(0, PowerDeviceProperty.BIOSVersion) as string;
+                Info.BIOSBuildDate = Collector.Get(0, PowerDeviceProperty.BIOSBuildDate) as string;
+                string str4 = Collector.Get(0, PowerDeviceProperty.ECVersion) as string;
+                if (!string.IsNullOrEmpty(str4))
+                {
+                    Info.ECVersion = str4;
+                }
+                string str5 = Collector.Get(0, PowerDeviceProperty.ECSDKVersion) as string;
+                if (!string.IsNullOrEmpty(str5))
+                {
+                    Info.ECSDKVersion = str5;
+                }
+                ComputerSpecType specType = Info.GetSpecType();
+                if (((specType == ComputerSpecType.Chantilly) || (specType == ComputerSpecType.Spain)) || (specType == ComputerSpecType.Italy))
+                {
+                    // These spec types start from a lower assumed charge current.
+                    this.m_previousEstimateCurrent = 500f;
+                }
+            }
+        }
+
+        private void VerifyComputerSN(string csSN)
+        {
+            // The SDK serial is used only when there is no saved serial or it differs from the
+            // saved one. A value that is not exactly 9 characters falls back to the app-derived
+            // serial, and the result is persisted.
+            if (string.IsNullOrEmpty(Config.Instance.Data.RegisterSN) || (string.CompareOrdinal(csSN, Config.Instance.Data.RegisterSN) != 0))
+            {
+                bool flag = false;
+                if (!string.IsNullOrEmpty(csSN) && (csSN.Length == 9))
+                {
+                    flag = true;
+                }
+                if (flag)
+                {
+                    RuntimeLog.Instance.Log(LogStatus.Debug, "Query computer sn by SDK: " + csSN);
+                }
+                else
+                {
+                    csSN = SimulateHelper.GetComputerSN(0);
+                    RuntimeLog.Instance.Log(LogStatus.Info, "Query computer sn by app: " + csSN);
+                }
+                Config.Instance.Data.RegisterSN = csSN;
+                Config.Instance.Save();
+            }
+            else if (Config.Instance.Data.RegisterSN.Length > 1)
+            {
+                csSN = Config.Instance.Data.RegisterSN;
+                RuntimeLog.Instance.Log(LogStatus.Debug, "Load saved computer sn from config: " + csSN);
+            }
+            Info.ComputerSN = csSN;
+        }
+
+        public override void Capture()
+        {
+            Monitor.PowerStatus = this.DetectPower();
+            QueryCpuUsage();
+            QueryWlanSignal();
+            QueryMeasure();
+            QueryDiskInfo();
+            // The EC version keeps being polled each capture until the SDK returns a non-empty
+            // value.
+            if (string.IsNullOrEmpty(Info.ECVersion))
+            {
+                this.CheckECVersion();
+            }
+        }
+
+        protected virtual AdaptorStatus DetectPower()
+        {
+            AdaptorStatus noCharge = AdaptorStatus.NoCharge;
+            if (Collector.Plugged)
+            {
+                noCharge = (AdaptorStatus) Collector.Get(0, PowerDeviceProperty.AdaptorStatus);
+            }
+            // DC with chargers drawing over 2 W is reported as Charging, so the slots count as a
+            // charge source. m_chargerWatt comes from the previous EstimateTotalPower pass.
+            if (((this.m_chargerWatt != 0f) && (noCharge == AdaptorStatus.DC)) && (this.m_chargerWatt > 2f))
+            {
+                noCharge = AdaptorStatus.Charging;
+            }
+            return noCharge;
+        }
+
+        public override bool DetectChange()
+        {
+            if (Collector.Plugged)
+            {
+                // Sync must run before DetectPower so the comparison uses fresh adaptor data.
+                Collector.Sync();
+            }
+            AdaptorStatus powerStatus = Monitor.PowerStatus;
+            AdaptorStatus status2 = this.DetectPower();
+            if (status2 != powerStatus)
+            {
+                Monitor.PowerStatus = status2;
+                RuntimeLog.Instance.Log(LogStatus.Debug, "Detect power status: " + status2.ToString());
+                return true;
+            }
+            return false;
+        }
+
+        protected void DetectNoBattery(ComputerMonitor monitor)
+        {
+            monitor.Capacity = 0;
+            monitor.SumCurrent = 0f;
+            monitor.SumConsumption = 0f;
+            monitor.RemainTime = TimeSpan.FromHours(0.0);
+        }
+
+        private void UpdateCapacity(List<BatteryProvider> vBattery)
+        {
+            List<BatteryMonitor> vList = new List<BatteryMonitor>();
+            List<BatteryMonitor> list2 = new List<BatteryMonitor>();
+            List<ChargerBatteryProvider> vChargerSlot = new List<ChargerBatteryProvider>();
+            foreach (BatteryProvider provider in vBattery)
+            {
+                if (provider.Info.Status == BatteryStatus.OK)
+                {
+                    vList.Add(provider.Monitor);
+                    if (!provider.Monitor.IsCharger())
+                    {
+                        list2.Add(provider.Monitor);
+                    }
+                    else
+                    {
+                        ChargerBatteryProvider item = provider as ChargerBatteryProvider;
+                        if (item != null)
+                        {
+                            vChargerSlot.Add(item);
+                        }
+                    }
+                }
+            }
+            // With no usable battery, capacity, current, consumption and time are all zeroed. Host
+            // average and count are still set below, to 0.
+            if (vList.Count == 0)
+            {
+                this.DetectNoBattery(Monitor);
+            }
+            else
+            {
+                Monitor.Capacity = this.CalcAvgCapacity(vList);
+            }
+            Monitor.AvgHostCapacity = this.CalcAvgCapacity(list2);
+            Monitor.HostBatteryCount = list2.Count;
+            if (vChargerSlot.Count > 0)
+            {
+                this.ProcChargerSlot(vChargerSlot);
+            }
+        }
+
+        protected int CalcAvgCapacity(List<BatteryMonitor> vList)
+        {
+            int capacity = 0;
+            int count = vList.Count;
+            if (count == 1)
+            {
+                capacity = vList[0].Capacity;
+            }
+            else if (count > 1)
+            {
+                float num3 = 0f;
+                foreach (BatteryMonitor monitor in vList)
+                {
+                    num3 += monitor.Capacity;
+                }
+                // This is the mean rounded half away from zero. For example, 50 and 51 give 50.5,
+                // which becomes 51. An empty list yields 0.
+                capacity = (int) Math.Round((double) (num3 / ((float) count)), 0, MidpointRounding.AwayFromZero);
+            }
+            return capacity;
+        }
+
+        protected void ProcChargerSlot(List<ChargerBatteryProvider> vChargerSlot)
+        {
+            // Batteries are averaged per charger ID, 0 to 2, and each battery gets its own
+            // charger's average. Other IDs are ignored and keep their old value.
+            int chargerSlotCapacity = 0;
+            List<BatteryMonitor> vList = new List<BatteryMonitor>();
+            int num2 = 0;
+            List<BatteryMonitor> list2 = new List<BatteryMonitor>();
+            int num3 = 0;
+            List<BatteryMonitor> list3 = new List<BatteryMonitor>();
+            foreach (ChargerBatteryProvider provider in vChargerSlot)
+            {
+                if (provider.ChargerID == 0)
+                {
+                    vList.Add(provider.Monitor);
+                    continue;
+                }
+                if (provider.ChargerID == 1)
+                {
+                    list2.Add(provider.Monitor);
+                    continue;
+                }
+                if (provider.ChargerID == 2)
+                {
+                    list3.Add(provider.Monitor);
+                }
+            }
+            chargerSlotCapacity = this.CalcAvgCapacity(vList);
+            num2 = this.CalcAvgCapacity(list2);
+            num3 = this.CalcAvgCapacity(list3);
+            foreach (ChargerBatteryProvider provider2 in vChargerSlot)
+            {
+                if (provider2.ChargerID == 0)
+                {
+                    provider2.Monitor.AvgChargerSlotCapacity = chargerSlotCapacity;
+                    continue;
+                }
+                if (provider2.ChargerID == 1)
+                {
+                    provider2.Monitor.AvgChargerSlotCapacity = num2;
+                    continue;
+                }
+                if (provider2.ChargerID == 2)
+                {
+                    provider2.Monitor.AvgChargerSlotCapacity = num3;
+                }
+            }
+        }
+
+        public override void EstimateTotalPower(List<BatteryProvider> vBattery)
+        {
+            // Capacity is updated first; this also resets m_chargerWatt's consumers through
+            // ProcChargerSlot before the watt sum is rebuilt below.
+            this.UpdateCapacity(vBattery);
+            this.m_chargerWatt = 0f;
+            int num = 0;
+            float num2 = 0f;
+            float num3 = 0f;
+            float num4 = 0f;
+            float num5 = 0f;
+            float num6 = 0f;
+            Monitor.RemainTime = TimeSpan.FromHours(0.0);
+            Monitor.RemainTimeInWatt = TimeSpan.FromHours(0.0);
+            foreach (BatteryProvider provider in vBattery)
+            {
+                if (provider.Info.Status == BatteryStatus.OK)
+                {
+                    num++;
+                    num2 += provider.Monitor.RemainCapacityInmAh;
+                    num3 += provider.Info.DesignCapacityInmAh;
+                    num4 += provider.Monitor.Current;
+                    // mA times mV is scaled by 0.001, so the product is taken as mW-range power.
+                    // The slot share accumulates into m_chargerWatt.
+                    float num7 = (provider.Monitor.Current * provider.Monitor.Voltage) * 0.001f;
+                    num5 += num7;
+                    if (provider.Monitor.IsCharger())
+                    {
+                        this.m_chargerWatt += num7;
+                        num6 += provider.Monitor.Current;
+                    }
+                }
+            }
+            // When charger slots together draw more than 100 mA the other way, their current is
+            // taken back out of the sum so that the run-time estimate reflects only the host
+            // batteries. For example, a sum of 1500 with slots at -400 gives 1900.
+            if (num6 < -100f)
+            {
+                num4 -= num6;
+            }
+            Monitor.SumCurrent = num4;
+            // Consumption is rounded to 2 decimals.
+            Monitor.SumConsumption = (float) Math.Round((double) num5, 2);
+            if ((Monitor.PowerStatus == AdaptorStatus.Charging) && (num > 0))
+            {
+                float num8 = 50f;
+                float num9 = 1900f;
+                if (base.PowerOutput == PowerOutputStatus.Stable)
+                {
+                    // Stable output rounds the live current into 50 mA blocks. The baseline is
+                    // only replaced when it drifts by more than 50 mA, so small jitter does not
+                    // move the estimate.
+                    num9 = CollectUtil.CalcLargeBlock(num4, num8);
+                    if (Math.Abs((float) (this.m_previousEstimateCurrent - num4)) > num8)
+                    {
+                        this.m_previousEstimateCurrent = num4;
+                    }
+                }
+                else
+                {
+                    // While output is still being sampled, the last settled current is used so the
+                    // estimate does not jump on transient readings.
+                    num9 = CollectUtil.CalcLargeBlock(this.m_previousEstimateCurrent, num8);
+                }
+                // A non-positive block would give a zero or negative time, so the remaining time
+                // is then left at zero.
+                if (num9 > 0f)
+                {
+                    // Remaining mAh divided by mA gives hours. For example, 3800 mAh at 1900 mA is
+                    // 2 h, floored to whole minutes.
+                    TimeSpan span = TimeSpan.FromHours((double) (num2 / num9));
+                    Monitor.RemainTime = TimeSpan.FromMinutes(Math.Floor(span.TotalMinutes));
+                }
+            }
+            if (base.PowerOutput == PowerOutputStatus.SampleData)
+            {
+                // Sampling starts only 3 seconds after the power change, so that settling readings
+                // are skipped.
+                if ((DateTime.UtcNow - base.PowerChangeTime).TotalSeconds >= 3.0)
+                {
+                    this.CheckPowerOutput(num4);
+                }
+            }
+        }
+
+        public override void StartSampleCurrent()
+        {
+            base.PowerChangeTime = DateTime.UtcNow;
+            base.PowerOutput = PowerOutputStatus.SampleData;
+            this.m_vPowerMonitor.Clear();
+        }
+
+        /// <summary>
+        /// Samples are collected until the last 3 are each within 10 mA of their mean, or until 30
+        /// samples are reached, whichever comes first. The second case settles on the mean of the
+        /// last 3.
+        /// </summary>
+        private void CheckPowerOutput(float fSumCurrent)
+        {
+            if (base.PowerOutput == PowerOutputStatus.SampleData)
+            {
+                float num = 0f;
+                this.m_vPowerMonitor.Add(fSumCurrent);
+                int num2 = 3;
+                if (this.m_vPowerMonitor.Count >= num2)
+                {
+                    int num3 = 0;
+                    for (int i = this.m_vPowerMonitor.Count - 1; i >= (this.m_vPowerMonitor.Count - num2); i--)
+                    {
+                        num += this.m_vPowerMonitor[i];
+                        num3++;
+                    }
+                    num /= (float) num3;
+                    bool flag = true;
+                    for (int j = this.m_vPowerMonitor.Count - 1; j >= (this.m_vPowerMonitor.Count - num2); j--)
+                    {
+                        if (Math.Abs((float) (this.m_vPowerMonitor[j] - num)) > 10f)
+                        {
+                            flag = false;
+                            break;
+                        }
+                    }
+                    if (flag)
+                    {
+                        this.FinishPowerOutput(num);
+                    }
+                }
+                // This cap guarantees sampling ends even when readings never settle.
+                if (this.m_vPowerMonitor.Count >= 30)
+                {
+                    this.FinishPowerOutput(num);
+                }
+            }
+        }
+
+        private void FinishPowerOutput(float fSumCurrent)
+        {
+            // The settled current only becomes the baseline while charging.
+            if (Monitor.PowerStatus == AdaptorStatus.Charging)
+            {
+                this.m_previousEstimateCurrent = fSumCurrent;
+            }
+            base.PowerOutput = PowerOutputStatus.Stable;
+            RuntimeLog.Instance.Log(LogStatus.Debug, string.Format("DC stable , count: {0}, current: {1}mA.", this.m_vPowerMonitor.Count.ToString(), this.m_previousEstimateCurrent.ToString()));
+            this.m_vPowerMonitor.Clear();
+        }
+
+        protected override void VerifyUpdateInfo()
+        {
+            if (Collector.Plugged)
+            {
+                this.CheckECVersion();
+                string str = Collector.Get(0, PowerDeviceProperty.ECSDKVersion) as string;
+                // Any change here sets NeedReport so the new value gets reported. This applies
+                // equally to BIOS and product name.
+                if (str != Info.ECSDKVersion)
+                {
+                    Info.ECSDKVersion = str;
+                    if (!NeedReport)
+                    {
+                        NeedReport = true;
+                    }
+                    RuntimeLog.Instance.Log(LogStatus.Debug, "Detect ECSDKVersion changed, ver: " + str);
+                }
+                string str2 = Collector.Get(0, PowerDeviceProperty.BIOSVersion) as string;
+                if (str2 != Info.BIOSVersion)
+                {
+                    Info.BIOSVersion = str2;
+                    if (!NeedReport)
+                    {
+                        NeedReport = true;
+                    }
+                    RuntimeLog.Instance.Log(LogStatus.Debug, "Detect BIOSVersion changed, ver: " + str2);
+                }
+                // The build date is refreshed silently and never triggers a report.
+                Info.BIOSBuildDate = Collector.Get(0, PowerDeviceProperty.BIOSBuildDate) as string;
+                string str3 = Collector.Get(0, PowerDeviceProperty.ProductName) as string;
+                if (str3 != Info.ProductName)
+                {
+                    Info.ProductName = str3;
+                    if (!NeedReport)
+                    {
+                        NeedReport = true;
+                    }
+                    RuntimeLog.Instance.Log(LogStatus.Debug, "Detect ProductName changed, ver: " + str3);
+                }
+                // Platform name and type are only re-queried while still unknown, so a known value
+                // is never overwritten.
+                if (string.IsNullOrEmpty(Info.PlatformName))
+                {
+                    string str4 = Collector.Get(0, PowerDeviceProperty.PlatformName) as string;
+                    Info.PlatformName = str4;
+                }
+                if ((Info.SDKPlatform == valderenPlatform.Unknown) || (Info.SDKPlatform == valderenPlatform.BaseModel))
+                {
+                    valderenPlatform platform = (valderenPlatform) Collector.Get(0, PowerDeviceProperty.Platform);
+                    Info.SDKPlatform = platform;
+                }
+            }
+            ShareVerifyUpdateInfo();
+        }
+
+        private void CheckECVersion()
+        {
+            string str = Collector.Get(0, PowerDeviceProperty.ECVersion) as string;
+            // An empty reading never clears a known EC version.
+            if (!string.IsNullOrEmpty(str) && (str != Info.ECVersion))
+            {
+                Info.ECVersion = str;
+                if (!NeedReport)
+                {
+                    NeedReport = true;
+                }
+                RuntimeLog.Instance.Log(LogStatus.Debug, "Detect ECVersion changed, ver: " + str);
+            }
+        }
+    }
+}

@@ -1,0 +1,72 @@
+using System;
+using ManagerAP.Topology;
+using valderen.Dravonix;
+using valderen.Dravonix.Task;
+using ShareUILibrary.Task;
+
+namespace ManagerAP.Task
+{
+    public class CheckSessionTask : ConnectTask
+    {
+        public CheckSessionTask()
+        {
+            Name = "CheckSessionTask";
+        }
+
+        public bool SessionValid { get; set; }
+        public AccountSession session { get; set; }
+        public bool ConnectValid { get; set; }
+        public SessionResult AccountResult { get; set; }
+
+        /// <summary>
+        /// Checks the login session through the system service when the session is valid. Otherwise
+        /// it checks the database connection.
+        /// </summary>
+        protected override void Run()
+        {
+            if (!OClient.Instance.CheckValid())
+                return;
+
+            try
+            {
+                SessionValid = false;
+
+                if (session.SessionValid)
+                {
+                    if (OClient.Instance.System != null)
+                    {
+                        AccountResult = OClient.Instance.System.CheckSession(session);
+                        if (AccountResult.Status == SystemCmdStatus.SystemCmd_Ok)
+                            SessionValid = true;
+                    }
+                }
+                else //using database connection
+                {
+                    if (OClient.Instance.Info != null)
+                    {
+                        ConnectValid = OClient.Instance.Info.CheckDatabase();
+                    }
+                }
+
+                // This sets ConnectValid to true whenever no exception was thrown, which replaces
+                // the database check result above.
+                ConnectValid = true;
+            }
+            catch (Exception exception)
+            {
+                RuntimeLog.Instance.Exception("CheckSessionTask error,", exception);
+                OClient.Instance.TakeExecption(exception);
+                // After an error is handled, the connection state is taken from the client again.
+                ConnectValid = OClient.Instance.CheckValid();
+            }
+
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            GC.Collect();
+        }
+
+        protected override void Release()
+        {
+        }
+    }
+}
