@@ -111,6 +111,12 @@ namespace LanguagePack {
             }
         }
         
+        public static string IDS_ACTION_REPORT_SERVER {
+            get {
+                return ResourceManager.GetString("IDS_ACTION_REPORT_SERVER", resourceCulture);
+            }
+        }
+        
         public static string IDS_ACTION_SEND_EMAIL {
             get {
                 return ResourceManager.GetString("IDS_ACTION_SEND_EMAIL", resourceCulture);
@@ -180,6 +186,12 @@ namespace LanguagePack {
         public static string IDS_ALARM_TYPE_ATTENUATION {
             get {
                 return ResourceManager.GetString("IDS_ALARM_TYPE_ATTENUATION", resourceCulture);
+            }
+        }
+        
+        public static string IDS_ALARM_TYPE_BATTERYDAMAGED {
+            get {
+                return ResourceManager.GetString("IDS_ALARM_TYPE_BATTERYDAMAGED", resourceCulture);
             }
         }
         
@@ -453,6 +465,12 @@ namespace LanguagePack {
             }
         }
         
+        public static string IDS_BUTTON_LOCATION {
+            get {
+                return ResourceManager.GetString("IDS_BUTTON_LOCATION", resourceCulture);
+            }
+        }
+        
         public static string IDS_BUTTON_LOGIN {
             get {
                 return ResourceManager.GetString("IDS_BUTTON_LOGIN", resourceCulture);
@@ -498,6 +516,12 @@ namespace LanguagePack {
         public static string IDS_BUTTON_REFRESH {
             get {
                 return ResourceManager.GetString("IDS_BUTTON_REFRESH", resourceCulture);
+            }
+        }
+        
+        public static string IDS_BUTTON_REGION {
+            get {
+                return ResourceManager.GetString("IDS_BUTTON_REGION", resourceCulture);
             }
         }
         
@@ -561,6 +585,12 @@ namespace LanguagePack {
             }
         }
         
+        public static string IDS_CHECK_STOP_SIGN_TITLE {
+            get {
+                return ResourceManager.GetString("IDS_CHECK_STOP_SIGN_TITLE", resourceCulture);
+            }
+        }
+        
         public static string IDS_CLEARDB_ACCOUNT {
             get {
                 return ResourceManager.GetString("IDS_CLEARDB_ACCOUNT", resourceCulture);
@@ -576,6 +606,12 @@ namespace LanguagePack {
         public static string IDS_CLEARDB_MONITOR {
             get {
                 return ResourceManager.GetString("IDS_CLEARDB_MONITOR", resourceCulture);
+            }
+        }
+        
+        public static string IDS_CMD_COUNT_DOWN_CANCELED {
+            get {
+                return ResourceManager.GetString("IDS_CMD_COUNT_DOWN_CANCELED", resourceCulture);
             }
         }
         
@@ -615,6 +651,12 @@ namespace LanguagePack {
             }
         }
         
+        public static string IDS_CMD_NEED_CONFIRM {
+            get {
+                return ResourceManager.GetString("IDS_CMD_NEED_CONFIRM", resourceCulture);
+            }
+        }
+        
         public static string IDS_CMD_RUNNING {
             get {
                 return ResourceManager.GetString("IDS_CMD_RUNNING", resourceCulture);
@@ -624,6 +666,18 @@ namespace LanguagePack {
         public static string IDS_CMD_SCHEDULING {
             get {
                 return ResourceManager.GetString("IDS_CMD_SCHEDULING", resourceCulture);
+            }
+        }
+        
+        public static string IDS_CMD_UPDATE_LOW_POWER {
+            get {
+                return ResourceManager.GetString("IDS_CMD_UPDATE_LOW_POWER", resourceCulture);
+            }
+        }
+        
+        public static string IDS_CMD_UPDATE_SCREEN_LOCK {
+            get {
+                return ResourceManager.GetString("IDS_CMD_UPDATE_SCREEN_LOCK", resourceCulture);
             }
         }
         
@@ -642,6 +696,12 @@ namespace LanguagePack {
         public static string IDS_CMD_WAIT_CONFIRM {
             get {
                 return ResourceManager.GetString("IDS_CMD_WAIT_CONFIRM", resourceCulture);
+            }
+        }
+        
+        public static string IDS_CMD_WAIT_COUNT_DOWN {
+            get {
+                return ResourceManager.GetString("IDS_CMD_WAIT_COUNT_DOWN", resourceCulture);
             }
         }
         
@@ -699,6 +759,12 @@ namespace LanguagePack {
             }
         }
         
+        public static string IDS_DLG_BAT_PROTECTION {
+            get {
+                return ResourceManager.GetString("IDS_DLG_BAT_PROTECTION", resourceCulture);
+            }
+        }
+        
         public static string IDS_DLG_CLEAN_MONTH {
             get {
                 return ResourceManager.GetString("IDS_DLG_CLEAN_MONTH", resourceCulture);
@@ -747,9 +813,21 @@ namespace LanguagePack {
             }
         }
         
+        public static string IDS_DLG_DISABLE {
+            get {
+                return ResourceManager.GetString("IDS_DLG_DISABLE", resourceCulture);
+            }
+        }
+        
         public static string IDS_DLG_DISCONNECT_TIME {
             get {
                 return ResourceManager.GetString("IDS_DLG_DISCONNECT_TIME", resourceCulture);
+            }
+        }
+        
+        public static string IDS_DLG_ENC_PASSWORD {
+            get {
+                return ResourceManager.GetString("IDS_DLG_ENC_PASSWORD", resourceCulture);
             }
         }
         
@@ -843,6 +921,12 @@ namespace LanguagePack {
             }
         }
         
+        public static string IDS_DLG_LIC_ORG {
+            get {
+                return ResourceManager.GetString("IDS_DLG_LIC_ORG", resourceCulture);
+            }
+        }
+        
         public static string IDS_DLG_LIC_PONUMBER {
             get {
                 return ResourceManager.GetString("IDS_DLG_LIC_PONUMBER", resourceCulture);
@@ -870,6 +954,36 @@ namespace LanguagePack {
         public static string IDS_DLG_LICREMAIN_COUNT {
             get {
                 return ResourceManager.GetString("IDS_DLG_LICREMAIN_COUNT", resourceCulture);
+            }
+        }
+        
+        public static string IDS_DLG_LOCATION_ADDTO {
+            get {
+                return ResourceManager.GetString("IDS_DLG_LOCATION_ADDTO", resourceCulture);
+            }
+        }
+        
+        public static string IDS_DLG_LOCATION_CREATE_NEW {
+            get {
+                return ResourceManager.GetString("IDS_DLG_LOCATION_CREATE_NEW", resourceCulture);
+            }
+        }
+        
+        public static string IDS_DLG_LOCATION_MODIFY {
+            get {
+                return ResourceManager.GetString("IDS_DLG_LOCATION_MODIFY", resourceCulture);
+            }
+        }
+        
+        public static string IDS_DLG_LOCATION_NAME {
+            get {
+                return ResourceManager.GetString("IDS_DLG_LOCATION_NAME", resourceCulture);
+            }
+        }
+        
+        public static string IDS_DLG_LOCATION_OTHER {
+            get {
+                return ResourceManager.GetString("IDS_DLG_LOCATION_OTHER", resourceCulture);
             }
         }
         
@@ -915,9 +1029,63 @@ namespace LanguagePack {
             }
         }
         
+        public static string IDS_DLG_REGION_ADDTO {
+            get {
+                return ResourceManager.GetString("IDS_DLG_REGION_ADDTO", resourceCulture);
+            }
+        }
+        
+        public static string IDS_DLG_REGION_CREATE_NEW {
+            get {
+                return ResourceManager.GetString("IDS_DLG_REGION_CREATE_NEW", resourceCulture);
+            }
+        }
+        
+        public static string IDS_DLG_REGION_MODIFY {
+            get {
+                return ResourceManager.GetString("IDS_DLG_REGION_MODIFY", resourceCulture);
+            }
+        }
+        
+        public static string IDS_DLG_REGION_NAME {
+            get {
+                return ResourceManager.GetString("IDS_DLG_REGION_NAME", resourceCulture);
+            }
+        }
+        
+        public static string IDS_DLG_REGION_OTHER {
+            get {
+                return ResourceManager.GetString("IDS_DLG_REGION_OTHER", resourceCulture);
+            }
+        }
+        
+        public static string IDS_DLG_REG_EMAIL {
+            get {
+                return ResourceManager.GetString("IDS_DLG_REG_EMAIL", resourceCulture);
+            }
+        }
+        
+        public static string IDS_DLG_REG_LOGIN_TITLE {
+            get {
+                return ResourceManager.GetString("IDS_DLG_REG_LOGIN_TITLE", resourceCulture);
+            }
+        }
+        
+        public static string IDS_DLG_REG_TITLE {
+            get {
+                return ResourceManager.GetString("IDS_DLG_REG_TITLE", resourceCulture);
+            }
+        }
+        
         public static string IDS_DLG_REMEMBER_ACCOUNT {
             get {
                 return ResourceManager.GetString("IDS_DLG_REMEMBER_ACCOUNT", resourceCulture);
+            }
+        }
+        
+        public static string IDS_DLG_REMIND_LATER {
+            get {
+                return ResourceManager.GetString("IDS_DLG_REMIND_LATER", resourceCulture);
             }
         }
         
@@ -948,6 +1116,12 @@ namespace LanguagePack {
         public static string IDS_DLG_REMOTE_CONTROL {
             get {
                 return ResourceManager.GetString("IDS_DLG_REMOTE_CONTROL", resourceCulture);
+            }
+        }
+        
+        public static string IDS_DLG_REMOTE_DESKTOP {
+            get {
+                return ResourceManager.GetString("IDS_DLG_REMOTE_DESKTOP", resourceCulture);
             }
         }
         
@@ -1155,6 +1329,24 @@ namespace LanguagePack {
             }
         }
         
+        public static string IDS_EXPORT_DB_FULL {
+            get {
+                return ResourceManager.GetString("IDS_EXPORT_DB_FULL", resourceCulture);
+            }
+        }
+        
+        public static string IDS_EXPORT_DB_SETTINGS {
+            get {
+                return ResourceManager.GetString("IDS_EXPORT_DB_SETTINGS", resourceCulture);
+            }
+        }
+        
+        public static string IDS_EXPORT_FILE_PATH {
+            get {
+                return ResourceManager.GetString("IDS_EXPORT_FILE_PATH", resourceCulture);
+            }
+        }
+        
         public static string IDS_GROUP_ALL {
             get {
                 return ResourceManager.GetString("IDS_GROUP_ALL", resourceCulture);
@@ -1170,6 +1362,12 @@ namespace LanguagePack {
         public static string IDS_ICON_MENU_EXIT {
             get {
                 return ResourceManager.GetString("IDS_ICON_MENU_EXIT", resourceCulture);
+            }
+        }
+        
+        public static string IDS_IMPORT_FILE_PATH {
+            get {
+                return ResourceManager.GetString("IDS_IMPORT_FILE_PATH", resourceCulture);
             }
         }
         
@@ -1263,6 +1461,24 @@ namespace LanguagePack {
             }
         }
         
+        public static string IDS_MSG_ASK_CANCEL_COMMAND {
+            get {
+                return ResourceManager.GetString("IDS_MSG_ASK_CANCEL_COMMAND", resourceCulture);
+            }
+        }
+        
+        public static string IDS_MSG_ASK_CANCEL_EXPORT_DB {
+            get {
+                return ResourceManager.GetString("IDS_MSG_ASK_CANCEL_EXPORT_DB", resourceCulture);
+            }
+        }
+        
+        public static string IDS_MSG_ASK_CANCEL_IMPORT_DB {
+            get {
+                return ResourceManager.GetString("IDS_MSG_ASK_CANCEL_IMPORT_DB", resourceCulture);
+            }
+        }
+        
         public static string IDS_MSG_ASK_CANCEL_UPGRADE {
             get {
                 return ResourceManager.GetString("IDS_MSG_ASK_CANCEL_UPGRADE", resourceCulture);
@@ -1278,6 +1494,12 @@ namespace LanguagePack {
         public static string IDS_MSG_ASK_DELETE_BATTERY {
             get {
                 return ResourceManager.GetString("IDS_MSG_ASK_DELETE_BATTERY", resourceCulture);
+            }
+        }
+        
+        public static string IDS_MSG_ASK_DELETE_COMMAND {
+            get {
+                return ResourceManager.GetString("IDS_MSG_ASK_DELETE_COMMAND", resourceCulture);
             }
         }
         
@@ -1320,6 +1542,18 @@ namespace LanguagePack {
         public static string IDS_MSG_ASK_START_UPDATE_BIOS {
             get {
                 return ResourceManager.GetString("IDS_MSG_ASK_START_UPDATE_BIOS", resourceCulture);
+            }
+        }
+        
+        public static string IDS_MSG_ASK_START_UPDATE_EC {
+            get {
+                return ResourceManager.GetString("IDS_MSG_ASK_START_UPDATE_EC", resourceCulture);
+            }
+        }
+        
+        public static string IDS_MSG_ASK_START_UPDATE_UPOWER {
+            get {
+                return ResourceManager.GetString("IDS_MSG_ASK_START_UPDATE_UPOWER", resourceCulture);
             }
         }
         
@@ -1395,6 +1629,24 @@ namespace LanguagePack {
             }
         }
         
+        public static string IDS_MSG_EC_WARNING {
+            get {
+                return ResourceManager.GetString("IDS_MSG_EC_WARNING", resourceCulture);
+            }
+        }
+        
+        public static string IDS_MSG_EMPTY_DEVICE {
+            get {
+                return ResourceManager.GetString("IDS_MSG_EMPTY_DEVICE", resourceCulture);
+            }
+        }
+        
+        public static string IDS_MSG_EXPORT_DB_ERROR {
+            get {
+                return ResourceManager.GetString("IDS_MSG_EXPORT_DB_ERROR", resourceCulture);
+            }
+        }
+        
         public static string IDS_MSG_GROUP_EXISTS {
             get {
                 return ResourceManager.GetString("IDS_MSG_GROUP_EXISTS", resourceCulture);
@@ -1410,6 +1662,18 @@ namespace LanguagePack {
         public static string IDS_MSG_HIBERNATE_TIP {
             get {
                 return ResourceManager.GetString("IDS_MSG_HIBERNATE_TIP", resourceCulture);
+            }
+        }
+        
+        public static string IDS_MSG_IMPORT_DB_ERROR {
+            get {
+                return ResourceManager.GetString("IDS_MSG_IMPORT_DB_ERROR", resourceCulture);
+            }
+        }
+        
+        public static string IDS_MSG_IMPORT_DB_REVERT {
+            get {
+                return ResourceManager.GetString("IDS_MSG_IMPORT_DB_REVERT", resourceCulture);
             }
         }
         
@@ -1455,6 +1719,12 @@ namespace LanguagePack {
             }
         }
         
+        public static string IDS_MSG_MAIL_EXPORTEDFILE {
+            get {
+                return ResourceManager.GetString("IDS_MSG_MAIL_EXPORTEDFILE", resourceCulture);
+            }
+        }
+        
         public static string IDS_MSG_NEED_CHANGE_OPTION {
             get {
                 return ResourceManager.GetString("IDS_MSG_NEED_CHANGE_OPTION", resourceCulture);
@@ -1476,6 +1746,12 @@ namespace LanguagePack {
         public static string IDS_MSG_NOT_ANY_EVENT {
             get {
                 return ResourceManager.GetString("IDS_MSG_NOT_ANY_EVENT", resourceCulture);
+            }
+        }
+        
+        public static string IDS_MSG_NOT_VALDEREN_PRODUCT {
+            get {
+                return ResourceManager.GetString("IDS_MSG_NOT_VALDEREN_PRODUCT", resourceCulture);
             }
         }
         
@@ -1524,6 +1800,12 @@ namespace LanguagePack {
         public static string IDS_MSG_REBOOT_RECOVERY {
             get {
                 return ResourceManager.GetString("IDS_MSG_REBOOT_RECOVERY", resourceCulture);
+            }
+        }
+        
+        public static string IDS_MSG_RELATION_EXISTS {
+            get {
+                return ResourceManager.GetString("IDS_MSG_RELATION_EXISTS", resourceCulture);
             }
         }
         
@@ -1647,6 +1929,18 @@ namespace LanguagePack {
             }
         }
         
+        public static string IDS_MSG_UPDATE_COUNT_DOWN {
+            get {
+                return ResourceManager.GetString("IDS_MSG_UPDATE_COUNT_DOWN", resourceCulture);
+            }
+        }
+        
+        public static string IDS_MSG_UPDATE_COUNT_DOWN_NO_REBOOT {
+            get {
+                return ResourceManager.GetString("IDS_MSG_UPDATE_COUNT_DOWN_NO_REBOOT", resourceCulture);
+            }
+        }
+        
         public static string IDS_MSG_UPLOAD_COMPARE {
             get {
                 return ResourceManager.GetString("IDS_MSG_UPLOAD_COMPARE", resourceCulture);
@@ -1659,9 +1953,51 @@ namespace LanguagePack {
             }
         }
         
+        public static string IDS_MSG_UPLOAD_FILE_SUPPORTSITE {
+            get {
+                return ResourceManager.GetString("IDS_MSG_UPLOAD_FILE_SUPPORTSITE", resourceCulture);
+            }
+        }
+        
         public static string IDS_MSG_UPLOAD_OLDVERSION {
             get {
                 return ResourceManager.GetString("IDS_MSG_UPLOAD_OLDVERSION", resourceCulture);
+            }
+        }
+        
+        public static string IDS_MSG_UPOWER_WARNING {
+            get {
+                return ResourceManager.GetString("IDS_MSG_UPOWER_WARNING", resourceCulture);
+            }
+        }
+        
+        public static string IDS_MSG_VERSION_NOTMATCH {
+            get {
+                return ResourceManager.GetString("IDS_MSG_VERSION_NOTMATCH", resourceCulture);
+            }
+        }
+        
+        public static string IDS_MSG_WAIT_BAT_ANALYSIS {
+            get {
+                return ResourceManager.GetString("IDS_MSG_WAIT_BAT_ANALYSIS", resourceCulture);
+            }
+        }
+        
+        public static string IDS_MSG_WAIT_DB_EXPORT {
+            get {
+                return ResourceManager.GetString("IDS_MSG_WAIT_DB_EXPORT", resourceCulture);
+            }
+        }
+        
+        public static string IDS_MSG_WAIT_DB_IMPORT {
+            get {
+                return ResourceManager.GetString("IDS_MSG_WAIT_DB_IMPORT", resourceCulture);
+            }
+        }
+        
+        public static string IDS_MSG_WARN_BAT_DAMAGED {
+            get {
+                return ResourceManager.GetString("IDS_MSG_WARN_BAT_DAMAGED", resourceCulture);
             }
         }
         
@@ -1686,6 +2022,12 @@ namespace LanguagePack {
         public static string IDS_RESERVE_DAY {
             get {
                 return ResourceManager.GetString("IDS_RESERVE_DAY", resourceCulture);
+            }
+        }
+        
+        public static string IDS_SELECT_NEW_IP {
+            get {
+                return ResourceManager.GetString("IDS_SELECT_NEW_IP", resourceCulture);
             }
         }
         
@@ -2019,6 +2361,12 @@ namespace LanguagePack {
             }
         }
         
+        public static string IDS_TABLE_REMAIN_CAPACITY {
+            get {
+                return ResourceManager.GetString("IDS_TABLE_REMAIN_CAPACITY", resourceCulture);
+            }
+        }
+        
         public static string IDS_TABLE_SCHEDULE_DATE {
             get {
                 return ResourceManager.GetString("IDS_TABLE_SCHEDULE_DATE", resourceCulture);
@@ -2046,6 +2394,12 @@ namespace LanguagePack {
         public static string IDS_TABLE_STATUS {
             get {
                 return ResourceManager.GetString("IDS_TABLE_STATUS", resourceCulture);
+            }
+        }
+        
+        public static string IDS_TABLE_TARGET {
+            get {
+                return ResourceManager.GetString("IDS_TABLE_TARGET", resourceCulture);
             }
         }
         
