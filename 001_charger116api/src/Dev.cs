@@ -38,8 +38,15 @@ namespace charger_116_api
                 _instances.Clear();
             }
 
-            List<common.DetialHIDInfo> results;
-            common.FindOutAllHidDevice(winapi,out results,VID,PID);
+            List<common.DetialHIDInfo> results = new List<common.DetialHIDInfo>();
+            try
+            {
+                common.FindOutAllHidDevice(winapi,out results,VID,PID);
+            }
+            catch (DllNotFoundException)
+            {
+                // No hid.dll/setupapi.dll (not Windows): no charger is found.
+            }
 
             foreach(common.DetialHIDInfo info in results)
             {

@@ -310,11 +310,11 @@ namespace UPowerPro43_api
 
         private void AddDeviceArrivedHandler()
         {
-            ManagementScope scope = new ManagementScope(@"root\CIMV2");
-            scope.Options.EnablePrivileges = true;
-
             try
             {
+                ManagementScope scope = new ManagementScope(@"root\CIMV2");
+                scope.Options.EnablePrivileges = true;
+
                 WqlEventQuery weq = new WqlEventQuery();
                 weq.EventClassName = "__InstanceCreationEvent";
                 // WMI polls for new instances every 1.5 s, so plug events are seen with up to that
@@ -336,11 +336,11 @@ namespace UPowerPro43_api
 
         private void AddDeviceRemovedHandler()
         {
-            ManagementScope scope = new ManagementScope(@"root\CIMV2");
-            scope.Options.EnablePrivileges = true;
-
             try
             {
+                ManagementScope scope = new ManagementScope(@"root\CIMV2");
+                scope.Options.EnablePrivileges = true;
+
                 WqlEventQuery weq = new WqlEventQuery();
                 weq.EventClassName = "__InstanceDeletionEvent";
                 weq.WithinInterval = new TimeSpan(0, 0, 0, 1, 500);
@@ -762,7 +762,7 @@ namespace UPowerPro43_api
                         }
                     case HidGet.CMD_30_GET_OPERATION_MODE:
                         {
-                            charger.OperationMode = ((boardInfo[3] == 1) ? Constant.OperationMode.Discovery : Constant.OperationMode.Application);
+                            charger.OperationMode = ((boardInfo[3] == 1) ? Constant.OperationMode.Normal : Constant.OperationMode.Charger);
                             charger.WifiReportEnable = BitConverter.ToBoolean(boardInfo, 4);
                             charger.DischargeModeEnable = BitConverter.ToBoolean(boardInfo, 5);
                             charger.ChargeModeEnable = BitConverter.ToBoolean(boardInfo, 6);
