@@ -1,7 +1,5 @@
 using System;
 using System.Runtime.Serialization;
-using valderen.Entity;
-using valderen.SystemService;
 
 namespace valderen.Dravonix
 {

@@ -1,7 +1,5 @@
 using System;
 
-using valderen.Entity;
-using valderen.DB;
 
 namespace valderen.Dravonix
 {

@@ -5,7 +5,6 @@ using System.Runtime.Serialization;
 using System.Security.Cryptography;
 using System.Globalization;
 
-using valderen.Entity;
 using System.Security.Cryptography.X509Certificates;
 
 namespace valderen.Dravonix

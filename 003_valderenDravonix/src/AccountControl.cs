@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 
-using valderen.Entity;
-using valderen.DB;
 
 namespace valderen.Dravonix
 {
@@ -44,7 +42,7 @@ namespace valderen.Dravonix
 
                 vInfo = m_dbAccess.QueryAllAccountPassword();
 
-                SaveAccountEvent(m_adminUserKey, AccountEvent.CreateNew, GetAccountName(m_adminUserKey), true);
+                SaveAccountEvent(m_adminUserKey, AccountEvent.CreateNewAccount, GetAccountName(m_adminUserKey), true);
             }
 
             // clear user password for security
@@ -150,8 +148,8 @@ namespace valderen.Dravonix
                         else
                         {
                             info.LoginErrorCount = 0; // clear history error count
-                            if (info.UserKey == m_adminUserKey) retAccount.Right = AccountRight.Admin;
-                            else if (info.UseAccount == true) retAccount.Right = AccountRight.Account;
+                            if (info.UserKey == m_adminUserKey) retAccount.Right = AccountRight.Administrator;
+                            else if (info.UseAccount == true) retAccount.Right = AccountRight.HighPermission;
                             else retAccount.Right = AccountRight.Normal;
                         }
                     }
@@ -368,7 +366,7 @@ namespace valderen.Dravonix
             switch (exchange.Command)
             {
                 case AccountCommand.CreateNew:
-                    evt = AccountEvent.CreateNew;
+                    evt = AccountEvent.CreateNewAccount;
                     break;
                 case AccountCommand.Delete:
                     evt = AccountEvent.DeleteAccount;

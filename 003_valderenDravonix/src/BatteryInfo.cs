@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.Serialization;
-using valderen.Database;
 using valderen.Dravonix.Model;
 using System.Xml.Serialization;
 

@@ -1,7 +1,6 @@
 namespace valderen.Dravonix
 {
     using Ionic.Zip;
-    using JunctionSystem;
     using LanguagePack;
     using Newtonsoft.Json;
     using System;
@@ -176,7 +175,7 @@ namespace valderen.Dravonix
             {
                 AccountSession session2 = new AccountSession();
                 session2.UserKey = "admin";
-                DataManager.Instance.LogAccountEvent(session2, AccountEvent.NullSession, string.Empty, false);
+                DataManager.Instance.LogAccountEvent(session2, AccountEvent.InvalidSession, string.Empty, false);
             }
             return flag;
         }
@@ -230,7 +229,7 @@ namespace valderen.Dravonix
 
         public static string GetDataFolder()
         {
-            return (Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\valderen\Dravonix");
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "valderen", "Dravonix");
         }
 
         public static string GetRemoteExtractFolder(string csDownloadKey)

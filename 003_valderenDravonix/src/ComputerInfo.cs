@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.Serialization;
-using valderen.Database;
 
 namespace valderen.Dravonix
 {
@@ -517,7 +516,7 @@ namespace valderen.Dravonix
         /// </summary>
         public ProtocolType GetClientType()
         {
-            if (m_clientType == ProtocolType.Unknown)
+            if (m_clientType == ProtocolType.Default)
             {
                 if (ECSDKVersion.StartsWith("USDK_L"))
                 {

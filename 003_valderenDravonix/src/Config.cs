@@ -67,7 +67,8 @@ namespace valderen.Dravonix
         public bool SignLicense { get; set; }
         public bool AutoOnlineActivation { get; set; }
         public bool DisableOnlineActivation { get; set; }
-        public bool EnableMQTT { get; set; }
+        [XmlIgnore]
+        public bool EnableMQTT { get { return UseMQTT; } set { UseMQTT = value; } }
         public int QueryBufferSize { get; set; }
         public int QueryInterval { get; set; }
         [DataMember]
@@ -310,22 +311,23 @@ namespace valderen.Dravonix
                     Directory.CreateDirectory(dataFolder);
                 }
                 m_scope = source;
-                // Each role reads and writes its own file. A scope not listed here leaves the path
-                // empty.
+                // Each role reads and writes its own file; the server console edits the service's
+                // file. A scope not listed here leaves the path empty.
                 switch (m_scope)
                 {
                     case FunctionScope.ClientAP:
-                        m_configFilePath = dataFolder + "\\client.cfg";
+                        m_configFilePath = Path.Combine(dataFolder, "client.cfg");
                         break;
                     case FunctionScope.ManagerAP:
-                        m_configFilePath = dataFolder + "\\manager.cfg";
+                        m_configFilePath = Path.Combine(dataFolder, "manager.cfg");
                         break;
+                    case FunctionScope.ServerAP:
                     case FunctionScope.CollectService:
-                        m_configFilePath = dataFolder + "\\service.cfg";
+                        m_configFilePath = Path.Combine(dataFolder, "service.cfg");
                         break;
 						
 					case FunctionScope.ClientECService:
-						m_configFilePath = dataFolder + "\\ec_service.cfg";
+						m_configFilePath = Path.Combine(dataFolder, "ec_service.cfg");
 						break;		
                 }
                 LoadData();

@@ -102,8 +102,8 @@ namespace valderen.Dravonix
 
                 // m_bInitialDBStarted keeps repeated calls from starting a second load while the
                 // first is still pending. It is never reset, so a load that fails and leaves the
-                // status NotReady is not started again by this method.
-                if (DBStatus == ServerDBStatus.NotReady && !m_bInitialDBStarted)
+                // status Default is not started again by this method.
+                if (DBStatus == ServerDBStatus.Default && !m_bInitialDBStarted)
                 {
                     m_dbPath = DBPath;
                     m_bInitialDBStarted = true;
@@ -242,7 +242,7 @@ namespace valderen.Dravonix
 
         /// <summary>
         /// Runs inside InitialDatabaseTick while _operateKey is held. The MQTT controller is only
-        /// created here, so turning on EnableMQTT later does not create it until restart.
+        /// created here, so turning on UseMQTT later does not create it until restart.
         /// </summary>
         private void LoadDeviceData()
         {
@@ -257,7 +257,7 @@ namespace valderen.Dravonix
                 m_dbAccess.QueryAllStatistic(BatterySaveType.Monitor),
                 m_dbAccess.QueryLatestBatWarning());
 
-            if (Config.Instance.Data.EnableMQTT)
+            if (Config.Instance.Data.UseMQTT)
             {
                 m_mqController = new valderen.Dravonix.MQTT.MQControl();
                 m_mqController.InitialCache(computerList, batteryList);
@@ -392,7 +392,7 @@ namespace valderen.Dravonix
                 CommandManager.Instance.ScheduleCheck();
                 Alarm2Manager.Instance.ScheduleCheck(checkPack);
 
-                if (Config.Instance.Data.EnableMQTT && m_mqController != null)
+                if (Config.Instance.Data.UseMQTT && m_mqController != null)
                 {
                     // A dead broker session is closed and reopened in place. Events are only
                     // pushed over a session that is known to be alive.

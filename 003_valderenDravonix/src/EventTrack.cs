@@ -59,7 +59,7 @@ namespace valderen.Dravonix
 				}
 
 				if (Config.Instance.Data.ShowAdvanceMode)
-					RuntimeLog.Instance.Log(LogStatus.Info, string.Format("Event check repeated, count: {0}, time: {1}.", m_vAllTracks.Count, Duration.ToString()));
+					RuntimeLog.Instance.Log(LogStatus.Default, string.Format("Event check repeated, count: {0}, time: {1}.", m_vAllTracks.Count, Duration.ToString()));
 
 				// With the defaults, three calls at 0 s, 20 s and 50 s give 50 s, under one
 				// minute, so the event counts as repeated.

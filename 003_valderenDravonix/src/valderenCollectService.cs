@@ -8,11 +8,8 @@ using System.Data.SQLite;
 using System.Drawing.Imaging;
 using System.Data.SqlClient;
 
-using valderen.Entity;
 using valderen.Dravonix.Remote;
 using valderen.Dravonix.Export;
-using valderen.SystemService;
-using valderen.SystemService.Command;
 
 namespace valderen.Dravonix
 {

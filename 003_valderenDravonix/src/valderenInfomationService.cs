@@ -327,12 +327,12 @@ namespace valderen.Dravonix
 			if (!CollectUtil.CheckInputSession(session, true))
 				return SystemCmdStatus.SessionNull;
 
-			// Commands are gated by AlertSetting and logged as ApplyAlert.
+			// Commands are gated by AlertSetting and logged as ApplyAlertSetting.
 			SystemCmdStatus cmdStatus = DataManager.Instance.CheckPermission(session, PermissionType.AlertSetting);
 			if (cmdStatus == SystemCmdStatus.Success)
 				DataManager.Instance.SendClientCommand(task, vComputers);
 
-			DataManager.Instance.LogAccountEvent(session, AccountEvent.ApplyAlert, string.Empty, cmdStatus == SystemCmdStatus.Success);
+			DataManager.Instance.LogAccountEvent(session, AccountEvent.ApplyAlertSetting, string.Empty, cmdStatus == SystemCmdStatus.Success);
 			return cmdStatus;
 		}
 		/// <summary>
@@ -351,7 +351,7 @@ namespace valderen.Dravonix
 			if (cmdStatus == SystemCmdStatus.Success)
 				DataManager.Instance.SendRelationCommand(task, vGroups);
 
-			DataManager.Instance.LogAccountEvent(session, AccountEvent.ApplyAlert, string.Empty, cmdStatus == SystemCmdStatus.Success);
+			DataManager.Instance.LogAccountEvent(session, AccountEvent.ApplyAlertSetting, string.Empty, cmdStatus == SystemCmdStatus.Success);
 			return cmdStatus;
 		}
 		public SystemCmdStatus ChangeCommandStatus(AccountSession session, List<CommandTask> vTask, CommandTaskStatus newStatus)
@@ -385,7 +385,7 @@ namespace valderen.Dravonix
 			if (cmdStatus == SystemCmdStatus.Success)
 				DataManager.Instance.IgnoreEvent(vIDList);
 
-			DataManager.Instance.LogAccountEvent(session, AccountEvent.IgnoreEvent, string.Empty, cmdStatus == SystemCmdStatus.Success);
+			DataManager.Instance.LogAccountEvent(session, AccountEvent.IgnoreAlarmEvent, string.Empty, cmdStatus == SystemCmdStatus.Success);
 			return cmdStatus;
 		}
 		//account

@@ -28,7 +28,7 @@ namespace valderen.Dravonix
                 result = DataManager.Instance.UploadFile(request);
             }
 
-            DataManager.Instance.LogAccountEvent(request.session, AccountEvent.UploadClient, "", status == SystemCmdStatus.Success);
+            DataManager.Instance.LogAccountEvent(request.session, AccountEvent.ClientUploadFile, "", status == SystemCmdStatus.Success);
             return result;
         }
 

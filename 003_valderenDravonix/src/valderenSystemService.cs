@@ -18,13 +18,13 @@ namespace valderen.Dravonix
         #region IonyxSystem Members
 
         /// <summary>
-        /// Only a database in the NotExist state triggers initialisation. On any other state this
+        /// Only a database not loaded yet (Default) triggers initialisation. On any other state this
         /// just reports whether the data is ready, so calling it again does not re-initialise.
         /// </summary>
         public bool InitialResource(string DBPath)
         {
             DataManager DM = DataManager.Instance;
-            if(DM.DBStatus == LocalDBStatus.NotExist)
+            if(DM.DBStatus == ServerDBStatus.Default)
             {
                 // Logging and config are prepared before the database so that the start message
                 // and any failures during DM.InitialData can be recorded.

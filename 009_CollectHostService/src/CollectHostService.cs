@@ -5,6 +5,7 @@ using System.Threading;
 using System.Configuration.Install;
 
 using valderen.Dravonix;
+using DB = valderen.Dravonix.DB;
 
 namespace CollectHostService
 {
@@ -16,13 +17,15 @@ namespace CollectHostService
         private ServiceHost streamServiceHost = null;
 
         private uPLibrary.Networking.M2Mqtt.MqttBroker m_broker = null;
+        // Mono lacks MetadataExporter.PolicyVersion and WS-Discovery, so those lines are skipped there.
+        private static readonly bool m_bOnMono = Type.GetType("Mono.Runtime") != null;
         #region "Method"
         public CollectHostService()
         {
             // Name the Windows Service
             ServiceName = "valderenCollectService";
 
-            valderen.Dravonix.Config.Instance.InitialData(FunctionScope.Server);
+            valderen.Dravonix.Config.Instance.InitialData(FunctionScope.CollectService);
         }
 
         public static void Main()
@@ -37,14 +40,14 @@ namespace CollectHostService
                 serviceHost.Close();
             }
 
-            RuntimeLog.Instance.InitialData(FunctionScope.Server);
+            RuntimeLog.Instance.InitialData(FunctionScope.CollectService);
             try
             {
                 // 等待網路設備狀態啟動，開始了網路服務傳輸
                 int maxWiatCount = 5;
                 while (!CollectUtil.CheckNetworkAlive())
                 {
-                    RuntimeLog.Instance.Log(LogStatus.Warn, "Network not available");
+                    RuntimeLog.Instance.Log(LogStatus.Warning, "Network not available");
                     Thread.Sleep(2000);
                     maxWiatCount--;
                     if (maxWiatCount <= 0) { break; }
@@ -91,12 +94,12 @@ namespace CollectHostService
             serviceHost = new ServiceHost(typeof(valderenCollectService), new Uri[] { collectServiceUri.Uri });
 
             // Add discovery and metadata behavior
-            serviceHost.Description.Behaviors.Add(new System.ServiceModel.Discovery.ServiceDiscoveryBehavior());
-            serviceHost.AddServiceEndpoint(new System.ServiceModel.Discovery.UdpDiscoveryEndpoint());
+            if (!m_bOnMono) serviceHost.Description.Behaviors.Add(new System.ServiceModel.Discovery.ServiceDiscoveryBehavior());
+            if (!m_bOnMono) serviceHost.AddServiceEndpoint(new System.ServiceModel.Discovery.UdpDiscoveryEndpoint());
 
             System.ServiceModel.Description.ServiceMetadataBehavior serviceBehavior = new System.ServiceModel.Description.ServiceMetadataBehavior();
             serviceBehavior.HttpGetEnabled = true;
-            serviceBehavior.MetadataExporter.PolicyVersion = System.ServiceModel.Description.PolicyVersion.Policy15;
+            if (!m_bOnMono) new Action(() => serviceBehavior.MetadataExporter.PolicyVersion = System.ServiceModel.Description.PolicyVersion.Policy15)();
             serviceHost.Description.Behaviors.Add(serviceBehavior);
 
             // Setup service binding
@@ -108,7 +111,7 @@ namespace CollectHostService
             // Open the ServiceHost to start listening for messages.
             serviceHost.Open();
 
-            RuntimeLog.Instance.Log(LogStatus.Info, string.Format("Open service, url:{0}", collectServiceUri.Uri.ToString()));
+            RuntimeLog.Instance.Log(LogStatus.Default, string.Format("Open service, url:{0}", collectServiceUri.Uri.ToString()));
         }
 
         private void SystemService_Open()
@@ -117,12 +120,12 @@ namespace CollectHostService
             systemServiceHost = new ServiceHost(typeof(valderenSystemService), new Uri[] { collectServiceUri.Uri });
 
             // Add discovery and metadata behavior
-            systemServiceHost.Description.Behaviors.Add(new System.ServiceModel.Discovery.ServiceDiscoveryBehavior());
-            systemServiceHost.AddServiceEndpoint(new System.ServiceModel.Discovery.UdpDiscoveryEndpoint());
+            if (!m_bOnMono) systemServiceHost.Description.Behaviors.Add(new System.ServiceModel.Discovery.ServiceDiscoveryBehavior());
+            if (!m_bOnMono) systemServiceHost.AddServiceEndpoint(new System.ServiceModel.Discovery.UdpDiscoveryEndpoint());
 
             System.ServiceModel.Description.ServiceMetadataBehavior serviceBehavior = new System.ServiceModel.Description.ServiceMetadataBehavior();
             serviceBehavior.HttpGetEnabled = true;
-            serviceBehavior.MetadataExporter.PolicyVersion = System.ServiceModel.Description.PolicyVersion.Policy15;
+            if (!m_bOnMono) new Action(() => serviceBehavior.MetadataExporter.PolicyVersion = System.ServiceModel.Description.PolicyVersion.Policy15)();
             systemServiceHost.Description.Behaviors.Add(serviceBehavior);
 
             // Setup service binding
@@ -134,7 +137,7 @@ namespace CollectHostService
             // Open the ServiceHost to start listening for messages.
             systemServiceHost.Open();
 
-            RuntimeLog.Instance.Log(LogStatus.Info, string.Format("Open service, url:{0}", collectServiceUri.Uri.ToString()));
+            RuntimeLog.Instance.Log(LogStatus.Default, string.Format("Open service, url:{0}", collectServiceUri.Uri.ToString()));
         }
 
         private void StreamService_Open()
@@ -143,12 +146,12 @@ namespace CollectHostService
             streamServiceHost = new ServiceHost(typeof(valderenStreamService), new Uri[] { collectServiceUri.Uri });
 
             // Add discovery and metadata behavior
-            streamServiceHost.Description.Behaviors.Add(new System.ServiceModel.Discovery.ServiceDiscoveryBehavior());
-            streamServiceHost.AddServiceEndpoint(new System.ServiceModel.Discovery.UdpDiscoveryEndpoint());
+            if (!m_bOnMono) streamServiceHost.Description.Behaviors.Add(new System.ServiceModel.Discovery.ServiceDiscoveryBehavior());
+            if (!m_bOnMono) streamServiceHost.AddServiceEndpoint(new System.ServiceModel.Discovery.UdpDiscoveryEndpoint());
 
             System.ServiceModel.Description.ServiceMetadataBehavior serviceBehavior = new System.ServiceModel.Description.ServiceMetadataBehavior();
             serviceBehavior.HttpGetEnabled = true;
-            serviceBehavior.MetadataExporter.PolicyVersion = System.ServiceModel.Description.PolicyVersion.Policy15;
+            if (!m_bOnMono) new Action(() => serviceBehavior.MetadataExporter.PolicyVersion = System.ServiceModel.Description.PolicyVersion.Policy15)();
             streamServiceHost.Description.Behaviors.Add(serviceBehavior);
 
             // Setup service binding
@@ -161,7 +164,7 @@ namespace CollectHostService
             // Open the ServiceHost to start listening for messages.
             streamServiceHost.Open();
 
-            RuntimeLog.Instance.Log(LogStatus.Info, string.Format("Open service, url:{0}", collectServiceUri.Uri.ToString()));
+            RuntimeLog.Instance.Log(LogStatus.Default, string.Format("Open service, url:{0}", collectServiceUri.Uri.ToString()));
         }
 
         private void InfomationService_Open()
@@ -170,12 +173,12 @@ namespace CollectHostService
             infoServiceHost = new ServiceHost(typeof(valderenInfomationService), new Uri[] { collectServiceUri.Uri });
 
             // Add discovery and metadata behavior
-            infoServiceHost.Description.Behaviors.Add(new System.ServiceModel.Discovery.ServiceDiscoveryBehavior());
-            infoServiceHost.AddServiceEndpoint(new System.ServiceModel.Discovery.UdpDiscoveryEndpoint());
+            if (!m_bOnMono) infoServiceHost.Description.Behaviors.Add(new System.ServiceModel.Discovery.ServiceDiscoveryBehavior());
+            if (!m_bOnMono) infoServiceHost.AddServiceEndpoint(new System.ServiceModel.Discovery.UdpDiscoveryEndpoint());
 
             System.ServiceModel.Description.ServiceMetadataBehavior serviceBehavior = new System.ServiceModel.Description.ServiceMetadataBehavior();
             serviceBehavior.HttpGetEnabled = true;
-            serviceBehavior.MetadataExporter.PolicyVersion = System.ServiceModel.Description.PolicyVersion.Policy15;
+            if (!m_bOnMono) new Action(() => serviceBehavior.MetadataExporter.PolicyVersion = System.ServiceModel.Description.PolicyVersion.Policy15)();
             infoServiceHost.Description.Behaviors.Add(serviceBehavior);
 
             // Setup service binding
@@ -188,7 +191,7 @@ namespace CollectHostService
             // Open the ServiceHost to start listening for messages.
             infoServiceHost.Open();
 
-            RuntimeLog.Instance.Log(LogStatus.Info, string.Format("Open service, url:{0}", collectServiceUri.Uri.ToString()));
+            RuntimeLog.Instance.Log(LogStatus.Default, string.Format("Open service, url:{0}", collectServiceUri.Uri.ToString()));
         }
 
         private void MQTTBroker_Open()
@@ -198,7 +201,7 @@ namespace CollectHostService
 
             m_broker.Start();
 
-            RuntimeLog.Instance.Log(LogStatus.Info, string.Format("Open MQTT service, port:{0}", Config.Instance.Data.MQTTPort.ToString()));
+            RuntimeLog.Instance.Log(LogStatus.Default, string.Format("Open MQTT service, port:{0}", Config.Instance.Data.MQTTPort.ToString()));
         }
 
         private InitialStatus InitialHost()
@@ -208,12 +211,12 @@ namespace CollectHostService
             {
                 // 檢查DB是否為空的資料庫，若是且未設定預設帳號則無法初始化
                 DB.DBAccess dbService = new DB.DBAccess();
-                var result = dbService.CheckDBVersion(CollectUtil.GetDataFolder(), FunctionScope.WebSite_Mobile, true);
+                var result = dbService.CheckDBVersion(CollectUtil.GetDataFolder(), FunctionScope.CollectService, true);
                 if (result == 0)
                 {
                     if (string.IsNullOrEmpty(Config.Instance.Data.DefaultAccountName) || string.IsNullOrEmpty(Config.Instance.Data.DefaultAccountPass))
                     {
-                        RuntimeLog.Instance.Log(LogStatus.Warn, "Detect empty database and account config infomation not found.");
+                        RuntimeLog.Instance.Log(LogStatus.Warning, "Detect empty database and account config infomation not found.");
                         return InitialStatus.Failed;
                     }
                 }
@@ -231,7 +234,7 @@ namespace CollectHostService
                 {
                     ret = InitialStatus.Failed;
                 }
-                RuntimeLog.Instance.Log(LogStatus.Info, "Finish send initial event.");
+                RuntimeLog.Instance.Log(LogStatus.Default, "Finish send initial event.");
             }
             catch (Exception ex)
             {
@@ -295,7 +298,7 @@ namespace CollectHostService
                 }
 
 
-                RuntimeLog.Instance.Log(LogStatus.Info, "Close all service");
+                RuntimeLog.Instance.Log(LogStatus.Default, "Close all service");
                 RuntimeLog.Instance.SaveLog();
             }
             catch (Exception) { }

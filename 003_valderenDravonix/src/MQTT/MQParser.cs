@@ -1,13 +1,15 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Xml.Serialization;
 using Newtonsoft.Json.Linq;
 
 namespace valderen.Dravonix.MQTT
 {
     /// <summary>
-    /// Parses one JSON status report into a computer and its batteries. A failure anywhere sets
-    /// Exception instead of throwing, so callers must check that flag before using Computer or
-    /// vBatteries.
+    /// Parses one status report (device JSON or ClientAP XML) into a computer and its batteries.
+    /// A failure anywhere sets Exception instead of throwing, so callers must check that flag
+    /// before using Computer or vBatteries.
     /// </summary>
     public class MQParser
     {
@@ -24,6 +26,14 @@ namespace valderen.Dravonix.MQTT
         {
             try
             {
+                // ClientAP (ReportMQTask) publishes its DeviceHWMonitor as XML; devices publish
+                // JSON.
+                if (csMessage.StartsWith("<"))
+                {
+                    ReportParse(csMessage);
+                    return;
+                }
+
                 JObject MqttMsg = JObject.Parse(csMessage);
                 // A missing "Batteries" key gives null here, and BatteryParse then throws, so the
                 // whole report is rejected.
@@ -60,6 +70,37 @@ namespace valderen.Dravonix.MQTT
                 Exception = true;
             }
         }
+        /// <summary>
+        /// The report carries the IDs the server gave at registration and no serial numbers, so
+        /// the computer and batteries are copied from the server's records and take the readings.
+        /// </summary>
+        void ReportParse(string csMessage)
+        {
+            XmlSerializer xmlSerial = new XmlSerializer(typeof(DeviceHWMonitor));
+            DeviceHWMonitor report = (DeviceHWMonitor)xmlSerial.Deserialize(new StringReader(csMessage));
+
+            List<int> vBatteryID = new List<int>();
+            foreach (BatteryMonitor item in report.vBattery)
+            {
+                vBatteryID.Add(item.BatteryID);
+            }
+            DeviceHWInfo info = DataManager.Instance.GetDeviceInfo(report.Computer.ComputerID, vBatteryID);
+            if (!info.IsValid() || info.vBattery.Count != report.vBattery.Count)
+            {
+                throw new ArgumentException("Unknown device of MQTT report");
+            }
+
+            Computer = info.Computer.Clone();
+            Computer.LastMonitor = report.Computer;
+            vBatteries = new List<BatteryInfo>();
+            foreach (BatteryInfo item in info.vBattery)
+            {
+                BatteryInfo battery = item.Clone();
+                battery.LastMonitor = report.vBattery[vBatteryID.IndexOf(item.BatteryID)];
+                vBatteries.Add(battery);
+            }
+        }
+
         /// <summary>
         /// Every field is optional. A missing key reads as an empty string, so numeric fields fall
         /// back to 0 through ParseInt or ParseFloat.

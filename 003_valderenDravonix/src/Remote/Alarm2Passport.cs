@@ -128,8 +128,8 @@ namespace valderen.Dravonix.Remote
                     item.LogTime = ComputerInfo.LastReportTime;
                 }
             }
-            // Only events without a folder are sorted here; alert types not listed stay Undefine.
-            if (item.Folder == AlarmGroupType.Undefine)
+            // Only events without a folder are sorted here; alert types not listed stay Default.
+            if (item.Folder == AlarmGroupType.Default)
             {
                 // 記錄判斷產生的事件
                 switch (item.AlertType)

@@ -125,7 +125,7 @@ namespace valderen.Dravonix.Remote
             {
                 // 不符合數值範圍時不新增事件
                 ret = false;
-                RuntimeLog.Instance.Log(LogStatus.DEBUG, string.Format("Drop alarm event, sn: {0}, type: {1}, value: {2}", item.DeviceSN, item.AlertType.ToString(), item.Remark));
+                RuntimeLog.Instance.Log(LogStatus.Default, string.Format("Drop alarm event, sn: {0}, type: {1}, value: {2}", item.DeviceSN, item.AlertType.ToString(), item.Remark));
             }
             return ret;
         }

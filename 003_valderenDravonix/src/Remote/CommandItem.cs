@@ -37,7 +37,7 @@ namespace valderen.Dravonix.Remote
         /// </summary>
         public bool IsValid()
         {
-            if (CommandID > 0 && ClientConfigType.CONFIG_NULL != Command)
+            if (CommandID > 0 && ClientConfigType.Default != Command)
             {
                 return true;
             }

@@ -139,7 +139,7 @@ namespace valderen.Dravonix.Remote
             }
             CommandItem cmd = task.FindDownloadCmd();
             // FindDownloadCmd can return an empty item, and IsValid rejects it (ID 0 or
-            // CONFIG_NULL).
+            // Default).
             if (!cmd.IsValid()) 
             {
                 return;

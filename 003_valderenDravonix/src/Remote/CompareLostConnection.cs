@@ -462,7 +462,7 @@ namespace valderen.Dravonix.Remote
                 {
                     // Needs a terminate-charge gauge alarm below 80 percent; closing needs the
                     // alarm cleared and the current above 50.
-                    if (battery.GaugeStatus == BatteryGaugeAlarm.TerminateCharge &&
+                    if (battery.GaugeStatus == BatteryGaugeAlarm.BatteryTerminateCharge &&
                         battery.LastMonitor.Capacity < 80)
                     {
                         bSatisfy = true;

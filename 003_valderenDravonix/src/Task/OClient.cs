@@ -7,7 +7,6 @@ using System.ServiceModel.Discovery;
 using System.Threading;
 using LanguagePack;
 using Newtonsoft.Json;
-using M2Mqtt;
 using System.Net.NetworkInformation;
 
 namespace valderen.Dravonix.Task

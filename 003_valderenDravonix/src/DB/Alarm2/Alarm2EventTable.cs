@@ -93,8 +93,8 @@ namespace valderen.Dravonix.DB.Alarm2
         /// <returns>List of Alarm2EventItem</returns>
         public List<Alarm2EventItem> QueryMonitor()
         {
-            // Only events still in the Incomplete status are listed for the monitor view.
-            string cmd = string.Format("SELECT * FROM {0} WHERE Status = {1} ORDER BY LogTime DESC", m_csTableName, (int)AlarmEventStatus.Incomplete);
+            // Only events still in the Open status are listed for the monitor view.
+            string cmd = string.Format("SELECT * FROM {0} WHERE Status = {1} ORDER BY LogTime DESC", m_csTableName, (int)AlarmEventStatus.Open);
             return QueryCommand(cmd);
         }
 
@@ -105,8 +105,8 @@ namespace valderen.Dravonix.DB.Alarm2
         public List<Alarm2EventItem> QueryHistory(DateTime targetDate)
         {
             // The date is compared as Ticks, matching how LogTime is stored; events whose Action
-            // is Ignore are left out.
-            string cmd = string.Format("SELECT * FROM {0} WHERE LogTime > {1} AND Action != {2} ORDER BY LogTime DESC", m_csTableName, targetDate.Ticks, (int)AlertActionType.Ignore);
+            // is IgnoreEvent are left out.
+            string cmd = string.Format("SELECT * FROM {0} WHERE LogTime > {1} AND Action != {2} ORDER BY LogTime DESC", m_csTableName, targetDate.Ticks, (int)AlertActionType.IgnoreEvent);
             return QueryCommand(cmd);
         }
 
@@ -215,12 +215,12 @@ namespace valderen.Dravonix.DB.Alarm2
             using (SQLiteCommand com = connection.CreateCommand())
             {
                 // Ignoring only sets Action, so an ignored event keeps its Status and still
-                // appears in QueryMonitor while Incomplete.
+                // appears in QueryMonitor while Open.
                 com.CommandText = "UPDATE " + m_csTableName + " SET Action=@Action WHERE Id=@Id";
 
                 foreach (Alarm2EventItem obj in vList)
                 {
-                    com.Parameters.AddWithValue("@Action", (int)AlertActionType.Ignore);
+                    com.Parameters.AddWithValue("@Action", (int)AlertActionType.IgnoreEvent);
                     com.Parameters.AddWithValue("@Id", obj.EventID);
                     com.ExecuteNonQuery();
                 }
@@ -297,9 +297,9 @@ namespace valderen.Dravonix.DB.Alarm2
         {
             using (SQLiteCommand com = connection.CreateCommand())
             {
-                // The purge removes events logged before the date but keeps Incomplete events of
+                // The purge removes events logged before the date but keeps Open events of
                 // any age.
-                com.CommandText = string.Format("DELETE FROM {0} WHERE LogTime < {1} AND Status != {2}", m_csTableName, targetDate.Ticks, (int)AlarmEventStatus.Incomplete);
+                com.CommandText = string.Format("DELETE FROM {0} WHERE LogTime < {1} AND Status != {2}", m_csTableName, targetDate.Ticks, (int)AlarmEventStatus.Open);
                 com.ExecuteNonQuery();
             }
         }

@@ -1,4 +1,3 @@
-using CollectBase;
 using Ionic.Zip;
 using System.IO;
 

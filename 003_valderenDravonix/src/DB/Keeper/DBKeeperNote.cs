@@ -40,7 +40,7 @@ namespace valderen.Dravonix.DB.Keeper
         /// </summary>
         public bool IsValid()
         {
-            if (Type != KeeperType.Unknown &&
+            if (Type != KeeperType.Default &&
                 !string.IsNullOrEmpty(DBSize) &&
                 !string.IsNullOrEmpty(Checksum))
             {

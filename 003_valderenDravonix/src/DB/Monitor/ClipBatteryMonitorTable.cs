@@ -10,6 +10,24 @@ namespace valderen.Dravonix.DB.Monitor
 {
     class ClipBatteryMonitorTable : DBClipTable
     {
+        /// <summary>
+        /// Column order of the table as Create makes it.
+        /// </summary>
+        enum eField
+        {
+            Id,
+            BatteryID,
+            LogTime,
+            Capacity,
+            CapacitymAh,
+            PowerStatus,
+            Temperature,
+            Current,
+            Voltage,
+            ComputerID,
+            SlotID
+        }
+
         public ClipBatteryMonitorTable()
         {
             m_csTableName = "BatteryMonitor";

@@ -4,8 +4,6 @@ using System.Text;
 using System.Data.SQLite;
 using System.Data;
 using valderen.Dravonix.Export;
-using valderen.Dravonix.Collect;
-using valderen.Dravonix.Common;
 
 namespace valderen.Dravonix.DB.Statistic
 {

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Data.SQLite;
 using System.Data;
 using valderen.Dravonix.Export;
-using valderen.Dravonix.Collect;
-using valderen.Dravonix.Common;
 
 namespace valderen.Dravonix.DB.Statistic
 {

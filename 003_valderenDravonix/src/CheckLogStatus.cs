@@ -1,0 +1,11 @@
+using System.ServiceModel;
+
+namespace valderen.Dravonix
+{
+    [MessageContract]
+    public class CheckLogStatus
+    {
+        [MessageBodyMember]
+        public StreamLogStatus Status { get; set; }
+    }
+}

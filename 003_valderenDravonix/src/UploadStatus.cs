@@ -1,0 +1,11 @@
+using System.ServiceModel;
+
+namespace valderen.Dravonix
+{
+    [MessageContract]
+    public class UploadStatus
+    {
+        [MessageBodyMember]
+        public bool Status { get; set; }
+    }
+}
