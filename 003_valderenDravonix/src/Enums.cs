@@ -165,7 +165,9 @@ namespace valderen.Dravonix
         Charging,
         Windows_Upgrade,
         BSOD,
-        ClientDevice
+        ClientDevice,
+        Test,
+        DEVICE_CAPACITY_REFRESH
     }
 
     /// <summary>
@@ -424,7 +426,8 @@ namespace valderen.Dravonix
         ManagerAP,
         ServerAP,
         CollectService,
-        ClientECService
+        ClientECService,
+        Location
     }
 
     /// <summary>

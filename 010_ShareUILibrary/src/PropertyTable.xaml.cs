@@ -126,7 +126,7 @@ namespace ShareUILibrary
 
             // Running on battery with 0 % capacity is treated as having no monitor reading, so
             // capacity is shown as not available.
-            if (info.LastMonitor.PowerStatus == AdaptorStatus.DC && info.LastMonitor.Capacity == 0)
+            if (info.LastMonitor.PowerStatus == AdaptorStatus.Discharging && info.LastMonitor.Capacity == 0)
                 bRefreshMonitorData = false;
 
             string strNA = LangManager.Instance.LS("IDS_DATA_NA");
@@ -155,7 +155,7 @@ namespace ShareUILibrary
 
             // With the adaptor plugged in, the remaining-time text is replaced by the adaptor
             // label.
-            if(info.LastMonitor.PowerStatus == AdaptorStatus.ACPlugged)
+            if(info.LastMonitor.PowerStatus == AdaptorStatus.Charging)
             {
                 remainTime = LangManager.Instance.LS("IDS_TABLE_ACADAPTOR");
             }

@@ -563,58 +563,51 @@ namespace ShareUILibrary
         }
         public BitmapImage GetImage(AlertMessageType type)
         {
-            // Alert types with no case below, MULTI_ALERT excepted, fall back to the OK event
+            // Alert types with no case below, MultiAlert excepted, fall back to the OK event
             // icon.
             DpiImageID imageID = DpiImageID.AlarmEventIcon_OK;
             switch (type)
             {
-                case AlertMessageType.TYPE_CONNECTION:
+                case AlertMessageType.LostConnection:
                     imageID=DpiImageID.AlarmEventIcon_Connection;
                     break;
-                case AlertMessageType.TYPE_CHARGING_ERROR:
-                case AlertMessageType.TYPE_OFFLINE_CHARGING:
-                case AlertMessageType.TYPE_ABERRANT_CHARGING_POWER:
+                case AlertMessageType.ChargingError:
                     imageID = DpiImageID.AlarmEventIcon_Charging;
                     break;
-                case AlertMessageType.TYPE_HIGH_TEMPERATURE:
+                case AlertMessageType.HighTemperature:
                     imageID = DpiImageID.AlarmEventIcon_HighTemp;
                     break;
-                case AlertMessageType.TYPE_HIGH_CYCLE_COUNT:
+                case AlertMessageType.HighChargeCycle:
                     imageID = DpiImageID.AlarmEventIcon_HighCycle;
                     break;
-                case AlertMessageType.TYPE_CURRENT:
+                case AlertMessageType.CurrentError:
                     imageID = DpiImageID.AlarmEventIcon_current;
                     break;
-                case AlertMessageType.TYPE_VOLTAGE:
+                case AlertMessageType.VoltageError:
                     imageID = DpiImageID.AlarmEventIcon_voltage;
                     break;
-                case AlertMessageType.TYPE_BATTERY_PERFORMANCE_REDUCED:
+                case AlertMessageType.BatteryAttenuation:
                     imageID = DpiImageID.AlarmEventIcon_attenuation;
                     break;
                 // Test and DEVICE_CAPACITY_REFRESH share the attenuation icon with
-                // TYPE_BATTERY_PERFORMANCE_REDUCED.
+                // BatteryAttenuation.
                 case AlertMessageType.Test:
                 case AlertMessageType.DEVICE_CAPACITY_REFRESH:
                     imageID = DpiImageID.AlarmEventIcon_attenuation;
                     break;             
-                case AlertMessageType.DEVICE_NEW_FIRMWARE:
-                case AlertMessageType.MONITOR_NEW_FIRMWARE:
-                case AlertMessageType.CLIENT_NEW_VERSION:
+                case AlertMessageType.NewUpdate:
                     imageID = DpiImageID.AlarmEventIcon_NewUpdate;
                     break;
-                case AlertMessageType.VENDING_MACHINE_MESSAGE:
-                case AlertMessageType.CLIENT_NEW_NOTIFY:
+                case AlertMessageType.NewMessage:
                     imageID = DpiImageID.AlarmEventIcon_NewMessage;
                      break;
-                case AlertMessageType.DEVICE_ERROR:
-                case AlertMessageType.CONNECTION_DEVICE_DATA_ERROR:
+                case AlertMessageType.DataError:
                     imageID = DpiImageID.AlarmEventIcon_DataError;
                     break;
-                case AlertMessageType.MONITOR_ERROR:
-                case AlertMessageType.CONNECTION_ERROR:
+                case AlertMessageType.Error:
                     imageID = DpiImageID.AlarmEventIcon_Error;
                     break;
-                case AlertMessageType.MULTI_ALERT:
+                case AlertMessageType.MultiAlert:
                     imageID = DpiImageID.AlarmEventIcon_MultiAlert;
                     break;
                 
@@ -627,53 +620,46 @@ namespace ShareUILibrary
         /// </summary>
         public BitmapImage GetTypeImage(AlertMessageType type)
         {
-            // The fallback here is the event-folder OK icon, not an alarm_type image. MULTI_ALERT
+            // The fallback here is the event-folder OK icon, not an alarm_type image. MultiAlert
             // has no case in this method, so it also gets that fallback.
             DpiImageID imageID = DpiImageID.AlarmEventIcon_OK;
             switch (type)
             {
-                case AlertMessageType.TYPE_CONNECTION:
+                case AlertMessageType.LostConnection:
                     imageID = DpiImageID.AlarmTypeIcon_Connection;
                     break;
-                case AlertMessageType.TYPE_CHARGING_ERROR:
-                case AlertMessageType.TYPE_OFFLINE_CHARGING:
-                case AlertMessageType.TYPE_ABERRANT_CHARGING_POWER:
+                case AlertMessageType.ChargingError:
                     imageID = DpiImageID.AlarmTypeIcon_Charging;
                     break;
-                case AlertMessageType.TYPE_HIGH_TEMPERATURE:
+                case AlertMessageType.HighTemperature:
                     imageID = DpiImageID.AlarmTypeIcon_HighTemp;
                     break;
-                case AlertMessageType.TYPE_HIGH_CYCLE_COUNT:
+                case AlertMessageType.HighChargeCycle:
                     imageID = DpiImageID.AlarmTypeIcon_HighCycle;
                     break;
-                case AlertMessageType.TYPE_CURRENT:
+                case AlertMessageType.CurrentError:
                     imageID = DpiImageID.AlarmTypeIcon_current;
                     break;
-                case AlertMessageType.TYPE_VOLTAGE:
+                case AlertMessageType.VoltageError:
                     imageID = DpiImageID.AlarmTypeIcon_voltage;
                     break;
-                case AlertMessageType.TYPE_BATTERY_PERFORMANCE_REDUCED:
+                case AlertMessageType.BatteryAttenuation:
                     imageID = DpiImageID.AlarmTypeIcon_attenuation;
                     break;
                 case AlertMessageType.Test:
                 case AlertMessageType.DEVICE_CAPACITY_REFRESH:
                     imageID = DpiImageID.AlarmTypeIcon_attenuation;
                     break;            
-                case AlertMessageType.DEVICE_NEW_FIRMWARE:
-                case AlertMessageType.MONITOR_NEW_FIRMWARE:
-                case AlertMessageType.CLIENT_NEW_VERSION:
+                case AlertMessageType.NewUpdate:
                     imageID = DpiImageID.AlarmTypeIcon_NewUpdate;
                     break;
-                case AlertMessageType.VENDING_MACHINE_MESSAGE:
-                case AlertMessageType.CLIENT_NEW_NOTIFY:
+                case AlertMessageType.NewMessage:
                     imageID = DpiImageID.AlarmTypeIcon_NewMessage;
                      break;
-                case AlertMessageType.DEVICE_ERROR:
-                case AlertMessageType.CONNECTION_DEVICE_DATA_ERROR:
+                case AlertMessageType.DataError:
                     imageID = DpiImageID.AlarmTypeIcon_DataError;
                     break;
-                case AlertMessageType.MONITOR_ERROR:
-                case AlertMessageType.CONNECTION_ERROR:
+                case AlertMessageType.Error:
                     imageID = DpiImageID.AlarmTypeIcon_Error;
                     break;
             }

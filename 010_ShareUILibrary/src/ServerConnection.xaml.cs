@@ -111,7 +111,7 @@ namespace ShareUILibrary
         }
 
         /// <summary>
-        /// Maps the client's service status to a panel state; Disconnected and Cancel show the same
+        /// Maps the client's service status to a panel state; Exception and Stop show the same
         /// state, and statuses not listed leave the panel as it is.
         /// </summary>
         private void CheckConnectStatus()
@@ -123,23 +123,23 @@ namespace ShareUILibrary
                     // While a search runs, the status is polled once a second until it changes.
                     StartCheck();
                     break;
-                case valderen.Dravonix.Task.OClientStatus.FirstConfig:
+                case valderen.Dravonix.Task.OClientStatus.WaitConfig:
                     UpdateConnectState(ConnectState.FirstConfig);
                     break;
                 case valderen.Dravonix.Task.OClientStatus.Connected:
                     UpdateConnectState(ConnectState.Connected);
                     break;
-                case valderen.Dravonix.Task.OClientStatus.Retry:
+                case valderen.Dravonix.Task.OClientStatus.NoConnection:
                     UpdateConnectState(ConnectState.Retry);
                     break;
-                case valderen.Dravonix.Task.OClientStatus.Disconnected:
-                case valderen.Dravonix.Task.OClientStatus.Cancel:
+                case valderen.Dravonix.Task.OClientStatus.Exception:
+                case valderen.Dravonix.Task.OClientStatus.Stop:
                     UpdateConnectState(ConnectState.Disconnected);
                     break;
                 case valderen.Dravonix.Task.OClientStatus.NoNetwork:
                     UpdateConnectState(ConnectState.NoNetwork);
                     break;
-                case valderen.Dravonix.Task.OClientStatus.Processing:
+                case valderen.Dravonix.Task.OClientStatus.StartConnect:
                     UpdateConnectState(ConnectState.Procssing);
                     break;
                 default:
