@@ -39,7 +39,14 @@ namespace Tests
             string data = CollectUtil.GetDataFolder();
             string lockFile = Path.Combine(Path.GetTempPath(), "svc_" + Guid.NewGuid().ToString("N") + ".lock");
             int port = FreePort(), mqtt = FreePort();
-            File.Delete(Path.Combine(data, "service.cfg"));
+            // This process shares service.cfg and may save it at any time: it holds the same
+            // values while the service reads them.
+            ConfigData config = Config.Instance.Data;
+            int oldPort = config.ServerPort, oldMqtt = config.MQTTPort;
+            config.ServerPort = port;
+            config.MQTTPort = mqtt;
+            config.UseMQTT = true;
+            Config.Instance.Save();
 
             ProcessStartInfo start = new ProcessStartInfo("bash", Path.Combine(root, "009_CollectHostService", "start-service.sh"));
             start.UseShellExecute = false;
@@ -74,6 +81,9 @@ namespace Tests
             finally
             {
                 Process.Start("bash", "-c \"kill $(cat " + lockFile + ")\"").WaitForExit();
+                config.ServerPort = oldPort;
+                config.MQTTPort = oldMqtt;
+                Config.Instance.Save();
             }
             Thread.Sleep(5000);
             Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", port));
