@@ -26,7 +26,6 @@ using ClientAP.Task;
 using ClientAP.Hardware;
 
 using ClientAP.Model;
-using ClientAP.Model.ChargerModels;
 using ClientAP.Alarm;
 
 using ShareUILibrary;
@@ -89,6 +88,9 @@ namespace ClientAP
             // The charger detector is created once the window source is initialized, not in the
             // constructor.
             SourceInitialized += new EventHandler(MainWindow_SourceInitialized);
+
+            // Other programs reach the running client through its pipe.
+            m_pipeTransfer.Start();
         }        
         #endregion
 
@@ -104,9 +106,9 @@ namespace ClientAP
         {
             ClientWnd.Instance.Window = this;
 
-            RuntimeLog.Instance.InitialData(FunctionScope.Client);
+            RuntimeLog.Instance.InitialData(FunctionScope.ClientAP);
             TaskAgent.Instance.ResponseUI = new TaskAgent.FinishDispatcher(UpdateUITask);
-            Config.Instance.InitialData(FunctionScope.Client);
+            Config.Instance.InitialData(FunctionScope.ClientAP);
 
             //update ui language setting
             if (!string.IsNullOrEmpty(Config.Instance.Data.UILangPrefer))
@@ -121,7 +123,7 @@ namespace ClientAP
             // ms. This is why power_check_Tick takes _accessKey and why UI work is marshalled
             // through ProcessUIResponse.
             m_checkClientTimer = new System.Threading.Timer(power_check_Tick, null, 250, 2*1000);
-            RuntimeLog.Instance.Log(LogStatus.Debug, "Start check timer, interval: 2 seconds");
+            RuntimeLog.Instance.Log(LogStatus.Default, "Start check timer, interval: 2 seconds");
             
             LoadDataProgressBar.IsIndeterminate = true;
             LoadDataGrid.Visibility = Visibility.Visible;
@@ -155,7 +157,7 @@ namespace ClientAP
                 UpdateChargerControl();
                 m_bStartClientReady = true;
 
-                RuntimeLog.Instance.Log(LogStatus.Debug, "Venus SDK connect success.");
+                RuntimeLog.Instance.Log(LogStatus.Default, "Venus SDK connect success.");
             }
             catch (Exception ex)
             {
@@ -210,6 +212,11 @@ namespace ClientAP
             }
 
             m_reportTask = null;
+            if (m_reportMQTask != null)
+            {
+                m_reportMQTask.Stop();
+                m_reportMQTask = null;
+            }
         }
 
         private void CreateAlertList(List<AlertInfo> vAlerts)
@@ -496,13 +503,13 @@ namespace ClientAP
                 switch (e.Mode)
                 {
                     case PowerModes.Resume:
-                        RuntimeLog.Instance.Log(LogStatus.Debug, "Receive Windows Resume event");                            
+                        RuntimeLog.Instance.Log(LogStatus.Default, "Receive Windows Resume event");                            
                         m_suspendRecorder.Resume(m_computer);
                         CheckHardwareService(false);
                         bResume = true;
                         break;
                     case PowerModes.Suspend:
-                        RuntimeLog.Instance.Log(LogStatus.Debug, "Receive Windows Suspend event");
+                        RuntimeLog.Instance.Log(LogStatus.Default, "Receive Windows Suspend event");
                         m_suspendRecorder.Suspend(m_computer);
                         CheckHardwareService(true);
                         // Flushes the log before the machine sleeps.
@@ -553,7 +560,7 @@ namespace ClientAP
                 return;
             }
 
-            RuntimeLog.Instance.Log(LogStatus.Debug, "Detect system time changed.");
+            RuntimeLog.Instance.Log(LogStatus.Default, "Detect system time changed.");
             
             if (OClient.Instance.CheckValid())
             {
@@ -651,11 +658,11 @@ namespace ClientAP
                 if (OClient.Instance.CheckValid())
                 {
                     registerTask.Order = RegisterOrder.Other;
-                    RuntimeLog.Instance.Log(LogStatus.Debug, "Finish first device register online.");
+                    RuntimeLog.Instance.Log(LogStatus.Default, "Finish first device register online.");
                 }
                 else
                 {
-                    RuntimeLog.Instance.Log(LogStatus.Debug, "Finish startup, can't find any server.");
+                    RuntimeLog.Instance.Log(LogStatus.Default, "Finish startup, can't find any server.");
                 }
 
                 if (OClient.Instance.TaskFinalize == null)
@@ -672,6 +679,10 @@ namespace ClientAP
             {
                 registerTask.RegisterAfterReConnect = false;
                 UpdateRemoteInfoToServer();
+            }
+            else if (IsDeviceReady(false) && !m_computer.RegisterLocalDatabase)
+            {
+                UpdateConnectDeviceToServer();
             }
 
             // Trackers receive the device only once registration reports it ready.
@@ -701,7 +712,7 @@ namespace ClientAP
             if (deviceReady && bCheckNetwork &&
                 m_computer.RegisterLocalDatabase && OClient.Instance.CheckValid())
             {
-                RuntimeLog.Instance.Log(LogStatus.Warn, "Detect network connected, but device only report to local database.");
+                RuntimeLog.Instance.Log(LogStatus.Warning, "Detect network connected, but device only report to local database.");
                 ResetDeviceRegister(false, true);
                 deviceReady = false;
             }
@@ -748,7 +759,7 @@ namespace ClientAP
         /// </summary>
         public void AppShutdown()
         {
-            RuntimeLog.Instance.Log(LogStatus.Debug, "Dravonix client start closing.");
+            RuntimeLog.Instance.Log(LogStatus.Default, "Dravonix client start closing.");
             TaskAgent.Instance.ResponseUI = null;
 
             m_checkClientTimer.Dispose();
@@ -766,6 +777,10 @@ namespace ClientAP
             {
             }
 
+            if (m_reportMQTask != null)
+            {
+                m_reportMQTask.Stop();
+            }
             m_computer.Close();
             OClient.Instance.Stop();
 
@@ -782,7 +797,7 @@ namespace ClientAP
                 m_taskBarIcon = null;
             }
 
-            RuntimeLog.Instance.Log(LogStatus.Debug, "Dravonix client closed.");
+            RuntimeLog.Instance.Log(LogStatus.Default, "Dravonix client closed.");
             RuntimeLog.Instance.SaveLog();
         }
 
@@ -793,6 +808,25 @@ namespace ClientAP
         {
             m_computer.Controller.ControlChange = false;
             UpdateRemoteInfoTask task = new UpdateRemoteInfoTask(m_computer);
+            task.ConnectDevice.SetComputer(m_computer.Info);
+
+            List<BatteryInfo> vBatInfo = new List<BatteryInfo>();
+            m_computer.QueryAllBatteryInfo(vBatInfo);
+            foreach (BatteryInfo item in vBatInfo)
+            {
+                task.ConnectDevice.AppendBattery(item);
+            }
+
+            TaskAgent.Instance.Add(task);
+        }
+
+        /// <summary>
+        /// Tells the server which batteries this computer holds now, after a registration that
+        /// sent no remote info, e.g. once an inserted battery got its ID.
+        /// </summary>
+        private void UpdateConnectDeviceToServer()
+        {
+            UpdateConnectDeviceTask task = new UpdateConnectDeviceTask();
             task.ConnectDevice.SetComputer(m_computer.Info);
 
             List<BatteryInfo> vBatInfo = new List<BatteryInfo>();
@@ -1049,7 +1083,7 @@ namespace ClientAP
                 {
                     if (Config.Instance.Data.ShowAdvanceMode)
                     {
-                        RuntimeLog.Instance.Log(LogStatus.Debug, "Waiting for system service.");
+                        RuntimeLog.Instance.Log(LogStatus.Default, "Waiting for system service.");
                     }
                     return;
                 }
@@ -1076,7 +1110,7 @@ namespace ClientAP
             if (m_ECChecker.ShowProgram)
             {
                 ShowClient();
-                RuntimeLog.Instance.Log(LogStatus.Debug, "Service notify application move to foreground");
+                RuntimeLog.Instance.Log(LogStatus.Default, "Service notify application move to foreground");
             }
             else if (m_ECChecker.ExceptionRepeated || m_ECChecker.NeedShutdown)
             {
@@ -1175,6 +1209,23 @@ namespace ClientAP
                 {
                     TaskAgent.Instance.Add(m_reportTask);
                 }
+
+                // The MQ report goes to the server's broker beside the service report.
+                if (Config.Instance.Data.UseMQTT && OClient.Instance.CheckValid())
+                {
+                    try
+                    {
+                        if (m_reportMQTask == null)
+                        {
+                            m_reportMQTask = new ReportMQTask(m_computer);
+                        }
+                        TaskAgent.Instance.Add(m_reportMQTask);
+                    }
+                    catch (Exception e)
+                    {
+                        RuntimeLog.Instance.Exception("Connect MQTT broker error,", e);
+                    }
+                }
             }
         }
 
@@ -1244,7 +1295,7 @@ namespace ClientAP
 
         /// <summary>
         /// Inserted batteries force re-registration without resending remote info. For removed
-        /// batteries the last monitor is cloned before being marked Remove, so the stored monitor
+        /// batteries the last monitor is cloned before being marked Offline, so the stored monitor
         /// keeps its status.
         /// </summary>
         public void DoBatteryChange(List<BatteryInfo> vRemove, List<BatteryInfo> vInsert)
@@ -1263,10 +1314,10 @@ namespace ClientAP
                         foreach (var item in vRemove)
                         {
                             BatteryMonitor last = item.LastMonitor.Clone();
-                            last.RunStatus = OperateStatus.Remove;
+                            last.RunStatus = OperateStatus.Offline;
                             vList.Add(last);
 
-                            RuntimeLog.Instance.Log(LogStatus.Debug, 
+                            RuntimeLog.Instance.Log(LogStatus.Default, 
                                 "Send remove battery event, capacity: " + last.Capacity + "%, power: " + last.PowerStatus);
                         }
 
@@ -1554,39 +1605,39 @@ namespace ClientAP
                     0x35,0x30,0x39,0x30,0x32,0x35,0x34,0x00,0x00,0x00,0x00,0x00,0x00,0x00,0x00,0x07
                 };
 
-            RuntimeLog.Instance.Log(LogStatus.Sys, "===ChargerDataAnalysis_Test===");
+            RuntimeLog.Instance.Log(LogStatus.Default, "===ChargerDataAnalysis_Test===");
             ChargerOwner owner = new ChargerOwner();
 
             owner.LoadData(rowDataSet);
             if (owner.AnalysisStatus == (int)ChargerStatus.Ok)
             {
-                RuntimeLog.Instance.Log(LogStatus.Sys, "ChargerSerNum: " + owner.ChargerSerNum);
-                RuntimeLog.Instance.Log(LogStatus.Sys, "PowerSupply: " + owner.PowerSupply.ToString());
-                RuntimeLog.Instance.Log(LogStatus.Sys, "Batteries Amount: " + owner.BatAmount);
+                RuntimeLog.Instance.Log(LogStatus.Default, "ChargerSerNum: " + owner.ChargerSerNum);
+                RuntimeLog.Instance.Log(LogStatus.Default, "PowerSupply: " + owner.PowerSupply.ToString());
+                RuntimeLog.Instance.Log(LogStatus.Default, "Batteries Amount: " + owner.BatAmount);
                 for (int i = 0; i < owner.Count; ++i)
                 {
                     BatteryItem battery = owner.GetBattery(i);
-                    RuntimeLog.Instance.Log(LogStatus.Sys, "Index: " + battery.Index);
-                    RuntimeLog.Instance.Log(LogStatus.Sys, "DesignCapacity: " + battery.DesignCapacity);
-                    RuntimeLog.Instance.Log(LogStatus.Sys, "FullChargeCapacity: " + battery.FullChargeCapacity);
-                    RuntimeLog.Instance.Log(LogStatus.Sys, "RemainCapacity: " + battery.RemainCapacity);
-                    RuntimeLog.Instance.Log(LogStatus.Sys, "DesignVoltage: " + battery.DesignVoltage);
-                    RuntimeLog.Instance.Log(LogStatus.Sys, "Voltage: " + battery.Voltage);
-                    RuntimeLog.Instance.Log(LogStatus.Sys, "ManufactureDate: " + battery.ManufactureDate.ToLongDateString());
-                    RuntimeLog.Instance.Log(LogStatus.Sys, "CountCycle: " + battery.CountCycle);
-                    RuntimeLog.Instance.Log(LogStatus.Sys, "Temperature: " + battery.Temperature);
-                    RuntimeLog.Instance.Log(LogStatus.Sys, "Current: " + battery.Current);
-                    RuntimeLog.Instance.Log(LogStatus.Sys, "SerNum: " + battery.SerNum);
-                    RuntimeLog.Instance.Log(LogStatus.Sys, "RemainPercent: " + battery.RemainPercent);
+                    RuntimeLog.Instance.Log(LogStatus.Default, "Index: " + battery.Index);
+                    RuntimeLog.Instance.Log(LogStatus.Default, "DesignCapacity: " + battery.DesignCapacity);
+                    RuntimeLog.Instance.Log(LogStatus.Default, "FullChargeCapacity: " + battery.FullChargeCapacity);
+                    RuntimeLog.Instance.Log(LogStatus.Default, "RemainCapacity: " + battery.RemainCapacity);
+                    RuntimeLog.Instance.Log(LogStatus.Default, "DesignVoltage: " + battery.DesignVoltage);
+                    RuntimeLog.Instance.Log(LogStatus.Default, "Voltage: " + battery.Voltage);
+                    RuntimeLog.Instance.Log(LogStatus.Default, "ManufactureDate: " + battery.ManufactureDate.ToLongDateString());
+                    RuntimeLog.Instance.Log(LogStatus.Default, "CountCycle: " + battery.CountCycle);
+                    RuntimeLog.Instance.Log(LogStatus.Default, "Temperature: " + battery.Temperature);
+                    RuntimeLog.Instance.Log(LogStatus.Default, "Current: " + battery.Current);
+                    RuntimeLog.Instance.Log(LogStatus.Default, "SerNum: " + battery.SerNum);
+                    RuntimeLog.Instance.Log(LogStatus.Default, "RemainPercent: " + battery.RemainPercent);
                 }            
             }
             else if (owner.AnalysisStatus == (int)ChargerStatus.RowDataSize_Error)
             {
-                RuntimeLog.Instance.Log(LogStatus.Err, "RowDataSize Error");
+                RuntimeLog.Instance.Log(LogStatus.Critical, "RowDataSize Error");
             }
             else if (owner.AnalysisStatus == null)
             {
-                RuntimeLog.Instance.Log(LogStatus.Err, "no RowData input");
+                RuntimeLog.Instance.Log(LogStatus.Critical, "no RowData input");
             }
         }
 
@@ -1629,7 +1680,7 @@ namespace ClientAP
             lock (_accessKey)
             {
                 m_bRemoteUpdate = bUpdating;
-                RuntimeLog.Instance.Log(LogStatus.Debug, "ClientAP set remote updating: " + bUpdating);
+                RuntimeLog.Instance.Log(LogStatus.Default, "ClientAP set remote updating: " + bUpdating);
             }
         }
         #endregion
@@ -1642,6 +1693,8 @@ namespace ClientAP
         private HardwareSampler m_computer;
         private RegisterDeviceTask m_registerTask;
         private ReportTask m_reportTask;
+        private ReportMQTask m_reportMQTask;
+        private PipeTransfer m_pipeTransfer = new PipeTransfer();
         private PopupCreator m_popupHelper;
         private ChargerDetector m_usbDetector;
         private DetectChargerStatus m_ChargerStatus;

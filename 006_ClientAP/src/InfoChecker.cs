@@ -67,7 +67,7 @@ namespace ClientAP
                     m_computer.UpdateBatteryProperty(new_external_infos);
                 }
 
-                RuntimeLog.Instance.Log(LogStatus.SYS, "Finish download computer and battery info.");
+                RuntimeLog.Instance.Log(LogStatus.Default, "Finish download computer and battery info.");
             }
             catch (Exception ex)
             {

@@ -24,7 +24,7 @@ namespace ClientAP
 
         public void ProcMessage(string Reply)
         {
-            valderen.Dravonix.RuntimeLog.Instance.Log(valderen.Dravonix.LogStatus.SYS, "Client receive pipe message: " + Reply);
+            valderen.Dravonix.RuntimeLog.Instance.Log(valderen.Dravonix.LogStatus.Default, "Client receive pipe message: " + Reply);
             // Commands are matched after trimming whitespace and are case sensitive; unknown text
             // is logged and ignored.
             string cmd = Reply.Trim();
@@ -36,7 +36,7 @@ namespace ClientAP
             else if (cmd == "foreground")
             {
                 ClientWnd.Instance.Window.Activate();
-                valderen.Dravonix.RuntimeLog.Instance.Log(valderen.Dravonix.LogStatus.SYS, "Move client to foreground.");
+                valderen.Dravonix.RuntimeLog.Instance.Log(valderen.Dravonix.LogStatus.Default, "Move client to foreground.");
             }
         }
 

@@ -31,7 +31,7 @@ namespace ClientAP.Alarm
         /// </summary>
         public override void DoAction(AlarmEventStatus status, AlertActionType type, Alarm2EventItem item)
         {
-            if (status == AlarmEventStatus.STARTED && 
+            if (status == AlarmEventStatus.Open && 
 				item.AlertType < AlertMessageType.CLIENT_STATUS_CHANGE &&
 				m_tracker.CheckEvent(item) == false)
             {
@@ -39,7 +39,7 @@ namespace ClientAP.Alarm
             }
 
             base.DoAction(status, type, item);
-            if (item.Status == AlarmEventStatus.STARTED)
+            if (item.Status == AlarmEventStatus.Open)
             {
                 // Hidden events keep their original log time; the others are stamped with the
                 // server clock.
@@ -51,26 +51,26 @@ namespace ClientAP.Alarm
                 switch (type)
                 {
                     #region Export log
-                    case AlertActionType.EXPORT_LOG:
+                    case AlertActionType.SendToServer:
                         _SendEventToServer(item);
                         break;
                     #endregion
 
                     #region Play sound
-                    case AlertActionType.PLAYSOUND:
+                    case AlertActionType.RemindCharge:
                         System.Media.SoundPlayer player = new System.Media.SoundPlayer(System.AppDomain.CurrentDomain.BaseDirectory + "\\CriticalBatAlarm.wav");
                         player.Play();
 
                         ClientWnd.Instance.Window.ShowServerMessage(LangManager.Instance.LS("IDS_MSG_REMIND_LOW_POWER"), string.Empty);
 						// Marking the item as handled keeps it from being sent to the server
 						// later.
-						item.Action = AlertActionType.SERVER_HANDLED;
+						item.Action = AlertActionType.SendServerFinish;
                         break;
                     #endregion
 
 					#region Health send to service layer
-					case AlertActionType.HEALTH_SEND_SERVICE:
-						item.Action = AlertActionType.SERVER_HANDLED;
+					case AlertActionType.SendServerFinish:
+						item.Action = AlertActionType.SendServerFinish;
 						break;
 					#endregion
 
@@ -111,7 +111,7 @@ namespace ClientAP.Alarm
             {
                 foreach (Alarm2EventItem item in vList)
                 {
-                    RuntimeLog.Instance.Log(LogStatus.INFORMATION, 
+                    RuntimeLog.Instance.Log(LogStatus.Default, 
                         string.Format("Send alarm2 event to server, Id: {0}, Type:{1}.",
                           item.ObjectID.ToString(), item.AlertType.ToString()));
                 }
@@ -120,7 +120,7 @@ namespace ClientAP.Alarm
                 bSuccess = true;
                 foreach (Alarm2EventItem item in vList)
                 {
-                    item.Action = AlertActionType.SERVER_HANDLED;
+                    item.Action = AlertActionType.SendServerFinish;
                 }
             }
             catch (Exception exp)

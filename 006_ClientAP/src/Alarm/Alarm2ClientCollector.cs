@@ -24,7 +24,7 @@ namespace ClientAP.Alarm
                     string.IsNullOrEmpty(Config.Instance.Data.RegisterSN) ||
                     string.CompareOrdinal(item.DeviceSN, Config.Instance.Data.RegisterSN) == 0)
                 {
-                    if (item.Status == AlarmEventStatus.STARTED)
+                    if (item.Status == AlarmEventStatus.Open)
                     {
                         vStartedEvent.Add(item);
                     }

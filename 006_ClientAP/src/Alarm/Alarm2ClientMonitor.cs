@@ -31,7 +31,7 @@ namespace ClientAP.Alarm
             {
                 Alarm2Monitor specialMonitor = Alarm2Creator.CreateSpecialMonitor();
                 base.ModifyRule(specialMonitor.AllRule);
-                RuntimeLog.Instance.Log(LogStatus.INFORMATION, "Finish add Zeus special monitor rule.");
+                RuntimeLog.Instance.Log(LogStatus.Default, "Finish add Zeus special monitor rule.");
             }
 
             base.NewInsert = true;
@@ -40,7 +40,7 @@ namespace ClientAP.Alarm
             // Avoid to insert twice
             foreach (Alarm2Compare item in base.AllRule)
             {
-                if (item.Type == AlertMonitorType.HEALTH)
+                if (item.Type == AlertMonitorType.BatteryHealth)
                 {
                     item.NewInsert = false;
                     break;
@@ -52,23 +52,23 @@ namespace ClientAP.Alarm
 		public void UpdateClientPreferRule()
 		{
 			// Battery alarm: handled by the health service on client side
-			AlertMonitorType battInvalidType = AlertMonitorType.BATTERY;
+			AlertMonitorType battInvalidType = AlertMonitorType.BatteryDamaged;
 			if (m_mapAllRule.ContainsKey(battInvalidType))
 			{
 				Alarm2Compare compare = m_mapAllRule[battInvalidType];
 				// The battery rule is forced to a threshold of -10 and the health-service action
 				// on every load, overriding stored values.
 				compare.Value = -10;
-				compare.Action = AlertActionType.HEALTH_SEND_SERVICE;
+				compare.Action = AlertActionType.SendServerFinish;
 				compare.SetSupportType(DeviceType.Computer);
 			}
 
             // Adds the health rule only if it is missing, so repeated loads never duplicate it.
-            if (m_mapAllRule.ContainsKey(AlertMonitorType.HEALTH) == false)
+            if (m_mapAllRule.ContainsKey(AlertMonitorType.BatteryHealth) == false)
             {
                 Alarm2Monitor monitor = Alarm2Creator.CreateHealthMonitor();
                 AppendHealthRule(monitor.AllRule[0]);
-                RuntimeLog.Instance.Log(LogStatus.INFORMATION, "Append battery health monitor rule.");
+                RuntimeLog.Instance.Log(LogStatus.Default, "Append battery health monitor rule.");
             }
 		}
 

@@ -1,12 +1,9 @@
-using CollectPipe.Core;
 using System;
 using System.Linq;
-using valderen.Dravonix.Collecting;
 using valderen.Dravonix;
 using valderen.Dravonix.DB;
 using valderen.Dravonix.Task;
 using valderen.Dravonix.Remote;
-using valderen.Dravonix.Logger;
 using System.Collections.Generic;
 using LanguagePack;
 using valderen.Hardware;
@@ -233,7 +230,7 @@ namespace ClientAP.Alarm
                 }
                 else
                 {
-                    RuntimeLog.Instance.Log(LogStatus.WARNING, "Process remote update command, skip track command from the server.");
+                    RuntimeLog.Instance.Log(LogStatus.Warning, "Process remote update command, skip track command from the server.");
                 }
 
                 SaveCommand();
@@ -289,44 +286,44 @@ namespace ClientAP.Alarm
                 CommandTask cmd = m_commandPool.GetCommand(item.CommandID);
                 ClientCommandItem cmdItem = m_clientPack.GetCommandItem(item.CommandID);
 
-                ClientCommandStatus newStatus = ClientCommandStatus.STS_NONE;
+                ClientCommandStatus newStatus = ClientCommandStatus.Default;
                 
                 // Update-file commands move through the download states first. Other commands go
                 // to confirm, schedule or immediate run.
                 if (cmd.IsUpdateFile)
                 {
-                    if (item.Status == ClientCommandStatus.STS_DOWNLOAD_READY)
+                    if (item.Status == ClientCommandStatus.WaitDownload)
                     {
                         CommandItem downloadCmd = cmd.FindDownloadCmd();
                         if (downloadCmd.IsValid())
                         {
                             if (OClient.Instance.CheckValid())
                             {
-                                newStatus = ClientCommandStatus.STS_DOWNLOAD_START;
+                                newStatus = ClientCommandStatus.Downloading;
                                 UpgradeHelper.Instance.StartDownload(m_computer.Info.ComputerID, cmd.CommandID, downloadCmd.Param);
                             }
                             else
                             {
-                                RuntimeLog.Instance.Log(LogStatus.WARNING, "Connect server failed, skip download task, command id: " + cmd.CommandID.ToString());
+                                RuntimeLog.Instance.Log(LogStatus.Warning, "Connect server failed, skip download task, command id: " + cmd.CommandID.ToString());
                             }
                         }
                         else
                         {
-                            RuntimeLog.Instance.Log(LogStatus.WARNING, "Find download command error, skip download task, command id: " + cmd.CommandID.ToString());
+                            RuntimeLog.Instance.Log(LogStatus.Warning, "Find download command error, skip download task, command id: " + cmd.CommandID.ToString());
                         }
                     }
-                    else if (item.Status == ClientCommandStatus.STS_DOWNLOAD_START)
+                    else if (item.Status == ClientCommandStatus.Downloading)
                     {
 						if (OClient.Instance.CheckValid())
 						{
 							UpgradeHelper.Instance.CheckDownloading(cmd.CommandID);
 						}
                     }
-                    else if (item.Status == ClientCommandStatus.STS_UPDATE_START)
+                    else if (item.Status == ClientCommandStatus.Updating)
                     {
                         newStatus = CheckUpdateProgress(cmd, cmdItem);
                     }
-                    else if (item.Status == ClientCommandStatus.STS_WAIT_CONFIRM)
+                    else if (item.Status == ClientCommandStatus.WaitConfirm)
                     {
                         newStatus = CheckUserConfirm(cmd);
                     }
@@ -349,7 +346,7 @@ namespace ClientAP.Alarm
                 }
                 else
                 {
-                    if (item.Status == ClientCommandStatus.STS_WAIT_CONFIRM)
+                    if (item.Status == ClientCommandStatus.WaitConfirm)
                     {
                         newStatus = CheckUserConfirm(cmd);
                     }
@@ -372,9 +369,9 @@ namespace ClientAP.Alarm
 
 				// Only these three results send m_lastError to the server. FeedbackErrorMessage
 				// then resets it, so each error is sent once.
-				if (newStatus == ClientCommandStatus.STS_UPDATE_FAIL ||
-					newStatus == ClientCommandStatus.STS_EXPIRED || 
-					newStatus == ClientCommandStatus.STS_DOWNLOAD_FAILED)
+				if (newStatus == ClientCommandStatus.Failed ||
+					newStatus == ClientCommandStatus.ScheduleExpired || 
+					newStatus == ClientCommandStatus.DownloadError)
                 {
                     FeedbackErrorMessage();
                 }
@@ -389,10 +386,10 @@ namespace ClientAP.Alarm
 
         private ClientCommandStatus CheckScheduleCommand(CommandTask cmd)
         {
-            // Returns STS_READY_EXECUTE while the command should be polled again, the result of
-            // ExecuteCommand when a one-shot run fires, or STS_EXPIRED / STS_UPDATE_FAIL with
+            // Returns Scheduling while the command should be polled again, the result of
+            // ExecuteCommand when a one-shot run fires, or ScheduleExpired / Failed with
             // m_lastError filled for the caller to report.
-            ClientCommandStatus status = ClientCommandStatus.STS_READY_EXECUTE;
+            ClientCommandStatus status = ClientCommandStatus.Scheduling;
 						
 			DateTime dtNow = ServerTime.Instance.ToServerTime (DateTime.Now);
 			// A zero-tick server time is taken as "no server time yet", so the command stays ready
@@ -420,7 +417,7 @@ namespace ClientAP.Alarm
                 {
                     m_lastError.Response = "Update function don't support schedule with repeated hours";
                     m_lastError.CmdType = AlertMessageType.CMD_COMMAND_ERROR;
-                    return ClientCommandStatus.STS_UPDATE_FAIL;
+                    return ClientCommandStatus.Failed;
                 }
             }
 
@@ -439,12 +436,12 @@ namespace ClientAP.Alarm
 
 						status = ExecuteCommand(cmd);
 						cItem.NeedSave = true;
-						RuntimeLog.Instance.Log(LogStatus.INF, "Schedule once command, id: " + cmd.CommandID.ToString());
+						RuntimeLog.Instance.Log(LogStatus.Default, "Schedule once command, id: " + cmd.CommandID.ToString());
 						return status;
 					}
                 }
                 
-                status = ClientCommandStatus.STS_EXPIRED;
+                status = ClientCommandStatus.ScheduleExpired;
                 m_lastError.Response = LangManager.Instance.LS("IDS_CMD_EXPIRED");
                 m_lastError.CmdType = AlertMessageType.CMD_EXPIRED;
             }
@@ -483,14 +480,14 @@ namespace ClientAP.Alarm
                     // On a repeat, a success puts the command back to ready so later periods fire,
                     // and any other result also leaves it ready. The run counter below still goes
                     // up, failed runs included.
-                    if (ExecuteCommand(cmd) == ClientCommandStatus.STS_EXECUTE_SUCCESS)
+                    if (ExecuteCommand(cmd) == ClientCommandStatus.Finished)
                     {
-                        status = ClientCommandStatus.STS_READY_EXECUTE;
+                        status = ClientCommandStatus.Scheduling;
                     }
 
                     cItem.Value += 1;
                     cItem.SetResponse(m_csScheduleCount + cItem.Value.ToString());
-                    RuntimeLog.Instance.Log(LogStatus.INF, "Schedule repeated command, id: " + cmd.CommandID.ToString());
+                    RuntimeLog.Instance.Log(LogStatus.Default, "Schedule repeated command, id: " + cmd.CommandID.ToString());
                 }
             }
             
@@ -507,12 +504,12 @@ namespace ClientAP.Alarm
                 return ExecuteCommand(cmd);
             }
 
-            return ClientCommandStatus.STS_WAIT_CONFIRM;
+            return ClientCommandStatus.WaitConfirm;
         }
 
         private ClientCommandStatus ExecuteCommand(CommandTask cmd)
         {
-            ClientCommandStatus newStatus = ClientCommandStatus.STS_NONE;
+            ClientCommandStatus newStatus = ClientCommandStatus.Default;
             CommandItem downloadCmd = cmd.FindDownloadCmd();
 
             // Only an update-file command whose download step has finished takes the firmware
@@ -527,14 +524,14 @@ namespace ClientAP.Alarm
                 {
                     if (CheckUpdatePlatform(upSetting, cmd.CommandID))
                     {
-                        RuntimeLog.Instance.Log(LogStatus.INF, string.Format("Pass check update platform, command value: {0}.", downloadCmd.Value));
+                        RuntimeLog.Instance.Log(LogStatus.Default, string.Format("Pass check update platform, command value: {0}.", downloadCmd.Value));
 
                         // With CMD_UPDATE_ALWAYS the version comparison is skipped, except for a
                         // client package whose build already matches.
                         if (!CheckFirmwareVersionNeedChanged(upSetting, cmd.CommandID, (downloadCmd.Value == (int)ClientConfigType.CMD_UPDATE_ALWAYS)))
                         {
                             //Skip update
-                            newStatus = ClientCommandStatus.STS_EXECUTE_SUCCESS;
+                            newStatus = ClientCommandStatus.Finished;
                             csResponse = "The firmware version is the same";
                         }
                         else if (CheckCapacityForUpdate(upSetting))
@@ -542,11 +539,11 @@ namespace ClientAP.Alarm
                             bool bConfrim = (downloadCmd.Value == (int)ClientConfigType.CMD_UPDATE_ASK_UPDATE);
 
                             ClientCommandStatus remoteStatus = StartRemoteUpdate(cmd, upSetting, bConfrim);
-                            if (remoteStatus == ClientCommandStatus.STS_WAIT_CONFIRM)
+                            if (remoteStatus == ClientCommandStatus.WaitConfirm)
                             {
                                 cmd.LastConfirmTime = DateTime.UtcNow;
 
-                                newStatus = ClientCommandStatus.STS_WAIT_CONFIRM;
+                                newStatus = ClientCommandStatus.WaitConfirm;
                                 if (bConfrim)
                                 {
                                     csResponse = LangManager.Instance.LS("IDS_CMD_WAIT_CONFIRM");
@@ -556,9 +553,9 @@ namespace ClientAP.Alarm
                                     csResponse = LangManager.Instance.LS("IDS_CMD_WAIT_COUNT_DOWN");
                                 }
                             }
-                            else if (remoteStatus == ClientCommandStatus.STS_UPDATE_START)
+                            else if (remoteStatus == ClientCommandStatus.Updating)
                             {
-                                newStatus = ClientCommandStatus.STS_UPDATE_START;
+                                newStatus = ClientCommandStatus.Updating;
                                 csResponse = m_csUpdating;
                                 // Set directly without _accessKey, because _trackKey is already
                                 // held here. LeaveUpdating reads this flag under _accessKey.
@@ -572,11 +569,11 @@ namespace ClientAP.Alarm
                             // minutes.
                             cmd.LastConfirmTime = DateTime.UtcNow;
 
-                            newStatus = ClientCommandStatus.STS_WAIT_CONFIRM;
+                            newStatus = ClientCommandStatus.WaitConfirm;
                             csResponse = string.Format(LangManager.Instance.LS("IDS_CMD_UPDATE_LOW_POWER"), m_computer.Monitor.AvgHostCapacity.ToString());
                         }
 
-                        RuntimeLog.Instance.Log(LogStatus.INF, string.Format("Execute update task, Status: {0}, Response: {1}.", newStatus.ToString(), csResponse));
+                        RuntimeLog.Instance.Log(LogStatus.Default, string.Format("Execute update task, Status: {0}, Response: {1}.", newStatus.ToString(), csResponse));
                     }
                 }
                 else
@@ -592,15 +589,15 @@ namespace ClientAP.Alarm
                 }
 
                 // Any path on the update branch that set no status, such as a platform mismatch or
-                // a bad package, ends as STS_UPDATE_FAIL so the caller reports it.
-                if (newStatus == ClientCommandStatus.STS_NONE)
+                // a bad package, ends as Failed so the caller reports it.
+                if (newStatus == ClientCommandStatus.Default)
                 {
-                    newStatus = ClientCommandStatus.STS_UPDATE_FAIL;
+                    newStatus = ClientCommandStatus.Failed;
                 }     
             }
             else if (_RunCommand(cmd))
             {
-                newStatus = ClientCommandStatus.STS_EXECUTE_SUCCESS;
+                newStatus = ClientCommandStatus.Finished;
             }
             else
             {
@@ -610,7 +607,7 @@ namespace ClientAP.Alarm
                 // failure. It goes to wait-confirm and m_lastError is left untouched.
                 if (m_execute.LastError.WaitConfirm)
                 {
-                    newStatus = ClientCommandStatus.STS_WAIT_CONFIRM;
+                    newStatus = ClientCommandStatus.WaitConfirm;
                     csError = LangManager.Instance.LS("IDS_CMD_WAIT_CONFIRM");
                 }
                 else
@@ -618,7 +615,7 @@ namespace ClientAP.Alarm
                     m_lastError.CmdType = m_execute.LastError.CmdType;
                     m_lastError.Response = m_execute.LastError.Response;
                     csError = m_lastError.Response;
-                    newStatus = ClientCommandStatus.STS_UPDATE_FAIL;
+                    newStatus = ClientCommandStatus.Failed;
                 }
 
                 if (!string.IsNullOrEmpty(csError))
@@ -632,27 +629,27 @@ namespace ClientAP.Alarm
 
         private UpdateSetting CheckUpdateSetting(CommandItem downloadCmd)
         {
-            UpdateType vType = UpdateType.UNK;
+            UpdateType vType = UpdateType.Default;
 
             switch (downloadCmd.Command)
             {
-                case ClientConfigType.CMD_FILE_BIOS:
+                case ClientConfigType.DownloadBIOS:
                     vType = UpdateType.BIOS;
                     break;
-                case ClientConfigType.CMD_FILE_EC:
+                case ClientConfigType.DownloadEC:
                     vType = UpdateType.EC;
                     break;
-                case ClientConfigType.CMD_FILE_UPOWER:
+                case ClientConfigType.DownloadUPower:
                     vType = UpdateType.UPOWER;
                     break;
-                case ClientConfigType.CMD_FILE_CLIENT:
-                    vType = UpdateType.CLIENT;
+                case ClientConfigType.DownloadDravonix:
+                    vType = UpdateType.ClientAP;
                     break;
             }
 
             UpdateSetting setting = new UpdateSetting();
 
-            if (!string.IsNullOrEmpty(downloadCmd.Param) && vType != UpdateType.UNK)
+            if (!string.IsNullOrEmpty(downloadCmd.Param) && vType != UpdateType.Default)
             {
                 setting.InitialDownload(vType, downloadCmd.Param);
 
@@ -671,7 +668,7 @@ namespace ClientAP.Alarm
             if (bForceUpdate)
             {
                 //Skip when update client version, build version is the same.
-                if (cfg.Data.Type == UpdateType.CLIENT)
+                if (cfg.Data.Type == UpdateType.ClientAP)
                 {
                     // Forcing a client package onto the same build would only restart into an
                     // identical version, so this one case still fails the command even though the
@@ -698,7 +695,7 @@ namespace ClientAP.Alarm
                 case UpdateType.EC:
                     csFirmware = m_computer.Info.ECVersion;
                     break;
-                case UpdateType.CLIENT:
+                case UpdateType.ClientAP:
                     // The client build is wrapped in a firmware-style string so
                     // ConvertFirmwareVersion parses it the same way it parses BIOS/EC strings.
                     csFirmware = "205NORN.V" + CollectUtil.GetAPPBuildVersion();
@@ -716,7 +713,7 @@ namespace ClientAP.Alarm
                 bNeedChanged = false;
             }
 
-            RuntimeLog.Instance.Log(LogStatus.INF, string.Format("Check firmware version need changed, current version: {0}, new version: {1}, result: {2}.",
+            RuntimeLog.Instance.Log(LogStatus.Default, string.Format("Check firmware version need changed, current version: {0}, new version: {1}, result: {2}.",
                 val.ToString(), cfg.Data.BuildVersion.ToString(), bNeedChanged.ToString()));
             
             return bNeedChanged;
@@ -762,14 +759,14 @@ namespace ClientAP.Alarm
                             }
                         }
 
-                        RuntimeLog.Instance.Log(LogStatus.INF, string.Format("Check capacity for updating task, Host: {0}, Type: {1}, Capacity: {2}.",
+                        RuntimeLog.Instance.Log(LogStatus.Default, string.Format("Check capacity for updating task, Host: {0}, Type: {1}, Capacity: {2}.",
                             vHost.ToString(), cfg.Data.Type.ToString(), vCapacity.ToString()));
                     }
                     break;
                 case ComputerSpecType.ZEUS_8_S:
                 case ComputerSpecType.ZEUS_8B:
                     {
-                        if (m_computer.Monitor.PowerStatus == AdaptorStatus.UNPLUGGED)
+                        if (m_computer.Monitor.PowerStatus == AdaptorStatus.Discharging)
                         {
                             bCanUpdate = false;
                         }
@@ -788,7 +785,7 @@ namespace ClientAP.Alarm
         {
             ExecuteUpdateTask task = new ExecuteUpdateTask();
 
-            ClientCommandStatus status = ClientCommandStatus.STS_NONE;
+            ClientCommandStatus status = ClientCommandStatus.Default;
 
             // In factory mode an ask-first setting becomes a countdown, so no user answer is
             // needed.
@@ -836,13 +833,13 @@ namespace ClientAP.Alarm
                     ClientWnd.Instance.Window.ShowCountDownMessage(LangManager.Instance.LS("IDS_MSG_UPDATE_COUNT_DOWN"), task);
                 }
          
-                status = ClientCommandStatus.STS_WAIT_CONFIRM;
+                status = ClientCommandStatus.WaitConfirm;
                        
             }
             else
             {
                 TaskAgent.Instance.Add(task); 
-                status = ClientCommandStatus.STS_UPDATE_START;
+                status = ClientCommandStatus.Updating;
             }
 
             return status;
@@ -865,7 +862,7 @@ namespace ClientAP.Alarm
                 case UpdateType.UPOWER:
                     bCorrect = CheckUpdateUPowerPlatform(cfg, cmdId, vHost);
                     break;
-                case UpdateType.CLIENT:
+                case UpdateType.ClientAP:
                     bCorrect = CheckUpdateClientPlatform(cfg, cmdId, vHost);
                     break;
             }
@@ -876,19 +873,19 @@ namespace ClientAP.Alarm
         private bool CheckUpdateBIOSPlatform(UpdateSetting cfg, int cmdId, BIOS_Platform hostPlatform, string csHostPlatformName)
         {
             BIOS_Platform updatePlatform = CollectUtil.ConvertBiosPlatform(cfg.Data.ContentFileName);
-            if (updatePlatform == BIOS_Platform.Unknown)
+            if (updatePlatform == BIOS_Platform.Default)
             {
                 _SetCommandFailed(cmdId, "Unknown source bios platform.");
                 return false;
             }
 
-            if (hostPlatform == BIOS_Platform.Unknown)
+            if (hostPlatform == BIOS_Platform.Default)
             {
                 _SetCommandFailed(cmdId, "Unknown host bios platform.");
                 return false;
             }
 
-            if (updatePlatform == BIOS_Platform.Venus_1st)
+            if (updatePlatform == BIOS_Platform.Venus_v2)
             {
                 if (hostPlatform != updatePlatform)
                 {
@@ -906,7 +903,7 @@ namespace ClientAP.Alarm
                     return false;
                 }
             }
-            else if (updatePlatform == BIOS_Platform.Venus_1_5)
+            else if (updatePlatform == BIOS_Platform.Venus_v3)
             {
                 if (hostPlatform != updatePlatform)
                 {
@@ -920,7 +917,7 @@ namespace ClientAP.Alarm
                     return false;
                 }
             }
-            else if (updatePlatform == BIOS_Platform.Venus_1_5A)
+            else if (updatePlatform == BIOS_Platform.Venus_v3_1Q00)
             {
                 if (hostPlatform != updatePlatform)
                 {
@@ -934,7 +931,7 @@ namespace ClientAP.Alarm
                     return false;
                 }
             }
-            else if (updatePlatform == BIOS_Platform.Venus_4)
+            else if (updatePlatform == BIOS_Platform.Venus_v4)
             {
                 if (hostPlatform != updatePlatform)
                 {
@@ -948,7 +945,7 @@ namespace ClientAP.Alarm
                     return false;
                 }
             }
-            else if (updatePlatform == BIOS_Platform.Zeus)
+            else if (updatePlatform == BIOS_Platform.Zeus_v2)
             {
                 if (hostPlatform != updatePlatform)
                 {
@@ -962,7 +959,7 @@ namespace ClientAP.Alarm
                     return false;
                 }
             }
-            else if (updatePlatform == BIOS_Platform.Zeus_B)
+            else if (updatePlatform == BIOS_Platform.Zeus_v2B)
             {
                 if (hostPlatform != updatePlatform)
                 {
@@ -976,7 +973,7 @@ namespace ClientAP.Alarm
                     return false;
                 }
             }
-            else if (updatePlatform == BIOS_Platform.MD101)
+            else if (updatePlatform == BIOS_Platform.MD_101)
             {
                 if (hostPlatform != updatePlatform)
                 {
@@ -984,7 +981,7 @@ namespace ClientAP.Alarm
                     return false;
                 }
             }
-            else if (updatePlatform == BIOS_Platform.MDGibbon)
+            else if (updatePlatform == BIOS_Platform.MD_Gibbon)
             {
                 if (hostPlatform != updatePlatform)
                 {
@@ -992,7 +989,7 @@ namespace ClientAP.Alarm
                     return false;
                 }
             }
-            else if (updatePlatform == BIOS_Platform.MD116)
+            else if (updatePlatform == BIOS_Platform.MD_116)
             {
                 if (hostPlatform != updatePlatform)
                 {
@@ -1000,7 +997,7 @@ namespace ClientAP.Alarm
                     return false;
                 }
             }
-            else if (updatePlatform == BIOS_Platform.Venus_5)
+            else if (updatePlatform == BIOS_Platform.Mate_v2)
             {
                 if (hostPlatform != updatePlatform)
                 {
@@ -1010,7 +1007,7 @@ namespace ClientAP.Alarm
             }
             else if (updatePlatform == BIOS_Platform.VALDEREN_BIOS)
             {
-                RuntimeLog.Instance.Log(LogStatus.DEBUG, string.Format("BIOS_Platform.VALDEREN_BIOS: csHostPlatformName:{0}, cfg.Data.Parameter{1}.", csHostPlatformName, cfg.Data.Parameter));
+                RuntimeLog.Instance.Log(LogStatus.Default, string.Format("BIOS_Platform.VALDEREN_BIOS: csHostPlatformName:{0}, cfg.Data.Parameter{1}.", csHostPlatformName, cfg.Data.Parameter));
                 // For VALDEREN_BIOS the package's Parameter must appear as a substring of the host
                 // platform name. This comparison is case-sensitive.
                 if(!csHostPlatformName.Contains(cfg.Data.Parameter))
@@ -1041,7 +1038,7 @@ namespace ClientAP.Alarm
                     string csCodePart = csTemp.Substring(off, digits - 2);
                     if (CollectUtil.IsAscII(csCodePart))
                     {
-                        RuntimeLog.Instance.Log(LogStatus.INF, string.Format("Find code part: {0}, full: {1}.", csCodePart, csInput));
+                        RuntimeLog.Instance.Log(LogStatus.Default, string.Format("Find code part: {0}, full: {1}.", csCodePart, csInput));
                         return csCodePart;
                     }
                 }
@@ -1062,12 +1059,12 @@ namespace ClientAP.Alarm
                 if (string.CompareOrdinal(csHost, csUpdate) != 0)
                 {
                     _SetCommandFailed(cmdId, "Firmware code name is not matched.");
-                    RuntimeLog.Instance.Log(LogStatus.WARNING, string.Format("Code name is mismatched, host: {0}, update: {1}", csHost, csUpdate));
+                    RuntimeLog.Instance.Log(LogStatus.Warning, string.Format("Code name is mismatched, host: {0}, update: {1}", csHost, csUpdate));
                     return false;
                 }
                 else
                 {
-                    RuntimeLog.Instance.Log(LogStatus.INF, string.Format("Code name matched, host: {0}, update: {1}", csHost, csUpdate));
+                    RuntimeLog.Instance.Log(LogStatus.Default, string.Format("Code name matched, host: {0}, update: {1}", csHost, csUpdate));
                 }
             }
 
@@ -1084,7 +1081,7 @@ namespace ClientAP.Alarm
 
             BIOS_Platform updatePlatform = CollectUtil.ConvertECPlatform(cfg.Data.ContentFileName);
 
-            if (updatePlatform == BIOS_Platform.MD101)
+            if (updatePlatform == BIOS_Platform.MD_101)
             {
                 if (hostPlatform != updatePlatform)
                 {
@@ -1092,7 +1089,7 @@ namespace ClientAP.Alarm
                     return false;
                 }
             }
-            else if (updatePlatform == BIOS_Platform.MDGibbon)
+            else if (updatePlatform == BIOS_Platform.MD_Gibbon)
             {
                 if (hostPlatform != updatePlatform)
                 {
@@ -1100,7 +1097,7 @@ namespace ClientAP.Alarm
                     return false;
                 }
             }
-            else if (updatePlatform == BIOS_Platform.Venus_1st)
+            else if (updatePlatform == BIOS_Platform.Venus_v2)
             {
                 if (hostPlatform != updatePlatform)
                 {
@@ -1108,7 +1105,7 @@ namespace ClientAP.Alarm
                     return false;
                 }
             }
-            else if (updatePlatform == BIOS_Platform.Venus_1_5)
+            else if (updatePlatform == BIOS_Platform.Venus_v3)
             {
                 if (hostPlatform != updatePlatform)
                 {
@@ -1116,7 +1113,7 @@ namespace ClientAP.Alarm
                     return false;
                 }
             }
-            else if (updatePlatform == BIOS_Platform.Venus_4)
+            else if (updatePlatform == BIOS_Platform.Venus_v4)
             {
                 if (hostPlatform != updatePlatform)
                 {
@@ -1124,7 +1121,7 @@ namespace ClientAP.Alarm
                     return false;
                 }
             }
-            else if (updatePlatform == BIOS_Platform.Venus_1_5A)
+            else if (updatePlatform == BIOS_Platform.Venus_v3_1Q00)
             {
                 if (hostPlatform != updatePlatform)
                 {
@@ -1132,7 +1129,7 @@ namespace ClientAP.Alarm
                     return false;
                 }
             }
-            else if (updatePlatform == BIOS_Platform.Venus_1_5B)
+            else if (updatePlatform == BIOS_Platform.Venus_AMD)
             {
                 if (hostPlatform != updatePlatform)
                 {
@@ -1140,11 +1137,11 @@ namespace ClientAP.Alarm
                     return false;
                 }
             }
-            else if (updatePlatform == BIOS_Platform.Zeus)
+            else if (updatePlatform == BIOS_Platform.Zeus_v2)
             {
                 // An EC package for Zeus also fits Zeus_B hosts. It returns before the code-name
                 // check.
-                if (hostPlatform == BIOS_Platform.Zeus || hostPlatform == BIOS_Platform.Zeus_B)
+                if (hostPlatform == BIOS_Platform.Zeus_v2 || hostPlatform == BIOS_Platform.Zeus_v2B)
                 {
                     return true;
                 }
@@ -1152,7 +1149,7 @@ namespace ClientAP.Alarm
                 _SetCommandFailed(cmdId, "Support Zeus xx8 only.");
                 return false;
             }
-            else if (updatePlatform == BIOS_Platform.MD116)
+            else if (updatePlatform == BIOS_Platform.MD_116)
             {
                 if (hostPlatform != updatePlatform)
                 {
@@ -1176,7 +1173,7 @@ namespace ClientAP.Alarm
 
         private ClientCommandStatus CheckUpdateProgress(CommandTask cmd, ClientCommandItem cmdItem)
         {
-            ClientCommandStatus status = ClientCommandStatus.STS_UPDATE_START;
+            ClientCommandStatus status = ClientCommandStatus.Updating;
 
             // While this process itself is running an update, an update-start command is left as
             // it is instead of being verified.
@@ -1188,7 +1185,7 @@ namespace ClientAP.Alarm
             CommandItem downloadCmd = cmd.FindDownloadCmd();
             if (!downloadCmd.IsValid())
             {
-                return ClientCommandStatus.STS_UPDATE_FAIL;
+                return ClientCommandStatus.Failed;
             }
 
             UpdateSetting setting = CheckUpdateSetting(downloadCmd);
@@ -1196,8 +1193,8 @@ namespace ClientAP.Alarm
             if (setting.IsValid())
             {
                 // The firmware is verified only when the stored status is still update-start;
-                // otherwise status stays STS_UPDATE_START and is then turned into a failure below.
-                if (cmdItem.Status == ClientCommandStatus.STS_UPDATE_START)
+                // otherwise status stays Updating and is then turned into a failure below.
+                if (cmdItem.Status == ClientCommandStatus.Updating)
                 {
                     switch (setting.Data.Type)
                     {
@@ -1210,7 +1207,7 @@ namespace ClientAP.Alarm
                         case UpdateType.UPOWER:
                             status = CheckUPowerProgress(downloadCmd, setting);
                             break;
-                        case UpdateType.CLIENT:
+                        case UpdateType.ClientAP:
                             status = CheckClientProgress(downloadCmd, setting);
                             break;
                     }
@@ -1218,13 +1215,13 @@ namespace ClientAP.Alarm
 
                 // Anything short of a confirmed version match here, including an unreadable
                 // version, ends the command as failed with "Mismatched version".
-                if (status == ClientCommandStatus.STS_EXECUTE_SUCCESS)
+                if (status == ClientCommandStatus.Finished)
                 {
                     _SetCommandItemResponse(cmd.CommandID, string.Empty);
                 }
                 else
                 {
-                    status = ClientCommandStatus.STS_UPDATE_FAIL;
+                    status = ClientCommandStatus.Failed;
                     _SetCommandFailed(cmd.CommandID, "Mismatched version");
                 }
             }
@@ -1234,7 +1231,7 @@ namespace ClientAP.Alarm
   
         private ClientCommandStatus CheckBIOSProgress(CommandItem downloadCmd, UpdateSetting setting)
         {
-            ClientCommandStatus status = ClientCommandStatus.STS_UPDATE_START;
+            ClientCommandStatus status = ClientCommandStatus.Updating;
 
             try
             {
@@ -1251,21 +1248,21 @@ namespace ClientAP.Alarm
                             CollectPipe.Model.UpdateProgress import = HardwareProxy.Instance.Channel.FinalizeUpdate(setting);
                             if (import.Finish && import.Success)
                             {
-                                RuntimeLog.Instance.Log(LogStatus.INF, "Success import SMBIOS/MAC after reboot");
+                                RuntimeLog.Instance.Log(LogStatus.Default, "Success import SMBIOS/MAC after reboot");
                             }
                             else
                             {
-                                RuntimeLog.Instance.Log(LogStatus.FAILED, "Error import BIOS/MAC after reboot");
+                                RuntimeLog.Instance.Log(LogStatus.Critical, "Error import BIOS/MAC after reboot");
                                 return status;
                             }
                         }
 
                         if (string.CompareOrdinal(m_computer.Info.BIOSBuildDate.Trim(), cfg.BuildKey.Trim()) == 0)
                         {
-                            status = ClientCommandStatus.STS_EXECUTE_SUCCESS;
+                            status = ClientCommandStatus.Finished;
                         }
 
-                        RuntimeLog.Instance.Log(LogStatus.INF, string.Format("Check BIOS progress, build date: {0}, setting key: {1}, result: {2}.",
+                        RuntimeLog.Instance.Log(LogStatus.Default, string.Format("Check BIOS progress, build date: {0}, setting key: {1}, result: {2}.",
                             m_computer.Info.BIOSBuildDate.Trim(), cfg.BuildKey.Trim(), status.ToString()));
                     }
                     else if (cfg.Version == 1 && m_computer.Info.BIOSVersion.Length >= 10)
@@ -1281,10 +1278,10 @@ namespace ClientAP.Alarm
                             {
                                 if (val == cfg.BuildVersion)
                                 {
-                                    status = ClientCommandStatus.STS_EXECUTE_SUCCESS;
+                                    status = ClientCommandStatus.Finished;
                                 }
 
-                                RuntimeLog.Instance.Log(LogStatus.INF, string.Format("Check BIOS progress, build version: {0}, setting version: {1}, result: {2}.",
+                                RuntimeLog.Instance.Log(LogStatus.Default, string.Format("Check BIOS progress, build version: {0}, setting version: {1}, result: {2}.",
                                     val.ToString(), cfg.BuildVersion.ToString(), status.ToString()));
                             }
                         }
@@ -1301,7 +1298,7 @@ namespace ClientAP.Alarm
 
         private ClientCommandStatus CheckECProgress(CommandItem downloadCmd, UpdateSetting cfg)
         {
-            ClientCommandStatus status = ClientCommandStatus.STS_UPDATE_START;
+            ClientCommandStatus status = ClientCommandStatus.Updating;
 
             try
             {
@@ -1313,10 +1310,10 @@ namespace ClientAP.Alarm
                         // other than 2 stays at update-start.
                         if (m_computer.Info.ECVersion.Contains(cfg.Data.BuildKey.Trim()))
                         {
-                            status = ClientCommandStatus.STS_EXECUTE_SUCCESS;
+                            status = ClientCommandStatus.Finished;
                         }
 
-                        RuntimeLog.Instance.Log(LogStatus.INF, string.Format("Check EC progress, ec version: {0}, setting key: {1}, result: {2}.",
+                        RuntimeLog.Instance.Log(LogStatus.Default, string.Format("Check EC progress, ec version: {0}, setting key: {1}, result: {2}.",
                             m_computer.Info.ECVersion, cfg.Data.BuildKey.Trim(), status.ToString()));
                     }
                 }
@@ -1331,18 +1328,18 @@ namespace ClientAP.Alarm
 
         private ClientCommandStatus CheckUPowerProgress(CommandItem downloadCmd, UpdateSetting cfg)
         {
-            ClientCommandStatus status = ClientCommandStatus.STS_EXECUTE_SUCCESS;
+            ClientCommandStatus status = ClientCommandStatus.Finished;
 
             return status;
         }
 
         private ClientCommandStatus CheckClientProgress(CommandItem downloadCmd, UpdateSetting cfg)
         {
-            ClientCommandStatus status = ClientCommandStatus.STS_UPDATE_START;
+            ClientCommandStatus status = ClientCommandStatus.Updating;
 
             if (CollectUtil.GetAPPBuildVersion() == cfg.Data.BuildVersion)
             {
-                status = ClientCommandStatus.STS_EXECUTE_SUCCESS;
+                status = ClientCommandStatus.Finished;
             }
 
             return status;
@@ -1406,17 +1403,17 @@ namespace ClientAP.Alarm
                 {
                     // Download callbacks count only while the item is still downloading. A late
                     // callback after a failure or reset is ignored.
-                    if (subCmd.Status == ClientCommandStatus.STS_DOWNLOAD_START)
+                    if (subCmd.Status == ClientCommandStatus.Downloading)
                     {
                         if (bFinish)
                         {
                             if (bSuccess)
                             {
-                                subCmd.Status = ClientCommandStatus.STS_DOWNLOAD_FINISH;
+                                subCmd.Status = ClientCommandStatus.DownloadFinish;
                             }
                             else
                             {
-                                subCmd.Status = ClientCommandStatus.STS_DOWNLOAD_FAILED;
+                                subCmd.Status = ClientCommandStatus.DownloadError;
                             }
                         }
 
@@ -1449,7 +1446,7 @@ namespace ClientAP.Alarm
             ClientCommandItem cliItem = m_clientPack.GetCommandItem(CommandID);
             if (cmdItem.IsValid() && cliItem.IsValid())
             {
-                cliItem.Status = ClientCommandStatus.STS_UPDATE_FAIL;
+                cliItem.Status = ClientCommandStatus.Failed;
                 cliItem.SetResponse(csResponse);
                 m_lastError.CmdType = AlertMessageType.CMD_COMMAND_ERROR;
                 m_lastError.Response = csResponse;
@@ -1474,7 +1471,7 @@ namespace ClientAP.Alarm
                 {
                     cliItem.Status = status;
                     cliItem.SetResponse(csResponse);
-                    if (status == ClientCommandStatus.STS_UPDATE_START)
+                    if (status == ClientCommandStatus.Updating)
                     {
                         m_bEnterUpdating = true;
                     }
@@ -1492,7 +1489,7 @@ namespace ClientAP.Alarm
                     return cliItem.Status;
                 }
 
-                return ClientCommandStatus.STS_NONE;
+                return ClientCommandStatus.Default;
             }
         }
 
@@ -1506,14 +1503,14 @@ namespace ClientAP.Alarm
             if (!m_commandPool.IsCommandExist(task))
             {
                 m_commandPool.LoadCommand(task);
-                if (task.IsWaitingStatus(CommandTaskStatus.CST_WAIT_HANDLE))
+                if (task.IsWaitingStatus(CommandTaskStatus.Default))
                 {
                     m_clientPack.Add(task.CommandID);
                     m_clientPack.CheckClientWaitStatus(task.CommandID, task.Status);
                 }
                 else
                 {
-                    ClientCommandStatus start = ClientCommandStatus.STS_NONE;
+                    ClientCommandStatus start = ClientCommandStatus.Default;
 
                     // Non-short-circuit & is used, but both operands are plain flags. A command
                     // synced from the server can resume at the status stored in its update
@@ -1527,7 +1524,7 @@ namespace ClientAP.Alarm
                         }
                     }
 
-                    if (start != ClientCommandStatus.STS_NONE)
+                    if (start != ClientCommandStatus.Default)
                     {
                         m_clientPack.Sync(task.CommandID, start);
                     }
@@ -1538,11 +1535,11 @@ namespace ClientAP.Alarm
                 }
 
                 SaveCommandToDB(task);
-                RuntimeLog.Instance.Log(LogStatus.INF, string.Format("Insert command, ID: {0}, Status: {1}.", task.CommandID.ToString(), task.Status.ToString()));
+                RuntimeLog.Instance.Log(LogStatus.Default, string.Format("Insert command, ID: {0}, Status: {1}.", task.CommandID.ToString(), task.Status.ToString()));
             }
             else
             {
-                if (task.IsWaitingStatus(CommandTaskStatus.CST_WAIT_HANDLE))
+                if (task.IsWaitingStatus(CommandTaskStatus.Default))
                 {
                     CommandTask cmd = m_commandPool.GetCommand(task.GUID);
                     if (cmd.IsValid())
@@ -1554,12 +1551,12 @@ namespace ClientAP.Alarm
                 }
                 else if (task.IsUpdateFile && task.Param == "valderenCommandRepeat")
                 {
-                    m_clientPack.UpdateClientCommandStatus(task.CommandID, ClientCommandStatus.STS_DOWNLOAD_READY);
+                    m_clientPack.UpdateClientCommandStatus(task.CommandID, ClientCommandStatus.WaitDownload);
                 }
                 else if (task.IsUpdateFile && task.Param == "valderenCommandResetUpdate")
                 {
-                    m_clientPack.UpdateClientCommandStatus(task.CommandID, ClientCommandStatus.STS_UPDATE_START);
-                    RuntimeLog.Instance.Log(LogStatus.INF, "Receive reset updating status, commandID:" + task.CommandID.ToString());
+                    m_clientPack.UpdateClientCommandStatus(task.CommandID, ClientCommandStatus.Updating);
+                    RuntimeLog.Instance.Log(LogStatus.Default, "Receive reset updating status, commandID:" + task.CommandID.ToString());
                 }
                 else if (task.Param == "valderenCommandReportStatus")
                 {
@@ -1568,7 +1565,7 @@ namespace ClientAP.Alarm
 
                 if (!bFromSync)
                 {
-                    RuntimeLog.Instance.Log(LogStatus.INF, string.Format("Recevie existed command, ID: {0}, Status: {1}, Param: {2}.", task.CommandID.ToString(),
+                    RuntimeLog.Instance.Log(LogStatus.Default, string.Format("Recevie existed command, ID: {0}, Status: {1}, Param: {2}.", task.CommandID.ToString(),
                         task.Status.ToString(), task.Param));
                 }
             }
@@ -1649,13 +1646,13 @@ namespace ClientAP.Alarm
             List<int> vDelIds = new List<int>();
             foreach (ClientCommandItem item in vLists)
             {
-                if (item.Status == ClientCommandStatus.STS_FINISH)
+                if (item.Status == ClientCommandStatus.Delete)
                 {
                     vDelIds.Add(item.CommandID);
                 }
             }
 
-            // Only items reported as STS_FINISH are removed, from memory first and then from the
+            // Only items reported as Delete are removed, from memory first and then from the
             // database.
             m_commandPool.DeleteCommand(vDelIds);
             m_clientPack.DeleteCommand(vDelIds);

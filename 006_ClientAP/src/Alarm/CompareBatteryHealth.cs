@@ -4,6 +4,9 @@ using System.Collections.Generic;
 using valderen.Hardware;
 using valderen.Dravonix;
 using valderen.Dravonix.Remote;
+using valderen.Dravonix.Export;
+using valderen.Dravonix.Task;
+using ClientAP.Task;
 
 namespace ClientAP.Alarm
 {
@@ -38,14 +41,14 @@ namespace ClientAP.Alarm
                 device.BatteryInfo.HealthTracker.HealthCount = 0;
                 // With the M2MQTT feature, the extended alert type is used and the full-charge
                 // capacity in mAh goes out as the remark.
-                if (Config.Instance.SupportFeature(NewFeature.M2MQTT))
+                if (Config.Instance.SupportFeature(NewFeature.DetectFCCLowBound))
                 {
                     device.RemarkValue = device.BatteryInfo.FullChargeCapacityInmAh.ToString();
-                    base.Type = AlertMonitorType.BatteryUnhealthyX;
+                    base.Type = AlertMonitorType.BatteryHealth;
                 }
                 else
                 {
-                    base.Type = AlertMonitorType.BatteryUnhealthy;
+                    base.Type = AlertMonitorType.BatteryDamaged;
                 }
             }
 
@@ -85,7 +88,7 @@ namespace ClientAP.Alarm
                 {
                     if (Config.Instance.Data.ShowAdvanceMode == true)
                     {
-                        RuntimeLog.Instance.Log(LogStatus.Alert, string.Format("check fcc, cycle: {0}, ratio: {1}, FCC: {2}",
+                        RuntimeLog.Instance.Log(LogStatus.Warning, string.Format("check fcc, cycle: {0}, ratio: {1}, FCC: {2}",
                             info.Cycle, base.FindFCCRange(info.Cycle), info.FullChargeCapacityInmAh));
                     }
                     return true;
@@ -146,8 +149,27 @@ namespace ClientAP.Alarm
                     ClientWnd.Instance.Window.ShowBatteryDamaged(vBattery);
                 }
 
-                RuntimeLog.Instance.Log(LogStatus.Error, string.Format("Detect damaged battery, SN: {0}, Slot: {1}, Cycle: {2}, FCC: {3}, Temp: {4}",
+                RuntimeLog.Instance.Log(LogStatus.Critical, string.Format("Detect damaged battery, SN: {0}, Slot: {1}, Cycle: {2}, FCC: {3}, Temp: {4}",
                     info.BatterySN, info.LastMonitor.SlotID, info.Cycle, info.FullChargeCapacityInmAh, info.LastMonitor.Temperature));
+
+                // The server keeps the reading at detection as a battery warning.
+                ReportBatteryWarningTask warningTask = new ReportBatteryWarningTask();
+                warningTask.WarningItem = new BatteryWarningItem
+                {
+                    BatteryID = info.BatteryID,
+                    LogTime = DateTime.UtcNow,
+                    Cycle = info.Cycle,
+                    FCC = info.FullChargeCapacityInmAh,
+                    Capacity = info.LastMonitor.Capacity,
+                    RemainCapacityInmAh = info.LastMonitor.RemainCapacityInmAh,
+                    Temperature = info.LastMonitor.Temperature,
+                    Current = info.LastMonitor.Current,
+                    Voltage = info.LastMonitor.Voltage,
+                    ComputerID = info.LastMonitor.ComputerID,
+                    SlotID = info.LastMonitor.SlotID,
+                    Reason = BatteryWarningReason.EC_Write_Flag
+                };
+                TaskAgent.Instance.Add(warningTask);
             }
             return false;
         }

@@ -57,7 +57,7 @@ namespace ClientAP.Alarm
                     if (m_bFirstCheckLogin == false)
                     {
                         m_bFirstCheckLogin = true;
-                        RuntimeLog.Instance.Log(LogStatus.Alert, "Finish first check login, name: " + m_csCurrentUsername);
+                        RuntimeLog.Instance.Log(LogStatus.Warning, "Finish first check login, name: " + m_csCurrentUsername);
                     }
                 }
             }

@@ -33,7 +33,7 @@ namespace ClientAP.Alarm
                     double duringMin = (dayCount + hourCount / 2.0) / 60;
                     m_tracks.SetMaxCount(duration);
                     m_tracks.SetTimeLimit(duringMin);
-                    RuntimeLog.Instance.Log(LogStatus.Alert, string.Format("Find MD Series, extend event tracking limit, type: {0}, count: {1}, mins: {2}.",
+                    RuntimeLog.Instance.Log(LogStatus.Warning, string.Format("Find MD Series, extend event tracking limit, type: {0}, count: {1}, mins: {2}.",
                         item.AlertType.ToString(), duration.ToString(), duringMin.ToString()));
                 }
             }
@@ -81,7 +81,7 @@ namespace ClientAP.Alarm
                     trackItem.Tracks.Release();
                     m_vAllRecord.Remove(trackItem);
 
-                    RuntimeLog.Instance.Log(LogStatus.Alert, string.Format("Detect alarm event, type: {0}, duration:{1}.",
+                    RuntimeLog.Instance.Log(LogStatus.Warning, string.Format("Detect alarm event, type: {0}, duration:{1}.",
                         trackItem.Event.AlertType.ToString(), trackItem.Tracks.Duration.ToString()));
                 }
             }

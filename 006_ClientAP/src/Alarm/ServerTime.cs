@@ -68,7 +68,7 @@ namespace ClientAP.Alarm
             m_serverDiff = now - m_serverTime;
             m_bSynced = true;
 
-            RuntimeLog.Instance.Log(LogStatus.Alert, string.Format("Sync server time: {0}, diff: {1}.", m_serverTime.ToString(), m_serverDiff.ToString()));
+            RuntimeLog.Instance.Log(LogStatus.Warning, string.Format("Sync server time: {0}, diff: {1}.", m_serverTime.ToString(), m_serverDiff.ToString()));
         }
 
         /// <summary>

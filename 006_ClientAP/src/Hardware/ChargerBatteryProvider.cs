@@ -106,7 +106,7 @@ namespace ClientAP.Hardware
 
                 ChargerSdk.valderenGetBatFullChargeCapacity(deviceID, ref value);
                 Info.CheckFCC(value);
-                RuntimeLog.Instance.Log(LogStatus.Normal, String.Format("Detect charge count changed, SN: {0}, count: {1}, FCC: {2}.", Info.BatterySN, Info.Cycle.ToString(), Info.FullChargeCapacityInmAh));
+                RuntimeLog.Instance.Log(LogStatus.Default, String.Format("Detect charge count changed, SN: {0}, count: {1}, FCC: {2}.", Info.BatterySN, Info.Cycle.ToString(), Info.FullChargeCapacityInmAh));
             }
         }
 

@@ -41,11 +41,11 @@ namespace ClientAP.Hardware
                     Config.Instance.Data.RegisterSN = sn;
                     Config.Instance.Save();
 
-                    RuntimeLog.Instance.Log(LogStatus.WARNING, "Query computer sn by app: " + sn);
+                    RuntimeLog.Instance.Log(LogStatus.Warning, "Query computer sn by app: " + sn);
                 }
                 else
                 {
-                    RuntimeLog.Instance.Log(LogStatus.NORMAL, "Load saved charger sn from config: " + Config.Instance.Data.RegisterSN);
+                    RuntimeLog.Instance.Log(LogStatus.Default, "Load saved charger sn from config: " + Config.Instance.Data.RegisterSN);
                 }
 
                 this.Info.ComputerSN = Config.Instance.Data.RegisterSN;
@@ -81,21 +81,21 @@ namespace ClientAP.Hardware
         }
 
         /// <summary>
-        /// The AC_AND_BATTERY default is always overwritten, so the only possible results are
-        /// PLUGIN or DC.
+        /// The Default start value is always overwritten, so the only possible results are
+        /// Charging or Discharging.
         /// </summary>
         protected override AdaptorStatus DetectPower()
         {
-            AdaptorStatus result = AdaptorStatus.AC_AND_BATTERY;
+            AdaptorStatus result = AdaptorStatus.Default;
 
             bool isPowerSupply = false;
             // The SDK status is ignored. If the call fails, isPowerSupply stays false and the
-            // result is reported as DC.
+            // result is reported as Discharging.
             ChargerSdk.valderenGetPowerSupplyDetect(ref isPowerSupply);
             if(isPowerSupply)
-                result = AdaptorStatus.PLUGIN;
+                result = AdaptorStatus.Charging;
             else
-                result = AdaptorStatus.DC;
+                result = AdaptorStatus.Discharging;
 
             return result;
         }
@@ -138,7 +138,7 @@ namespace ClientAP.Hardware
 
             // Below 10 percent on DC, the simulator's upper bound is raised again so the charge
             // swings back up.
-            if ((Monitor.Capacity < 10) && (Monitor.PowerStatus == AdaptorStatus.DC))
+            if ((Monitor.Capacity < 10) && (Monitor.PowerStatus == AdaptorStatus.Discharging))
             {
                 m_powerSimulator.RandomUpperBound();
             }
@@ -146,7 +146,7 @@ namespace ClientAP.Hardware
         }
 
         /// <summary>
-        /// Only CONNECTED slots count toward the average. When none are connected, the no-battery
+        /// Only Present slots count toward the average. When none are connected, the no-battery
         /// path runs instead.
         /// </summary>
         protected void UpdateChargerAvgCapacity(List<BatteryProvider> vBattery)
@@ -155,7 +155,7 @@ namespace ClientAP.Hardware
             List<ChargerBatteryProvider> eff_battery = new List<ChargerBatteryProvider>();
             foreach (BatteryProvider slot in vBattery)
             {
-                if (slot.Info.Status == BatteryStatus.CONNECTED)
+                if (slot.Info.Status == BatteryStatus.Present)
                 {
                     eff_monitor.Add(slot.Monitor);
                     ChargerBatteryProvider act = slot as ChargerBatteryProvider;
@@ -215,7 +215,7 @@ namespace ClientAP.Hardware
                 // A report is queued only when the version actually changes.
                 if (!NeedReport)
                     NeedReport = true;
-                RuntimeLog.Instance.Log(LogStatus.NORMAL, "Detect ECSDKVersion changed, ver: " + sdk_ver);
+                RuntimeLog.Instance.Log(LogStatus.Default, "Detect ECSDKVersion changed, ver: " + sdk_ver);
             }
 
             // These fields are set to a single space rather than left empty.

@@ -21,7 +21,7 @@ namespace ClientAP.Hardware
         protected override bool ChangeControl(RemoteCommandType command, int value)
         {
             // handle on-demand control request
-            if (command == RemoteCommandType.SPEAKER_CTRL)
+            if (command == RemoteCommandType.Speaker)
             {
                 // A non-zero value means mute, which is why the speaker is enabled with the
                 // inverted flag.

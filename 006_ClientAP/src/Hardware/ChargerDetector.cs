@@ -3,7 +3,6 @@ using System.Runtime.InteropServices;
 using System.Windows.Interop;
 using valderen.Dravonix;
 using valderen.Dravonix.Task;
-using ClientAP.Controller;
 using System.Windows;
 
 namespace ClientAP.Hardware
@@ -66,7 +65,7 @@ namespace ClientAP.Hardware
             Marshal.StructureToPtr(m_Hid, pDevBroadcastHeader, true);
             // A failure is only logged, and Initial still marks the detector as initialised.
             if (Win32.RegisterDeviceNotification(handle, pDevBroadcastHeader, 0) == IntPtr.Zero)
-                RuntimeLog.Instance.Log(LogStatus.Error, "Register HID error");
+                RuntimeLog.Instance.Log(LogStatus.Critical, "Register HID error");
         }
 
         //接收HID的插拔訊息
@@ -107,7 +106,7 @@ namespace ClientAP.Hardware
                 {
                     if (m_plugTask == null)
                     {
-                        RuntimeLog.Instance.Log(LogStatus.Normal, "Detect plugin device, try to connect usb hid.");
+                        RuntimeLog.Instance.Log(LogStatus.Default, "Detect plugin device, try to connect usb hid.");
                         m_plugTask = new USBDetectTask(m_computer);
                         m_plugTask.Type = USBDetectType.PlugIn;
                         // AfterDetect clears the field so a later event can start a new task.
@@ -121,7 +120,7 @@ namespace ClientAP.Hardware
                 {
                     if (m_removeTask == null)
                     {
-                        RuntimeLog.Instance.Log(LogStatus.Normal, "Detect unplug device, try to close usb hid.");
+                        RuntimeLog.Instance.Log(LogStatus.Default, "Detect unplug device, try to close usb hid.");
                         m_removeTask = new USBDetectTask(m_computer);
                         m_removeTask.Type = USBDetectType.Remove;
                         m_removeTask.TaskNotify += new OTask.FinishHandler(AfterDetect);
@@ -153,7 +152,7 @@ namespace ClientAP.Hardware
             }
 
             //更新顯示
-            if (usbTask.DetectResult != DetectChargerStatus.NoDevice)
+            if (usbTask.DetectResult != DetectChargerStatus.Default)
                 ClientWnd.Instance.Window.DisplayCharger(usbTask.DetectResult);
         }
         #endregion
@@ -185,7 +184,7 @@ namespace ClientAP.Hardware
                     case USBDetectType.PlugIn:
                         if(DelayPlugIn)
                         {
-                            RuntimeLog.Instance.Log(LogStatus.Normal, "Delay check for Charger USB Hid");
+                            RuntimeLog.Instance.Log(LogStatus.Default, "Delay check for Charger USB Hid");
                             // Blocks the task's own thread for the full 10 s.
                             System.Threading.Thread.Sleep(10000);
                         }

@@ -123,7 +123,7 @@ namespace ClientAP.Hardware
                 {
                     NeedReport = true;
                 }
-                RuntimeLog.Instance.Log(LogStatus.Information, "Detect account name changed: " + Info.WinAccountName);
+                RuntimeLog.Instance.Log(LogStatus.Default, "Detect account name changed: " + Info.WinAccountName);
             }
             string csVer = QueryClientVersion();
             if (csVer != Info.DravonixVersion)
@@ -133,7 +133,7 @@ namespace ClientAP.Hardware
                 {
                     NeedReport = true;
                 }
-                RuntimeLog.Instance.Log(LogStatus.Information, "Detect DravonixVersion changed, ver: " + csVer);
+                RuntimeLog.Instance.Log(LogStatus.Default, "Detect DravonixVersion changed, ver: " + csVer);
             }
             //check computer IP address
             string csPreIP = Info.NetworkIP;
@@ -144,7 +144,7 @@ namespace ClientAP.Hardware
                 {
                     NeedReport = true;
                 }
-                RuntimeLog.Instance.Log(LogStatus.Information, "Detect IP changed: " + Info.NetworkIP);
+                RuntimeLog.Instance.Log(LogStatus.Default, "Detect IP changed: " + Info.NetworkIP);
             }
             //check disk health
             float preHealth = Info.LastMonitor.DiskHealth;
@@ -158,7 +158,7 @@ namespace ClientAP.Hardware
                 {
                     NeedReport = true;
                 }
-                RuntimeLog.Instance.Log(LogStatus.Information, "Detect Disk health changed: " + Info.LastMonitor.DiskHealth);
+                RuntimeLog.Instance.Log(LogStatus.Default, "Detect Disk health changed: " + Info.LastMonitor.DiskHealth);
             }
         }
         /// <summary>
@@ -257,7 +257,7 @@ namespace ClientAP.Hardware
                         // shared with the unsupported-platform warning below.
                         if (!m_bFirstQuery)
                         {
-                            RuntimeLog.Instance.Log(LogStatus.Information,
+                            RuntimeLog.Instance.Log(LogStatus.Default,
                                 string.Format("Disk info model name: {0}, health: {1} %, space: {2}.",
                                 vDiskList[0].Name, Monitor.DiskHealth.ToString(), TranslateUtil.TranslateFileSize(vDiskList[0].Capacity, 2)));
                             m_bFirstQuery = true;
@@ -276,7 +276,7 @@ namespace ClientAP.Hardware
                 }
                 if (Config.Instance.Data.ShowAdvanceMode)
                 {
-                    RuntimeLog.Instance.Log(LogStatus.Information, string.Format("Show Dish health: {0} %, platform: {1}.", Monitor.DiskHealth.ToString(), Info.GetSpecType().ToString()));
+                    RuntimeLog.Instance.Log(LogStatus.Default, string.Format("Show Dish health: {0} %, platform: {1}.", Monitor.DiskHealth.ToString(), Info.GetSpecType().ToString()));
                 }
             }
             catch (Exception ex)

@@ -34,7 +34,7 @@ namespace ClientAP.Hardware
             bool bState = ChangeControl(command, value);
             // Marks the control state as changed even when the command failed.
             ControlChange = true;
-            RuntimeLog.Instance.Log(LogStatus.Information, String.Format("Hardware control command id:{0}, value:{1}.", command.ToString(), value.ToString()));
+            RuntimeLog.Instance.Log(LogStatus.Default, String.Format("Hardware control command id:{0}, value:{1}.", command.ToString(), value.ToString()));
             return bState;
         }
         /// <summary>

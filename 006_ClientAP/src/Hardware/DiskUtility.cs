@@ -97,7 +97,7 @@ namespace ClientAP.Hardware
                         health = ((max_erase - avg_erase) * 100) / max_erase;
 
                     if (Config.Instance.Data.ShowAdvanceMode)
-                        RuntimeLog.Instance.Log(LogStatus.NORMAL, String.Format("SSD erase count, avg: {0}, max: {1}.", avg_erase, max_erase));
+                        RuntimeLog.Instance.Log(LogStatus.Default, String.Format("SSD erase count, avg: {0}, max: {1}.", avg_erase, max_erase));
                 }
                 return health;
             }

@@ -204,7 +204,7 @@ namespace ClientAP.Hardware
             }
         }
         /// <summary>
-        /// Counts only batteries whose status is Lock. Other providers in the list are not counted.
+        /// Counts only batteries whose status is Present. Other providers in the list are not counted.
         /// </summary>
         public int BatteryCount
         {
@@ -213,7 +213,7 @@ namespace ClientAP.Hardware
                 int iCount = 0;
                 foreach (var data in m_vAllBatteryData)
                 {
-                    if (data.Info.Status == BatteryStatus.Lock)
+                    if (data.Info.Status == BatteryStatus.Present)
                     {
                         iCount++;
                     }
@@ -307,7 +307,7 @@ namespace ClientAP.Hardware
         {
             foreach (var data in m_vAllBatteryData)
             {
-                if (data.Info.Status == BatteryStatus.Lock &&
+                if (data.Info.Status == BatteryStatus.Present &&
                     data.Info.IsValid())
                 {
                     data.Monitor.ChargeCycle = data.Info.Cycle;
@@ -319,7 +319,7 @@ namespace ClientAP.Hardware
         {
             foreach (var data in m_vAllBatteryData)
             {
-                if (data.Info.Status == BatteryStatus.Lock &&
+                if (data.Info.Status == BatteryStatus.Present &&
                     data.Info.IsValid())
                 {
                     vBatInfo.Add(data.Info);
@@ -332,7 +332,7 @@ namespace ClientAP.Hardware
             {
                 // Indices 0 and 1 are the machine's own batteries. Index 2 and above belong to a
                 // charger.
-                if (data.Info.Status == BatteryStatus.Lock &&
+                if (data.Info.Status == BatteryStatus.Present &&
                     data.Index < 2)
                 {
                     vBatInfo.Add(data.Info);
@@ -344,7 +344,7 @@ namespace ClientAP.Hardware
         {
             foreach (var data in m_vAllBatteryData)
             {
-                if (data.Info.Status == BatteryStatus.Lock &&
+                if (data.Info.Status == BatteryStatus.Present &&
                     data.Index >= 2)
                 {
                     vBatInfo.Add(data.Info);
@@ -358,7 +358,7 @@ namespace ClientAP.Hardware
             BatteryProvider bat = null;
             foreach (var data in m_vAllBatteryData)
             {
-                if (data.Info.BatteryID == ID && data.Info.Status == BatteryStatus.Lock)
+                if (data.Info.BatteryID == ID && data.Info.Status == BatteryStatus.Present)
                 {
                     bat = data;
                     break;
@@ -373,7 +373,7 @@ namespace ClientAP.Hardware
             BatteryProvider bat = null;
             foreach (var data in m_vAllBatteryData)
             {
-                if (data.Info.SlotID == slotID && data.Info.Status == BatteryStatus.Lock)
+                if (data.Info.SlotID == slotID && data.Info.Status == BatteryStatus.Present)
                 {
                     bat = data;
                     break;
@@ -392,7 +392,7 @@ namespace ClientAP.Hardware
             List<BatteryInfo> vWaitRegister = new List<BatteryInfo>();
             foreach (var data in m_vAllBatteryData)
             {
-                if (data.Info.Status == BatteryStatus.Lock &&
+                if (data.Info.Status == BatteryStatus.Present &&
                     !data.IsRegistered())
                 {
                     bool bFind = false;
@@ -403,21 +403,21 @@ namespace ClientAP.Hardware
                         {//battery exist already registered in db
                             data.UpdateInfo(dataInfo);
 
-                            if (data.Info.RegisterStatus == RegisterStatus.Doing)
+                            if (data.Info.RegisterStatus == RegisterStatus.Wait)
                             {
-                                RuntimeLog.Instance.Log(LogStatus.Information, "Finish register battery SN: " + data.Info.BatterySN + ", ID: " + data.Info.BatteryID.ToString());
+                                RuntimeLog.Instance.Log(LogStatus.Default, "Finish register battery SN: " + data.Info.BatterySN + ", ID: " + data.Info.BatteryID.ToString());
                             }
                             else
                             {
-                                RuntimeLog.Instance.Log(LogStatus.Information, "Download battery SN: " + data.Info.BatterySN + ", ID: " + data.Info.BatteryID.ToString());
-                                // A downloaded battery whose insert status is Clear is set back to
-                                // Lock.
-                                if (data.Info.InsertStatus == BatteryStatus.Clear)
+                                RuntimeLog.Instance.Log(LogStatus.Default, "Download battery SN: " + data.Info.BatterySN + ", ID: " + data.Info.BatteryID.ToString());
+                                // A downloaded battery whose insert status is Absent is set back to
+                                // Present.
+                                if (data.Info.InsertStatus == BatteryStatus.Absent)
                                 {
-                                    data.Info.InsertStatus = BatteryStatus.Lock;
+                                    data.Info.InsertStatus = BatteryStatus.Present;
                                 }
                             }
-                            data.Info.RegisterStatus = RegisterStatus.Register;
+                            data.Info.RegisterStatus = RegisterStatus.Success;
 
                             bFind = true;
                             break;
@@ -427,13 +427,13 @@ namespace ClientAP.Hardware
                     {
                         if (!CollectUtil.IsBatterySNValid(data.Info.BatterySN))
                         {
-                            data.Info.RegisterStatus = RegisterStatus.Register;
+                            data.Info.RegisterStatus = RegisterStatus.Success;
                             continue;
                         }
-                        if (data.Info.RegisterStatus == RegisterStatus.NeverRegister)
+                        if (data.Info.RegisterStatus == RegisterStatus.Default)
                         {
-                            RuntimeLog.Instance.Log(LogStatus.Information, "Start register battery SN: " + data.Info.BatterySN);
-                            data.Info.RegisterStatus = RegisterStatus.Doing;
+                            RuntimeLog.Instance.Log(LogStatus.Default, "Start register battery SN: " + data.Info.BatterySN);
+                            data.Info.RegisterStatus = RegisterStatus.Wait;
                             vWaitRegister.Add(data.Info);
                         }
                     }
@@ -476,7 +476,7 @@ namespace ClientAP.Hardware
             int id = 1;
             foreach (var data in m_vAllBatteryData)
             {
-                if (data.Info.Status == BatteryStatus.Lock)
+                if (data.Info.Status == BatteryStatus.Present)
                 {
                     data.Info.BatteryID = id;
                     data.Info.LastMonitor.BatteryID = id;
@@ -517,7 +517,7 @@ namespace ClientAP.Hardware
             }
             foreach (var data in m_vAllBatteryData)
             {
-                if (data.Info.Status == BatteryStatus.Lock)
+                if (data.Info.Status == BatteryStatus.Present)
                 {
                     data.Info.ResetRegister(bFromSuspend);
                 }
@@ -545,7 +545,7 @@ namespace ClientAP.Hardware
             }
             foreach (var data in m_vAllBatteryData)
             {
-                if (data.Info.Status == BatteryStatus.Lock &&
+                if (data.Info.Status == BatteryStatus.Present &&
                     data.NeedReport)
                 {
                     vBatInfo.Add(data.Info);
@@ -567,7 +567,7 @@ namespace ClientAP.Hardware
             }
             foreach (var data in m_vAllBatteryData)
             {
-                if (data.Info.Status == BatteryStatus.Lock &&
+                if (data.Info.Status == BatteryStatus.Present &&
                     data.NeedReport)
                 {
                     data.NeedReport = bReport;
@@ -626,7 +626,7 @@ namespace ClientAP.Hardware
                         try
                         {
                             m_database = new DBAccess();
-                            m_database.InitialDB(CollectUtil.GetDataFolder(), FunctionScope.ClientBoth, true);
+                            m_database.InitialDB(CollectUtil.GetDataFolder(), FunctionScope.ClientAP, true);
                         }
                         catch (Exception ex)
                         {
@@ -669,7 +669,7 @@ namespace ClientAP.Hardware
             int iMax=0;
             foreach (var data in m_vAllBatteryData)
             {
-                if (data.Info.Status == BatteryStatus.Lock)
+                if (data.Info.Status == BatteryStatus.Present)
                 {
                     iMax += data.Monitor.RemainCapacityInmAh;
                 }

@@ -1,6 +1,5 @@
 using System;
 using valderen.Dravonix;
-using valderen.Dravonix.Util;
 using valderen.Dravonix.Model;
 using Hardcodet.Wpf.TaskbarNotification;
 using System.Timers;
@@ -25,7 +24,7 @@ namespace ClientAP.Hardware
             // m_currentDevice doubles as the in-progress flag, so overlapping scans are refused.
             if (m_currentDevice != null)
             {
-                RuntimeLog.Instance.Log(valderen.Dravonix.LogStatus.WARNING, "Previous Mini background sync is running");
+                RuntimeLog.Instance.Log(valderen.Dravonix.LogStatus.Warning, "Previous Mini background sync is running");
                 return;
             }
 
@@ -35,7 +34,7 @@ namespace ClientAP.Hardware
                 m_currentDevice.Board = m_board;
                 m_currentDevice.StartCollect(m_mini_device);
                 
-                if (m_currentDevice.SyncStatus == DeviceSync.NORMAL_END)
+                if (m_currentDevice.SyncStatus == DeviceSync.Finished)
                 {
                     m_currentDevice.CopyResult(m_entityCache);
                     m_entityCache.Recovery(this, false);
@@ -46,7 +45,7 @@ namespace ClientAP.Hardware
                     if(!m_entityCache.CheckRaiseException())
                     {
                         if (Config.Instance.Data.ShowAdvanceMode)
-                            RuntimeLog.Instance.Log(LogStatus.WARNING, "UPower-Mini scan procedure not responsed, use previous cache data.");
+                            RuntimeLog.Instance.Log(LogStatus.Warning, "UPower-Mini scan procedure not responsed, use previous cache data.");
 
                         m_entityCache.Recovery(this, true);
                     }
@@ -70,7 +69,7 @@ namespace ClientAP.Hardware
             try
             {
                 ResetDevice();
-                RuntimeLog.Instance.Log(LogStatus.NORMAL, "Finish Mini resume procedure");
+                RuntimeLog.Instance.Log(LogStatus.Default, "Finish Mini resume procedure");
             }
             catch (Exception e)
             {
@@ -112,7 +111,7 @@ namespace ClientAP.Hardware
         /// </summary>
         public void ResetDevice()
         {
-            RuntimeLog.Instance.Log(LogStatus.NORMAL, "Reset collection of UPower-Mini library");
+            RuntimeLog.Instance.Log(LogStatus.Default, "Reset collection of UPower-Mini library");
             
             QueryBatteryTimer(false);
 

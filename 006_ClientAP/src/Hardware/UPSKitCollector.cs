@@ -23,7 +23,7 @@ namespace ClientAP.Hardware
             //Previous worker thread has not finished yet. Don't disturb it.
             if (m_currentDevice != null)
             {
-                RuntimeLog.Instance.Log(LogStatus.warning, "Previous UPSKit background sync is running");
+                RuntimeLog.Instance.Log(LogStatus.Warning, "Previous UPSKit background sync is running");
                 return;
             }
             try
@@ -34,13 +34,13 @@ namespace ClientAP.Hardware
                 m_currentDevice.StartCollect(m_upskit_device);
                 Thread.Sleep(300);
 
-                if (m_currentDevice.SyncStatus != DeviceSync.OK)
+                if (m_currentDevice.SyncStatus != DeviceSync.Finished)
                 {
                     if (!m_entityCache.CheckRaiseException())
                     {
                         if (Config.Instance.Data.ShowAdvanceMode)
                         {
-                            RuntimeLog.Instance.Log(LogStatus.warning, "UPSKit scan procedure not responsed, use previous cache data.");
+                            RuntimeLog.Instance.Log(LogStatus.Warning, "UPSKit scan procedure not responsed, use previous cache data.");
                         }
                         m_entityCache.Recovery(this, true);
                     }
@@ -62,7 +62,7 @@ namespace ClientAP.Hardware
                 if (string.CompareOrdinal(m_csFirmwareVersion, m_currentDevice.FirmwareVersion) != 0)
                 {
                     m_csFirmwareVersion = m_currentDevice.FirmwareVersion;
-                    RuntimeLog.Instance.Log(LogStatus.normal, "UPSKit firmware version: " + m_csFirmwareVersion);
+                    RuntimeLog.Instance.Log(LogStatus.Default, "UPSKit firmware version: " + m_csFirmwareVersion);
                 }
                 // Release resets the worker's values while its pool thread may still be running.
                 m_currentDevice.Release();
@@ -76,7 +76,7 @@ namespace ClientAP.Hardware
             {
                 // A fresh SDK collection replaces the one held before suspend.
                 m_upskit_device = new Collection(false);
-                RuntimeLog.Instance.Log(LogStatus.normal, "Finish UPSKit resume procedure");
+                RuntimeLog.Instance.Log(LogStatus.Default, "Finish UPSKit resume procedure");
             }
             catch (Exception exc)
             {
@@ -109,7 +109,7 @@ namespace ClientAP.Hardware
                 return;
             }
 
-            SyncStatus = DeviceSync.Sampling;
+            SyncStatus = DeviceSync.Start;
 
             try
             {
@@ -121,12 +121,12 @@ namespace ClientAP.Hardware
                     CollectDevcie(0, lsDevice[0]);
                 }
 
-                SyncStatus = DeviceSync.OK;
+                SyncStatus = DeviceSync.Finished;
             }
             catch (Exception exc)
             {
                 RuntimeLog.Instance.Exception("UPower api error,", exc);
-                SyncStatus = DeviceSync.Failed;
+                SyncStatus = DeviceSync.Exception;
             }
         }
 
@@ -142,24 +142,24 @@ namespace ClientAP.Hardware
 
         private void CollectDevcie(int index, Dev device)
         {
-            Add(index, PowerDeviceProperty.ElementID, (Object)index);
-            Add(index, PowerDeviceProperty.SerialNumber, (Object)device.charger.GetSerialNumber());
+            Add(index, PowerDeviceProperty.DeviceIndex, (Object)index);
+            Add(index, PowerDeviceProperty.DeviceSerialNumber, (Object)device.charger.GetSerialNumber());
 
             if (device.charger.GetACPlugIn())
             {
-                Add(index, PowerDeviceProperty.ACAdaptorType, (Object)AdaptorStatus.AcAdaptor);
+                Add(index, PowerDeviceProperty.AdaptorStatus, (Object)AdaptorStatus.Charging);
             }
             else
             {
-                Add(index, PowerDeviceProperty.ACAdaptorType, (Object)AdaptorStatus.Absence);
+                Add(index, PowerDeviceProperty.AdaptorStatus, (Object)AdaptorStatus.Discharging);
             }
 
             String version = device.charger.GetVersion();
             m_csFirmwareVersion = version;
-            Add(index, PowerDeviceProperty.EEPROMFirmware, (Object)version);
-            Add(index, PowerDeviceProperty.MCUFirmware, (Object)version);
-            Add(index, PowerDeviceProperty.BatteryFirmware, (Object)version);
-            Add(index, PowerDeviceProperty.ProductString, (Object)device.charger.GetProductName());
+            Add(index, PowerDeviceProperty.ECVersion, (Object)version);
+            Add(index, PowerDeviceProperty.ECVersion, (Object)version);
+            Add(index, PowerDeviceProperty.ECVersion, (Object)version);
+            Add(index, PowerDeviceProperty.ProductName, (Object)device.charger.GetProductName());
 
             foreach (var b in device.battery.batteries)
             {
@@ -175,18 +175,18 @@ namespace ClientAP.Hardware
         private void CollectBattery(int index, p09Capi.Battery.info batInfo)
         {
             int iElementIndex = index;
-            Add(index, PowerDeviceProperty.ElementID, (Object)iElementIndex);
-            Add(index, PowerDeviceProperty.BatteryOwner, (Object)BatteryOwner.PrimaryBBat);
+            Add(index, PowerDeviceProperty.BatteryIndex, (Object)iElementIndex);
+            Add(index, PowerDeviceProperty.Owner, (Object)BatteryOwner.PrimaryBBat);
 
             String strSN = SNConvert(batInfo.data.Serialnumber);
-            Add(index, PowerDeviceProperty.SerialNumber, (Object)strSN);
-            Add(index, PowerDeviceProperty.IVCDesigned, (Object)(int)batInfo.data.DesignCapacity);
-            Add(index, PowerDeviceProperty.IVDesigned, (Object)((float)batInfo.data.DesignVoltage / 1000f));
-            Add(index, PowerDeviceProperty.MDate, (Object)CollectUtil.ConvertManufactureDate(batInfo.data.ManufactureDate));
-            Add(index, PowerDeviceProperty.ICycleCount, (Object)(int)batInfo.data.Cyclecount);
-            Add(index, PowerDeviceProperty.IVCFilly, (Object)(int)batInfo.data.FullChargeCapacity);
-            Add(index, PowerDeviceProperty.CapRemaining, (Object)(int)batInfo.data.RemainingCapacity);
-            Add(index, PowerDeviceProperty.RSOC, (Object)(int)batInfo.data.Remainpercent);
+            Add(index, PowerDeviceProperty.BatterySerialNumber, (Object)strSN);
+            Add(index, PowerDeviceProperty.DesignCapacity, (Object)(int)batInfo.data.DesignCapacity);
+            Add(index, PowerDeviceProperty.DesignVoltage, (Object)((float)batInfo.data.DesignVoltage / 1000f));
+            Add(index, PowerDeviceProperty.ManufactureDate, (Object)CollectUtil.ConvertManufactureDate(batInfo.data.ManufactureDate));
+            Add(index, PowerDeviceProperty.Cyclecount, (Object)(int)batInfo.data.Cyclecount);
+            Add(index, PowerDeviceProperty.FullChargeCapacity, (Object)(int)batInfo.data.FullChargeCapacity);
+            Add(index, PowerDeviceProperty.RemainingCapacity, (Object)(int)batInfo.data.RemainingCapacity);
+            Add(index, PowerDeviceProperty.RemainPercent, (Object)(int)batInfo.data.Remainpercent);
             Add(index, PowerDeviceProperty.Current, (Object)(((float)batInfo.data.Current) * -1f));
             Add(index, PowerDeviceProperty.Voltage, (Object)((float)batInfo.data.Voltage / 1000f));
 
@@ -234,7 +234,7 @@ namespace ClientAP.Hardware
 
             if (alarm != BatteryGaugeAlarm.None)
             {
-                Add(index, PowerDeviceProperty.GaugeStatus, (Object)alarm);
+                Add(index, PowerDeviceProperty.GaugeAlarm, (Object)alarm);
             }
         }
 

@@ -28,7 +28,7 @@ namespace ClientAP.Hardware
             //Previous worker thread has not finished yet. Don't disturb it.
             if (m_currentDevice != null)
             {
-                RuntimeLog.Instance.Log(LogStatus.warning, "[UPower-Pro-43] Previous background sync is running.");
+                RuntimeLog.Instance.Log(LogStatus.Warning, "[UPower-Pro-43] Previous background sync is running.");
                 return;
             }
 
@@ -40,13 +40,13 @@ namespace ClientAP.Hardware
 
                 // On a failed read the last good snapshot is replayed, unless the cache decides
                 // the failure has lasted long enough to surface.
-                if (m_currentDevice.SyncStatus != DeviceSync.OK)
+                if (m_currentDevice.SyncStatus != DeviceSync.Finished)
                 {
                     if (!m_entityCache.CheckRaiseException())
                     {
                         if (Config.Instance.Data.ShowAdvanceMode)
                         {
-                            RuntimeLog.Instance.Log(LogStatus.warning, "UPower-Pro-43 scan procedure not responsed, use previous cache data.");
+                            RuntimeLog.Instance.Log(LogStatus.Warning, "UPower-Pro-43 scan procedure not responsed, use previous cache data.");
                         }
                         m_entityCache.Recovery(this, true);
                     }
@@ -79,7 +79,7 @@ namespace ClientAP.Hardware
         public void ResetDevice()
         {
             m_board.Reset();
-            RuntimeLog.Instance.Log(LogStatus.normal, "[UPower-Pro-43] Reset SDK.");
+            RuntimeLog.Instance.Log(LogStatus.Default, "[UPower-Pro-43] Reset SDK.");
         }
     }
 
@@ -113,16 +113,16 @@ namespace ClientAP.Hardware
                 return;
             }
 
-            SyncStatus = DeviceSync.Sampling;
+            SyncStatus = DeviceSync.Start;
             try
             {
                 CollectDevcie(0, sDevice);
-                SyncStatus = DeviceSync.OK;
+                SyncStatus = DeviceSync.Finished;
             }
             catch (Exception exc)
             {
                 RuntimeLog.Instance.Exception("[UPower-Pro-43] SDK error,", exc);
-                SyncStatus = DeviceSync.Failed;
+                SyncStatus = DeviceSync.Exception;
             }
         }
 
@@ -138,7 +138,7 @@ namespace ClientAP.Hardware
 
                 if (device._deviceDetected)
                 {
-                    RuntimeLog.Instance.Log(LogStatus.normal, string.Format("[UPower-Pro-43] Device found, Retry times: {0}", n));
+                    RuntimeLog.Instance.Log(LogStatus.Default, string.Format("[UPower-Pro-43] Device found, Retry times: {0}", n));
                     return true;
                 }
             }
@@ -153,7 +153,7 @@ namespace ClientAP.Hardware
             {
                 if (!RetryToDetect(device, 6))
                 {
-                    RuntimeLog.Instance.Log(LogStatus.normal, "[UPower-Pro-43] Device not found.");
+                    RuntimeLog.Instance.Log(LogStatus.Default, "[UPower-Pro-43] Device not found.");
                     return;
                 }
 
@@ -163,33 +163,33 @@ namespace ClientAP.Hardware
 
                 if (Board.CheckFirmware())
                 {
-                    RuntimeLog.Instance.Log(LogStatus.normal,
+                    RuntimeLog.Instance.Log(LogStatus.Default,
                         string.Format("[UPower-Pro-43] Read board success, Product: {0} SN: {1}, Version: {2}",
                         Board.ProjectName, Board.SerialNumber, Board.Version));
                 }
                 else
                 {
-                    RuntimeLog.Instance.Log(LogStatus.warning,
+                    RuntimeLog.Instance.Log(LogStatus.Warning,
                         string.Format("[UPower-Pro-43] Read board failed, Product: {0} SN: {1}, Version: {2}",
                         Board.ProjectName, Board.SerialNumber, Board.Version));
                 }
             }
             
             // Index 0 is the charger; one version string fills all three firmware properties.
-            Add(index, PowerDeviceProperty.ElementID, (Object)index);
-            Add(index, PowerDeviceProperty.ProductString, (Object)Board.ProjectName);
-            Add(index, PowerDeviceProperty.EEPROMFirmware, (Object)Board.Version);
-            Add(index, PowerDeviceProperty.MCUFirmware, (Object)Board.Version);
-            Add(index, PowerDeviceProperty.BatteryFirmware, (Object)Board.Version);
-            Add(index, PowerDeviceProperty.SerialNumber, (Object)Board.SerialNumber);
+            Add(index, PowerDeviceProperty.DeviceIndex, (Object)index);
+            Add(index, PowerDeviceProperty.ProductName, (Object)Board.ProjectName);
+            Add(index, PowerDeviceProperty.ECVersion, (Object)Board.Version);
+            Add(index, PowerDeviceProperty.ECVersion, (Object)Board.Version);
+            Add(index, PowerDeviceProperty.ECVersion, (Object)Board.Version);
+            Add(index, PowerDeviceProperty.DeviceSerialNumber, (Object)Board.SerialNumber);
 
             if (device.charger.ACPluginStatus > 0)
             {
-                Add(index, PowerDeviceProperty.ACAdaptorType, (Object)AdaptorStatus.AcAdaptor);
+                Add(index, PowerDeviceProperty.AdaptorStatus, (Object)AdaptorStatus.Charging);
             }
             else
             {
-                Add(index, PowerDeviceProperty.ACAdaptorType, (Object)AdaptorStatus.Absence);
+                Add(index, PowerDeviceProperty.AdaptorStatus, (Object)AdaptorStatus.Discharging);
             }
 
             foreach(var batInfo in device.battery)
@@ -207,27 +207,27 @@ namespace ClientAP.Hardware
             } 
         }
 
-        private void CollectBattery(int index, BatteryInfo batInfo)
+        private void CollectBattery(int index, UPowerPro43_api.BatteryInfo batInfo)
         {
             int iElementIndex = index;
-            Add(index, PowerDeviceProperty.ElementID, (Object)iElementIndex);
-            Add(index, PowerDeviceProperty.BatteryOwner, (Object)BatteryOwner.PrimaryBBat);
+            Add(index, PowerDeviceProperty.BatteryIndex, (Object)iElementIndex);
+            Add(index, PowerDeviceProperty.Owner, (Object)BatteryOwner.PrimaryBBat);
 
             string csSNContainer = batInfo.Serialnumber;
             if (!CollectUtil.IsBatterySNValid(csSNContainer))
             {
-                RuntimeLog.Instance.Log(LogStatus.warning,
+                RuntimeLog.Instance.Log(LogStatus.Warning,
                     string.Format("Collect battery SN error, Index: {0}, SN: {1}.", index, csSNContainer));
             }
-            Add(index, PowerDeviceProperty.SerialNumber, (Object)batInfo.Serialnumber);
-            Add(index, PowerDeviceProperty.IVCDesigned, (Object)(int)batInfo.DesignCapacity);
+            Add(index, PowerDeviceProperty.BatterySerialNumber, (Object)batInfo.Serialnumber);
+            Add(index, PowerDeviceProperty.DesignCapacity, (Object)(int)batInfo.DesignCapacity);
             // Voltages arrive in millivolts; 12600 becomes 12.6 V.
-            Add(index, PowerDeviceProperty.IVDesigned, (Object)((float)batInfo.DesignVoltage / 1000f));
-            Add(index, PowerDeviceProperty.MDate, (Object)CollectUtil.ConvertManufactureDate(batInfo.ManufactureDate));
-            Add(index, PowerDeviceProperty.ICycleCount, (Object)(int)batInfo.Cyclecount);
-            Add(index, PowerDeviceProperty.IVCFilly, (Object)(int)batInfo.FullChargeCapacity);
-            Add(index, PowerDeviceProperty.CapRemaining, (Object)(int)batInfo.RemainingCapacity);
-            Add(index, PowerDeviceProperty.RSOC, (Object)(int)batInfo.RemainPercentage);
+            Add(index, PowerDeviceProperty.DesignVoltage, (Object)((float)batInfo.DesignVoltage / 1000f));
+            Add(index, PowerDeviceProperty.ManufactureDate, (Object)CollectUtil.ConvertManufactureDate(batInfo.ManufactureDate));
+            Add(index, PowerDeviceProperty.Cyclecount, (Object)(int)batInfo.Cyclecount);
+            Add(index, PowerDeviceProperty.FullChargeCapacity, (Object)(int)batInfo.FullChargeCapacity);
+            Add(index, PowerDeviceProperty.RemainingCapacity, (Object)(int)batInfo.RemainingCapacity);
+            Add(index, PowerDeviceProperty.RemainPercent, (Object)(int)batInfo.RemainPercentage);
             // Current sign is inverted before storing, so the device's charge/discharge sign
             // convention is flipped.
             Add(index, PowerDeviceProperty.Current, (Object)(((float)batInfo.Current) * -1f));
@@ -281,7 +281,7 @@ namespace ClientAP.Hardware
             // No GaugeStatus entry is added when none of the listed bits is set.
             if(alarm != BatteryGaugeAlarm.None)
             {
-                Add(index, PowerDeviceProperty.GaugeStatus, (Object)alarm);
+                Add(index, PowerDeviceProperty.GaugeAlarm, (Object)alarm);
             }
         }
 

@@ -34,7 +34,7 @@ namespace ClientAP.Hardware
                 DetectUPowerPro43Charger();
                 if (!Plugged)
                 {
-                    RuntimeLog.Instance.Log(LogStatus.normal, string.Format("[UPower-Pro-43] Device remove, Retry times: {0}", retry));
+                    RuntimeLog.Instance.Log(LogStatus.Default, string.Format("[UPower-Pro-43] Device remove, Retry times: {0}", retry));
                     return true;
                 }
             }

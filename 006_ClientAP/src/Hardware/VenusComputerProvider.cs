@@ -19,7 +19,7 @@ namespace ClientAP.Hardware
         {
             if (Collector.Plugged)
             {
-                string str = Collector.Get(0, PowerDeviceProperty.ComputerSN) as string;
+                string str = Collector.Get(0, PowerDeviceProperty.DeviceSerialNumber) as string;
                 // str is trimmed without a null check, so this requires the SDK to return a string
                 // for the serial.
                 VerifyComputerSN(str.Trim());
@@ -31,15 +31,15 @@ namespace ClientAP.Hardware
                 }
                 else
                 {
-                    RuntimeLog.Instance.Log(LogStatus.Debug, "Query product name by SDK: " + str2);
+                    RuntimeLog.Instance.Log(LogStatus.Default, "Query product name by SDK: " + str2);
                 }
                 Info.ProductName = str2;
                 string str3 = Collector.Get(0, PowerDeviceProperty.PlatformName) as string;
                 Info.PlatformName = str3;
-                RuntimeLog.Instance.Log(LogStatus.Debug, "Query platform name by SDK: " + str3);
-                valderenPlatform platform = (valderenPlatform) Collector.Get(0, PowerDeviceProperty.Platform);
+                RuntimeLog.Instance.Log(LogStatus.Default, "Query platform name by SDK: " + str3);
+                valderenPlatform platform = (valderenPlatform) Collector.Get(0, PowerDeviceProperty.PlatformType);
                 Info.SDKPlatform = platform;
-                RuntimeLog.Instance.Log(LogStatus.Debug, "Query platform type: " + platform.ToString());
+                RuntimeLog.Instance.Log(LogStatus.Default, "Query platform type: " + platform.ToString());
                 Info.BIOSVersion = Collector.Get(0, PowerDeviceProperty.BIOSVersion) as string;
                 Info.BIOSBuildDate = Collector.Get(0, PowerDeviceProperty.BIOSBuildDate) as string;
                 string str4 = Collector.Get(0, PowerDeviceProperty.ECVersion) as string;
@@ -47,7 +47,7 @@ namespace ClientAP.Hardware
                 {
                     Info.ECVersion = str4;
                 }
-                string str5 = Collector.Get(0, PowerDeviceProperty.ECSDKVersion) as string;
+                string str5 = Collector.Get(0, PowerDeviceProperty.SDKVersion) as string;
                 if (!string.IsNullOrEmpty(str5))
                 {
                     Info.ECSDKVersion = str5;
@@ -75,12 +75,12 @@ namespace ClientAP.Hardware
                 }
                 if (flag)
                 {
-                    RuntimeLog.Instance.Log(LogStatus.Debug, "Query computer sn by SDK: " + csSN);
+                    RuntimeLog.Instance.Log(LogStatus.Default, "Query computer sn by SDK: " + csSN);
                 }
                 else
                 {
                     csSN = SimulateHelper.GetComputerSN(0);
-                    RuntimeLog.Instance.Log(LogStatus.Info, "Query computer sn by app: " + csSN);
+                    RuntimeLog.Instance.Log(LogStatus.Default, "Query computer sn by app: " + csSN);
                 }
                 Config.Instance.Data.RegisterSN = csSN;
                 Config.Instance.Save();
@@ -88,7 +88,7 @@ namespace ClientAP.Hardware
             else if (Config.Instance.Data.RegisterSN.Length > 1)
             {
                 csSN = Config.Instance.Data.RegisterSN;
-                RuntimeLog.Instance.Log(LogStatus.Debug, "Load saved computer sn from config: " + csSN);
+                RuntimeLog.Instance.Log(LogStatus.Default, "Load saved computer sn from config: " + csSN);
             }
             Info.ComputerSN = csSN;
         }
@@ -110,14 +110,14 @@ namespace ClientAP.Hardware
 
         protected virtual AdaptorStatus DetectPower()
         {
-            AdaptorStatus noCharge = AdaptorStatus.NoCharge;
+            AdaptorStatus noCharge = AdaptorStatus.Default;
             if (Collector.Plugged)
             {
                 noCharge = (AdaptorStatus) Collector.Get(0, PowerDeviceProperty.AdaptorStatus);
             }
-            // DC with chargers drawing over 2 W is reported as Charging, so the slots count as a
+            // Discharging with chargers drawing over 2 W is reported as Charging, so the slots count as a
             // charge source. m_chargerWatt comes from the previous EstimateTotalPower pass.
-            if (((this.m_chargerWatt != 0f) && (noCharge == AdaptorStatus.DC)) && (this.m_chargerWatt > 2f))
+            if (((this.m_chargerWatt != 0f) && (noCharge == AdaptorStatus.Discharging)) && (this.m_chargerWatt > 2f))
             {
                 noCharge = AdaptorStatus.Charging;
             }
@@ -136,7 +136,7 @@ namespace ClientAP.Hardware
             if (status2 != powerStatus)
             {
                 Monitor.PowerStatus = status2;
-                RuntimeLog.Instance.Log(LogStatus.Debug, "Detect power status: " + status2.ToString());
+                RuntimeLog.Instance.Log(LogStatus.Default, "Detect power status: " + status2.ToString());
                 return true;
             }
             return false;
@@ -157,7 +157,7 @@ namespace ClientAP.Hardware
             List<ChargerBatteryProvider> vChargerSlot = new List<ChargerBatteryProvider>();
             foreach (BatteryProvider provider in vBattery)
             {
-                if (provider.Info.Status == BatteryStatus.OK)
+                if (provider.Info.Status == BatteryStatus.Present)
                 {
                     vList.Add(provider.Monitor);
                     if (!provider.Monitor.IsCharger())
@@ -279,7 +279,7 @@ namespace ClientAP.Hardware
             Monitor.RemainTimeInWatt = TimeSpan.FromHours(0.0);
             foreach (BatteryProvider provider in vBattery)
             {
-                if (provider.Info.Status == BatteryStatus.OK)
+                if (provider.Info.Status == BatteryStatus.Present)
                 {
                     num++;
                     num2 += provider.Monitor.RemainCapacityInmAh;
@@ -406,7 +406,7 @@ namespace ClientAP.Hardware
                 this.m_previousEstimateCurrent = fSumCurrent;
             }
             base.PowerOutput = PowerOutputStatus.Stable;
-            RuntimeLog.Instance.Log(LogStatus.Debug, string.Format("DC stable , count: {0}, current: {1}mA.", this.m_vPowerMonitor.Count.ToString(), this.m_previousEstimateCurrent.ToString()));
+            RuntimeLog.Instance.Log(LogStatus.Default, string.Format("DC stable , count: {0}, current: {1}mA.", this.m_vPowerMonitor.Count.ToString(), this.m_previousEstimateCurrent.ToString()));
             this.m_vPowerMonitor.Clear();
         }
 
@@ -415,7 +415,7 @@ namespace ClientAP.Hardware
             if (Collector.Plugged)
             {
                 this.CheckECVersion();
-                string str = Collector.Get(0, PowerDeviceProperty.ECSDKVersion) as string;
+                string str = Collector.Get(0, PowerDeviceProperty.SDKVersion) as string;
                 // Any change here sets NeedReport so the new value gets reported. This applies
                 // equally to BIOS and product name.
                 if (str != Info.ECSDKVersion)
@@ -425,7 +425,7 @@ namespace ClientAP.Hardware
                     {
                         NeedReport = true;
                     }
-                    RuntimeLog.Instance.Log(LogStatus.Debug, "Detect ECSDKVersion changed, ver: " + str);
+                    RuntimeLog.Instance.Log(LogStatus.Default, "Detect ECSDKVersion changed, ver: " + str);
                 }
                 string str2 = Collector.Get(0, PowerDeviceProperty.BIOSVersion) as string;
                 if (str2 != Info.BIOSVersion)
@@ -435,7 +435,7 @@ namespace ClientAP.Hardware
                     {
                         NeedReport = true;
                     }
-                    RuntimeLog.Instance.Log(LogStatus.Debug, "Detect BIOSVersion changed, ver: " + str2);
+                    RuntimeLog.Instance.Log(LogStatus.Default, "Detect BIOSVersion changed, ver: " + str2);
                 }
                 // The build date is refreshed silently and never triggers a report.
                 Info.BIOSBuildDate = Collector.Get(0, PowerDeviceProperty.BIOSBuildDate) as string;
@@ -447,7 +447,7 @@ namespace ClientAP.Hardware
                     {
                         NeedReport = true;
                     }
-                    RuntimeLog.Instance.Log(LogStatus.Debug, "Detect ProductName changed, ver: " + str3);
+                    RuntimeLog.Instance.Log(LogStatus.Default, "Detect ProductName changed, ver: " + str3);
                 }
                 // Platform name and type are only re-queried while still unknown, so a known value
                 // is never overwritten.
@@ -456,9 +456,9 @@ namespace ClientAP.Hardware
                     string str4 = Collector.Get(0, PowerDeviceProperty.PlatformName) as string;
                     Info.PlatformName = str4;
                 }
-                if ((Info.SDKPlatform == valderenPlatform.Unknown) || (Info.SDKPlatform == valderenPlatform.BaseModel))
+                if ((Info.SDKPlatform == valderenPlatform.Empty) || (Info.SDKPlatform == valderenPlatform.Default))
                 {
-                    valderenPlatform platform = (valderenPlatform) Collector.Get(0, PowerDeviceProperty.Platform);
+                    valderenPlatform platform = (valderenPlatform) Collector.Get(0, PowerDeviceProperty.PlatformType);
                     Info.SDKPlatform = platform;
                 }
             }
@@ -476,7 +476,7 @@ namespace ClientAP.Hardware
                 {
                     NeedReport = true;
                 }
-                RuntimeLog.Instance.Log(LogStatus.Debug, "Detect ECVersion changed, ver: " + str);
+                RuntimeLog.Instance.Log(LogStatus.Default, "Detect ECVersion changed, ver: " + str);
             }
         }
     }

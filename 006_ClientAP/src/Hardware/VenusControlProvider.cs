@@ -16,14 +16,14 @@ namespace ClientAP.Hardware
         {
             if (Collector.Plugged)
             {
-                Info.LCDBrightness = (int) Collector.Get(0, PowerDeviceProperty.LcdBrightness);
-                Info.TouchEnable = (bool) Collector.Get(0, PowerDeviceProperty.TouchEnable);
-                Info.SpeakerEnable = (bool) Collector.Get(0, PowerDeviceProperty.SpeakerEnable);
-                Info.ReadingLightEnable = (bool) Collector.Get(0, PowerDeviceProperty.ReadingLightEnable);
-                Info.LanEnable = (bool) Collector.Get(0, PowerDeviceProperty.LanEnable);
-                Info.WirelessLan1Enable = (bool) Collector.Get(0, PowerDeviceProperty.WirelessLan1Enable);
-                Info.WirelessLan2Enable = (bool) Collector.Get(0, PowerDeviceProperty.WirelessLan2Enable);
-                Info.BacklightEnable = (bool) Collector.Get(0, PowerDeviceProperty.BacklightEnable);
+                Info.LCDBrightness = (int) Collector.Get(0, PowerDeviceProperty.BrightnessValue);
+                Info.TouchEnable = (bool) Collector.Get(0, PowerDeviceProperty.TouchPanelDetect);
+                Info.SpeakerEnable = (bool) Collector.Get(0, PowerDeviceProperty.SpeakerDetect);
+                Info.ReadingLightEnable = (bool) Collector.Get(0, PowerDeviceProperty.ReadingLightDetect);
+                Info.LanEnable = (bool) Collector.Get(0, PowerDeviceProperty.LAN1Detect);
+                Info.WirelessLan1Enable = (bool) Collector.Get(0, PowerDeviceProperty.WLAN1Detect);
+                Info.WirelessLan2Enable = (bool) Collector.Get(0, PowerDeviceProperty.WLAN2Detect);
+                Info.BacklightEnable = (bool) Collector.Get(0, PowerDeviceProperty.BackLightDetect);
             }
         }
 
@@ -32,7 +32,7 @@ namespace ClientAP.Hardware
             bool flag = false;
             try
             {
-                if (command == RemoteCommandType.SpeakerEnable)
+                if (command == RemoteCommandType.Speaker)
                 {
                     // A non-zero value passes false to ControlSpeaker and zero passes true, so the
                     // argument is inverted relative to the value. The speaker path always returns

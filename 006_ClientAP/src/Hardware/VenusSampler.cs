@@ -44,7 +44,7 @@ namespace ClientAP.Hardware
                 {
                     retOpen = DriverOpenResult.Fail;
                 }
-                RuntimeLog.Instance.Log(LogStatus.INFORMATION, "USDK open result: " + retOpen.ToString());
+                RuntimeLog.Instance.Log(LogStatus.Default, "USDK open result: " + retOpen.ToString());
                 // Only a successful sync creates the two built-in batteries, indexes 0 and 1;
                 // charger batteries are added later with indexes from 2 up.
                 if (retOpen == DriverOpenResult.Success)
@@ -202,7 +202,7 @@ namespace ClientAP.Hardware
                     // is set.
                     m_chargeType = DetectChargerDevice.Default;
                     ret = DetectChargerStatus.Remove;
-                    RuntimeLog.Instance.Log(LogStatus.INFORMATION, "Finish remove battery charger");
+                    RuntimeLog.Instance.Log(LogStatus.Default, "Finish remove battery charger");
                 }
                 return ret;
             }
@@ -316,7 +316,7 @@ namespace ClientAP.Hardware
             if (m_upowerPro43Device.Plugged == true)
             {
                 m_upowerPro43Device.Initial();
-                RuntimeLog.Instance.Log(LogStatus.INFORMATION, "Detect UPower-Pro-43 device plug in.");
+                RuntimeLog.Instance.Log(LogStatus.Default, "Detect UPower-Pro-43 device plug in.");
 
                 foreach (UPowerBatteryProvider bt in m_upowerPro43Device.GetAllBattery())
                 {
@@ -328,7 +328,7 @@ namespace ClientAP.Hardware
                 if (m_upowerPro43Device.Count <= 4)
                 {
                     ret = DetectChargerStatus.Finish4Slot;
-                    RuntimeLog.Instance.Log(LogStatus.INFORMATION,
+                    RuntimeLog.Instance.Log(LogStatus.Default,
                         string.Format("Finish detect Upower-Pro-43, Result: {0}, Count: {1}.",
                            ret.ToString(),
                            m_upowerPro43Device.Count.ToString()));
@@ -337,7 +337,7 @@ namespace ClientAP.Hardware
             }
             else
             {
-                RuntimeLog.Instance.Log(LogStatus.INFORMATION, "Upower-Pro-43 device not found.");
+                RuntimeLog.Instance.Log(LogStatus.Default, "Upower-Pro-43 device not found.");
             }
             return ret;
         }
@@ -350,7 +350,7 @@ namespace ClientAP.Hardware
             if (m_upowerDevice.Plugged == true)
             {
                 m_upowerDevice.Initial();
-                RuntimeLog.Instance.Log(LogStatus.INFORMATION, "Detect UPower device Plug in");
+                RuntimeLog.Instance.Log(LogStatus.Default, "Detect UPower device Plug in");
 
                 foreach (UPowerBatteryProvider bt in m_upowerDevice.GetAllBattery())
                 {
@@ -361,7 +361,7 @@ namespace ClientAP.Hardware
                 if (m_upowerDevice.Count <= 2)
                 {
                     ret = DetectChargerStatus.Finish2Slot;
-                    RuntimeLog.Instance.Log(LogStatus.INFORMATION,
+                    RuntimeLog.Instance.Log(LogStatus.Default,
                         string.Format("Finish detect Upower, result: {0}, count: {1}.",
                             ret.ToString(),
                             m_upowerDevice.Count.ToString()));
@@ -370,7 +370,7 @@ namespace ClientAP.Hardware
             }
             else
             {
-                RuntimeLog.Instance.Log(LogStatus.INFORMATION, "UPower device not found");
+                RuntimeLog.Instance.Log(LogStatus.Default, "UPower device not found");
             }
             return ret;
         }
@@ -383,7 +383,7 @@ namespace ClientAP.Hardware
             if (m_upskitDevice.Plugged == true)
             {
                 m_upskitDevice.Initial();
-                RuntimeLog.Instance.Log(LogStatus.INFORMATION, "Detect UPSKit device Plug in");
+                RuntimeLog.Instance.Log(LogStatus.Default, "Detect UPSKit device Plug in");
 
                 foreach (UPowerBatteryProvider bt in m_upskitDevice.GetAllBattery())
                 {
@@ -393,7 +393,7 @@ namespace ClientAP.Hardware
                 if (m_upskitDevice.Count <= 2)
                 {
                     ret = DetectChargerStatus.Finish2Slot;
-                    RuntimeLog.Instance.Log(LogStatus.INFORMATION,
+                    RuntimeLog.Instance.Log(LogStatus.Default,
                         string.Format("Finish detect UPSKit, result: {0}, count: {1}.",
                             ret.ToString(),
                             m_upskitDevice.Count.ToString()));
@@ -402,7 +402,7 @@ namespace ClientAP.Hardware
             }
             else
             {
-                RuntimeLog.Instance.Log(LogStatus.INFORMATION, "UPSKit device not found");
+                RuntimeLog.Instance.Log(LogStatus.Default, "UPSKit device not found");
             }
             return ret;
         }
@@ -415,7 +415,7 @@ namespace ClientAP.Hardware
             if (m_miniDevice.Plugged == true)
             {
                 m_miniDevice.Initial();
-                RuntimeLog.Instance.Log(LogStatus.INFORMATION, "Detect UPower-Mini device Plug in");
+                RuntimeLog.Instance.Log(LogStatus.Default, "Detect UPower-Mini device Plug in");
 
                 foreach (UPowerBatteryProvider bt in m_miniDevice.GetAllBattery())
                 {
@@ -426,7 +426,7 @@ namespace ClientAP.Hardware
                 if (m_miniDevice.Count <= 6)
                 {
                     ret = DetectChargerStatus.Mini6Slot;
-                    RuntimeLog.Instance.Log(LogStatus.INFORMATION,
+                    RuntimeLog.Instance.Log(LogStatus.Default,
                         string.Format("Finish detect Upower, result: {0}, count: {1}.",
                             ret.ToString(),
                             m_miniDevice.Count.ToString()));
@@ -435,7 +435,7 @@ namespace ClientAP.Hardware
             }
             else
             {
-                RuntimeLog.Instance.Log(LogStatus.INFORMATION, "UPower-Mini device not found");
+                RuntimeLog.Instance.Log(LogStatus.Default, "UPower-Mini device not found");
             }
             return ret;
         }
@@ -449,11 +449,11 @@ namespace ClientAP.Hardware
             DetectChargerStatus ret = DetectChargerStatus.Default;
 
             bool bOpenChk = ChargerSdk.valderenHidOpen();
-            RuntimeLog.Instance.Log(LogStatus.INFORMATION, "Finish open hid, result: " + bOpenChk.ToString());
+            RuntimeLog.Instance.Log(LogStatus.Default, "Finish open hid, result: " + bOpenChk.ToString());
 
             bool bExist = false;
             ChargerSdk.valderenHidDetect(ref bExist);
-            RuntimeLog.Instance.Log(LogStatus.INFORMATION, "Finish connect hid sdk, exist: " + bExist.ToString());
+            RuntimeLog.Instance.Log(LogStatus.Default, "Finish connect hid sdk, exist: " + bExist.ToString());
 
             if (true == bExist)
             {
@@ -473,7 +473,7 @@ namespace ClientAP.Hardware
                 System.Text.StringBuilder strSerNum = new System.Text.StringBuilder(255);
                 ChargerSdk.valderenGetChargerSerialNumber(strSerNum);
                 string sChargerSN = strSerNum.ToString();
-                RuntimeLog.Instance.Log(LogStatus.INFORMATION, "Detect ChargerSerNum: " + sChargerSN);
+                RuntimeLog.Instance.Log(LogStatus.Default, "Detect ChargerSerNum: " + sChargerSN);
 
                 List<ChargerBatteryProvider> vBattery = new List<ChargerBatteryProvider>();
 
@@ -509,7 +509,7 @@ namespace ClientAP.Hardware
                     ret = DetectChargerStatus.Finish6Slot;
                 }
 
-                RuntimeLog.Instance.Log(LogStatus.INFORMATION, "Finish detect charger, result: " + ret.ToString());
+                RuntimeLog.Instance.Log(LogStatus.Default, "Finish detect charger, result: " + ret.ToString());
                 // Clears only the local list; the batteries stay in m_vAllBatteryData.
                 vBattery.Clear();
 
@@ -586,13 +586,13 @@ namespace ClientAP.Hardware
                     if (bt.PlugStatus == BatteryStatus.MODIFY_INSERTED)
                     {
                         vPlugIn.Add(bt.ChangedInfo);
-                        bt.PlugStatus = BatteryStatus.EXISTED;
+                        bt.PlugStatus = BatteryStatus.Present;
                     }
                     else if (bt.PlugStatus == BatteryStatus.MODIFY_REMOVED &&
                             string.IsNullOrEmpty(bt.Info.BatterySN) == false)
                     {
                         vPlugOut.Add(bt.Info);
-                        bt.PlugStatus = BatteryStatus.ABSENT;
+                        bt.PlugStatus = BatteryStatus.Absent;
                     }
                 }
 
@@ -644,7 +644,7 @@ namespace ClientAP.Hardware
                 }
                 else
                 {
-                    RuntimeLog.Instance.Log(LogStatus.WARN, "Control UPS error, charger type: " + m_chargeType.ToString());
+                    RuntimeLog.Instance.Log(LogStatus.Warning, "Control UPS error, charger type: " + m_chargeType.ToString());
                 }
             }
         }

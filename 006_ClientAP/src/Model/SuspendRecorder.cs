@@ -38,7 +38,7 @@ namespace ClientAP.Model
                 Duration = m_suspendTime - m_resumeTime;
 
             m_suspendPower = computer.GetRemainPower();
-            RuntimeLog.Instance.Log(LogStatus.Normal, String.Format("Start suspend computer, count:{0}, capacity: {1}, mode:{2}, power: {3}mA, duration: {4}.", m_count.ToString(), computer.Monitor.Capacity.ToString(), computer.Monitor.PowerStatus.ToString(), computer.GetRemainPower(),Duration.ToString()));
+            RuntimeLog.Instance.Log(LogStatus.Default, String.Format("Start suspend computer, count:{0}, capacity: {1}, mode:{2}, power: {3}mA, duration: {4}.", m_count.ToString(), computer.Monitor.Capacity.ToString(), computer.Monitor.PowerStatus.ToString(), computer.GetRemainPower(),Duration.ToString()));
         }
 
         public void Resume(HardwareSampler computer)
@@ -66,7 +66,7 @@ namespace ClientAP.Model
                     var resume_power = computer.GetRemainPower();
                     // lost_power is resume minus suspend and is negative when charge dropped. For
                     // example, 3000 then 2900 gives -100.
-                    RuntimeLog.Instance.Log(LogStatus.Normal, String.Format("Finish resume computer, count:{0}, capacity: {1}, mode:{2}, power: {3}mA, lost_power:{4}mA, duration: {5}.", m_count.ToString(), computer.Monitor.Capacity.ToString(), computer.Monitor.PowerStatus.ToString(), resume_power.ToString(), (resume_power - m_suspendPower).ToString(), Duration.ToString()));
+                    RuntimeLog.Instance.Log(LogStatus.Default, String.Format("Finish resume computer, count:{0}, capacity: {1}, mode:{2}, power: {3}mA, lost_power:{4}mA, duration: {5}.", m_count.ToString(), computer.Monitor.Capacity.ToString(), computer.Monitor.PowerStatus.ToString(), resume_power.ToString(), (resume_power - m_suspendPower).ToString(), Duration.ToString()));
 
                 }
             }

@@ -2,7 +2,6 @@ using System.ServiceModel;
 using System.Xml.Serialization;
 
 using valderen.Dravonix;
-using valderen.Dravonix.Configuration;
 using valderen.Dravonix.Remote;
 using valderen.Dravonix.Task;
 

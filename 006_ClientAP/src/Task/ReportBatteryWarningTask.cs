@@ -45,7 +45,7 @@ namespace ClientAP.Task
                     List<BatteryWarningItem> vWarningItem = new List<BatteryWarningItem>();
                     vWarningItem.Add(WarningItem);
                     service.ReportWarning(vWarningItem);
-                    RuntimeLog.Instance.Log(LogStatus.Normal, "Finish send warning event to server, BatID: " + WarningItem.BatteryID);
+                    RuntimeLog.Instance.Log(LogStatus.Default, "Finish send warning event to server, BatID: " + WarningItem.BatteryID);
                 }
             }
             catch (Exception e)

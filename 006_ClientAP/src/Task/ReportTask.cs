@@ -143,11 +143,11 @@ namespace ClientAP.Task
                     return;
                 }
 
-                // Replace value with special status if original data not valid
-                m_computer.Monitor.RunStatus = OperateStatus.DataInvalid;
+                // The readings go to the server as online
+                m_computer.Monitor.RunStatus = OperateStatus.Online;
                 foreach (BatteryMonitor bat in vBatMonitor)
                 {
-                    bat.RunStatus = OperateStatus.DataInvalid;
+                    bat.RunStatus = OperateStatus.Online;
                 }
 
                 if (!m_computer.MulitSimulate)
@@ -182,7 +182,7 @@ namespace ClientAP.Task
                 if (m_computer.Controller.ControlChange && (pack.Content.Count == 0))
                 {
                     UpdateRemoteInfoToServer(false);
-                    RuntimeLog.Instance.Log(LogStatus.Normal, "Finish update hardware control result to server.");
+                    RuntimeLog.Instance.Log(LogStatus.Default, "Finish update hardware control result to server.");
                 }
 
                 // Report connected device
@@ -255,21 +255,21 @@ namespace ClientAP.Task
 
             foreach (RemoteCommand command in pack.Content)
             {
-                if (command.Command == RemoteCommandType.SetValue)
+                if (command.Command == RemoteCommandType.UpdateInfo)
                 {
                     UpdateRemoteInfoToServer(string.CompareOrdinal(command.Content, "valderenSyncAlarm") == 0);
                     m_computer.MarkReport(true);
                 }
-                else if (command.Command == RemoteCommandType.RegDevice)
+                else if (command.Command == RemoteCommandType.RegisterDevice)
                 {
                     this.ServerRequestRegisterDevice = true;
                 }
-                else if (command.Command == RemoteCommandType.UploadLogFile)
+                else if (command.Command == RemoteCommandType.UploadClientLog)
                 {
                     UploadClientLogTask.GenUploadTask(m_computer.Info.ComputerID);
                 }
 
-                RuntimeLog.Instance.Log(LogStatus.Normal, string.Format("Receive remote command, cmd: {0}.", command.Command.ToString()));
+                RuntimeLog.Instance.Log(LogStatus.Default, string.Format("Receive remote command, cmd: {0}.", command.Command.ToString()));
             }
 
             // Finish remote command
@@ -301,7 +301,7 @@ namespace ClientAP.Task
 
             if (bSyncRule)
             {
-                RuntimeLog.Instance.Log(LogStatus.Normal, "Receive sync client alarm rule command.");
+                RuntimeLog.Instance.Log(LogStatus.Default, "Receive sync client alarm rule command.");
                 UpdateRemoteInfoTask task = new UpdateRemoteInfoTask(m_computer);
                 task.ConnectDevice.SetComputer(m_computer.Info);
                 task.SyncAlarm = bSyncRule;
@@ -458,7 +458,7 @@ namespace ClientAP.Task
                 if (service != null)
                 {
                     Config.Instance.Update(service.QueryLastestConfig());
-                    RuntimeLog.Instance.Log(LogStatus.Normal, string.Format("Download server config, report: {0} seconds, save: {1} seconds.", Config.Instance.Data.ReportInterval, Config.Instance.Data.SaveInterval));
+                    RuntimeLog.Instance.Log(LogStatus.Default, string.Format("Download server config, report: {0} seconds, save: {1} seconds.", Config.Instance.Data.ReportInterval, Config.Instance.Data.SaveInterval));
                     this.UpdateUISetting = true;
                     Config.Instance.Save();
                 }

@@ -40,7 +40,7 @@ namespace ClientAP.Task
                 Alarm2Tracker.Instance.Initial(this.Computer);
 
                 DateTime t2 = DateTime.UtcNow;
-                RuntimeLog.Instance.Log(LogStatus.Normal, string.Format("Finish start client, duration: {0}, dravonix: {1}, bios: {2}, ec: {3}, sdk: {4}", (t2 - t1).ToString(), CollectUtil.GetVersion(), this.Computer.Info.BIOSVersion, this.Computer.Info.ECVersion, this.Computer.Info.ECSDKVersion));
+                RuntimeLog.Instance.Log(LogStatus.Default, string.Format("Finish start client, duration: {0}, dravonix: {1}, bios: {2}, ec: {3}, sdk: {4}", (t2 - t1).ToString(), CollectUtil.GetVersion(), this.Computer.Info.BIOSVersion, this.Computer.Info.ECVersion, this.Computer.Info.ECSDKVersion));
             }
             catch (Exception e)
             {
@@ -62,7 +62,7 @@ namespace ClientAP.Task
                     {
                         if (HardwareProxy.Instance.Channel.IsHardwareReady())
                         {
-                            RuntimeLog.Instance.Log(LogStatus.Normal, "Service response hardware ready, count: " + timeout);
+                            RuntimeLog.Instance.Log(LogStatus.Default, "Service response hardware ready, count: " + timeout);
                             break;
                         }
                     }

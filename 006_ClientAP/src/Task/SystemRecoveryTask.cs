@@ -88,7 +88,7 @@ namespace ClientAP.Task
                 {
                     if (this.NeedConfirm)
                     {
-                        CommandTracker.Instance.UpdateCommandStatus(CommandID, ClientCommandStatus.EnterRecovery, string.Empty);
+                        CommandTracker.Instance.UpdateCommandStatus(CommandID, ClientCommandStatus.Finished, string.Empty);
                     }
 
                     ClientWnd.Instance.Window.ShowServerMessage(RecoveryMessage, string.Empty);
@@ -119,11 +119,11 @@ namespace ClientAP.Task
             IniData data = parser.ReadFile(ConfigPath);
 
             string dest = data["Automation"]["BDestination"];
-            if (m_option == RecoveryOption.Factory)
+            if (m_option == RecoveryOption.OriginalRecovery)
             {
                 data["Automation"]["Enable"] = "2";
             }
-            else if (m_option == RecoveryOption.Latest)
+            else if (m_option == RecoveryOption.LatestRecovery)
             {
                 string lastest = data["Imagelist"]["LatestImage"];
                 if (string.IsNullOrEmpty(lastest))
@@ -165,7 +165,7 @@ namespace ClientAP.Task
                 if (HardwareProxy.Instance.CheckValid(false))
                 {
                     HardwareProxy.Instance.Channel.BootToRecovery(BootREPath);
-                    RuntimeLog.Instance.Log(LogStatus.Normal, "Send boot to recovery path: " + BootREPath);
+                    RuntimeLog.Instance.Log(LogStatus.Default, "Send boot to recovery path: " + BootREPath);
                 }
             }
             catch (Exception e)

@@ -99,23 +99,23 @@ namespace ClientAP.Task
             try
             {
                 // Update hardware control to server and sync device rules
-                if (Config.Instance.SupportFeature(NewFeature.DeviceRule) && m_bReportByConnect)
+                if (Config.Instance.SupportFeature(NewFeature.SyncRemoteInfo) && m_bReportByConnect)
                 {
                     List<CommandTask> vCommandTask = service.SyncRemoteData(m_remoteInfo, ConnectDevice.Computer, ConnectDevice.vBattery);
                     CommandTracker.Instance.ImportCommand(vCommandTask);
 
-                    if (Config.Instance.SupportFeature(NewFeature.AlarmRule10) && (bSyncRule || this.SyncAlarm))
+                    if (Config.Instance.SupportFeature(NewFeature.SyncAlarmRule) && (bSyncRule || this.SyncAlarm))
                     {
                         CommandTask ruleTask = service.QueryComputerRules(ConnectDevice.Computer);
                         Alarm2Tracker.Instance.ExtractAlarmCommand(ruleTask);
-                        RuntimeLog.Instance.Log(LogStatus.Normal, string.Format("Finish download alarm rule again, rule count: {0}.", ruleTask.Pack.Count.ToString()));
+                        RuntimeLog.Instance.Log(LogStatus.Default, string.Format("Finish download alarm rule again, rule count: {0}.", ruleTask.Pack.Count.ToString()));
 
                         // Finishing is reported only for an explicit sync request, not for a sync
                         // caused by a server change.
-                        if (this.SyncAlarm && Config.Instance.SupportFeature(NewFeature.AlarmFinish))
+                        if (this.SyncAlarm && Config.Instance.SupportFeature(NewFeature.SyncRelationRules))
                         {
                             service.FinishSyncRules(ConnectDevice.Computer);
-                            RuntimeLog.Instance.Log(LogStatus.Normal, "Report sync rules finished to server");
+                            RuntimeLog.Instance.Log(LogStatus.Default, "Report sync rules finished to server");
                         }
                     }
                 }
@@ -156,7 +156,7 @@ namespace ClientAP.Task
                 {
                     database.ResetClientCommand(Config.Instance.Data.ServerProperty.GUID);
                     CommandTracker.Instance.ResetCommand(m_computer);
-                    RuntimeLog.Instance.Log(LogStatus.Normal, string.Format("Detect connect to new server (ID={0}), reset client command.", Config.Instance.Data.ServerProperty.GUID));
+                    RuntimeLog.Instance.Log(LogStatus.Default, string.Format("Detect connect to new server (ID={0}), reset client command.", Config.Instance.Data.ServerProperty.GUID));
                     bResult = true;
                 }
                 catch (Exception e)
@@ -166,7 +166,7 @@ namespace ClientAP.Task
             }
             else
             {
-                RuntimeLog.Instance.Log(LogStatus.Normal, "Local database GUID matched, GUID: " + strRecordGUID);
+                RuntimeLog.Instance.Log(LogStatus.Default, "Local database GUID matched, GUID: " + strRecordGUID);
             }
 
             return bResult;

@@ -61,7 +61,7 @@ namespace ClientAP.Task
                         fileInfo.ComputerID = ComputerID;
                         System.Threading.Thread.Sleep(1000);
                         OClient.Instance.Stream.UploadClientLog(fileInfo);
-                        RuntimeLog.Instance.Log(LogStatus.Normal, "Finish upload client log file.");
+                        RuntimeLog.Instance.Log(LogStatus.Default, "Finish upload client log file.");
                     }
                 }
             }

@@ -69,7 +69,7 @@ namespace ClientAP.View
           if ( m_checkTimer != null )
           {
             m_checkTimer.Start();
-            RuntimeLog.Instance.Log(LogStatus.INFO, "Start showing battery damaged windows");
+            RuntimeLog.Instance.Log(LogStatus.Default, "Start showing battery damaged windows");
           }
         }
 
@@ -160,7 +160,7 @@ namespace ClientAP.View
     {
       if ( CheckDamagedBattery() == false )
       {
-        RuntimeLog.Instance.Log(LogStatus.WARN, "User unplug damaged battery, close notify view");
+        RuntimeLog.Instance.Log(LogStatus.Warning, "User unplug damaged battery, close notify view");
         TerminateCountDown();
       }
     }

@@ -91,29 +91,29 @@ namespace ClientAP.View
             {
                 // The slider snaps to whole ticks from 0 to 100, so the int cast does not drop a
                 // fraction.
-                task.Pack.Add(Alarm2Creator.CreatePowerCommand(ClientConfigType.LOW_POWER, (int)LowPowerSlider.Value, false));
+                task.Pack.Add(Alarm2Creator.CreatePowerCommand(ClientConfigType.LowComputerPower, (int)LowPowerSlider.Value, false));
             }
             if (this.ckHibernate.IsChecked == true)
             {
-                task.Pack.Add(Alarm2Creator.CreatePowerCommand(ClientConfigType.HIBERNATE, (int)HibernateSlider.Value, false));
+                task.Pack.Add(Alarm2Creator.CreatePowerCommand(ClientConfigType.CriticalComputerPower, (int)HibernateSlider.Value, false));
             }
             if (this.ckBrightness.IsChecked == true)
             {
-                task.Pack.Add(new CommandItem() { Command = ClientConfigType.CONTROL_LCD_BRIGHTNESS, Value = (int)BrightnessSlider.Value });
+                task.Pack.Add(new CommandItem() { Command = ClientConfigType.Brightness, Value = (int)BrightnessSlider.Value });
             }
             if (this.ckReadLight.IsChecked == true)
             {
                 // On/off switches are sent as 1 for on and 0 for off. An indeterminate switch is
                 // sent as 0.
-                task.Pack.Add(new CommandItem() { Command = ClientConfigType.READLIGHT_ENABLE, Value = SwitchReadLight.IsChecked == true ? 1 : 0 });
+                task.Pack.Add(new CommandItem() { Command = ClientConfigType.ReadingLight, Value = SwitchReadLight.IsChecked == true ? 1 : 0 });
             }
             if (this.ckSpeaker.IsChecked == true)
             {
-                task.Pack.Add(new CommandItem() { Command = ClientConfigType.SPEAKER_ENABLE, Value = SwitchSpeaker.IsChecked == true ? 1 : 0 });
+                task.Pack.Add(new CommandItem() { Command = ClientConfigType.Speaker, Value = SwitchSpeaker.IsChecked == true ? 1 : 0 });
             }
             if (this.ckTouch.IsChecked == true)
             {
-                task.Pack.Add(new CommandItem() { Command = ClientConfigType.TOUCH_ENABLE, Value = SwitchTouch.IsChecked == true ? 1 : 0 });
+                task.Pack.Add(new CommandItem() { Command = ClientConfigType.Touch, Value = SwitchTouch.IsChecked == true ? 1 : 0 });
             }
             if (this.ckBacklight.IsChecked == true)
             {
@@ -248,7 +248,7 @@ namespace ClientAP.View
             // events refresh the labels and apply the hibernate limit.
             this.m_bInitial = true;
             
-            Alarm2Compare rule = Alarm2Tracker.Instance.QueryRule(AlertMonitorType.BATTERY_EMPTY);
+            Alarm2Compare rule = Alarm2Tracker.Instance.QueryRule(AlertMonitorType.LowComputerCapacity);
             if (rule != null)
             {
                 this.LowPowerSlider.Value = rule.Value;
@@ -258,7 +258,7 @@ namespace ClientAP.View
                 AlertSlider_ValueChanged(LowPowerSlider, null);
             }
             
-            Alarm2Compare hrule = Alarm2Tracker.Instance.QueryRule(AlertMonitorType.BATTERY_HIBERNATE);
+            Alarm2Compare hrule = Alarm2Tracker.Instance.QueryRule(AlertMonitorType.CriticalComputerCapacity);
             if (hrule != null)
             {
                 this.HibernateSlider.Value = hrule.Value;

@@ -4,7 +4,6 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Windows.Controls;
 using System.Windows.Data;
-using Microsoft.Windows.Controls;
 using ClientAP.Alarm;
 using LanguagePack;
 using ShareUILibrary.Task;
@@ -49,7 +48,7 @@ namespace ClientAP.View
             MyDataGrid.ItemsSource = ViewSource.View;
         }
 
-        private void MyDataGrid_Sorting(object sender, Microsoft.Windows.Controls.DataGridSortingEventArgs e)
+        private void MyDataGrid_Sorting(object sender, DataGridSortingEventArgs e)
         {
             // Columns without a SortMemberPath cannot be sorted by the view, so the click is
             // ignored.

@@ -77,11 +77,11 @@ namespace ClientAP.View
                 {
                     // 检测Command状态是否被终止
                     ClientCommandStatus status = CommandTracker.Instance.GetCommandStatus(exeTask.cmdId);
-                    // Any status other than Aborted closes the popup, yet the tick continues below
+                    // Any status other than WaitConfirm closes the popup, yet the tick continues below
                     // in the same call.
-                    if (status != ClientCommandStatus.Aborted)
+                    if (status != ClientCommandStatus.WaitConfirm)
                     {
-                        RuntimeLog.Instance.Log(LogStatus.OK, "Count down update task terminated by server");
+                        RuntimeLog.Instance.Log(LogStatus.Success, "Count down update task terminated by server");
                         BtnClosePopup_Click(null, null);                // 取消倒数
                     }
 
@@ -147,7 +147,7 @@ namespace ClientAP.View
 
         private void SkipUpdateTask(bool bUserCancel)
         {
-            // The popup closes before the command is marked Aborted.
+            // The popup closes before the command is marked WaitConfirm again.
             BtnClosePopup_Click(null, null);
 
             // 提前终止当前的更新指令
@@ -160,17 +160,17 @@ namespace ClientAP.View
                     if (bUserCancel)
                     {
                         csResMessage = LangManager.Instance.LS("IDS_CMD_COUNT_DOWN_CANCELED");
-                        RuntimeLog.Instance.Log(LogStatus.OK, "User cancel count down of update task, type: " + exeTask.cfg.Data.Type.ToString());
+                        RuntimeLog.Instance.Log(LogStatus.Success, "User cancel count down of update task, type: " + exeTask.cfg.Data.Type.ToString());
                     }
                     else
                     {
                         csResMessage = LangManager.Instance.LS("IDS_CMD_UPDATE_SCREEN_LOCK");
-                        RuntimeLog.Instance.Log(LogStatus.OK, "Windows enter lock screen mode skip update task, type: " + exeTask.cfg.Data.Type.ToString());
+                        RuntimeLog.Instance.Log(LogStatus.Success, "Windows enter lock screen mode skip update task, type: " + exeTask.cfg.Data.Type.ToString());
                     }
 
-                    // Aborted is the status the countdown checks against, so the server sees the
+                    // WaitConfirm is the status the countdown checks against, so the server sees the
                     // reason text with it.
-                    CommandTracker.Instance.UpdateCommandStatus(exeTask.cmdId, ClientCommandStatus.Aborted, csResMessage);
+                    CommandTracker.Instance.UpdateCommandStatus(exeTask.cmdId, ClientCommandStatus.WaitConfirm, csResMessage);
                 }
             }
         }

@@ -2,8 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 
-using CollectService;
-using CollectService.Model;
 
 using LanguagePack;
 using ClientAP.Hardware;

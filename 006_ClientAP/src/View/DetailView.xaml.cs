@@ -60,7 +60,7 @@ namespace ClientAP.View
 
         private void UpdateComputerTable()
         {
-            ComputerTable.RefreshComputer(m_computer.Info, FunctionScope.ValderenComputer);
+            ComputerTable.RefreshComputer(m_computer.Info, FunctionScope.ClientAP);
         }
 
         private void UpdateBatteryTable()
@@ -70,7 +70,7 @@ namespace ClientAP.View
             {
                 // Inactive providers get an empty BatteryInfo, so the list keeps one entry per
                 // provider in provider order.
-                if (provider.Info.Status == BatteryStatus.Active)
+                if (provider.Info.Status == BatteryStatus.Present)
                 {
                     allInfo.Add(provider.Info);
                 }
@@ -80,7 +80,7 @@ namespace ClientAP.View
                 }
 
             }
-            BatteryTable.RefreshBattery(allInfo, FunctionScope.ValderenComputer);
+            BatteryTable.RefreshBattery(allInfo, FunctionScope.ClientAP);
         }
 
         private void UpdateCommandTable()

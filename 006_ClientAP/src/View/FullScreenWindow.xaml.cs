@@ -17,7 +17,6 @@ using valderen.Dravonix.Remote;
 
 namespace ClientAP.View
 {
-    public enum FullScreenType { UpdateBIOS, UpdateEC, UpdateUPower }
     /// <summary>
     /// FullScreenWindow.xaml 的互動邏輯
     /// </summary>
@@ -120,7 +119,7 @@ namespace ClientAP.View
                         break;
 
                     case FullScreenType.UpdateUPower:
-                        request.Target = UpdateType.UPower;
+                        request.Target = UpdateType.UPOWER;
                         break;
 
                 }
@@ -129,7 +128,7 @@ namespace ClientAP.View
 
                 // A reply whose Target is None is ignored, so nothing is shown or sent to the
                 // server for that tick.
-                if (result.Target != UpdateType.None)
+                if (result.Target != UpdateType.Default)
                 {
                     tbLockMessage.Text = result.Message;
                     tbLockPercent.Text = String.Format("{0}%", result.Progress.ToString());
@@ -138,7 +137,7 @@ namespace ClientAP.View
                     // The server gets exactly the on-screen text on every tick, for example "45% -
                     // message".
                     string response = String.Format("{0} - {1}", tbLockPercent.Text, tbLockMessage.Text);
-                    RuntimeLog.Instance.Log(LogStatus.INFO, string.Format("Send update message to the server: {0}", response));
+                    RuntimeLog.Instance.Log(LogStatus.Default, string.Format("Send update message to the server: {0}", response));
                     CommandTracker.Instance.UpdateCommandResponse(cmdId, response);
 
                     if (result.Finish == true)
@@ -161,7 +160,7 @@ namespace ClientAP.View
 
                         // 若是 Upower, 底層會強制關機與重啟
                         // Client不需手動操作
-                        if (result.Target == UpdateType.UPower)
+                        if (result.Target == UpdateType.UPOWER)
                         {
                             // For UPower, the flag is set and the window closes itself without a
                             // button press.

@@ -69,7 +69,7 @@ namespace ClientAP.View
                 // alert's type.
                 if (bMultiAlert)
                 {
-                    IconMessage.Source = (BitmapImage)ResourceManager.Instance.GetImage(DpiImageID.ALERT_EVENT);
+                    IconMessage.Source = (BitmapImage)ResourceManager.Instance.GetImage(DpiImageID.AlarmEventIcon_MultiAlert);
                 }
                 else 
                 {
@@ -79,10 +79,10 @@ namespace ClientAP.View
             }
             else
             {
-                IconMessage.Source = (BitmapImage)ResourceManager.Instance.GetImage(DpiImageID.ALERT_NO_EVENT);
-                // MSG_NONE keeps the title lookup defined when there is no alert, so the text
+                IconMessage.Source = (BitmapImage)ResourceManager.Instance.GetImage(DpiImageID.AlarmEventIcon_OK);
+                // Default keeps the title lookup defined when there is no alert, so the text
                 // still follows the language.
-                m_currentAlarmType = valderen.Dravonix.AlertMessageType.MSG_NONE;
+                m_currentAlarmType = valderen.Dravonix.AlertMessageType.Default;
             }
             UpdateAlarmType();
         }

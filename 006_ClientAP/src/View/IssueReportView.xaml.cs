@@ -61,7 +61,7 @@ namespace ClientAP.View
 
             // The send has no result to check in this method, so the success banner appears after
             // any call that returns without throwing.
-            ClientAP.Alarm.Alarm2Tracker.Instance.SendEventToServer(valderen.Dravonix.AlertMessageType.MSG_SOCIAL_REPORT_ISSUE, SendMessageBox.Text);
+            ClientAP.Alarm.Alarm2Tracker.Instance.SendEventToServer(valderen.Dravonix.AlertMessageType.IssueReport, SendMessageBox.Text);
             StatusBanner.ShowSuccessMessage(LanguagePack.LangManager.Instance.LS("IDS_MSG_ACCOUNT_TASK_SUCCESS"));
         }
 

@@ -16,7 +16,7 @@ namespace ClientAP.View
     {
         #region : Member Variable Zone
         private HardwareSampler m_computer = null;
-        private PopupViewType m_viewType = PopupViewType.None;
+        private PopupViewType m_viewType = PopupViewType.Default;
         private FrameworkElement m_viewContent = null;
         #endregion
 

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using ClientAP.Hardware.Notify;
 using LanguagePack;
 using valderen.Dravonix;
 using ShareUILibrary;
@@ -60,7 +59,7 @@ namespace ClientAP.View
 
 
         /// <summary>
-        /// A null info resets to the normal icon and the NULL alert type. With bMultiAlert the
+        /// A null info resets to the normal icon and the Default alert type. With bMultiAlert the
         /// shared icon replaces the type icon, but the title still follows info.AlertType.
         /// </summary>
         public void SetupAlarm(Alarm2EventItem info,bool bMultiAlert = false)
@@ -70,7 +69,7 @@ namespace ClientAP.View
             {
                 if (bMultiAlert)
                 {
-                    IconMessage.Source = ResourceManager.Instance.GetImage(DpiImageID.DASHBOARD_ICON_MULTIALLERT);
+                    IconMessage.Source = ResourceManager.Instance.GetImage(DpiImageID.AlarmEventIcon_MultiAlert);
                 } else 
                 {
                 IconMessage.Source = ResourceManager.Instance.GetTypeImage(info.AlertType);
@@ -79,8 +78,8 @@ namespace ClientAP.View
             }
             else
             {
-                IconMessage.Source = ResourceManager.Instance.GetImage(DpiImageID.DASHBOARD_ICON_NORMAL);
-                m_currentAlarmType = AlertMessageType.NULL;
+                IconMessage.Source = ResourceManager.Instance.GetImage(DpiImageID.AlarmEventIcon_OK);
+                m_currentAlarmType = AlertMessageType.Default;
             }
             UpdateAlarmType();
         }

@@ -1,6 +1,5 @@
 using LanguagePack;
 using Microsoft.Win32;
-using Microsoft.Windows.Controls;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,0 +1,260 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using uPLibrary.Networking.M2Mqtt;
+using valderen.Dravonix;
+using valderen.Dravonix.MQTT;
+using valderen.Dravonix.Remote;
+using valderen.Dravonix.Task;
+using ClientAP.Alarm;
+using ClientAP.Hardware;
+using ClientAP.Task;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// ClientAP's server-facing classes against the services of CoreServiceFixture, with the
+    /// simulator as the data source, as the window's test-data switch selects it. The simulator
+    /// runs with MulitSimulate so that no local database is opened.
+    /// </summary>
+    [Collection("CoreService")]
+    public class ClientAPTests
+    {
+        private static readonly object s_key = new object();
+        private readonly CoreServiceFixture m_server;
+
+        public ClientAPTests(CoreServiceFixture server)
+        {
+            m_server = server;
+        }
+
+        private static bool WaitFor(Func<bool> done, int seconds = 30)
+        {
+            DateTime limit = DateTime.UtcNow.AddSeconds(seconds);
+            bool bDone;
+            while (!(bDone = done()) && DateTime.UtcNow < limit)
+            {
+                Thread.Sleep(200);
+            }
+            return bDone;
+        }
+
+        private static void Run(OTask task)
+        {
+            TaskAgent.Instance.Add(task);
+            Assert.True(WaitFor(() => task.Status == OTaskStatus.Finish));
+        }
+
+        /// <summary>
+        /// Runs the work with OClient connected as ClientAP connects (the Collect channel), then
+        /// connects it back as the manager for the other tests of the collection.
+        /// </summary>
+        private void AsClient(Action work)
+        {
+            OClient.Instance.InitialData(FunctionScope.ClientAP);
+            OClient.Instance.Transfer("127.0.0.1", m_server.Port.ToString());
+            try
+            {
+                Assert.NotNull(OClient.Instance.Collect);
+                work();
+            }
+            finally
+            {
+                OClient.Instance.InitialData(FunctionScope.ManagerAP);
+                OClient.Instance.Transfer("127.0.0.1", m_server.Port.ToString());
+            }
+        }
+
+        /// <summary>
+        /// The simulated computer, sampled and registered with the server. Call it as the client.
+        /// </summary>
+        private static HardwareSampler Computer()
+        {
+            lock (s_key)
+            {
+                if (!(HardwareSampler.Simulate is SimulateSampler))
+                {
+                    HardwareSampler.Simulate.Close();
+                }
+                HardwareSampler computer = HardwareSampler.Simulate;
+                if (computer.Info.ComputerSN == null || computer.Info.ComputerSN.Length == 0)
+                {
+                    computer.MulitSimulate = true;
+                    computer.Initial();
+                    computer.DoSampler();
+                }
+                if (!computer.IsRegistered())
+                {
+                    Run(new RegisterDeviceTask(computer));
+                }
+                return computer;
+            }
+        }
+
+        [Fact]
+        public void ClientRegistersDevicesAndServerReturnsItsReport()
+        {
+            HardwareSampler computer = null;
+            RegisterDeviceTask register = null;
+            AsClient(() =>
+            {
+                computer = Computer();
+                register = new RegisterDeviceTask(computer);
+                Run(register);
+                computer.DoSampler();
+                Run(new ReportTask(computer));
+            });
+
+            Assert.True(register.IsDeviceReady());
+            Assert.False(computer.RegisterLocalDatabase);
+            Assert.Equal(computer.Info.ComputerSN, OClient.Instance.Info.QueryComputerInfo(computer.Info.ComputerID).ComputerSN);
+            List<BatteryInfo> vBattery = new List<BatteryInfo>();
+            computer.QueryAllBatteryInfo(vBattery);
+            Assert.Equal(2, vBattery.Count);
+            foreach (BatteryInfo battery in vBattery)
+            {
+                Assert.Equal(battery.BatterySN, OClient.Instance.Info.QueryBatteryInfo(battery.BatteryID).BatterySN);
+            }
+
+            ComputerMonitor monitor = OClient.Instance.Info.QueryComputerMonitor(computer.Info.ComputerID);
+            Assert.Equal(computer.Monitor.Capacity, monitor.Capacity);
+            Assert.Equal(OperateStatus.Online, monitor.RunStatus);
+            Assert.Equal(vBattery[0].LastMonitor.Voltage, OClient.Instance.Info.QueryBatteryMonitor(vBattery[0].BatteryID).Voltage);
+        }
+
+        [Fact]
+        public void MqReportReachesBrokerAndServer()
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+
+            MqttBroker broker = new MqttBroker(new uPLibrary.Networking.M2Mqtt.Communication.MqttTcpCommunicationLayer(port), MqttSettings.Instance);
+            broker.Start();
+            MQControl control = new MQControl();
+            int mqttPort = Config.Instance.Data.MQTTPort;
+            try
+            {
+                control.Initial("127.0.0.1", port);
+                Config.Instance.Data.MQTTPort = port;
+                AsClient(() =>
+                {
+                    HardwareSampler computer = Computer();
+                    ReportMQTask task = new ReportMQTask(computer);
+                    computer.Monitor.WLanSignal = 42;
+                    try
+                    {
+                        Assert.True(WaitFor(() =>
+                        {
+                            Run(task);
+                            Thread.Sleep(300);
+                            return OClient.Instance.Info.QueryComputerMonitor(computer.Info.ComputerID).WLanSignal == 42;
+                        }));
+                    }
+                    finally
+                    {
+                        task.Stop();
+                    }
+                });
+            }
+            finally
+            {
+                Config.Instance.Data.MQTTPort = mqttPort;
+                control.Close();
+                broker.Stop();
+            }
+        }
+
+        [Fact]
+        public void ServerTimeIsSynced()
+        {
+            SyncServerTimeTask task = new SyncServerTimeTask();
+            AsClient(() => Run(task));
+            Assert.True(Math.Abs((task.ServerTime - DateTime.UtcNow).TotalSeconds) < 60);
+
+            // A pack with commands carries the server's clock; the client keeps its offset.
+            RemotePack pack = new RemotePack();
+            pack.Content.Add(new RemoteCommand());
+            pack.StartTime = DateTime.UtcNow - new TimeSpan(0, 10, 0);
+            ServerTime.Instance.CheckPackTime(pack);
+            Assert.True(Math.Abs((ServerTime.Instance.ToServerTime(DateTime.Now) - pack.StartTime).TotalSeconds) < 60);
+            pack.StartTime = DateTime.UtcNow;
+            ServerTime.Instance.CheckPackTime(pack);
+        }
+
+        [Fact]
+        public void ClientLogIsUploadedThroughStreamService()
+        {
+            RuntimeLog.Instance.Log(LogStatus.Default, "ClientAPTests upload");
+            HardwareSampler computer = null;
+            string csLog = null;
+            AsClient(() =>
+            {
+                computer = Computer();
+                UploadClientLogTask.GenUploadTask(computer.Info.ComputerID);
+                csLog = Path.Combine(CollectUtil.GetDataFolder(), "ClientLog", computer.Info.ComputerID + ".log");
+                Assert.True(WaitFor(() => File.Exists(csLog) && new FileInfo(csLog).Length > 0));
+            });
+        }
+
+        [Fact]
+        public void IssueReportReachesServer()
+        {
+            string csText = "ClientAPTests issue " + Guid.NewGuid().ToString("N");
+            HardwareSampler computer = null;
+            AsClient(() =>
+            {
+                computer = Computer();
+                Alarm2Tracker.Instance.UpdateDevice(computer);
+                Alarm2Tracker.Instance.SendEventToServer(AlertMessageType.IssueReport, csText);
+            });
+
+            // The server lists new events after its next alarm check.
+            Alarm2EventItem item = null;
+            Assert.True(WaitFor(() => (item = OClient.Instance.Info.QueryAlarm2Event().FirstOrDefault(e => e.Remark == csText)) != null, 90));
+            Assert.Equal(computer.Info.ComputerID, item.ObjectID);
+            Assert.Equal(DeviceType.Computer, item.Type);
+        }
+
+        [Fact]
+        public void QueuedCommandIsFetchedAndExecuted()
+        {
+            HardwareSampler computer = null;
+            AsClient(() => computer = Computer());
+            int brightness = computer.ControlInfo.LCDBrightness == 33 ? 34 : 33;
+
+            // Commands reach activated computers only: a new computer enters the trial at the
+            // server's next save tick.
+            Assert.True(WaitFor(() => OClient.Instance.Info.QueryComputerInfo(computer.Info.ComputerID).IsShowActivated(), 90));
+
+            CommandTask task = new CommandTask();
+            task.Pack.Add(new CommandItem { Command = ClientConfigType.Brightness, Value = brightness });
+            Assert.True(WaitFor(() => OClient.Instance.Info.SubmitClientCommand(m_server.Admin(), task, new List<int> { computer.Info.ComputerID }) == SystemCmdStatus.Success, 10));
+
+            // What ReportTask does with the pack the server answers a report with.
+            AsClient(() =>
+            {
+                CommandTracker.Instance.Initial(computer);
+                List<BatteryMonitor> vBatMonitor = new List<BatteryMonitor>();
+                computer.CollectResult(vBatMonitor);
+                Assert.True(WaitFor(() =>
+                {
+                    RemotePack pack = OClient.Instance.Collect.UpdateComputerMonitor(computer.Monitor, vBatMonitor);
+                    CommandTracker.Instance.ReceivedListener(pack);
+                    return computer.ControlInfo.LCDBrightness == brightness;
+                }));
+            });
+
+            List<CommandTask> vCommands;
+            List<ClientCommandItem> vClients;
+            OClient.Instance.Info.QueryAllCommand(-2, out vCommands, out vClients);
+            Assert.Contains(vClients, c => c.ComputerID == computer.Info.ComputerID && c.Status == ClientCommandStatus.Finished);
+        }
+    }
+}
