@@ -1,5 +1,4 @@
 using valderen.Dravonix;
-using valderen.Dravonix.Setting;
 using System.ServiceProcess;
 using System.Security;
 
@@ -43,7 +42,7 @@ namespace ServerAP
     /// </summary>
     public static class Define
     {
-        public const string ServiceName        = "DravonixSmartService";
+        public const string ServiceName        = "valderenCollectService";
         public const string ServiceDescription = "DRAVONIX Smart Service";
         public const string FirewallOpenName   = "valderenDataCollect";
     }

@@ -2,7 +2,6 @@ using System;
 
 using valderen.Dravonix;
 using valderen.Dravonix.DB.Keeper;
-using valderen.Dravonix.Setting;
 
 using ShareUILibrary;
 using ShareUILibrary.Task;
@@ -52,7 +51,7 @@ namespace ServerAP.Task
             {
                 PrepareProgress();
                 // Unknown type or an empty note length skips Start, leaving Success false.
-                if (Keeper.Note.Type != KeeperType.Unknow && Keeper.Note.Length > 0)
+                if (Keeper.Note.Type != KeeperType.Default && Keeper.Note.Length > 0)
                 {
                     Keeper.Start();
                     // A keeper that finishes after Cancel still counts as not successful.

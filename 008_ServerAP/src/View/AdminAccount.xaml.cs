@@ -1,4 +1,3 @@
-using valderen.Dravonix.Rest;
 using ShareUILibrary;
 using System.Collections.Generic;
 using System.Security;

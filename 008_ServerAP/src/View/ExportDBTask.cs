@@ -27,7 +27,7 @@ namespace ServerAP.View
         {
             if (e.EventType == ZipProgressEventType.Saving_Started)
             {
-                valderen.Dravonix.RuntimeLog.Instance.Log(valderen.Dravonix.LogStatus.Info, "Start compress database, name: " + e.ArchiveName);
+                valderen.Dravonix.RuntimeLog.Instance.Log(valderen.Dravonix.LogStatus.Default, "Start compress database, name: " + e.ArchiveName);
             }
             else if (e.EventType == ZipProgressEventType.Saving_AfterWriteEntry)
             {
@@ -41,7 +41,7 @@ namespace ServerAP.View
             }
             else if (e.EventType == ZipProgressEventType.Saving_Completed)
             {
-                valderen.Dravonix.RuntimeLog.Instance.Log(valderen.Dravonix.LogStatus.Info, "Complete compress database, name: " + e.ArchiveName);
+                valderen.Dravonix.RuntimeLog.Instance.Log(valderen.Dravonix.LogStatus.Default, "Complete compress database, name: " + e.ArchiveName);
             }
         }
     }

@@ -2,7 +2,6 @@ using System;
 
 using valderen.Dravonix;
 using valderen.Dravonix.DB.Keeper;
-using valderen.Dravonix.Setting;
 using ServerAP.Task;
 
 using Ionic.Zip;

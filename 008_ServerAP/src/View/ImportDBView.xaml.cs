@@ -4,7 +4,6 @@ using System.Windows.Media.Animation;
 
 
 using valderen.Dravonix;
-using valderen.Dravonix.Setting;
 using valderen.Dravonix.DB.Keeper;
 using valderen.Dravonix.Task;
 using ShareUILibrary.Task;

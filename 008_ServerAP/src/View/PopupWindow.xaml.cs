@@ -4,7 +4,6 @@ using System.ServiceModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using ServerAP.ViewModel;
 using ServerAP.Properties;
 
 namespace ServerAP.View

@@ -86,11 +86,11 @@ namespace ServerAP.View
             KeeperType type = 0;
             if (rbExportSettings.IsChecked == true)
             {
-                type = KeeperType.BackupSettings;
+                type = KeeperType.ServerSettings;
             }
             else if (rbExportFull.IsChecked == true)
             {
-                type = KeeperType.BackupFull;
+                type = KeeperType.ServerFullDatabase;
             }
 
             DBKeeperNote note = new DBKeeperNote()
@@ -103,10 +103,10 @@ namespace ServerAP.View
 
             switch (type)
             {
-                case KeeperType.BackupSettings:
+                case KeeperType.ServerSettings:
                     keeper = new DBBackupSettings(note, m_settings.DBPath);
                     break;
-                case KeeperType.BackupFull:
+                case KeeperType.ServerFullDatabase:
                     keeper = new DBBackupFull(note, m_settings.DBPath);
                     break;
             }
