@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
-using Microsoft.Windows.Controls;
 
 namespace ManagerAP
 {
@@ -46,9 +45,9 @@ namespace ManagerAP
 
             try
             {
-                // Starts as ServerError so a status that is never assigned still counts as a
+                // Starts as Default so a status that is never assigned still counts as a
                 // failure below.
-                valderen.Dravonix.SystemCmdStatus status = valderen.Dravonix.SystemCmdStatus.ServerError;
+                valderen.Dravonix.SystemCmdStatus status = valderen.Dravonix.SystemCmdStatus.Default;
 
                 List<valderen.Dravonix.AccountHistory> History = new List<valderen.Dravonix.AccountHistory>();
 
@@ -60,9 +59,9 @@ namespace ManagerAP
                 status = m_SystemClient.QueryAllHistory(LogInSession, out History);
 
 
-                // Times and event names are filled in only on Done; on any other status the
+                // Times and event names are filled in only on Success; on any other status the
                 // returned entries keep empty DisplayTime and EventName.
-                if (status == valderen.Dravonix.SystemCmdStatus.Done)
+                if (status == valderen.Dravonix.SystemCmdStatus.Success)
                 {
                     // Convert UTC time to local and add event name
                     foreach (var item in History)
@@ -81,7 +80,7 @@ namespace ManagerAP
 
                 // Failure is reported after the grid is bound, so a failed query still replaces
                 // the grid contents with whatever list the call returned.
-                if (status != valderen.Dravonix.SystemCmdStatus.Done)
+                if (status != valderen.Dravonix.SystemCmdStatus.Success)
                 {
                     // Get status message
                     string msg = ManagerAP.View.PopupCreator.Instance.GetAccountStatusMsg(status);
@@ -117,7 +116,7 @@ namespace ManagerAP
             // empty Event cell rather than failing.
             switch (aEvent)
             {
-                case valderen.Dravonix.AccountEvent.LogIn:
+                case valderen.Dravonix.AccountEvent.Login:
                     context = "Login";
                     break;
                 case valderen.Dravonix.AccountEvent.OpenManagerAP:
@@ -135,7 +134,7 @@ namespace ManagerAP
                 case valderen.Dravonix.AccountEvent.ChangePermission:
                     context = "Change permission";
                     break;
-                case valderen.Dravonix.AccountEvent.LogOut:
+                case valderen.Dravonix.AccountEvent.Logout:
                     context = "Logout";
                     break;
                 case valderen.Dravonix.AccountEvent.RemoteControl:
@@ -165,13 +164,13 @@ namespace ManagerAP
                 case valderen.Dravonix.AccountEvent.DeleteGroup:
                     context = "Delete group";
                     break;
-                case valderen.Dravonix.AccountEvent.ApplyCartInfo:
+                case valderen.Dravonix.AccountEvent.ApplyAllComputer:
                     context = "Apply cart infomation";
                     break;
-                case valderen.Dravonix.AccountEvent.DeleteCart:
+                case valderen.Dravonix.AccountEvent.DeleteComputer:
                     context = "Delete cart";
                     break;
-                case valderen.Dravonix.AccountEvent.ApplyBatteryInfo:
+                case valderen.Dravonix.AccountEvent.ApplyAllBattery:
                     context = "Apply battery infomation";
                     break;
                 case valderen.Dravonix.AccountEvent.DeleteBattery:
@@ -195,7 +194,7 @@ namespace ManagerAP
                 case valderen.Dravonix.AccountEvent.DeleteAlertMonitor:
                     context = "Delete alert monitor";
                     break;
-                case valderen.Dravonix.AccountEvent.ApplyAutoLogout:
+                case valderen.Dravonix.AccountEvent.ApplySessionExpired:
                     context = "Apply auto-logout";
                     break;
                 case valderen.Dravonix.AccountEvent.ApplyServerConfig:
@@ -204,31 +203,28 @@ namespace ManagerAP
                 case valderen.Dravonix.AccountEvent.ClientUploadFile:
                     context = "Upload client";
                     break;
-                case valderen.Dravonix.AccountEvent.DownloadDataBase:
+                case valderen.Dravonix.AccountEvent.DownloadDatabase:
                     context = "Download database";
                     break;
                 case valderen.Dravonix.AccountEvent.IgnoreAlarmEvent:
                     context = "Ignore alarm event";
                     break;
 
-                // These labels differ from the enum names on purpose of display; the grid shows
-                // the label, so search the label text, not the enum name, when matching a row to
-                // its event.
-                case valderen.Dravonix.AccountEvent.SetClientConfig:
+                case valderen.Dravonix.AccountEvent.ApplyLicense:
                     context = "Apply license";
                     break;
-                case valderen.Dravonix.AccountEvent.ResetClientConfig:
+                case valderen.Dravonix.AccountEvent.ResetLicense:
                     context = "Reset license";
                     break;
 
-                case valderen.Dravonix.AccountEvent.ActiveSystem:
+                case valderen.Dravonix.AccountEvent.UpdateActivation:
                     context = "Update activation";
                     break;
 
-                case valderen.Dravonix.AccountEvent.InsertNewSmtp:
+                case valderen.Dravonix.AccountEvent.AddSmtpSetting:
                     context = "Add new smtp mail setting";
                     break;
-                case valderen.Dravonix.AccountEvent.UpdateSmtp:
+                case valderen.Dravonix.AccountEvent.UpdateSmtpSetting:
                     context = "Update smtp mail setting";
                     break;
             }

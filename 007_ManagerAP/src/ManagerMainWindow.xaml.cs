@@ -25,7 +25,7 @@ namespace ManagerAP {
     public partial class ManagerMainWindow : Window {
         private DispatcherTimer m_CheckTimer = new DispatcherTimer();
         private bool m_bConnected = false;
-        private SystemCmdStatus m_sessionStatus = SystemCmdStatus.SC_UNKNOWN;
+        private SystemCmdStatus m_sessionStatus = SystemCmdStatus.Default;
         /// <summary>
         /// This is null until the first session check returns a result. The tip update skips a null
         /// value.
@@ -310,9 +310,9 @@ namespace ManagerAP {
         private void InitialDravonix() {
             ManagerWnd.Instance.SetWindow(this);
 
-            RuntimeLog.Instance.InitialData(FunctionScope.FUNCTION_MANAGERAP);
-            TaskAgent.Instance.InitialData(FunctionScope.FUNCTION_MANAGERAP);
-            Config.Instance.InitialData(FunctionScope.FUNCTION_MANAGERAP);
+            RuntimeLog.Instance.InitialData(FunctionScope.ManagerAP);
+            TaskAgent.Instance.InitialData(FunctionScope.ManagerAP);
+            Config.Instance.InitialData(FunctionScope.ManagerAP);
             UserSetting.Instance.InitialData();
 
             if (!string.IsNullOrEmpty(Config.Instance.Data.UILangPrefer)) {
@@ -322,7 +322,7 @@ namespace ManagerAP {
 
         private void Window_Loaded(object sender, RoutedEventArgs e) {
 
-            RuntimeLog.Instance.Log(LogStatus.INFO, "Dravonix manager window loaded, ver: " + CollectUtil.GetAPPBuildVersion());
+            RuntimeLog.Instance.Log(LogStatus.Default, "Dravonix manager window loaded, ver: " + CollectUtil.GetAPPBuildVersion());
 
             // OOBE
             if (UserSetting.Instance.Data.FirstUse) {
@@ -336,7 +336,7 @@ namespace ManagerAP {
         }
 
         private void Window_Closing(object sender, CancelEventArgs e) {
-            RuntimeLog.Instance.Log(LogStatus.INFO, "Dravonix manager window closing.");
+            RuntimeLog.Instance.Log(LogStatus.Default, "Dravonix manager window closing.");
             // The log is flushed on closing so the final entries are kept.
             RuntimeLog.Instance.SaveLog();
         }
@@ -366,7 +366,7 @@ namespace ManagerAP {
                 this.FindProgressBar.IsIndeterminate = false;
                 this.SearchGrid.Visibility = System.Windows.Visibility.Hidden;
                 PopupCreator.Instance.CreatePopup(PopupViewType.ConnectServer, true);
-                RuntimeLog.Instance.Log(LogStatus.INFO, "Server connect error, show setting window.");
+                RuntimeLog.Instance.Log(LogStatus.Default, "Server connect error, show setting window.");
                 RuntimeLog.Instance.SaveLog();
                 return;
             }
@@ -397,12 +397,12 @@ namespace ManagerAP {
 
             bool isVersionNotSupport = false;
             int BuildVersion = CollectUtil.GetAPPBuildVersion();
-            if (!Config.Instance.SupportFeature(NewFeature.NF_MANAGERAP_DBC)) {
+            if (!Config.Instance.SupportFeature(NewFeature.ExportStatistic)) {
                 isVersionNotSupport = true;
             }
             else {
                 // The app and the server must map to the same database version. A server without
-                // the DBC feature counts as a mismatch too. The warning is shown and logged, but
+                // ExportStatistic counts as a mismatch too. The warning is shown and logged, but
                 // startup still continues.
                 if (Config.Instance.SupportDBVersion(BuildVersion) != Config.Instance.SupportDBVersion(Config.Instance.Data.ServerProperty.Build))
                     isVersionNotSupport = true;
@@ -410,7 +410,7 @@ namespace ManagerAP {
 
             if (isVersionNotSupport) {
                 MessageBox.Show(Application.Current.MainWindow, LangManager.Instance.LS("IDS_MSG_VERSION_NOTMATCH"), "DRAVONIX", MessageBoxButton.OK, MessageBoxImage.Hand);
-                RuntimeLog.Instance.Log(LogStatus.WRN, string.Format("ManagerAP build version not matched, ManagerAP: {0}, Server: {1}.", CollectUtil.GetVersion(), Config.Instance.Data.ServerProperty.GetVersion()));
+                RuntimeLog.Instance.Log(LogStatus.Warning, string.Format("ManagerAP build version not matched, ManagerAP: {0}, Server: {1}.", CollectUtil.GetVersion(), Config.Instance.Data.ServerProperty.GetVersion()));
             }
 
             this.LockMainScreen(false);
@@ -419,7 +419,7 @@ namespace ManagerAP {
             this.FindProgressBar.IsIndeterminate = false;
             this.DiscoveryServiceGrid.Visibility = System.Windows.Visibility.Collapsed;
             this.m_CheckTimer.Start();
-            RuntimeLog.Instance.Log(LogStatus.INFO, "Finish startup, show alarm view.");
+            RuntimeLog.Instance.Log(LogStatus.Default, "Finish startup, show alarm view.");
             RuntimeLog.Instance.SaveLog();
         }
         #endregion
@@ -525,7 +525,7 @@ namespace ManagerAP {
             this.m_currSessionResult = checkTask.AccountResult;
             this.UpdateAccountTipText(m_currSessionResult);
 
-            // m_sessionStatus starts as SC_UNKNOWN, so the first session result always pops the
+            // m_sessionStatus starts as Default, so the first session result always pops the
             // account tip. After that, only a status change does.
             if (this.m_sessionStatus != m_currSessionResult.Status) {
                 this.m_sessionStatus = m_currSessionResult.Status;
@@ -767,12 +767,12 @@ namespace ManagerAP {
 
             // Other statuses leave the previous tip text as it is.
             switch (result.Status) {
-                case SystemCmdStatus.SC_SUCCESS:
+                case SystemCmdStatus.SessionValid:
                     // The remaining session time is formatted into the localized expire message.
                     this.tbAccountTooltip.Text = string.Format(LangManager.Instance.LS("IDS_MSG_SESSION_EXPIRE_AFTER"), valderen.Dravonix.TranslateUtil.ConvertTimeSpan(result.ValidCountdown));
                     break;
 
-                case SystemCmdStatus.SC_SESSION_CONFILCT:
+                case SystemCmdStatus.SessionNotMatch:
                     string csMessage = string.Empty;
                     // An empty reason falls back to the generic session message. Otherwise the
                     // reason is inserted into the "signed in elsewhere" text.
@@ -785,11 +785,11 @@ namespace ManagerAP {
                     this.tbAccountTooltip.Text = csMessage;
                     break;
 
-                case SystemCmdStatus.SC_SESSION_TIMEOUT:
+                case SystemCmdStatus.SessionTimeout:
                     this.tbAccountTooltip.Text = LangManager.Instance.LS("IDS_MSG_SESSION_TIMEOUT");
                     break;
 
-                case SystemCmdStatus.SC_SESSION_INVALID:
+                case SystemCmdStatus.SessionNull:
                     this.tbAccountTooltip.Text = LangManager.Instance.LS("IDS_MSG_SESSION_NULL");
                     break;
             }

@@ -5,7 +5,6 @@ using ManagerAP;
 using System.Windows.Media.Animation;
 using System.Windows.Forms.Integration;
 using System.Windows.Threading;
-using valderen.Json;
 using Ionic.Zip;
 
 namespace ManagerAP

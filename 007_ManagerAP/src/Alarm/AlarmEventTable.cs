@@ -9,7 +9,6 @@ using System.Windows.Data;
 using System.Windows.Input;
 using System.ComponentModel;
 using System.Windows.Automation.Peers;
-using Microsoft.Windows.Controls;
 
 #region 統一語系設定
 using LanguagePack;
@@ -22,7 +21,6 @@ using valderen.Dravonix.Task;
 
 using ManagerAP.Model;
 using ManagerAP.View;
-using ShareUILibrary.Grid;
 using ShareUILibrary.Model;
 
 namespace ManagerAP.Alarm
@@ -57,7 +55,7 @@ namespace ManagerAP.Alarm
             this.MyDataGrid.ItemsSource = ViewSource.View;
         }
 
-        private void MyDataGrid_Sorting(object sender, Microsoft.Windows.Controls.DataGridSortingEventArgs e)
+        private void MyDataGrid_Sorting(object sender, System.Windows.Controls.DataGridSortingEventArgs e)
         {
             if (!String.IsNullOrEmpty(e.Column.SortMemberPath))
             {
@@ -273,7 +271,7 @@ namespace ManagerAP.Alarm
 
         private void Row_DoubleClick(object sender, MouseButtonEventArgs e)
         {
-            Microsoft.Windows.Controls.DataGridRow row = sender as Microsoft.Windows.Controls.DataGridRow;
+            System.Windows.Controls.DataGridRow row = sender as System.Windows.Controls.DataGridRow;
             if (row == null)
             {
                 return;
@@ -376,9 +374,9 @@ namespace ManagerAP.Alarm
                     // is requested again, so deleted events disappear from the list.
                     this.SelectRecords.IsChecked = false;
                     cbEventRange_SelectionChanged(null, null);
-                    RuntimeLog.Instance.Log(LogStatus.Ok, "Delete event, count: " + lstDelEvent.Count.ToString());
+                    RuntimeLog.Instance.Log(LogStatus.Success, "Delete event, count: " + lstDelEvent.Count.ToString());
                 }
-                else if (status == SystemCmdStatus.Unauthorized)
+                else if (status == SystemCmdStatus.SessionNull)
                 {
                     // An expired or rejected session sends the user to the login dialog and does
                     // not retry the delete.
@@ -573,9 +571,9 @@ namespace ManagerAP.Alarm
 
             switch (m_alert.AlertType)
             {
-                case AlertMessageType.Reboot:
-                    // Reboot remarks sort by the time elapsed since the event, measured when the
-                    // item is built or its language is refreshed. The type offset is not added
+                case AlertMessageType.LostConnection:
+                    // LostConnection remarks sort by the time elapsed since the event, measured when
+                    // the item is built or its language is refreshed. The type offset is not added
                     // here.
                     TimeSpan span = DateTime.UtcNow - m_alert.LogTime;
                     m_remarkValue = span.Ticks;
@@ -583,42 +581,42 @@ namespace ManagerAP.Alarm
                 case AlertMessageType.BatteryHealth:
                     m_remarkValue = ReadFloatRemarkValue();
                     break;
-                case AlertMessageType.TargetBattery:
+                case AlertMessageType.BatteryDamaged:
                     m_remarkValue = ReadFloatRemarkValue();
                     break;
-                case AlertMessageType.BatterySoh:
+                case AlertMessageType.BatteryAttenuation:
                     m_remarkValue = ReadFloatRemarkValue();
                     break;
 
-                case AlertMessageType.BatteryRun:
+                case AlertMessageType.ChargingError:
                     m_remarkValue = ReadIntRemarkValue();
                     break;
 
-                case AlertMessageType.BatteryCycle:
+                case AlertMessageType.HighChargeCycle:
                     m_remarkValue = ReadFloatRemarkValue();
                     break;
-                case AlertMessageType.BatteryRsoc:
-                case AlertMessageType.DiskFreeRate:
+                case AlertMessageType.LowCapacity:
+                case AlertMessageType.LowDiskCapacity:
                     m_remarkValue = ReadFloatRemarkValue();
                     break;
 
-                case AlertMessageType.StorageSmart:
+                case AlertMessageType.LowDiskLifespan:
                     m_remarkValue = ReadIntRemarkValue();
                     break;
 
-                case AlertMessageType.CpuLoad:
+                case AlertMessageType.HighTemperature:
                     m_remarkValue = ReadFloatRemarkValue();
                     break;
-                case AlertMessageType.MemoryUsage:
+                case AlertMessageType.CurrentError:
                     m_remarkValue = ReadFloatRemarkValue();
                     break;
 
-                case AlertMessageType.SmartMirror:
-                case AlertMessageType.SmartVolume:
+                case AlertMessageType.VoltageError:
+                case AlertMessageType.CriticalPower:
                     m_remarkValue = ReadIntRemarkValue();
                     break;
 
-                case AlertMessageType.MemoryLoad:
+                case AlertMessageType.Performance:
                     m_remarkValue = ReadIntRemarkValue();
                     break;
 
@@ -709,7 +707,7 @@ namespace ManagerAP.Alarm
             {
                 if (String.IsNullOrEmpty(m_locationName))
                 {
-                    m_locationName = ConvertRelation(ComputerRelationType.Site);
+                    m_locationName = ConvertRelation(ComputerRelationType.Location);
                 }
                 return CollectUtil.BindTableString(m_locationName, false);
             }
@@ -724,7 +722,7 @@ namespace ManagerAP.Alarm
                 {
                     idx = m_alert.ParentID;
                 }
-                return RelationTracker.Instance.DeviceMap.QueryRelationOrder(ComputerRelationType.Site, idx);
+                return RelationTracker.Instance.DeviceMap.QueryRelationOrder(ComputerRelationType.Location, idx);
             }
         }
         public string RegionName
@@ -805,10 +803,10 @@ namespace ManagerAP.Alarm
         {
             get
             {
-                // The red dot marks events still in status None, but only for the day, week and
+                // The red dot marks events still in status Open, but only for the day, week and
                 // month ranges. The range value 0 is the Active choice, where every row would
                 // qualify.
-                if (EventRange > 0 && m_alert.Status == AlarmEventStatus.None)
+                if (EventRange > 0 && m_alert.Status == AlarmEventStatus.Open)
                 {
                     return Visibility.Visible;
                 }
@@ -826,7 +824,7 @@ namespace ManagerAP.Alarm
 
         public void RefreshLanguage()
         {
-            // Recomputes the event title and the remark sort key. The Reboot key is also
+            // Recomputes the event title and the remark sort key. The LostConnection key is also
             // re-measured from the current time.
             UpdateTranslateValue();
             OnPropertyChanged("Message");

@@ -111,7 +111,7 @@ namespace ManagerAP.Alarm
             if (info != null)
             {
                 ActionMessage.Text = info.NotifyMessage;
-                if (info.AlertType == DravonixAlarmType.IONYX_ISSUE_REPORT)
+                if (info.AlertType == AlertMessageType.IssueReport)
                 {
                     m_csActionID = "IDS_DLG_ISSUE_REPORT";
                 }
@@ -172,12 +172,12 @@ namespace ManagerAP.Alarm
         {
             if (bActive)
             {
-                AlarmCicle.ImageID = DpiImageID.IMG_EVENT_ACTIVE;
+                AlarmCicle.ImageID = DpiImageID.AlarmCircle;
                 m_bShowAllAlarm = true;
             }
             else
             {
-                AlarmCicle.ImageID = DpiImageID.IMG_EVENT_DEACTIVE;
+                AlarmCicle.ImageID = DpiImageID.AlarmCircleDisable;
                 m_bShowAllAlarm = false;
             }
         }

@@ -11,7 +11,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Collections.ObjectModel;
-using Microsoft.Windows.Controls;
 using System.ComponentModel;
 using valderen.Dravonix.Remote;
 using valderen.Dravonix;
@@ -22,12 +21,12 @@ using ShareUILibrary;
 
 using ManagerAP.Model;
 
-using DataGridColumn = Microsoft.Windows.Controls.DataGridColumn;
-using DataGridTemplateColumn = Microsoft.Windows.Controls.DataGridTemplateColumn;
-using DataGridRow = Microsoft.Windows.Controls.DataGridRow;
-using DataGridColumnEventArgs = Microsoft.Windows.Controls.DataGridColumnEventArgs;
-using DataGridSortingEventArgs = Microsoft.Windows.Controls.DataGridSortingEventArgs;
-using DataGridColumnHeader = Microsoft.Windows.Controls.Primitives.DataGridColumnHeader;
+using DataGridColumn = System.Windows.Controls.DataGridColumn;
+using DataGridTemplateColumn = System.Windows.Controls.DataGridTemplateColumn;
+using DataGridRow = System.Windows.Controls.DataGridRow;
+using DataGridColumnEventArgs = System.Windows.Controls.DataGridColumnEventArgs;
+using DataGridSortingEventArgs = System.Windows.Controls.DataGridSortingEventArgs;
+using DataGridColumnHeader = System.Windows.Controls.Primitives.DataGridColumnHeader;
 
 namespace ManagerAP.Command
 {
@@ -842,7 +841,7 @@ namespace ManagerAP.Command
         {
             foreach (CommandTaskItem item in this.CommandTableCollection)
             {
-                if (item.Command.Status != CommandTaskStatus.processed)
+                if (item.Command.Status != CommandTaskStatus.Finished)
                 {
                     return false;
                 }

@@ -6,12 +6,9 @@ using System.Windows.Threading;
 using System.ComponentModel;
 
 using valderen.Dravonix;
-using valderen.Tool;
 using valderen.Dravonix.Task;
 using valderen.Dravonix.Remote;
-using AutoUpdate;
 using ManagerAP.Task;
-using ManagerWnd = ManagerAP.View.ManagerWindow;
 
 namespace ManagerAP.Command
 {
@@ -147,7 +144,7 @@ namespace ManagerAP.Command
             if (MessageBox.Show(LanguagePack.LangManager.Instance.LS("IDS_MSG_ASK_CANCEL_COMMAND"), "DRAVONIX", MessageBoxButton.YesNo, MessageBoxImage.Exclamation) == MessageBoxResult.No)
                 return;
 
-            UpdateCommandStatus(AllCommandTable.GetSelectedCommand(), CommandTaskStatus.cmdCancel);
+            UpdateCommandStatus(AllCommandTable.GetSelectedCommand(), CommandTaskStatus.WaitCancel);
         }
 
         private void BtnDelete_Click(object sender, RoutedEventArgs e)
@@ -155,7 +152,7 @@ namespace ManagerAP.Command
             if (MessageBox.Show(LanguagePack.LangManager.Instance.LS("IDS_MSG_ASK_DELETE_COMMAND"), "DRAVONIX", MessageBoxButton.YesNo, MessageBoxImage.Exclamation) == MessageBoxResult.No)
                 return;
 
-            UpdateCommandStatus(AllCommandTable.GetSelectedCommand(), CommandTaskStatus.cmdDelete);
+            UpdateCommandStatus(AllCommandTable.GetSelectedCommand(), CommandTaskStatus.WaitDelete);
         }
 
         void UpdateCommandStatus(List<CommandTask> vList, CommandTaskStatus newStatus)
@@ -177,18 +174,18 @@ namespace ManagerAP.Command
                 }
 
                 AccountSession Account = View.PopupCreator.Instance.GetAccountSession();
-                SystemCmdStatus result = SystemCmdStatus.SYSTEM_ERROR;
+                SystemCmdStatus result = SystemCmdStatus.Default;
                 result = valderen.Dravonix.Task.OClient.Instance.Info.ChangeCommandStatus(Account, vList, newStatus);
-                if (result == SystemCmdStatus.S_SUCCESSED)
+                if (result == SystemCmdStatus.Success)
                 {
                     // Re-download so the tables show the state the server now holds.
                     DownloadCommand();
-                    ManagerWnd.Instance.GetWindow().ShowMessage(false, View.PopupCreator.Instance.GetAccountStatusMsg(SystemCmdStatus.S_SUCCESSED));
-                    RuntimeLog.Instance.Log(LogStatus.LOG_INFO, "Change command status successed");
+                    ManagerWnd.Instance.GetWindow().ShowMessage(false, View.PopupCreator.Instance.GetAccountStatusMsg(SystemCmdStatus.Success));
+                    RuntimeLog.Instance.Log(LogStatus.Default, "Change command status successed");
                 }
-                else if (result == SystemCmdStatus.NEED_ADMIN)
+                else if (result == SystemCmdStatus.SessionNull)
                 {
-                    // NEED_ADMIN opens the login prompt instead of showing an error message. The
+                    // SessionNull opens the login prompt instead of showing an error message. The
                     // change is not retried.
                     View.PopupCreator.Instance.ShowAccountLogin();
                 }
@@ -196,7 +193,7 @@ namespace ManagerAP.Command
                 {
                     string Msg = View.PopupCreator.Instance.GetAccountStatusMsg(result);
                     ManagerWnd.Instance.GetWindow().ShowMessage(true, Msg);
-                    RuntimeLog.Instance.Log(LogStatus.LOG_ERR, "Change command status error, msg: " + Msg);
+                    RuntimeLog.Instance.Log(LogStatus.Critical, "Change command status error, msg: " + Msg);
                 }
             }
             catch (Exception vex)

@@ -1,8 +1,7 @@
 using ManagerAP.Command;
 using ManagerAP.Model;
 using ManagerAP.Monitor;
-using Microsoft.Windows.Controls;
-using Microsoft.Windows.Controls.Primitives;
+using System.Windows.Controls.Primitives;
 using valderen.Dravonix;
 using valderen.Dravonix.Remote;
 using ShareUILibrary;
@@ -14,11 +13,11 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
-using DataGridColumn = Microsoft.Windows.Controls.DataGridColumn;
-using DataGridTemplateColumn = Microsoft.Windows.Controls.DataGridTemplateColumn;
-using DataGridColumnEventArgs = Microsoft.Windows.Controls.DataGridColumnEventArgs;
-using DataGridSortingEventArgs = Microsoft.Windows.Controls.DataGridSortingEventArgs;
-using DataGridRow = Microsoft.Windows.Controls.DataGridRow;
+using DataGridColumn = System.Windows.Controls.DataGridColumn;
+using DataGridTemplateColumn = System.Windows.Controls.DataGridTemplateColumn;
+using DataGridColumnEventArgs = System.Windows.Controls.DataGridColumnEventArgs;
+using DataGridSortingEventArgs = System.Windows.Controls.DataGridSortingEventArgs;
+using DataGridRow = System.Windows.Controls.DataGridRow;
 
 namespace ManagerAP.Command
 {

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using valderen.Dravonix;
-using valderen.Dravonix.Bios;
-using valderen.Dravonix.Protocol;
 using System.ServiceModel;
 
 namespace ManagerAP.Model

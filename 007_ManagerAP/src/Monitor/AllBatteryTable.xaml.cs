@@ -19,14 +19,13 @@ using ManagerAP.Task;
 using ManagerAP.View;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
-using Microsoft.Windows.Controls;
-using DataGrid = Microsoft.Windows.Controls.DataGrid;
-using DataGridColumn = Microsoft.Windows.Controls.DataGridColumn;
-using DataGridRow = Microsoft.Windows.Controls.DataGridRow;
-using DataGridTemplateColumn = Microsoft.Windows.Controls.DataGridTemplateColumn;
-using DataGridColumnEventArgs = Microsoft.Windows.Controls.DataGridColumnEventArgs;
-using DataGridSortingEventArgs = Microsoft.Windows.Controls.DataGridSortingEventArgs;
-using DataGridColumnHeader = Microsoft.Windows.Controls.Primitives.DataGridColumnHeader;
+using DataGrid = System.Windows.Controls.DataGrid;
+using DataGridColumn = System.Windows.Controls.DataGridColumn;
+using DataGridRow = System.Windows.Controls.DataGridRow;
+using DataGridTemplateColumn = System.Windows.Controls.DataGridTemplateColumn;
+using DataGridColumnEventArgs = System.Windows.Controls.DataGridColumnEventArgs;
+using DataGridSortingEventArgs = System.Windows.Controls.DataGridSortingEventArgs;
+using DataGridColumnHeader = System.Windows.Controls.Primitives.DataGridColumnHeader;
 
 namespace ManagerAP.Monitor
 {
@@ -919,9 +918,9 @@ namespace ManagerAP.Monitor
                     {
                         ManagerWnd.Instance.GetWindow().ShowMessage(false, PopupCreator.Instance.GetAccountStatusMsg(status));
                         FinishEdit();
-                        RuntimeLog.Instance.Log(LogStatus.Normal, "Apply battery property");
+                        RuntimeLog.Instance.Log(LogStatus.Default, "Apply battery property");
                     }
-                    else if (status == SystemCmdStatus.AccountLogout)
+                    else if (status == SystemCmdStatus.SessionNull)
                     {
                         PopupCreator.Instance.ShowAccountLogin();
                     }
@@ -982,9 +981,9 @@ namespace ManagerAP.Monitor
                     ManagerWnd.Instance.GetWindow().ShowMessage(false, PopupCreator.Instance.GetAccountStatusMsg(status));
                     RefreshAllBattery();
                     FinishEdit();
-                    RuntimeLog.Instance.Log(LogStatus.Normal, "Delete battery, count: " + vAllInfo.Count.ToString());
+                    RuntimeLog.Instance.Log(LogStatus.Default, "Delete battery, count: " + vAllInfo.Count.ToString());
                 }
-                else if (status == SystemCmdStatus.AccountLogout)
+                else if (status == SystemCmdStatus.SessionNull)
                 {
                     PopupCreator.Instance.ShowAccountLogin();
                 }

@@ -13,7 +13,6 @@ using ManagerAP.View;
 using System.Windows.Media;
 using ManagerAP.Task;
 using ManagerAP.Model;
-using Microsoft.Windows.Controls;
 using Microsoft.Win32;
 using ShareUILibrary;
 
@@ -256,8 +255,8 @@ namespace ManagerAP.Monitor
         /// </summary>
         public void ResetColumn(bool bCheck = true)
         {
-            List<Microsoft.Windows.Controls.DataGridColumn> checkColumn = new List<Microsoft.Windows.Controls.DataGridColumn>();
-            foreach (Microsoft.Windows.Controls.DataGridColumn column in this.MyDataGrid.Columns)
+            List<System.Windows.Controls.DataGridColumn> checkColumn = new List<System.Windows.Controls.DataGridColumn>();
+            foreach (System.Windows.Controls.DataGridColumn column in this.MyDataGrid.Columns)
             {
                 if (column == null)
                 {
@@ -273,7 +272,7 @@ namespace ManagerAP.Monitor
 
             // Removal is done in a second pass because the Columns collection cannot change while
             // it is being enumerated.
-            foreach (Microsoft.Windows.Controls.DataGridColumn smsColumn in checkColumn)
+            foreach (System.Windows.Controls.DataGridColumn smsColumn in checkColumn)
             {
                 this.MyDataGrid.Columns.Remove(smsColumn);
             }
@@ -297,7 +296,7 @@ namespace ManagerAP.Monitor
 
             //remove column
             int index = 0;
-            foreach (Microsoft.Windows.Controls.DataGridColumn column in this.MyDataGrid.Columns)
+            foreach (System.Windows.Controls.DataGridColumn column in this.MyDataGrid.Columns)
             {
                 if (column == null)
                 {
@@ -365,9 +364,9 @@ namespace ManagerAP.Monitor
         /// CreateTextBoxColumn and CreateTemplateColumn return null if a style resource is missing,
         /// so this line would throw; InitialColumn and MenuItem_Checked catch and log that.
         /// </summary>
-        private Microsoft.Windows.Controls.DataGridTemplateColumn GenTableColumn(TableColumnData data)
+        private System.Windows.Controls.DataGridTemplateColumn GenTableColumn(TableColumnData data)
         {
-            Microsoft.Windows.Controls.DataGridTemplateColumn column = null;
+            System.Windows.Controls.DataGridTemplateColumn column = null;
             if (String.IsNullOrEmpty(data.TemplateName))
             {
                 column = this.CreateTextBoxColumn(data);
@@ -385,7 +384,7 @@ namespace ManagerAP.Monitor
         /// each ID used in the column data needs a matching property there. It must also be set in
         /// OnChangeLanguage, or the header stays blank.
         /// </summary>
-        private Microsoft.Windows.Controls.DataGridTemplateColumn CreateTextBoxColumn(TableColumnData data)
+        private System.Windows.Controls.DataGridTemplateColumn CreateTextBoxColumn(TableColumnData data)
         {
             Style textStyle = FindResource("TitleStyle") as Style;
             if (textStyle == null)
@@ -403,7 +402,7 @@ namespace ManagerAP.Monitor
                 return null;
             }
 
-            Microsoft.Windows.Controls.DataGridTemplateColumn column = new Microsoft.Windows.Controls.DataGridTemplateColumn();
+            System.Windows.Controls.DataGridTemplateColumn column = new System.Windows.Controls.DataGridTemplateColumn();
             column.MinWidth = data.MinWidth;
             column.SortMemberPath = data.SortPath;
 
@@ -470,7 +469,7 @@ namespace ManagerAP.Monitor
         /// If the named cell template is missing, the column is still returned with no
         /// CellTemplate.
         /// </summary>
-        private Microsoft.Windows.Controls.DataGridTemplateColumn CreateTemplateColumn(TableColumnData data)
+        private System.Windows.Controls.DataGridTemplateColumn CreateTemplateColumn(TableColumnData data)
         {
 
             Style titleHeaderStyle = FindResource("HeaderStyle") as Style;
@@ -479,7 +478,7 @@ namespace ManagerAP.Monitor
                 return null;
             }
 
-            Microsoft.Windows.Controls.DataGridTemplateColumn column = new Microsoft.Windows.Controls.DataGridTemplateColumn();
+            System.Windows.Controls.DataGridTemplateColumn column = new System.Windows.Controls.DataGridTemplateColumn();
             column.MinWidth = data.MinWidth;
             column.SortMemberPath = data.SortPath;
 
@@ -513,7 +512,7 @@ namespace ManagerAP.Monitor
         {
             DependencyObject obj = (DependencyObject)e.OriginalSource;
 
-            while (obj != null && !(obj is Microsoft.Windows.Controls.Primitives.DataGridColumnHeader))
+            while (obj != null && !(obj is System.Windows.Controls.Primitives.DataGridColumnHeader))
             {
                 obj = VisualTreeHelper.GetParent(obj);
             }
@@ -522,7 +521,7 @@ namespace ManagerAP.Monitor
                 return;
             }
 
-            Microsoft.Windows.Controls.Primitives.DataGridColumnHeader col = obj as Microsoft.Windows.Controls.Primitives.DataGridColumnHeader;
+            System.Windows.Controls.Primitives.DataGridColumnHeader col = obj as System.Windows.Controls.Primitives.DataGridColumnHeader;
             if (col != null)
             {
                 col.ContextMenu = this.m_selectColMenu;
@@ -533,7 +532,7 @@ namespace ManagerAP.Monitor
         /// Keeps the stored order in step with columns the user drags. The order is only saved
         /// while the license is valid; otherwise the change lasts only for this session.
         /// </summary>
-        private void MyDataGrid_ColumnDisplayIndexChanged(object sender, Microsoft.Windows.Controls.DataGridColumnEventArgs e)
+        private void MyDataGrid_ColumnDisplayIndexChanged(object sender, System.Windows.Controls.DataGridColumnEventArgs e)
         {
             TableColumnData findData = this.FindColumnData(e.Column.SortMemberPath);
             if (findData != null)
@@ -589,7 +588,7 @@ namespace ManagerAP.Monitor
         /// Replaces any earlier sort so only one key applies, and flips direction from the column's
         /// current state: anything other than Ascending becomes Ascending.
         /// </summary>
-        private void MyDataGrid_Sorting(object sender, Microsoft.Windows.Controls.DataGridSortingEventArgs e)
+        private void MyDataGrid_Sorting(object sender, System.Windows.Controls.DataGridSortingEventArgs e)
         {
             if (String.IsNullOrEmpty(e.Column.SortMemberPath))
             {
@@ -818,7 +817,7 @@ namespace ManagerAP.Monitor
                 return;
             }
 
-            Microsoft.Windows.Controls.DataGridRow row = sender as Microsoft.Windows.Controls.DataGridRow;
+            System.Windows.Controls.DataGridRow row = sender as System.Windows.Controls.DataGridRow;
             if (row == null)
             {
                 return;
@@ -971,14 +970,14 @@ namespace ManagerAP.Monitor
 
         /// <summary>
         /// The current selection is passed to the activation popup only when at least one computer
-        /// has a Success or Fail activation result.
+        /// has an Activated or NoActivation activation result.
         /// </summary>
         private void CheckActivateSelection()
         {
             foreach (ComputerMonitorItem item in this.ComputerTableCollection)
             {
-                if (item.Info.ActivationResult == valderen.Dravonix.ComputerActivateResult.Success ||
-                    item.Info.ActivationResult == valderen.Dravonix.ComputerActivateResult.Fail)
+                if (item.Info.ActivationResult == valderen.Dravonix.ComputerActivateResult.Activated ||
+                    item.Info.ActivationResult == valderen.Dravonix.ComputerActivateResult.NoActivation)
                 {
                     List<valderen.Dravonix.ComputerInfo> selectItem = new List<valderen.Dravonix.ComputerInfo>();
                     foreach (ComputerMonitorItem pickItem in this.ComputerTableCollection)
@@ -1089,7 +1088,7 @@ namespace ManagerAP.Monitor
 
                         valderen.Dravonix.RuntimeLog.Instance.Log(valderen.Dravonix.LogStatus.Success, "Apply computer property");
                     }
-                    else if (result == valderen.Dravonix.SystemCmdStatus.AuthenFail)
+                    else if (result == valderen.Dravonix.SystemCmdStatus.SessionNull)
                     {
                         PopupCreator.Instance.ShowAccountLogin();
                     }
@@ -1099,7 +1098,7 @@ namespace ManagerAP.Monitor
                         string msg = PopupCreator.Instance.GetAccountStatusMsg(result);
                         ManagerWnd.Instance.GetWindow().ShowMessage(true, msg);
 
-                        valderen.Dravonix.RuntimeLog.Instance.Log(valderen.Dravonix.LogStatus.Fail, "Apply computer property error, msg: " + msg);
+                        valderen.Dravonix.RuntimeLog.Instance.Log(valderen.Dravonix.LogStatus.Critical, "Apply computer property error, msg: " + msg);
 
                     }
                 }
@@ -1159,7 +1158,7 @@ namespace ManagerAP.Monitor
 
                     valderen.Dravonix.RuntimeLog.Instance.Log(valderen.Dravonix.LogStatus.Success, "Delete computer, count: " + selectItem.Count.ToString());
                 }
-                else if (result == valderen.Dravonix.SystemCmdStatus.AuthenFail)
+                else if (result == valderen.Dravonix.SystemCmdStatus.SessionNull)
                 {
                     PopupCreator.Instance.ShowAccountLogin();
                 }
@@ -1168,7 +1167,7 @@ namespace ManagerAP.Monitor
                     // Error message info
                     string msg = PopupCreator.Instance.GetAccountStatusMsg(result);
                     ManagerWnd.Instance.GetWindow().ShowMessage(true, msg);
-                    valderen.Dravonix.RuntimeLog.Instance.Log(valderen.Dravonix.LogStatus.Fail, "Delete computer error, msg: " + msg);
+                    valderen.Dravonix.RuntimeLog.Instance.Log(valderen.Dravonix.LogStatus.Critical, "Delete computer error, msg: " + msg);
 
                 }
             }

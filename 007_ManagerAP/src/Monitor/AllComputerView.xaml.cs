@@ -8,7 +8,6 @@ using valderen.Dravonix;
 using ShareUILibrary;
 using LanguagePack;
 using valderen.Dravonix.Task;
-using ShareUILibrary.Common;
 using ManagerAP.Model;
 using ManagerAP.Task;
 

@@ -26,7 +26,7 @@ namespace ManagerAP.Monitor
         /// </summary>
         public System.Windows.Media.SolidColorBrush HightLightColor
         {
-            get { return ShareUILibrary.ResourceManager.Instance.GetBrush(ShareUILibrary.BrushID.Selected); }
+            get { return ShareUILibrary.ResourceManager.Instance.GetBrush(ShareUILibrary.BrushID.SearchHightLight); }
         }
         /// <summary>
         /// The auto-properties raise no change notice, so after setting IsHightLight or SearchText

@@ -55,13 +55,13 @@ namespace ManagerAP.Monitor
             }
         }
         /// <summary>
-        /// A Full adaptor status shows the AC adaptor caption in place of a time.
+        /// A FullCharge adaptor status shows the AC adaptor caption in place of a time.
         /// </summary>
         public string RemainTime
         {
             get
             {
-                if (m_info.LastMonitor.PowerStatus == AdaptorStatus.Full)
+                if (m_info.LastMonitor.PowerStatus == AdaptorStatus.FullCharge)
                 {
                     return LangManager.Instance.LS("IDS_TABLE_ACADAPTOR");
                 }
@@ -76,7 +76,7 @@ namespace ManagerAP.Monitor
         {
             get
             {
-                if (m_info.LastMonitor.PowerStatus == AdaptorStatus.Full)
+                if (m_info.LastMonitor.PowerStatus == AdaptorStatus.FullCharge)
                 {
                     return LangManager.Instance.LS("IDS_TABLE_ACADAPTOR");
                 }
@@ -315,14 +315,14 @@ namespace ManagerAP.Monitor
         {
             get 
             {
-                DpiImageID id = DpiImageID.Power_DC_Ordinary_Normal;
-                // A Low adaptor status has no icon. Any status other than On or Low shows the DC
-                // icon.
-                if (m_info.LastMonitor.PowerStatus == AdaptorStatus.On)
+                DpiImageID id = DpiImageID.IconPowerOff;
+                // An InsufficientPower status has no icon. Any status other than Charging or
+                // InsufficientPower shows the DC icon.
+                if (m_info.LastMonitor.PowerStatus == AdaptorStatus.Charging)
                 {
-                    id = DpiImageID.Power_AC_Ordinary_Normal;
+                    id = DpiImageID.IconPowerOn;
                 }
-                else if (m_info.LastMonitor.PowerStatus == AdaptorStatus.Low)
+                else if (m_info.LastMonitor.PowerStatus == AdaptorStatus.InsufficientPower)
                 {
                     return null;
                 }
@@ -339,10 +339,10 @@ namespace ManagerAP.Monitor
         {
             get 
             {
-                DpiImageID id = DpiImageID.DeviceConnectStatus_Break_Normal;
-                if (m_info.LastMonitor.RunStatus == OperateStatus.Normal)
+                DpiImageID id = DpiImageID.IconConnectOff;
+                if (m_info.LastMonitor.RunStatus == OperateStatus.Online)
                 {
-                    id = DpiImageID.DeviceConnectStatus_Link_Normal;
+                    id = DpiImageID.IconConnectOn;
                 }
                 return ResourceManager.Instance.GetImage(id); 
             }
@@ -513,12 +513,12 @@ namespace ManagerAP.Monitor
         }
 
         /// <summary>
-        /// Only the pairing of adaptor On with capacity 0 is invalid. Capacity 0 on battery counts
+        /// Only the pairing of Charging with capacity 0 is invalid. Capacity 0 on battery counts
         /// as a real value.
         /// </summary>
         private bool IsCapacityValid()
         {
-            if (m_info.LastMonitor.PowerStatus == AdaptorStatus.On && 
+            if (m_info.LastMonitor.PowerStatus == AdaptorStatus.Charging && 
                 m_info.LastMonitor.Capacity == 0)
             {
                 return false;

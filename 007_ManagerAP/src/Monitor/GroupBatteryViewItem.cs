@@ -66,8 +66,8 @@ namespace ManagerAP.Monitor
             {
                 // An empty group shows no expand arrow, although its header can still be toggled.
                 if (DeviceCollection.Count == 0) return null;
-                DpiImageID imageID = DpiImageID.EXPAND_ON;
-                if (!m_expand) imageID = DpiImageID.EXPAND_OFF;
+                DpiImageID imageID = DpiImageID.IconGroupOpen;
+                if (!m_expand) imageID = DpiImageID.IconGroupClose;
                 return ResourceManager.Instance.GetImage(imageID);
             }
         }

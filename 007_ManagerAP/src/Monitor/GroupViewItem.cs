@@ -76,10 +76,10 @@ namespace ManagerAP.Monitor
                     return null;
                 }
 
-                DpiImageID id = DpiImageID.GroupCollection_Folding_Normal;
+                DpiImageID id = DpiImageID.IconGroupOpen;
                 if (!m_expand)
                 {
-                    id = DpiImageID.GroupCollection_Flip_Normal;
+                    id = DpiImageID.IconGroupClose;
                 }
                 return ResourceManager.Instance.GetImage(id); 
             }

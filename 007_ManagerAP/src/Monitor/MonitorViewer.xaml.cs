@@ -86,20 +86,20 @@ namespace ManagerAP.Monitor
 
             foreach (AlertMessageType type in Enum.GetValues(typeof(AlertMessageType)))
             {
-                if (type != AlertMessageType.None)
+                if (type != AlertMessageType.Default)
                 {
                     m_vAllAlertType.Add(type);
                 }
             }
 
-            m_vAllBatteryAlertType.Add(AlertMessageType.BatteryUnplugedWarning);
-            m_vAllBatteryAlertType.Add(AlertMessageType.BatteryNormalWarning);
-            m_vAllBatteryAlertType.Add(AlertMessageType.BatteryCriticalWarning);
-            m_vAllBatteryAlertType.Add(AlertMessageType.BatteryWarning);
-            m_vAllBatteryAlertType.Add(AlertMessageType.BatteryReplaceNow);
-            m_vAllBatteryAlertType.Add(AlertMessageType.BatteryOverTemperatureWarning);
-            m_vAllBatteryAlertType.Add(AlertMessageType.BatteryOverTemperatureNormal);
-            m_vAllBatteryAlertType.Add(AlertMessageType.BatteryOverCycleWarning);
+            m_vAllBatteryAlertType.Add(AlertMessageType.LostConnection);
+            m_vAllBatteryAlertType.Add(AlertMessageType.LowCapacity);
+            m_vAllBatteryAlertType.Add(AlertMessageType.CriticalPower);
+            m_vAllBatteryAlertType.Add(AlertMessageType.ChargingError);
+            m_vAllBatteryAlertType.Add(AlertMessageType.BatteryDamaged);
+            m_vAllBatteryAlertType.Add(AlertMessageType.HighTemperature);
+            m_vAllBatteryAlertType.Add(AlertMessageType.HighTemperature);
+            m_vAllBatteryAlertType.Add(AlertMessageType.HighChargeCycle);
 
             // Computers are built first because CreateBatteryList sizes its loop from
             // m_vAllComputer.Count.
@@ -112,9 +112,9 @@ namespace ManagerAP.Monitor
         List<ComputerInfo> CreateComputerList()
         {
             List<AdaptorStatus> vStatus = new List<AdaptorStatus>();
-            vStatus.Add(AdaptorStatus.External_Battery_charging);
-            vStatus.Add(AdaptorStatus.External_Battery_fully_charged);
-            vStatus.Add(AdaptorStatus.DisCharging);
+            vStatus.Add(AdaptorStatus.Charging);
+            vStatus.Add(AdaptorStatus.FullCharge);
+            vStatus.Add(AdaptorStatus.Discharging);
 
             List<string> vWLanSSID = new List<string>();
             vWLanSSID.Add("TPLink 01");
@@ -174,9 +174,9 @@ namespace ManagerAP.Monitor
         List<BatteryInfo> CreateBatteryList()
         {
             List<AdaptorStatus> vStatus = new List<AdaptorStatus>();
-            vStatus.Add(AdaptorStatus.External_Battery_charging);
-            vStatus.Add(AdaptorStatus.External_Battery_fully_charged);
-            vStatus.Add(AdaptorStatus.DisCharging);
+            vStatus.Add(AdaptorStatus.Charging);
+            vStatus.Add(AdaptorStatus.FullCharge);
+            vStatus.Add(AdaptorStatus.Discharging);
 
             List<BatteryInfo> vNew = new List<BatteryInfo>();
 
@@ -247,18 +247,18 @@ namespace ManagerAP.Monitor
 
         AlertMessageType RandomAlertType(bool bIsComputer = true)
         {
-            AlertMessageType pType = AlertMessageType.None;
-            // iSerial ranges 0 to 8: 0 to 2 give None (3 in 9), 3 and 4 give OnlyBatteryWarning (2
+            AlertMessageType pType = AlertMessageType.Default;
+            // iSerial ranges 0 to 8: 0 to 2 give Default (3 in 9), 3 and 4 give BatteryEvent (2
             // in 9), and 5 to 8 pick from a list.
             int iSerial = m_rnd.Next(0, 9);
 
             if (iSerial < 3)
             {
-                pType = AlertMessageType.None;
+                pType = AlertMessageType.Default;
             }
             else if (iSerial < 5)
             {
-                pType = AlertMessageType.OnlyBatteryWarning;
+                pType = AlertMessageType.BatteryEvent;
             }
             else
             {

@@ -75,7 +75,7 @@ namespace ManagerAP.Monitor {
             }
 
             //如果正在充放電，不彈出圖表
-            if (myMonitorItem.Info.LastMonitor.RunStatus == OperateStatus.Running) {
+            if (myMonitorItem.Info.LastMonitor.RunStatus == OperateStatus.Online) {
                 return;
             }
 

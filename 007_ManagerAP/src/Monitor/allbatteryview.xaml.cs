@@ -60,7 +60,7 @@ namespace ManagerAP.Monitor
             SortDefaultOrder(vCompList);
 
             //2. Run DB battery
-            foreach (ComputerRelation groupInfo in Model.RelationTracker.Instance.Relation.GetRelation(ComputerRelationType.GROUP, true))
+            foreach (ComputerRelation groupInfo in Model.RelationTracker.Instance.Relation.GetRelation(ComputerRelationType.Group, true))
             {
                 GroupBatteryViewItem groupViewItem = new GroupBatteryViewItem(groupInfo.RelationID, groupInfo.Name);
 
@@ -98,7 +98,7 @@ namespace ManagerAP.Monitor
                 {
                     BatteryMonitorItem batteryItem = new BatteryMonitorItem(battery);
                     batteryItem.IsListView = false;
-                    if (battery.LastMonitor.RunStatus == OperateStatus.ONLINE)
+                    if (battery.LastMonitor.RunStatus == OperateStatus.Online)
                     {
                         if (battery.LastMonitor.SlotID > slotIDMax) slotIDMax = battery.LastMonitor.SlotID;
                         vDevBattery.Add(batteryItem);
@@ -132,13 +132,13 @@ namespace ManagerAP.Monitor
                 if (left == null)//fill 1.0 logic
                 {
                     left = new BatteryMonitorItem(new BatteryInfo());
-                    left.Info.LastMonitor.RunStatus = OperateStatus.OFFLINE;
+                    left.Info.LastMonitor.RunStatus = OperateStatus.Offline;
                 }
 
                 if (right == null)//fill 1.0 logic
                 {
                     right = new BatteryMonitorItem(new BatteryInfo());
-                    right.Info.LastMonitor.RunStatus =  OperateStatus.OFFLINE;
+                    right.Info.LastMonitor.RunStatus =  OperateStatus.Offline;
                 }
 
                 devItem.BatteryCollection.Add(left);

@@ -244,32 +244,32 @@ namespace ManagerAP.Monitor
         #region Data function
         public string GroupName
         {
-            get { return CollectUtil.BindTableString(Model.RelationTracker.Instance.DeviceMap.QueryRelationName(ComputerRelationType.GROUP, this.Info.LastMonitor.ComputerID), true); }
+            get { return CollectUtil.BindTableString(Model.RelationTracker.Instance.DeviceMap.QueryRelationName(ComputerRelationType.Group, this.Info.LastMonitor.ComputerID), true); }
         }
 
         public string LocationName
         {
-            get { return CollectUtil.BindTableString(Model.RelationTracker.Instance.DeviceMap.QueryRelationName(ComputerRelationType.LOCATION, this.Info.LastMonitor.ComputerID), true); }
+            get { return CollectUtil.BindTableString(Model.RelationTracker.Instance.DeviceMap.QueryRelationName(ComputerRelationType.Location, this.Info.LastMonitor.ComputerID), true); }
         }
 
         public string RegionName
         {
-            get { return CollectUtil.BindTableString(Model.RelationTracker.Instance.DeviceMap.QueryRelationName(ComputerRelationType.REGION, this.Info.LastMonitor.ComputerID), true); }
+            get { return CollectUtil.BindTableString(Model.RelationTracker.Instance.DeviceMap.QueryRelationName(ComputerRelationType.Region, this.Info.LastMonitor.ComputerID), true); }
         }
 
         public int GroupOrder
         {
-            get { return Model.RelationTracker.Instance.DeviceMap.QueryRelationOrder(ComputerRelationType.GROUP, this.Info.LastMonitor.ComputerID); }
+            get { return Model.RelationTracker.Instance.DeviceMap.QueryRelationOrder(ComputerRelationType.Group, this.Info.LastMonitor.ComputerID); }
         }
 
         public int LocationOrder
         {
-            get { return Model.RelationTracker.Instance.DeviceMap.QueryRelationOrder(ComputerRelationType.LOCATION, this.Info.LastMonitor.ComputerID); }
+            get { return Model.RelationTracker.Instance.DeviceMap.QueryRelationOrder(ComputerRelationType.Location, this.Info.LastMonitor.ComputerID); }
         }
 
         public int RegionOrder
         {
-            get { return Model.RelationTracker.Instance.DeviceMap.QueryRelationOrder(ComputerRelationType.REGION, this.Info.LastMonitor.ComputerID); }
+            get { return Model.RelationTracker.Instance.DeviceMap.QueryRelationOrder(ComputerRelationType.Region, this.Info.LastMonitor.ComputerID); }
         }
 
         public BatteryMonitorItem ObjLink
@@ -308,17 +308,17 @@ namespace ManagerAP.Monitor
         {
             get
             {
-                // Any status other than AC, full charge or DC falls through to the error icon. DC
-                // power shows no icon at all.
+                // Any status other than Charging, FullCharge or Discharging falls through to the
+                // error icon. Discharging shows no icon at all.
                 DpiImageID imageID = DpiImageID.MONITOR_BATTERY_ERROR;
 
-                if (m_info.LastMonitor.PowerStatus == AdaptorStatus.AC_POWER ||
-                     m_info.LastMonitor.PowerStatus == AdaptorStatus.FULL_CHARGE)
+                if (m_info.LastMonitor.PowerStatus == AdaptorStatus.Charging ||
+                     m_info.LastMonitor.PowerStatus == AdaptorStatus.FullCharge)
                 {
                     imageID = DpiImageID.MONITOR_AC;
                 }
                 else
-                if (m_info.LastMonitor.PowerStatus == AdaptorStatus.DC_POWER)
+                if (m_info.LastMonitor.PowerStatus == AdaptorStatus.Discharging)
                 {
                     return null;
                 }
@@ -331,10 +331,10 @@ namespace ManagerAP.Monitor
         {
             get
             {
-                // Every run status other than OFFLINE shows the N/A icon.
+                // Every run status other than Offline shows the N/A icon.
                 DpiImageID imageID = DpiImageID.MONITOR_NA;
 
-                if (m_info.LastMonitor.RunStatus == OperateStatus.OFFLINE)
+                if (m_info.LastMonitor.RunStatus == OperateStatus.Offline)
                 {
                     imageID = DpiImageID.MONITOR_OFF_LINE;
                 }
@@ -357,11 +357,11 @@ namespace ManagerAP.Monitor
             {
                 if (m_info.LowFCC)
                 {
-                    return ResourceManager.Instance.GetImage(DpiImageID.MONITOR_LIST_VIEW_HEALTH_ERROR);                
+                    return ResourceManager.Instance.GetImage(DpiImageID.IconBatteryHealthAlert);                
                 }
                 else
                 {
-                    return ResourceManager.Instance.GetImage(DpiImageID.MONITOR_LIST_VIEW_HEALTH);                
+                    return ResourceManager.Instance.GetImage(DpiImageID.IconBatteryHealth);                
                 }
             }
         }
@@ -372,11 +372,11 @@ namespace ManagerAP.Monitor
             {
                 if (m_info.HighCycle)
                 {
-                    return ResourceManager.Instance.GetImage(DpiImageID.MONITOR_LIST_VIEW_CYCLE_ERROR);
+                    return ResourceManager.Instance.GetImage(DpiImageID.IconBatteryCycleAlert);
                 }
                 else
                 {
-                    return ResourceManager.Instance.GetImage(DpiImageID.MONITOR_LIST_VIEW_CYCLE);
+                    return ResourceManager.Instance.GetImage(DpiImageID.IconBatteryCycle);
                 }
             }
         }
@@ -451,7 +451,7 @@ namespace ManagerAP.Monitor
         {
             get
             {
-                return (m_info.LastMonitor.RunStatus == OperateStatus.OFFLINE) ? Visibility.Hidden : Visibility.Visible;
+                return (m_info.LastMonitor.RunStatus == OperateStatus.Offline) ? Visibility.Hidden : Visibility.Visible;
             }
         }
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ManagerAP.Topology;
 using valderen.Dravonix;
 using valderen.Dravonix.Task;
 using ShareUILibrary.Task;
@@ -45,9 +44,9 @@ namespace ManagerAP.Task
 
             try
             {
-                // A server without Alarm2 support gets an empty list, and the change tracker is
-                // not told anything.
-                if (!Config.Instance.SupportFeature(NewFeature.Alarm2))
+                // A server without Alarm2 (V2) support gets an empty list, and the change tracker
+                // is not told anything.
+                if (!Config.Instance.SupportFeature(NewFeature.V2))
                 {
                     vAlertInfo = new List<Alarm2EventItem>();
                     return;

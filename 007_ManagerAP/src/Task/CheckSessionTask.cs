@@ -1,5 +1,4 @@
 using System;
-using ManagerAP.Topology;
 using valderen.Dravonix;
 using valderen.Dravonix.Task;
 using ShareUILibrary.Task;
@@ -36,7 +35,7 @@ namespace ManagerAP.Task
                     if (OClient.Instance.System != null)
                     {
                         AccountResult = OClient.Instance.System.CheckSession(session);
-                        if (AccountResult.Status == SystemCmdStatus.SystemCmd_Ok)
+                        if (AccountResult.Status == SystemCmdStatus.SessionValid)
                             SessionValid = true;
                     }
                 }

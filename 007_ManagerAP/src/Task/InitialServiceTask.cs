@@ -30,7 +30,7 @@ namespace ManagerAP.Task
             // handed to the client here.
             if (FirstInitial)
             {
-                OClient.Instance.InitialData(FunctionScope.SESSION);
+                OClient.Instance.InitialData(FunctionScope.ManagerAP);
             }
 
             try
@@ -44,7 +44,7 @@ namespace ManagerAP.Task
                     {
                         Info = sys.QueryLicenseActivateInfo();
 
-                        RuntimeLog.Instance.Log(LogStatus.INFORMATION, string.Format("Download license info, type: {0}, days:{1}", Info.Status.ToString(), Info.TrialDays.ToString()));
+                        RuntimeLog.Instance.Log(LogStatus.Default, string.Format("Download license info, type: {0}, days:{1}", Info.Status.ToString(), Info.TrialDays.ToString()));
                     }
                 }
             }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ManagerAP.Detail;
 using valderen.Dravonix;
 using valderen.Dravonix.Task;
 using ShareUILibrary.Task;

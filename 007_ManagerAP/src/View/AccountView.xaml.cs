@@ -439,7 +439,7 @@ namespace ManagerAP.View
 				}
 
 				AccountExchange info = new AccountExchange();
-				info.Command = AccountCommand.New;
+				info.Command = AccountCommand.CreateNew;
 				info.session = m_connect.RequestSessionCheck(m_account);
 				// The name goes out through CollectUtil.Encrypt. The password is encoded with this
 				// session's AES key, unlike the hash used at login.
@@ -463,7 +463,7 @@ namespace ManagerAP.View
 				else
 				{
 					ShowLoginMessage(true, status);
-					RuntimeLog.Instance.Log(LogStatus.Error, "Create new account error, msg: " + TranslateCmdMessage(status));
+					RuntimeLog.Instance.Log(LogStatus.Critical, "Create new account error, msg: " + TranslateCmdMessage(status));
 				}
 				// Cleared whether or not the create succeeded, so the next new account starts
 				// without high permission.
@@ -514,7 +514,7 @@ namespace ManagerAP.View
 				// account.
 				if (String.IsNullOrEmpty(key.ServerPublicKey))
 				{
-					ShowLoginMessage(true, SystemCmdStatus.SessionAccountNotExisted);
+					ShowLoginMessage(true, SystemCmdStatus.AccountNotExist);
 					return;
 				}
 				m_connect.SetupConnect(key);
@@ -566,7 +566,7 @@ namespace ManagerAP.View
 				{
 					ShowLoginMessage(true, response.Result);
 					tbLoginGuide.Text = LanguagePack.LangManager.Instance.LS("IDS_DLG_LOGINERR_TIPLINK");
-					RuntimeLog.Instance.Log(LogStatus.Error, "Login account error, msg: " + TranslateCmdMessage(response.Result));
+					RuntimeLog.Instance.Log(LogStatus.Critical, "Login account error, msg: " + TranslateCmdMessage(response.Result));
 				}
 			}
 			catch (Exception ex)
@@ -704,22 +704,22 @@ namespace ManagerAP.View
 				case SystemCmdStatus.SessionTimeout:
 					message = LangManager.Instance.LS("IDS_MSG_SESSION_TIMEOUT");
 					break;
-				case SystemCmdStatus.SessionPermissionFailed:
+				case SystemCmdStatus.PermissionFailed:
 					message = LangManager.Instance.LS("IDS_MSG_SESSION_PERMISSION_FAILED");
 					break;
-				case SystemCmdStatus.SessionAccountExisted:
+				case SystemCmdStatus.AccountExist:
 					message = LangManager.Instance.LS("IDS_MSG_SESSION_ACCOUNT_EXISTED");
 					break;
-				case SystemCmdStatus.SessionAccountNotExisted:
+				case SystemCmdStatus.AccountNotExist:
 					message = LangManager.Instance.LS("IDS_MSG_SESSION_ACCOUNT_NOT_EXISTED");
 					break;
-				case SystemCmdStatus.SessionLoginPasswordError:
+				case SystemCmdStatus.ErrorPassword:
 					message = LangManager.Instance.LS("IDS_MSG_ACCOUNT_LOGINPASS_ERROR");
 					break;
-				case SystemCmdStatus.SessionAdministratorProtected:
+				case SystemCmdStatus.AdminProtected:
 					message = LangManager.Instance.LS("IDS_MSG_SESSION_ADMIN_PROTECTED");
 					break;
-				case SystemCmdStatus.SessionProtectLogin:
+				case SystemCmdStatus.ProtectLogin:
 					message = LangManager.Instance.LS("IDS_MSG_SESSION_PROTECT_LOGIN");
 					break;
 				default:
@@ -823,7 +823,7 @@ namespace ManagerAP.View
 				else
 				{
 					ShowLoginMessage(true, status);
-					RuntimeLog.Instance.Log(LogStatus.Error, "Delete account error, msg: " + TranslateCmdMessage(status));
+					RuntimeLog.Instance.Log(LogStatus.Critical, "Delete account error, msg: " + TranslateCmdMessage(status));
 				}
 			}
 			catch (Exception ex)
@@ -884,7 +884,7 @@ namespace ManagerAP.View
 				if (status != SystemCmdStatus.Success)
 				{
 					ShowLoginMessage(true, status);
-					RuntimeLog.Instance.Log(LogStatus.Error, "Apply account permission error, msg: " + TranslateCmdMessage(status));
+					RuntimeLog.Instance.Log(LogStatus.Critical, "Apply account permission error, msg: " + TranslateCmdMessage(status));
 				}
 				else
 				{
@@ -924,7 +924,7 @@ namespace ManagerAP.View
 				}
 
 				AccountExchange info = new AccountExchange();
-				info.Command = AccountCommand.Reset;
+				info.Command = AccountCommand.ResetPassword;
 				info.session = m_connect.RequestSessionCheck(m_account);
 				string csUsername = txUsername.Text;
 				info.account.UserKey = CollectUtil.Encrypt(csUsername);
@@ -942,7 +942,7 @@ namespace ManagerAP.View
 				else
 				{
 					ShowLoginMessage(true, status);
-					RuntimeLog.Instance.Log(LogStatus.Error, "Reset account password error, msg: " + TranslateCmdMessage(status));
+					RuntimeLog.Instance.Log(LogStatus.Critical, "Reset account password error, msg: " + TranslateCmdMessage(status));
 				}
 			}
 			catch (Exception ex)
@@ -1160,7 +1160,7 @@ namespace ManagerAP.View
 				if (status != SystemCmdStatus.Success)
 				{
 					ShowLoginMessage(true, status);
-					RuntimeLog.Instance.Log(LogStatus.Error, "Apply account session expire error, msg: " + TranslateCmdMessage(status));
+					RuntimeLog.Instance.Log(LogStatus.Critical, "Apply account session expire error, msg: " + TranslateCmdMessage(status));
 				}
 				else
 				{
@@ -1250,7 +1250,7 @@ namespace ManagerAP.View
 				}
 
 				AccountExchange info = new AccountExchange();
-				info.Command = AccountCommand.ChangeOwnPassword;
+				info.Command = AccountCommand.ChangeSelfPassword;
 				info.session = m_connect.RequestSessionCheck(m_account);
 				// The user name is taken from the displayed name set at login. It is not typed in
 				// here.
@@ -1270,7 +1270,7 @@ namespace ManagerAP.View
 				else
 				{
 					ShowLoginMessage(true, status);
-					RuntimeLog.Instance.Log(LogStatus.Error, "Reset account password error, msg: " + TranslateCmdMessage(status));
+					RuntimeLog.Instance.Log(LogStatus.Critical, "Reset account password error, msg: " + TranslateCmdMessage(status));
 				}
 			}
 			catch (Exception ex)

@@ -130,7 +130,7 @@ namespace ManagerAP.View
             // The selection check runs first, so an empty selection shows only its own alert.
             if( this.CheckSelectCount() && this.CheckEnableCount() )
             {
-                this.SaveActivation(ComputerActivatePrefer.Activate);
+                this.SaveActivation(ComputerActivatePrefer.EnableActivation);
             }
         }
 
@@ -138,7 +138,7 @@ namespace ManagerAP.View
         {
             if( this.CheckSelectCount() && this.CheckDisableCount() )
             {
-                this.SaveActivation(ComputerActivatePrefer.Inactivate);
+                this.SaveActivation(ComputerActivatePrefer.DisableActivation);
             }
         }
 
@@ -175,7 +175,7 @@ namespace ManagerAP.View
             int checkNotActivateCount = 0;
             foreach(ComputerInfo info in this.m_vSelected)
             {
-                if( info.ActivationResult == ComputerActivateResult.NotActivated )
+                if( info.ActivationResult == ComputerActivateResult.NoActivation )
                     checkNotActivateCount++;
                 else if( info.ActivationResult == ComputerActivateResult.Activated )
                     checkActivateCount++;
@@ -258,9 +258,9 @@ namespace ManagerAP.View
                     this.RefreshLicenseInfo();
                     ManagerWnd.Instance.GetWindow().MonitorUI.FinishModifyRelation();
                     
-                    RuntimeLog.Instance.Log(LogStatus.Info, string.Format("Update activation, prefer:{0}, count:{1}.", prefer.ToString(), this.m_vSelected.Count.ToString()));
+                    RuntimeLog.Instance.Log(LogStatus.Default, string.Format("Update activation, prefer:{0}, count:{1}.", prefer.ToString(), this.m_vSelected.Count.ToString()));
                 }
-                else if( ret == SystemCmdStatus.AccountNotLogin )
+                else if( ret == SystemCmdStatus.SessionNull )
                 {
                     PopupCreator.Instance.ShowAccountLogin();
                 }
@@ -269,7 +269,7 @@ namespace ManagerAP.View
                     string msg = PopupCreator.Instance.GetAccountStatusMsg(ret);
                     this.StatusBanner.ShowAlertMessage(msg);
 
-                    RuntimeLog.Instance.Log(LogStatus.Error, "Update activation error, msg: " + msg);
+                    RuntimeLog.Instance.Log(LogStatus.Critical, "Update activation error, msg: " + msg);
                 }
             }
             catch(Exception ex)

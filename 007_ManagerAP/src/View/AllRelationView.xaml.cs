@@ -28,7 +28,7 @@ namespace ManagerAP.View
         /// Fixed at construction. It selects which relations are listed, which text is shown and
         /// which computer relation the pick tables edit.
         /// </summary>
-        ComputerRelationType m_type = ComputerRelationType.None;
+        ComputerRelationType m_type = ComputerRelationType.Default;
         private ObservableCollection<RelationViewItem> RelationCollection = new ObservableCollection<RelationViewItem>();
 
         public AllRelationView(ComputerRelationType type,List<ComputerRelation> vRelation)
@@ -297,18 +297,18 @@ namespace ManagerAP.View
 
                 AccountSession session = PopupCreator.Instance.GetAccountSession();
                 SystemCmdStatus retStatus = OClient.Instance.Info.ApplyComputerRelation(session, changedList);
-                if (retStatus == SystemCmdStatus.OK)
+                if (retStatus == SystemCmdStatus.Success)
                 {
                     //notify update relation
                     ProcModifyRelation();
                     StatusBanner.ShowSuccessMessage(PopupCreator.Instance.GetAccountStatusMsg(retStatus));
                     this.RefreshAllRelation();
                     this.RefreshMainwndRelation();
-                    RuntimeLog.Instance.Log(LogStatus.Info, "Apply Relation property");
+                    RuntimeLog.Instance.Log(LogStatus.Default, "Apply Relation property");
                     BtnApply.IsEnabled = false;
                     EnableFunctionPanel(false);
                 }
-                else if (retStatus == SystemCmdStatus.WrongSession)
+                else if (retStatus == SystemCmdStatus.SessionNull)
                 {
                     PopupCreator.Instance.ShowAccountLogin();
                 }
@@ -386,15 +386,15 @@ namespace ManagerAP.View
                 AccountSession session = PopupCreator.Instance.GetAccountSession();
                 SystemCmdStatus retStatus = OClient.Instance.Info.DeleteComputerRelation(session, removeList);
 
-                if (retStatus == SystemCmdStatus.OK)
+                if (retStatus == SystemCmdStatus.Success)
                 {
                     //notify update relation
                     ProcModifyRelation();
                     this.RefreshAllRelation();
                     this.RefreshMainwndRelation();
-                    RuntimeLog.Instance.Log(LogStatus.Info, "Delete Relation, count: " + removeList.Count);
+                    RuntimeLog.Instance.Log(LogStatus.Default, "Delete Relation, count: " + removeList.Count);
                 }
-                else if (retStatus == SystemCmdStatus.WrongSession)
+                else if (retStatus == SystemCmdStatus.SessionNull)
                 {
                     PopupCreator.Instance.ShowAccountLogin();
                 }
@@ -582,9 +582,9 @@ namespace ManagerAP.View
 
                 AccountSession session = PopupCreator.Instance.GetAccountSession();
                 SystemCmdStatus retStatus = OClient.Instance.Info.AddNewComputerRelation(session, relation);
-                if (retStatus == SystemCmdStatus.OK)
+                if (retStatus == SystemCmdStatus.Success)
                 {
-                    RuntimeLog.Instance.Log(LogStatus.Info, "Add new Relation, name: " + txInputRelationName.Text);
+                    RuntimeLog.Instance.Log(LogStatus.Default, "Add new Relation, name: " + txInputRelationName.Text);
 
                     //notify update relation
                     ProcModifyRelation();
@@ -597,7 +597,7 @@ namespace ManagerAP.View
                     this.RefreshAllRelation();
                     this.RefreshMainwndRelation();
                 }
-                else if (retStatus == SystemCmdStatus.WrongSession)
+                else if (retStatus == SystemCmdStatus.SessionNull)
                 {
                     PopupCreator.Instance.ShowAccountLogin();
                 }
@@ -645,9 +645,9 @@ namespace ManagerAP.View
 
                 AccountSession session = PopupCreator.Instance.GetAccountSession();
                 SystemCmdStatus retStatus = OClient.Instance.Info.ApplyComputerRelation(session, changedList);
-                if (retStatus == SystemCmdStatus.OK)
+                if (retStatus == SystemCmdStatus.Success)
                 {
-                    RuntimeLog.Instance.Log(LogStatus.Info, "Modify Relation, name: " + txInputRelationName.Text);
+                    RuntimeLog.Instance.Log(LogStatus.Default, "Modify Relation, name: " + txInputRelationName.Text);
                     
                     //notify update relation
                     ProcModifyRelation();
@@ -659,7 +659,7 @@ namespace ManagerAP.View
                     this.RefreshAllRelation();
                     this.RefreshMainwndRelation();
                 }
-                else if (retStatus == SystemCmdStatus.WrongSession)
+                else if (retStatus == SystemCmdStatus.SessionNull)
                 {
                     PopupCreator.Instance.ShowAccountLogin();
                 }
@@ -858,7 +858,7 @@ namespace ManagerAP.View
                     SystemCmdStatus retStatus = OClient.Instance.Info.UpdateAllComputer(session, sendList);
                     // A failed computer update is only logged. The relation itself has already
                     // been saved, so the user sees no alert for this step.
-                    if (retStatus != SystemCmdStatus.OK)
+                    if (retStatus != SystemCmdStatus.Success)
                     {
                         RuntimeLog.Instance.Log(LogStatus.Warning, "Save computer relation failed name: " + Model.RelationTracker.Instance.Relation.TranslateName(relationID));
                     }              

@@ -24,7 +24,7 @@ namespace ManagerAP.View
         BatteryInfo m_info = null;
 
         List<ManagerAP.Task.HistoryChartLevel> m_vAllQueryLevel = new List<ManagerAP.Task.HistoryChartLevel>();
-        QueryTimeLevel m_timeLevel = QueryTimeLevel.hour;
+        QueryTimeLevel m_timeLevel = QueryTimeLevel.Hour;
         DateTime m_currentTime = DateTime.Now;
 
         List<TimeSpan> m_vAllTimeRange = new List<TimeSpan>();
@@ -62,9 +62,9 @@ namespace ManagerAP.View
             // change after construction does not affect this view.
             m_PowerTime.Interval = new TimeSpan(0, 0, valderen.Dravonix.Config.Instance.Data.QueryInterval);
 
-            m_vAllQueryLevel.Add(new ManagerAP.Task.HistoryChartLevel { Name = "", Level = QueryTimeLevel.minute });
-            m_vAllQueryLevel.Add(new ManagerAP.Task.HistoryChartLevel { Name = "", Level = QueryTimeLevel.hour });
-            m_vAllQueryLevel.Add(new ManagerAP.Task.HistoryChartLevel { Name = "", Level = QueryTimeLevel.day });
+            m_vAllQueryLevel.Add(new ManagerAP.Task.HistoryChartLevel { Name = "", Level = QueryTimeLevel.Minute });
+            m_vAllQueryLevel.Add(new ManagerAP.Task.HistoryChartLevel { Name = "", Level = QueryTimeLevel.Hour });
+            m_vAllQueryLevel.Add(new ManagerAP.Task.HistoryChartLevel { Name = "", Level = QueryTimeLevel.Day });
 
             // This list is indexed by (int)QueryTimeLevel, so its order must follow the enum's
             // numeric values. Each entry is both the query range and the page step for the prev
@@ -103,7 +103,7 @@ namespace ManagerAP.View
                 List<BatteryInfo> vList = new List<BatteryInfo>();
                 vList.Add(m_info);
 
-                BatteryTable.RefreshBattery(vList, FunctionScope.Advanced);
+                BatteryTable.RefreshBattery(vList, FunctionScope.ManagerAP);
             }
 
             tbChartOption.Text = ChangeEvent.Link.LS("IDS_CHART_OPTION");
@@ -122,13 +122,13 @@ namespace ManagerAP.View
             {
                 switch (item.Level)
                 {
-                    case QueryTimeLevel.minute:
+                    case QueryTimeLevel.Minute:
                         item.Name = ChangeEvent.Link.LS("IDS_REMAIN_MINUTE");
                         break;
-                    case QueryTimeLevel.hour:
+                    case QueryTimeLevel.Hour:
                         item.Name = ChangeEvent.Link.LS("IDS_REMAIN_HOUR");
                         break;
-                    case QueryTimeLevel.day:
+                    case QueryTimeLevel.Day:
                         item.Name = ChangeEvent.Link.LS("IDS_DURATION_DAY");
                         break;
                 }                
@@ -150,7 +150,7 @@ namespace ManagerAP.View
             // 設定表格上方資訊 並且開啟query relative information timer
             List<BatteryInfo> vBatteries = new List<BatteryInfo>();
             vBatteries.Add(info);
-            BatteryTable.RefreshBattery(vBatteries, FunctionScope.Advanced);
+            BatteryTable.RefreshBattery(vBatteries, FunctionScope.ManagerAP);
 
 
             DateTime  lastTime = m_info.LastReportTime.ToLocalTime();
@@ -229,7 +229,7 @@ namespace ManagerAP.View
                     // 只要更新battery的資料就好
                     List<BatteryInfo> vList = new List<BatteryInfo>();
                     vList.Add(qbiTask.Info);
-                    BatteryTable.RefreshBattery(vList, FunctionScope.Advanced);
+                    BatteryTable.RefreshBattery(vList, FunctionScope.ManagerAP);
                 }
 
 

@@ -12,7 +12,6 @@ using valderen.Dravonix.Task;
 
 using ManagerAP.Model;
 using ManagerAP.Task;
-using ManagerAP.Util;
 using System.Windows.Threading;
 
 namespace ManagerAP.View
@@ -30,7 +29,7 @@ namespace ManagerAP.View
         /// Current history span. Its numeric value is used as an index into m_vAllTimeRange, so the
         /// two must stay in step.
         /// </summary>
-        private QueryTimeLevel m_timeLevel = valderen.Dravonix.QueryTimeLevel.USER_TIME_DAY ;
+        private QueryTimeLevel m_timeLevel = valderen.Dravonix.QueryTimeLevel.Day ;
         /// <summary>
         /// Indexed by (int)QueryTimeLevel, so entry order must follow the enum's numeric order.
         /// Index 0 is an empty span, and the 2 h, 6 h, 1-day, 3-day and 5-day spans follow it.
@@ -115,9 +114,9 @@ namespace ManagerAP.View
             m_PowerTime.Interval = new System.TimeSpan(0, 0, Config.Instance.Data.QueryInterval);
 
             // select history level
-            m_vAllQueryLevel.Add(new HistoryChartLevel() { Name = "", Level = QueryTimeLevel.USER_TIME_DAY });
-            m_vAllQueryLevel.Add(new HistoryChartLevel() { Name = "", Level = QueryTimeLevel.USER_TIME_3DAY });
-            m_vAllQueryLevel.Add(new HistoryChartLevel() { Name = "", Level = QueryTimeLevel.USER_TIME_5DAY });
+            m_vAllQueryLevel.Add(new HistoryChartLevel() { Name = "", Level = QueryTimeLevel.Day });
+            m_vAllQueryLevel.Add(new HistoryChartLevel() { Name = "", Level = QueryTimeLevel.ThreeDay });
+            m_vAllQueryLevel.Add(new HistoryChartLevel() { Name = "", Level = QueryTimeLevel.FiveDay });
 
             // Placeholder that keeps each span at the index equal to its QueryTimeLevel value.
             m_vAllTimeRange.Add(new TimeSpan());
@@ -136,7 +135,7 @@ namespace ManagerAP.View
             MyDatePicker.FormatString = "d";
 
             // Without battery log support, only the live and cycle modes can be selected.
-            if (!Config.Instance.SupportFeature(NewFeature.NF_BATTERY_LOG))
+            if (!Config.Instance.SupportFeature(NewFeature.QueryHistoryByDays))
             {
                 rbHistory.IsEnabled = false;
             }
@@ -181,13 +180,13 @@ namespace ManagerAP.View
             {
                 switch (level.Level)
                 {
-                    case valderen.Dravonix.QueryTimeLevel.USER_TIME_DAY:
+                    case valderen.Dravonix.QueryTimeLevel.Day:
                         level.Name = "1 " + strDay;
                         break;
-                    case valderen.Dravonix.QueryTimeLevel.USER_TIME_3DAY:
+                    case valderen.Dravonix.QueryTimeLevel.ThreeDay:
                         level.Name = "3 " + strDay;
                         break;
-                    case valderen.Dravonix.QueryTimeLevel.USER_TIME_5DAY:
+                    case valderen.Dravonix.QueryTimeLevel.FiveDay:
                         level.Name = "5 " + strDay;
                         break;
                 }
@@ -316,21 +315,21 @@ namespace ManagerAP.View
 
                 if (String.IsNullOrEmpty(info.GroupName))
                 {
-                    info.GroupName = RelationTracker.Instance.DeviceMap.QueryRelationName(ComputerRelationType.TypeProcessGroup, ComputerID);
+                    info.GroupName = RelationTracker.Instance.DeviceMap.QueryRelationName(ComputerRelationType.Group, ComputerID);
                 }
 
                 if (String.IsNullOrEmpty(info.Location))
                 {
-                    info.Location = RelationTracker.Instance.DeviceMap.QueryRelationName(ComputerRelationType.TypeLocation, ComputerID);
+                    info.Location = RelationTracker.Instance.DeviceMap.QueryRelationName(ComputerRelationType.Location, ComputerID);
                 }
 
                 if (String.IsNullOrEmpty(info.RegionName))
                 {
-                    info.RegionName = RelationTracker.Instance.DeviceMap.QueryRelationName(ComputerRelationType.TypeZone, ComputerID);
+                    info.RegionName = RelationTracker.Instance.DeviceMap.QueryRelationName(ComputerRelationType.Region, ComputerID);
                 }
             }
 
-            BatteryTable.RefreshBattery(vBattery, FunctionScope.Integration);
+            BatteryTable.RefreshBattery(vBattery, FunctionScope.ManagerAP);
         }
         #endregion constructorinitial
 
@@ -461,9 +460,9 @@ namespace ManagerAP.View
             if (rbHistory.IsChecked == true)
             switch (m_timeLevel)
             {
-                case QueryTimeLevel.USER_TIME_DAY: intervalCount = 40; break;
-                case QueryTimeLevel.USER_TIME_3DAY: intervalCount = 60; break;
-                case QueryTimeLevel.USER_TIME_5DAY: intervalCount = 60; break;
+                case QueryTimeLevel.Day: intervalCount = 40; break;
+                case QueryTimeLevel.ThreeDay: intervalCount = 60; break;
+                case QueryTimeLevel.FiveDay: intervalCount = 60; break;
                 default: break;
             }
 
@@ -659,7 +658,7 @@ namespace ManagerAP.View
             {
                 // The comparison uses enum numeric order, so it holds for USER_TIME_3DAY and for
                 // every level above it.
-                bool bAddDateLabel = (rbHistory.IsChecked == true) && ((int)m_timeLevel >= (int)QueryTimeLevel.USER_TIME_3DAY);
+                bool bAddDateLabel = (rbHistory.IsChecked == true) && ((int)m_timeLevel >= (int)QueryTimeLevel.ThreeDay);
 
                 foreach (BatteryMonitor monitor in the_task.vRecentMonitor)
                 {
@@ -795,7 +794,7 @@ namespace ManagerAP.View
                 return;
             }
 
-            if (Config.Instance.SupportFeature(NewFeature.NF_LOG_DUMP))
+            if (Config.Instance.SupportFeature(NewFeature.ExportCSV))
             {
                 DumpBatteryHistoryTask task = new DumpBatteryHistoryTask();
                 task.BatteryID = m_info.BatteryID;
@@ -808,7 +807,7 @@ namespace ManagerAP.View
                 task.BatteryID = m_info.BatteryID;
                 task.TaskNotify = AfterDownloadExportHistory;
                 task.TargetDate = m_currentTime;
-                task.Level = QueryTimeLevel.USER_TIME_2HOUR;
+                task.Level = QueryTimeLevel.Minute;
                 task.Range = m_vAllTimeRange[(int)m_timeLevel];
                 task.Limit = 10000;
                 TaskAgent.Instance.Add(task);

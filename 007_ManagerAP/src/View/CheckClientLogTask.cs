@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Net.NetworkInformation;
 using System.Windows;
 using System.Windows.Controls;
-using valderen.Data;
 using valderen.Dravonix;
 using valderen.Dravonix.Task;
 using ShareUILibrary.Task;
@@ -37,9 +36,9 @@ namespace ManagerAP.View
         req.ComputerID = ComputerID;
         var check = stream.QueryClientLog(req);
 
-        // Any status other than Ready is passed back without downloading; the view treats Absent
-        // and Error as final.
-        if (check.Status != StreamLogStatus.Ready)
+        // Any status other than ReadyDownload is passed back without downloading; the view
+        // treats Default and TransferError as final.
+        if (check.Status != StreamLogStatus.ReadyDownload)
         {
           this.LogStatus = check.Status;
           return;

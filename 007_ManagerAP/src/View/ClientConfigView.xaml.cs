@@ -42,7 +42,7 @@ namespace ManagerAP.View
         /// The update type, label and GUID taken from the selected package. COMMAND_NONE until a
         /// package is read.
         /// </summary>
-        private ClientConfig m_updateConfig = new ClientConfig();
+        private CommandItem m_updateConfig = new CommandItem();
         private ComputerRelationType m_type = ComputerRelationType.PERSONAL; //預設為群組
         private System.Windows.Threading.DispatcherTimer m_CheckTimer = new System.Windows.Threading.DispatcherTimer();
         private FirmwareLoopTest m_loopTester = new FirmwareLoopTest();
@@ -198,9 +198,9 @@ namespace ManagerAP.View
                 if (rbShowSelectGroup.IsChecked == true)
                     m_type = ComputerRelationType.PERSONAL;
                 else if (rbShowSelectLocation.IsChecked == true)
-                    m_type = ComputerRelationType.LOCATION;
+                    m_type = ComputerRelationType.Location;
                 else if (rbShowSelectRegion.IsChecked == true)
-                    m_type = ComputerRelationType.REGION;
+                    m_type = ComputerRelationType.Region;
 
                 RefreshRelation();
 
@@ -244,7 +244,7 @@ namespace ManagerAP.View
                 }
 
                 m_vAllRelations.Clear();
-                m_vAllRelations = RelationTracker.Instance.Relation.GetRelation(ComputerRelationType.ALL, false);
+                m_vAllRelations = RelationTracker.Instance.Relation.GetRelation(ComputerRelationType.All, false);
                 RefreshRelation();
 
                 m_vComputerCollection.Clear();
@@ -315,8 +315,8 @@ namespace ManagerAP.View
                     // Firmware updates (BIOS, EC, UPOWER) need an extra Yes/No confirmation.
                     // Answering No discards the selected package and its temp copy, and nothing is
                     // sent, not even the other ticked commands.
-                    if (m_updateConfig.Command == ClientConfigType.UPDATE_BIOS || m_updateConfig.Command == ClientConfigType.UPDATE_EC
-                        || m_updateConfig.Command == ClientConfigType.UPDATE_UPOWER)
+                    if (m_updateConfig.Command == ClientConfigType.DownloadBIOS || m_updateConfig.Command == ClientConfigType.DownloadEC
+                        || m_updateConfig.Command == ClientConfigType.DownloadUPower)
                     {
                         if (MessageBox.Show(LangManager.Instance.LS("IDS_MSG_ASK_UPDATE_BIOS"), "DRAVONIX", MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.No)
                         {
@@ -353,7 +353,7 @@ namespace ManagerAP.View
         private void ResetUpdateFile()
         {
             m_uploadFileInfo = null;
-            m_updateConfig = new ClientConfig();
+            m_updateConfig = new CommandItem();
             UploadFileProgress.Value = 0;
             tbSelectFilePath.Text = String.Empty;
             UploadFileProgress.Visibility = System.Windows.Visibility.Hidden;
@@ -387,7 +387,7 @@ namespace ManagerAP.View
             {
                 //Collect commands
                 CommandTask task = new CommandTask();
-                foreach (ClientConfig tmp in pack.Content)
+                foreach (CommandItem tmp in pack.Content)
                 {
                     CommandItem item = new CommandItem();
                     item.Message = tmp.Message;
@@ -460,7 +460,7 @@ namespace ManagerAP.View
 
                 task.AccountName = PopupCreator.Instance.GetAccountName();
                 AccountSession session = PopupCreator.Instance.GetAccountSession();
-                SystemCmdStatus status = SystemCmdStatus.SUCCESSFUL;
+                SystemCmdStatus status = SystemCmdStatus.Success;
 
                 if (rbShowSelectUnit.IsChecked == true)
                 {
@@ -480,10 +480,10 @@ namespace ManagerAP.View
 
                 switch (status)
                 {
-                    case SystemCmdStatus.SUCCESSFUL:
+                    case SystemCmdStatus.Success:
                         {
-                            StatusBanner.ShowSuccessMessage(PopupCreator.Instance.GetAccountStatusMsg(SystemCmdStatus.SUCCESSFUL));
-                            RuntimeLog.Instance.Log(LogStatus.SUCCESS, "Submit client config success.");
+                            StatusBanner.ShowSuccessMessage(PopupCreator.Instance.GetAccountStatusMsg(SystemCmdStatus.Success));
+                            RuntimeLog.Instance.Log(LogStatus.Success, "Submit client config success.");
 
                             CommandViewer viewer = ManagerWnd.Instance.GetWindow().CommandUI;
                             if (viewer != null)
@@ -494,12 +494,12 @@ namespace ManagerAP.View
                             }
                         }
                         break;
-                    case SystemCmdStatus.CONNECTION_TIMEOUT:
+                    case SystemCmdStatus.SessionTimeout:
                         {
                             // A timeout is shown through the success banner, and the login popup
                             // follows so the session can be renewed.
-                            StatusBanner.ShowSuccessMessage(PopupCreator.Instance.GetAccountStatusMsg(SystemCmdStatus.CONNECTION_TIMEOUT));
-                            RuntimeLog.Instance.Log(LogStatus.NORMAL, "Submit client config timeout.");
+                            StatusBanner.ShowSuccessMessage(PopupCreator.Instance.GetAccountStatusMsg(SystemCmdStatus.SessionTimeout));
+                            RuntimeLog.Instance.Log(LogStatus.Default, "Submit client config timeout.");
                             PopupCreator.Instance.ShowAccountLogin();
                         }
                         break;
@@ -507,7 +507,7 @@ namespace ManagerAP.View
                         {
                             string message = PopupCreator.Instance.GetAccountStatusMsg(status);
                             StatusBanner.ShowAlertMessage(message);
-                            RuntimeLog.Instance.Log(LogStatus.NORMAL, "Submit client config error occurred: " + message);
+                            RuntimeLog.Instance.Log(LogStatus.Default, "Submit client config error occurred: " + message);
                         }
                         break;
                 }
@@ -588,7 +588,7 @@ namespace ManagerAP.View
             }
 
             task.Target = sb.ToString();
-            RuntimeLog.Instance.Log(LogStatus.SUCCESS, "Collect command target name: " + task.Target);
+            RuntimeLog.Instance.Log(LogStatus.Success, "Collect command target name: " + task.Target);
         }
 
         private ClientPack CollectCommand()
@@ -612,18 +612,18 @@ namespace ManagerAP.View
             // The update file, factory restore and all other controls are exclusive branches. When
             // an update is ticked, restore and the power or radio switches are not collected, even
             // if they are also ticked.
-            if (ckUpdateFile.IsChecked == true && m_updateConfig.Command != ClientConfigType.COMMAND_NONE)
+            if (ckUpdateFile.IsChecked == true && m_updateConfig.Command != ClientConfigType.Default)
             {
                 int value = 0;
-                if (m_updateConfig.Command == ClientConfigType.UPDATE_BIOS || m_updateConfig.Command == ClientConfigType.UPDATE_EC
-                    || m_updateConfig.Command == ClientConfigType.UPDATE_UPOWER)
+                if (m_updateConfig.Command == ClientConfigType.DownloadBIOS || m_updateConfig.Command == ClientConfigType.DownloadEC
+                    || m_updateConfig.Command == ClientConfigType.DownloadUPower)
                 {
                     // Only firmware packages carry a value. It is 0 when version comparison is
                     // ticked and UPDATE_BIOS_BYAGENT otherwise. Agent updates always send 0.
                     value = ckCompareVersion.IsChecked == true ? 0 : (int)ClientConfigValue.UPDATE_BIOS_BYAGENT;
                 }
 
-                pack.Content.Add(new ClientConfig()
+                pack.Content.Add(new CommandItem()
                 {
                     Message = m_updateConfig.Message,
                     Command = m_updateConfig.Command,
@@ -633,27 +633,27 @@ namespace ManagerAP.View
             }
             else if (ckRecovery.IsChecked == true)
             {
-                RecoveryOption option = RecoveryOption.EMPTY;
+                RecoveryOption option = RecoveryOption.Default;
                 if (rbCoverBackup.IsChecked == true)
                 {
-                    option = RecoveryOption.BACKUP;
+                    option = RecoveryOption.Backup;
                 }
                 else if (rbCoverLatest.IsChecked == true)
                 {
-                    option = RecoveryOption.LATEST;
+                    option = RecoveryOption.LatestRecovery;
                 }
                 else if (rbCoverOriginal.IsChecked == true)
                 {
-                    option = RecoveryOption.ORIGINAL;
+                    option = RecoveryOption.OriginalRecovery;
                 }
 
                 // If no restore option is picked, nothing is added. The pack may then be empty,
                 // and submit returns silently.
-                if (option != RecoveryOption.EMPTY)
+                if (option != RecoveryOption.Default)
                 {
-                    pack.Content.Add(new ClientConfig()
+                    pack.Content.Add(new CommandItem()
                     {
-                        Command = ClientConfigType.FACTORY_RESTORE,
+                        Command = ClientConfigType.Recovery,
                         Param = option.ToString(),
                         Value = (ckAskRecovery.IsChecked == true) ? (int)ClientConfigValue.RESTORE_ASKAGENT : 0
                     });
@@ -663,112 +663,112 @@ namespace ManagerAP.View
             {
                 if (ckLowPowerPlaySound.IsChecked == true)
                 {
-                    pack.Content.Add(new ClientConfig()
+                    pack.Content.Add(new CommandItem()
                     {
-                        Command = ClientConfigType.LOW_POWER,
+                        Command = ClientConfigType.LowComputerPower,
                         Value = (int)LowPowerSlider.Value,
-                        Action = AlertActionType.ACTION_REMINDER
+                        Action = AlertActionType.RemindCharge
                     });
                 }
 
                 if (ckHibernate.IsChecked == true)
                 {
-                    pack.Content.Add(new ClientConfig()
+                    pack.Content.Add(new CommandItem()
                     {
-                        Command = ClientConfigType.HIBERNATE_POWER,
+                        Command = ClientConfigType.CriticalComputerPower,
                         Value = (int)HibernateSlider.Value,
-                        Action = AlertActionType.ACTION_HIBERNATE
+                        Action = AlertActionType.Hibernate
                     });
                 }
 
                 if (ckBrightness.IsChecked == true)
                 {
-                    pack.Content.Add(new ClientConfig()
+                    pack.Content.Add(new CommandItem()
                     {
-                        Command = ClientConfigType.BRIGHTNESS,
+                        Command = ClientConfigType.Brightness,
                         Value = (int)BrightnessSlider.Value
                     });
                 }
                 
                 if (ckReadLight.IsChecked == true)
                 {
-                    pack.Content.Add(new ClientConfig()
+                    pack.Content.Add(new CommandItem()
                     {
-                        Command = ClientConfigType.READLIGHT,
+                        Command = ClientConfigType.ReadingLight,
                         Value = (SwitchReadLight.IsChecked == true) ? 1 : 0
                     });
                 }
 
                 if (ckSpeaker.IsChecked == true)
                 {
-                    pack.Content.Add(new ClientConfig()
+                    pack.Content.Add(new CommandItem()
                     {
-                        Command = ClientConfigType.SPEAKER,
+                        Command = ClientConfigType.Speaker,
                         Value = (SwitchSpeaker.IsChecked == true) ? 1 : 0
                     });
                 }
 
                 if (ckTouch.IsChecked == true)
                 {
-                    pack.Content.Add(new ClientConfig()
+                    pack.Content.Add(new CommandItem()
                     {
-                        Command = ClientConfigType.TOUCH_PAD,
+                        Command = ClientConfigType.Touch,
                         Value = (SwitchTouch.IsChecked == true) ? 1 : 0
                     });
                 }
 
                 if (ckBacklight.IsChecked == true)
                 {
-                    pack.Content.Add(new ClientConfig()
+                    pack.Content.Add(new CommandItem()
                     {
-                        Command = ClientConfigType.BACKLIGHT,
+                        Command = ClientConfigType.BACKLIGHT_ENABLE,
                         Value = (SwitchBacklight.IsChecked == true) ? 1 : 0
                     });
                 }
 
                 if (ckWifi1.IsChecked == true)
                 {
-                    pack.Content.Add(new ClientConfig()
+                    pack.Content.Add(new CommandItem()
                     {
-                        Command = ClientConfigType.WIFI_MODULE1,
+                        Command = ClientConfigType.WIFI1_ENABLE,
                         Value = (SwitchWifi1.IsChecked == true) ? 1 : 0
                     });
                 }
 
                 if (ckWifi2.IsChecked == true)
                 {
-                    pack.Content.Add(new ClientConfig()
+                    pack.Content.Add(new CommandItem()
                     {
-                        Command = ClientConfigType.WIFI_MODULE2,
+                        Command = ClientConfigType.WIFI2_ENABLE,
                         Value = (SwitchWifi2.IsChecked == true) ? 1 : 0
                     });
                 }
 
                 if (ckLan.IsChecked == true)
                 {
-                    pack.Content.Add(new ClientConfig()
+                    pack.Content.Add(new CommandItem()
                     {
-                        Command = ClientConfigType.LAN_MODULE,
+                        Command = ClientConfigType.LAN_ENABLE,
                         Value = (SwitchLan.IsChecked == true) ? 1 : 0
                     });
                 }
 
                 if (ckMessage.IsChecked == true)
                 {
-                    pack.Content.Add(new ClientConfig()
+                    pack.Content.Add(new CommandItem()
                     {
                         Message = SendMessageBox.Text,
-                        Command = ClientConfigType.SEND_MESSAGE,
+                        Command = ClientConfigType.SendMessage,
                         Param = PopupCreator.Instance.GetAccountName()
                     });
                 }
 
                 if (ckExecShell.IsChecked == true)
                 {
-                    pack.Content.Add(new ClientConfig()
+                    pack.Content.Add(new CommandItem()
                     {
                         Message = txShellProgram.Text,
-                        Command = ClientConfigType.EXEC_PROGRAM,
+                        Command = ClientConfigType.ExecuteShell,
                         Param = ShellCommandBox.Text
                     });
                 }
@@ -789,10 +789,10 @@ namespace ManagerAP.View
 
                     if (bEnable)
                     {
-                        pack.Content.Add(new ClientConfig()
+                        pack.Content.Add(new CommandItem()
                         {
                             Message = txMainServerIP.Text,
-                            Command = ClientConfigType.CONNECT_SERVER_IP,
+                            Command = ClientConfigType.ConnectNewServer,
                             Param = txMainServerPort.Text
                         });
                     }
@@ -812,104 +812,104 @@ namespace ManagerAP.View
             if (ckBatteryConfig.IsChecked == true)
             {
                 // One battery tick sends six separate configs that share the same action message.
-                pack.Content.Add(new ClientConfig
+                pack.Content.Add(new CommandItem
                 {
                     Message = BatteryActionBox.Text,
-                    Command = ClientConfigType.BATTERY_FCC_RATIO,
+                    Command = ClientConfigType.LowBatteryAttenuation,
                     Value = (int)AttenuationSlider.Value,
-                    Action = AlertActionType.ACTION_NOTIFICATION                    
+                    Action = AlertActionType.SendToServer                    
                 });
 
-                pack.Content.Add(new ClientConfig
+                pack.Content.Add(new CommandItem
                 {
                     Message = BatteryActionBox.Text,
-                    Command = ClientConfigType.BATTERY_CYCLE_COUNT,
+                    Command = ClientConfigType.HighChargeCycle,
                     Value = (int)BatteryCycleSlider.Value,
-                    Action = AlertActionType.ACTION_NOTIFICATION
+                    Action = AlertActionType.SendToServer
                 });
 
                 // These battery thresholds are fixed values sent with every battery config and are
                 // not taken from the UI.
-                pack.Content.Add(new ClientConfig
+                pack.Content.Add(new CommandItem
                 {
                     Message = BatteryActionBox.Text,
                     Command = ClientConfigType.BATTERY_SERIES,
                     Value = 500,
-                    Action = AlertActionType.ACTION_NOTIFICATION
+                    Action = AlertActionType.SendToServer
                 });
 
-                pack.Content.Add(new ClientConfig
+                pack.Content.Add(new CommandItem
                 {
                     Message = BatteryActionBox.Text,
                     Command = ClientConfigType.BATTERY_SPECIFIC_ENERGY,
                     Value = 50,
-                    Action = AlertActionType.ACTION_NOTIFICATION
+                    Action = AlertActionType.SendToServer
                 });
 
-                pack.Content.Add(new ClientConfig
+                pack.Content.Add(new CommandItem
                 {
                     Message = BatteryActionBox.Text,
-                    Command = ClientConfigType.BATTERY_CURRENT_CAPACITY,
+                    Command = ClientConfigType.LowBatteryCapacity,
                     Value = 3000,
-                    Action = AlertActionType.ACTION_NOTIFICATION
+                    Action = AlertActionType.SendToServer
                 });
 
-                pack.Content.Add(new ClientConfig
+                pack.Content.Add(new CommandItem
                 {
                     Message = BatteryActionBox.Text,
                     Command = ClientConfigType.BATTERY_CYCLE_COUNT_CONDITION,
                     Value = 8,
-                    Action = AlertActionType.ACTION_NOTIFICATION
+                    Action = AlertActionType.SendToServer
                 });
             }
 
             if (ckDiskConfig.IsChecked == true)
             {
-                pack.Content.Add(new ClientConfig
+                pack.Content.Add(new CommandItem
                 {
                     Message = DiskActionBox.Text,
-                    Command = ClientConfigType.HDD_LIFESPAN,
+                    Command = ClientConfigType.LowDiskLifespan,
                     Value = (int)DiskLifespanSlider.Value,
-                    Action = AlertActionType.ACTION_NOTIFICATION
+                    Action = AlertActionType.SendToServer
                 });
 
-                pack.Content.Add(new ClientConfig
+                pack.Content.Add(new CommandItem
                 {
                     Message = DiskActionBox.Text,
-                    Command = ClientConfigType.HDD_AVAILABLE_SPACE,
+                    Command = ClientConfigType.LowDiskCapacity,
                     Value = (int)DiskCapacitySlider.Value,
-                    Action = AlertActionType.ACTION_NOTIFICATION
+                    Action = AlertActionType.SendToServer
                 });
             }
 
             if (ckLost.IsChecked == true)
             {
-                pack.Content.Add(new ClientConfig
+                pack.Content.Add(new CommandItem
                 {
                     Message = LostBox.Text,
-                    Command = ClientConfigType.LOST_CONNECTION,
+                    Command = ClientConfigType.LostConnection,
                     Value = (int)LostSlider.Value,
-                    Action = AlertActionType.ACTION_NOTIFICATION
+                    Action = AlertActionType.SendToServer
                 });
             }
 
             if (ckRemoteControl.IsChecked == true)
             {
-                pack.Content.Add(new ClientConfig
+                pack.Content.Add(new CommandItem
                 {
                     Message = RemoteControlBox.Text,
-                    Command = ClientConfigType.REMOTE_CONTROL,
-                    Action = AlertActionType.ACTION_NOTIFICATION
+                    Command = ClientConfigType.RemoteControl,
+                    Action = AlertActionType.SendToServer
                 });
             }
 
             if (ckRemoteUpdate.IsChecked == true)
             {
-                pack.Content.Add(new ClientConfig
+                pack.Content.Add(new CommandItem
                 {
                     Message = RemoteUpdateBox.Text,
-                    Command = ClientConfigType.REMOTE_UPDATE,
-                    Action = AlertActionType.ACTION_NOTIFICATION
+                    Command = ClientConfigType.RemoteUpdate,
+                    Action = AlertActionType.SendToServer
                 });
             }
         }
@@ -1357,22 +1357,22 @@ namespace ManagerAP.View
                                         if (csFileName.Contains("BIOS"))
                                         {
                                             m_updateConfig.Message = String.Format("{0} / {1}", "BIOS", setting.Data.ContentFileName);
-                                            m_updateConfig.Command = ClientConfigType.UPDATE_BIOS;                                            
+                                            m_updateConfig.Command = ClientConfigType.DownloadBIOS;                                            
                                         }
                                         else if (csFileName.Contains("EC"))
                                         {
                                             m_updateConfig.Message = String.Format("{0} / {1}", "EC", setting.Data.ContentFileName);
-                                            m_updateConfig.Command = ClientConfigType.UPDATE_EC;
+                                            m_updateConfig.Command = ClientConfigType.DownloadEC;
                                         }
                                         else if (csFileName.Contains("UPOWER"))
                                         {
                                             m_updateConfig.Message = String.Format("{0} / {1}", "UPOWER", setting.Data.ContentFileName);
-                                            m_updateConfig.Command = ClientConfigType.UPDATE_UPOWER;
+                                            m_updateConfig.Command = ClientConfigType.DownloadUPower;
                                         }
                                         else if (csFileName.Contains("OCLIENT"))
                                         {
                                             m_updateConfig.Message = String.Format("{0} / v{1}", "DRAVONIX CLIENT", setting.Data.BuildVersion);
-                                            m_updateConfig.Command = ClientConfigType.UPDATE_AGENT;
+                                            m_updateConfig.Command = ClientConfigType.DownloadDravonix;
                                         }
 
                                         break;
@@ -1439,7 +1439,7 @@ namespace ManagerAP.View
             {
                 foreach (string csPath in openFileDlg.FileNames)
                 {
-                    RuntimeLog.Instance.Log(LogStatus.SUCCESS, "Import loop test file: " + csPath);
+                    RuntimeLog.Instance.Log(LogStatus.Success, "Import loop test file: " + csPath);
                 }
                 
                 m_loopTester.SetupFile(openFileDlg.FileNames);

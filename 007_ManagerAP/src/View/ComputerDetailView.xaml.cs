@@ -15,7 +15,6 @@ using LanguagePack;
 using Visifire.Charts;
 
 using Xceed.Wpf.Toolkit;
-using Xceed.Wpf.Toolkit.Primitives;
 
 namespace ManagerAP.View
 {
@@ -30,7 +29,7 @@ namespace ManagerAP.View
 		System.DateTime m_lastLogTime;
 
 		private List<ManagerAP.Task.HistoryChartLevel> m_vAllQueryLevel = new List<ManagerAP.Task.HistoryChartLevel>();
-		private QueryTimeLevel m_timeLevel = QueryTimeLevel.QuerySameHour;
+		private QueryTimeLevel m_timeLevel = QueryTimeLevel.Hour;
 		private DateTime m_currentTime = DateTime.Now;
 		private List<TimeSpan> m_vAllTimeRange = new List<TimeSpan>();
 		/// <summary>
@@ -67,19 +66,19 @@ namespace ManagerAP.View
 			m_vAllQueryLevel.Add(new ManagerAP.Task.HistoryChartLevel()
 			{
 				Name = "",
-				Level = QueryTimeLevel.QueryMinutes,
+				Level = QueryTimeLevel.Minute,
 			});
 
 			m_vAllQueryLevel.Add(new ManagerAP.Task.HistoryChartLevel()
 			{
 				Name = "",
-				Level = QueryTimeLevel.QuerySameHour,
+				Level = QueryTimeLevel.Hour,
 			});
 
 			m_vAllQueryLevel.Add(new ManagerAP.Task.HistoryChartLevel()
 			{
 				Name = "",
-				Level = QueryTimeLevel.QueryWholeDay,
+				Level = QueryTimeLevel.Day,
 			});
 
 			// Indexed by (int)QueryTimeLevel, so entry order must follow the enum. The first entry
@@ -106,7 +105,7 @@ namespace ManagerAP.View
 
 			if (m_info != null)
 			{
-				ComputerTable.RefreshComputer(m_info, FunctionScope.FunctionAll);
+				ComputerTable.RefreshComputer(m_info, FunctionScope.ManagerAP);
 			}
 
 			tbChartOption.Text = ChangeEvent.Link.LS("IDS_CHART_OPTION");
@@ -124,13 +123,13 @@ namespace ManagerAP.View
 			{
 				switch (item.Level)
 				{
-					case QueryTimeLevel.QueryMinutes:
+					case QueryTimeLevel.Minute:
 						item.Name = ChangeEvent.Link.LS("IDS_REMAIN_MINUTE"); ;
 						break;
-					case QueryTimeLevel.QuerySameHour:
+					case QueryTimeLevel.Hour:
 						item.Name = ChangeEvent.Link.LS("IDS_REMAIN_HOUR"); ;
 						break;
-					case QueryTimeLevel.QueryWholeDay:
+					case QueryTimeLevel.Day:
 						item.Name = ChangeEvent.Link.LS("IDS_DURATION_DAY"); ;
 						break;
 
@@ -154,7 +153,7 @@ namespace ManagerAP.View
 		{
 			m_info = info;
 
-			ComputerTable.RefreshComputer(info, FunctionScope.FunctionAll);
+			ComputerTable.RefreshComputer(info, FunctionScope.ManagerAP);
 
 			// setting up default time level
 			DateTime lastMTime = m_info.LastReportTime.ToLocalTime();
@@ -225,7 +224,7 @@ namespace ManagerAP.View
 				if (queryTask.Info != null && queryTask.Info.IsRegistered())
 				{
 					queryTask.Info.LastMonitor = queryTask.LastMonitor;
-					ComputerTable.RefreshComputer(queryTask.Info, FunctionScope.FunctionAll);
+					ComputerTable.RefreshComputer(queryTask.Info, FunctionScope.ManagerAP);
 
 				}
 				m_lastLogTime = queryTask.LastMonitor.LogTime;

@@ -120,15 +120,15 @@ namespace ManagerAP.View
       if (!checkTask.DownloadFinish)
       {
         if (checkTask.DownloadException ||
-          checkTask.LogStatus == StreamLogStatus.Absent ||
-          checkTask.LogStatus == StreamLogStatus.Error)
+          checkTask.LogStatus == StreamLogStatus.Default ||
+          checkTask.LogStatus == StreamLogStatus.TransferError)
         {
           // Marking the download finished on error stops further polling from CheckDownloadLog.
           m_bDownloadFinished = true;
           DownloadError();
         }
 
-        RuntimeLog.Instance.Log(LogStatus.Debug, string.Format("After download client log, computer id: {0}, status: {1}", checkTask.ComputerID, checkTask.LogStatus.ToString()));
+        RuntimeLog.Instance.Log(LogStatus.Default, string.Format("After download client log, computer id: {0}, status: {1}", checkTask.ComputerID, checkTask.LogStatus.ToString()));
         return;
       }
 

@@ -32,7 +32,7 @@ namespace ManagerAP.View
 
         //History log query
         private List<HistoryChartLevel> m_vAllQueryLevel = new List<HistoryChartLevel>();
-        private QueryTimeLevel m_timeLevel = QueryTimeLevel.Hour1;
+        private QueryTimeLevel m_timeLevel = QueryTimeLevel.Day;
         private List<TimeSpan> m_vAllTimeRange = new List<TimeSpan>();
         private DateTime m_pickTime;
         private System.Windows.Media.Brush m_LabelDateColor = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(29, 141, 46));
@@ -64,9 +64,9 @@ namespace ManagerAP.View
             this.m_PowerTime.Interval = new TimeSpan(0,0,Config.Instance.Data.QueryInterval);
 
             //Initial history query duration setting
-            this.m_vAllQueryLevel.Add(new HistoryChartLevel { Name = "", Level = QueryTimeLevel.Hour1 });
-            this.m_vAllQueryLevel.Add(new HistoryChartLevel { Name = "", Level = QueryTimeLevel.Hour3 });
-            this.m_vAllQueryLevel.Add(new HistoryChartLevel { Name = "", Level = QueryTimeLevel.Hour5 });
+            this.m_vAllQueryLevel.Add(new HistoryChartLevel { Name = "", Level = QueryTimeLevel.Day });
+            this.m_vAllQueryLevel.Add(new HistoryChartLevel { Name = "", Level = QueryTimeLevel.ThreeDay });
+            this.m_vAllQueryLevel.Add(new HistoryChartLevel { Name = "", Level = QueryTimeLevel.FiveDay });
 
             // This list is indexed by (int)m_timeLevel, so its order must follow the integer
             // values of QueryTimeLevel. Entry 0 is a zero span, and the later entries are the page
@@ -89,7 +89,7 @@ namespace ManagerAP.View
             this.MyDatePicker.FormatString = "d";
 
             // History mode is offered only when the configuration supports computer history logs.
-            if (!Config.Instance.SupportFeature(NewFeature.ComputerHistoryLog))
+            if (!Config.Instance.SupportFeature(NewFeature.QueryHistoryByDays))
             {
                 this.rbHistory.IsEnabled = false;
             }
@@ -144,13 +144,13 @@ namespace ManagerAP.View
             {
                 switch (item.Level)
                 {
-                    case QueryTimeLevel.Hour1:
+                    case QueryTimeLevel.Day:
                         item.Name = "1 " + cDay;
                         break;
-                    case QueryTimeLevel.Hour3:
+                    case QueryTimeLevel.ThreeDay:
                         item.Name = "3 " + cDay;
                         break;
-                    case QueryTimeLevel.Hour5:
+                    case QueryTimeLevel.FiveDay:
                         item.Name = "5 " + cDay;
                         break;
                 }
@@ -188,9 +188,9 @@ namespace ManagerAP.View
             ShowQueryProgress(true);
 
             //--------Query Log--------
-            if (info.GetClientType() == ProtocolType.Basic)
+            if (info.GetClientType() == ProtocolType.MQTT)
             {
-                // Basic-protocol clients have no log, so the log tab is hidden rather than set up.
+                // MQTT clients have no log, so the log tab is hidden rather than set up.
                 this.LogTab.Visibility = Visibility.Collapsed;
             }
             else
@@ -289,7 +289,7 @@ namespace ManagerAP.View
         private void UpdateComputerDetail(ComputerInfo info)
         {
             RelationTracker.Instance.UpdateRelationName(info);
-            this.ComputerTable.RefreshComputer(info,FunctionScope.Detail);
+            this.ComputerTable.RefreshComputer(info,FunctionScope.ManagerAP);
         }
 
         private void UpdateCapacityData(ComputerMonitor monitor,int Limit = 200, bool AddDateLabel = false)
@@ -370,11 +370,11 @@ namespace ManagerAP.View
             {
                 switch (this.m_timeLevel)
                 {
-                    case QueryTimeLevel.Hour1:
+                    case QueryTimeLevel.Day:
                         interval = 40;
                         break;
-                    case QueryTimeLevel.Hour3:
-                    case QueryTimeLevel.Hour5:
+                    case QueryTimeLevel.ThreeDay:
+                    case QueryTimeLevel.FiveDay:
                         interval = 60;
                         break;
                 }
@@ -569,7 +569,7 @@ namespace ManagerAP.View
             {
                 // Date markers are added only for levels longer than Hour1, where a single chart
                 // covers more than one noon.
-                bool bShowDate = this.rbHistory.IsChecked == true &&(int)this.m_timeLevel > (int)QueryTimeLevel.Hour1;
+                bool bShowDate = this.rbHistory.IsChecked == true &&(int)this.m_timeLevel > (int)QueryTimeLevel.Day;
                 foreach (ComputerMonitor item in cResult.vRecentMonitor)
                 {
                     // History allows up to 1000 points per series instead of the live limit of

@@ -30,7 +30,7 @@ namespace ManagerAP.View
 
             // With the Track feature the export panel stays hidden until the battery analysis poll
             // reports done or no track, so an export cannot start while the analysis is running.
-            if (Config.Instance.SupportFeature(NewFeature.Track))
+            if (Config.Instance.SupportFeature(NewFeature.ExportStatistic))
             {
                 ShowTracker(true);
             }
@@ -78,13 +78,13 @@ namespace ManagerAP.View
 
             // Check feature of index of tables,
             // must be the same as export data service.
-            if (Config.Instance.SupportFeature(NewFeature.Track))
+            if (Config.Instance.SupportFeature(NewFeature.ExportStatistic))
             {
-                task.Feature = NewFeature.Track;
+                task.Feature = NewFeature.ExportStatistic;
             }
             else
             {
-                task.Feature = NewFeature.Bigdata;
+                task.Feature = NewFeature.ExportCSV;
             }
 
             // Start export task
@@ -196,8 +196,8 @@ namespace ManagerAP.View
         }
 
         /// <summary>
-        /// Preparing and Analyzing update the bar with the reported step, e.g. 42 shows "42 %" on a
-        /// 0–100 bar. Done and NoTrack end the wait and show the export panel. Any other status
+        /// Learning and ScanWarning update the bar with the reported step, e.g. 42 shows "42 %" on
+        /// a 0–100 bar. Ready and Default end the wait and show the export panel. Any other status
         /// leaves the display unchanged.
         /// </summary>
         private void AfterCheckTrackerTask(valderen.Dravonix.Task.OTask task)
@@ -211,8 +211,8 @@ namespace ManagerAP.View
             BatteryTrackProgress progress = cTask.TrackProgress;
             switch (progress.ProgressStatus)
             {
-                case BatteryProgressType.TRACK_Preparing:
-                case BatteryProgressType.TRACK_Analyzing:
+                case BatteryProgressType.Learning:
+                case BatteryProgressType.ScanWarning:
                     {
                         // Update process bar
                         TrackProgress.IsIndeterminate = false;
@@ -220,8 +220,8 @@ namespace ManagerAP.View
                         tbTrackStep.Text = string.Format("{0} %", progress.GetStep());
                     }
                     break;
-                case BatteryProgressType.TRACK_Done:
-                case BatteryProgressType.TRACK_NoTrack:
+                case BatteryProgressType.Ready:
+                case BatteryProgressType.Default:
                     {
                         ShowTracker(false);
                     }

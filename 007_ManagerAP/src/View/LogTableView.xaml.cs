@@ -1,5 +1,4 @@
 using LanguagePack;
-using Microsoft.Windows.Controls;
 using valderen.Dravonix;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,6 +1,5 @@
 using ManagerAP;
 using LanguagePack;
-using Microsoft.Windows.Controls;
 using valderen.Dravonix;
 using valderen.Dravonix.Task;
 using Microsoft.Win32;

@@ -8,8 +8,6 @@ namespace ManagerAP.View {
 
     using valderen.Dravonix;
 
-    using ManagerAP.Helper;
-    using ManagerAP.DAL;
     using ManagerAP.Model;
     using valderen.Dravonix.Task;
     using LanguagePack;
@@ -165,13 +163,13 @@ namespace ManagerAP.View {
                     ManagerWnd.Instance.GetWindow().ShowMessage(false, PopupCreator.Instance.GetAccountStatusMsg(SystemCmdStatus.Success));
                     CloseView();
                     RuntimeLog.Instance.Log(LogStatus.Success, "Save computer relation, count: " + m_vSelected.Count);
-                } else if (actStatus == SystemCmdStatus.AccountExpire) {
+                } else if (actStatus == SystemCmdStatus.SessionTimeout) {
                     // The view stays open, so Save can be pressed again after logging in.
                     PopupCreator.Instance.ShowAccountLogin();
                 } else {
                     string sMessage = PopupCreator.Instance.GetAccountStatusMsg(actStatus);
                     ManagerWnd.Instance.GetWindow().ShowMessage(true, sMessage);
-                    RuntimeLog.Instance.Log(LogStatus.Failed, "Save computer relation error, msg: " + sMessage);
+                    RuntimeLog.Instance.Log(LogStatus.Critical, "Save computer relation error, msg: " + sMessage);
                 }
             } catch (Exception err) {
                 RuntimeLog.Instance.Exception("Save computer relation error,", err);
@@ -216,12 +214,12 @@ namespace ManagerAP.View {
                     // since the server assigns the id.
                     RelationTracker.Instance.DownloadRelation(); //force the cache be refreshed
                     nSelectID = RelationTracker.Instance.Relation.QueryID(newRelation.Name);
-                } else if (actStatus == SystemCmdStatus.AccountExpire) {
+                } else if (actStatus == SystemCmdStatus.SessionTimeout) {
                     PopupCreator.Instance.ShowAccountLogin();
                 } else {
                     string sMessage = PopupCreator.Instance.GetAccountStatusMsg(actStatus);
                     ManagerWnd.Instance.GetWindow().ShowMessage(true, sMessage);
-                    RuntimeLog.Instance.Log(LogStatus.Failed, "Add new relation error, msg: " + sMessage);
+                    RuntimeLog.Instance.Log(LogStatus.Critical, "Add new relation error, msg: " + sMessage);
                 }
             } catch (Exception err) {
                 RuntimeLog.Instance.Exception("Add new relation error,", err);

@@ -5,7 +5,6 @@ namespace ManagerAP.View {
     using System.Windows;
 
     using valderen.Dravonix;
-    using ManagerAP.Helper;
     using valderen.Dravonix.Task;
 
     /// <summary>

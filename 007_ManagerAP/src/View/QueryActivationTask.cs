@@ -99,11 +99,11 @@ namespace ManagerAP.View
             }
             try
             {
-                // ActivateResult is set only when the status is ACK; otherwise it keeps its
+                // ActivateResult is set only when the status is Success; otherwise it keeps its
                 // default value.
                 ApplyLicenseResult result = default(ApplyLicenseResult);
                 CmdStatus = system.ApplyLicense(session, InputLicense, out result);
-                if (CmdStatus == SystemCmdStatus.ACK)
+                if (CmdStatus == SystemCmdStatus.Success)
                 {
                     // The license is queried again after applying so that Info shows the server's
                     // state, not the uploaded file.

@@ -9,7 +9,6 @@ using System.Windows;
 using Microsoft.Win32;
 
 using LanguagePack;
-using valderen.Dravonix.mc;
 
 namespace ManagerAP.View
 {

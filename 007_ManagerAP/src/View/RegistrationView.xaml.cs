@@ -312,13 +312,13 @@ namespace ManagerAP.View
                 // check finds no profile.
                 account.RegUploadKey = string.Empty;
 
-                if (info.UpdateAccountRegUploadKey(session, account) == SystemCmdStatus.Successful)
+                if (info.UpdateAccountRegUploadKey(session, account) == SystemCmdStatus.Success)
                 {
                     RuntimeLog.Instance.Log(LogStatus.Success, "Logout registration user key");
                 }
                 else
                 {
-                    RuntimeLog.Instance.Log(LogStatus.Failed, "Logout registration user key failed");
+                    RuntimeLog.Instance.Log(LogStatus.Critical, "Logout registration user key failed");
                 }
             }
             catch (Exception ex)
@@ -481,7 +481,7 @@ namespace ManagerAP.View
             {
                 string csRegKey = string.Empty;
 
-                if (info.QueryAccountRegUploadKey(session, out csRegKey) == SystemCmdStatus.Successful)
+                if (info.QueryAccountRegUploadKey(session, out csRegKey) == SystemCmdStatus.Success)
                 {
                     WarrantyUserKey key = WarrantyUserKey.Import(csRegKey);
 
@@ -600,13 +600,13 @@ namespace ManagerAP.View
                 account.UserKey = this.session.UserKey;
                 account.RegUploadKey = csRegKey;
 
-                if (info.UpdateAccountRegUploadKey(this.session, account) == SystemCmdStatus.Successful)
+                if (info.UpdateAccountRegUploadKey(this.session, account) == SystemCmdStatus.Success)
                 {
                     RuntimeLog.Instance.Log(LogStatus.Success, "Save user registration key");
                 }
                 else
                 {
-                    RuntimeLog.Instance.Log(LogStatus.Failed, "Save user registration key failed");
+                    RuntimeLog.Instance.Log(LogStatus.Critical, "Save user registration key failed");
                 }
             }
             catch (Exception ex)

@@ -6,15 +6,10 @@ using System.Windows.Media.Animation;
 using valderen.Dravonix;
 using ShareUILibrary.Task;
 using ShareUILibrary;
-using ShareUILibrary.Controls;
-using ShareUILibrary.Control;
 using Microsoft.Win32;
 using System.ComponentModel;
 using LanguagePack;
-using ensync.ui;
-using Xceed.Wpf.Toolkit.Zoombox;
 using System.Windows.Threading;
-using ManagerAP.Control;
 
 namespace ManagerAP.View
 {

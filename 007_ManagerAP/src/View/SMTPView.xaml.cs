@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ShareUILibrary;
-using ShareUILibrary.View;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
@@ -10,10 +9,8 @@ using System.ServiceModel;
 using valderen.Dravonix;
 using valderen.Dravonix.Task;
 using LanguagePack;
-using LanguagePack.Config;
 using ShareUILibrary.Task;
 using ShareUILibrary.Model;
-using ShareUILibrary.General;
 using System.Windows.Threading;
 
 namespace ManagerAP.View
@@ -200,7 +197,7 @@ namespace ManagerAP.View
                 // logged, and the user sees no message.
                 if (Config.Instance.Data.ServerProperty.Major == 1)
                 {
-                    RuntimeLog.Instance.Log(LogStatus.Error, "SMTP mail only support DRAVONIX v2.0");
+                    RuntimeLog.Instance.Log(LogStatus.Critical, "SMTP mail only support DRAVONIX v2.0");
                     return;
                 }
 
@@ -208,7 +205,7 @@ namespace ManagerAP.View
                 // so an early return leaves the stored record unchanged.
                 ConvertUserInfo();
                 AccountSession acctSession = PopupCreator.Instance.GetAccountSession();
-                SystemCmdStatus status = SystemCmdStatus.UnknownError;
+                SystemCmdStatus status = SystemCmdStatus.Default;
 
                 // A record with a valid ID came from the server and is updated. A fresh record
                 // from Reset, or the default one, is submitted as new.
@@ -227,7 +224,7 @@ namespace ManagerAP.View
                     StatusBanner.ShowSuccessMessage(PopupCreator.Instance.GetAccountStatusMsg(SystemCmdStatus.Success));
                     RuntimeLog.Instance.Log(LogStatus.Success, "Submit smtp mail settings");
                 }
-                else if (status == SystemCmdStatus.AccountNotLogin)
+                else if (status == SystemCmdStatus.SessionNull)
                 {
                     PopupCreator.Instance.ShowAccountLogin();
                 }
@@ -235,7 +232,7 @@ namespace ManagerAP.View
                 {
                     string strMsg = PopupCreator.Instance.GetAccountStatusMsg(status);
                     StatusBanner.ShowAlertMessage(strMsg);
-                    RuntimeLog.Instance.Log(LogStatus.Error, "Submit smtp mail settings error, msg: " + strMsg);
+                    RuntimeLog.Instance.Log(LogStatus.Critical, "Submit smtp mail settings error, msg: " + strMsg);
                 }
             }
             catch (Exception ex)

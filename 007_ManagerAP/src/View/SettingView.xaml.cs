@@ -341,15 +341,15 @@ namespace ManagerAP.View
                 }
                
                 AccountSession session = PopupCreator.Instance.GetAccountSession();
-                SystemCmdStatus Status = SystemCmdStatus.SCS_UNDEFINE;
+                SystemCmdStatus Status = SystemCmdStatus.Default;
                
                 Status = OClient.Instance.Info.ApplyConfig(session,Config.Instance.Clone());
-                if (Status == SystemCmdStatus.SCS_OK)
+                if (Status == SystemCmdStatus.Success)
                 {
                     StatusBanner.ShowSuccessMessage(PopupCreator.Instance.GetAccountStatusMsg(Status));
-                    RuntimeLog.Instance.Log(LogStatus.STATUS_OK, "Submit server config");
+                    RuntimeLog.Instance.Log(LogStatus.Success, "Submit server config");
                 }
-                else if (Status == SystemCmdStatus.SCS_INVALID_SESSION)
+                else if (Status == SystemCmdStatus.SessionNull)
                 {
                     PopupCreator.Instance.ShowAccountLogin();
                 }
@@ -357,7 +357,7 @@ namespace ManagerAP.View
                 {
                     string strMsg = PopupCreator.Instance.GetAccountStatusMsg(Status);
                     StatusBanner.ShowAlertMessage(strMsg);
-                    RuntimeLog.Instance.Log(LogStatus.STATUS_ERROR, "Submit server config error, msg: " + strMsg);
+                    RuntimeLog.Instance.Log(LogStatus.Critical, "Submit server config error, msg: " + strMsg);
                 }
                
             }
@@ -670,7 +670,7 @@ namespace ManagerAP.View
                         // extracted.
                         if (!IsInsideFolder(strFolder, e.FileName))
                         {
-                            RuntimeLog.Instance.Log(LogStatus.STATUS_ERROR, "Skip database archive entry outside target folder: " + e.FileName);
+                            RuntimeLog.Instance.Log(LogStatus.Critical, "Skip database archive entry outside target folder: " + e.FileName);
                             continue;
                         }
                         e.Extract(strFolder, ExtractExistingFileAction.OverwriteSilently);

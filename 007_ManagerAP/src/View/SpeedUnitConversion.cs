@@ -165,7 +165,7 @@ namespace ManagerAP.View
             public void MeasureUintLv()
             {
                 // A peak of 0 or less keeps level 0, and the measure helper is not called with it.
-                state.uintLV = (state.highestValue > 0) ? TranslateUtil.Measure1024Uint(state.highestValue) : 0;
+                state.uintLV = (state.highestValue > 0) ? TranslateUtil.Measure1024Uint(state.highestValue, 0) : 0;
             }
         }
 
@@ -240,7 +240,7 @@ namespace ManagerAP.View
             if (src.Series[0].Enabled == true)
             {
                 int highestValue = compareMaxValue(disk_read, disk_wrt);
-                int uintLV = (highestValue > 0) ? TranslateUtil.Measure1024Uint(highestValue) : 0;
+                int uintLV = (highestValue > 0) ? TranslateUtil.Measure1024Uint(highestValue, 0) : 0;
                 // When values are small and the level is at most K, the interval is fixed at 100.
                 if (average(highestValue, uintLV) <= 100 && uintLV <= 1)
                     src.AxesY[0].Interval = 100;
@@ -256,7 +256,7 @@ namespace ManagerAP.View
                 if (src.Series[2].AxisYType == AxisTypes.Primary) AxesYIndex = 0;
 
                 int highestValue = compareMaxValue(net_dw, net_up);
-                int uintLV = (highestValue > 0) ? TranslateUtil.Measure1024Uint(highestValue) : 0;
+                int uintLV = (highestValue > 0) ? TranslateUtil.Measure1024Uint(highestValue, 0) : 0;
                 if (average(highestValue, uintLV) <= 100 && uintLV <= 1)
                     src.AxesY[AxesYIndex].Interval = 100;
                 else

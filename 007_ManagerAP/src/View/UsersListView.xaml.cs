@@ -67,7 +67,7 @@ namespace ManagerAP.View
         
         /// <summary>
         /// Administrator accounts can never be deleted here, whatever the operator's right; other
-        /// accounts need Modify or ModifyDelete.
+        /// accounts need Administrator or HighPermission.
         /// </summary>
         private bool HasDeleteRight()
         {
@@ -77,7 +77,7 @@ namespace ManagerAP.View
                 // The right is read on every property access and not cached, so a bound view
                 // reflects it only when these properties are re-read.
                 AccountRight right = PopupCreator.Instance.GetAccountRight();
-                if (right == AccountRight.Modify || right == AccountRight.ModifyDelete)
+                if (right == AccountRight.Administrator || right == AccountRight.HighPermission)
                 {
                     result = true;
                 }
@@ -105,9 +105,9 @@ namespace ManagerAP.View
         }
 
         /// <summary>
-        /// Password rights differ from delete rights: for an administrator account only Modify
-        /// enables it, while ModifyDelete does not; any other account accepts Modify or
-        /// ModifyDelete.
+        /// Password rights differ from delete rights: for an administrator account only
+        /// Administrator enables it, while HighPermission does not; any other account accepts
+        /// HighPermission or Administrator.
         /// </summary>
         private bool HasPasswordRight()
         {
@@ -115,14 +115,14 @@ namespace ManagerAP.View
             AccountRight right = PopupCreator.Instance.GetAccountRight();
             if (m_account.IsAdmin())
             {
-                if (right == AccountRight.Modify)
+                if (right == AccountRight.Administrator)
                 {
                     result = true;
                 }
             }
             else
             {
-                if (right == AccountRight.ModifyDelete || right == AccountRight.Modify)
+                if (right == AccountRight.HighPermission || right == AccountRight.Administrator)
                 {
                     result = true;
                 }

@@ -141,24 +141,24 @@ namespace ManagerAP.View
 
             // An ActivateResult is only present when the server acknowledged the command. Other
             // statuses are account or connection outcomes.
-            if (Task.CmdStatus == SystemCmdStatus.ACK)
+            if (Task.CmdStatus == SystemCmdStatus.Success)
             {
-                if (Task.ActivateResult == ApplyLicenseResult.SUCCESS)
+                if (Task.ActivateResult == ApplyLicenseResult.Success)
                 {
                     UpdateLicenseInfo(Task.Info);
                     // Feature protection is applied with the license info the task queried again
                     // after applying.
                     ManagerWnd.Instance.GetWindow().ProtectFeature(Task.Info, true);
                     StatusBanner.ShowSuccessMessage(TranslateUtil.TranslateLicenseResult(Task.ActivateResult));
-                    RuntimeLog.Instance.Log(LogStatus.ACK, "Upload license file");
+                    RuntimeLog.Instance.Log(LogStatus.Success, "Upload license file");
                 }
                 else
                 {
                     StatusBanner.ShowAlertMessage(TranslateUtil.TranslateLicenseResult(Task.ActivateResult));
-                    RuntimeLog.Instance.Log(LogStatus.NACK, "Upload license error, result: " + Task.ActivateResult.ToString());
+                    RuntimeLog.Instance.Log(LogStatus.Critical, "Upload license error, result: " + Task.ActivateResult.ToString());
                 }
             }
-            else if (Task.CmdStatus == SystemCmdStatus.INVALID_ACCOUNT)
+            else if (Task.CmdStatus == SystemCmdStatus.SessionNull)
             {
                 // The session was rejected, so the user is asked to log in again instead of being
                 // shown an error.
@@ -168,7 +168,7 @@ namespace ManagerAP.View
             {
                 string msg = PopupCreator.Instance.GetAccountStatusMsg(Task.CmdStatus);
                 StatusBanner.ShowAlertMessage(msg);
-                RuntimeLog.Instance.Log(LogStatus.ALERT, "Upload license file error, msg: " + msg);
+                RuntimeLog.Instance.Log(LogStatus.Warning, "Upload license file error, msg: " + msg);
             }
         }
 
@@ -185,7 +185,7 @@ namespace ManagerAP.View
                 LicenseFailedGrid.Visibility = Visibility.Hidden;
                 tbTrialDays.Text = info.TrialDays.ToString();
             }
-            else if (info.Status == LicenseActivateStatus.Activate)
+            else if (info.Status == LicenseActivateStatus.Activated)
             {
                 TrialGrid.Visibility = Visibility.Hidden;
                 ActivateGrid.Visibility = Visibility.Visible;
