@@ -1,12 +1,10 @@
 using System;
-using System.IO;
-using System.Xml.Serialization;
 
 namespace valderen.Dravonix.License
 {
     /// <summary>
     /// One applied licence as stored in the LicenseActivate table: LicenseContent is the licence
-    /// XML, SignMessage its signature and Verify ties the record to this database.
+    /// XML, SignMessage its signature and Verify a hash of the record.
     /// </summary>
     public class LicenseActivate
     {
@@ -29,14 +27,14 @@ namespace valderen.Dravonix.License
             Unit = new LicenseUnit();
         }
 
-        public LicenseActivate(LicenseUnit unit, DateTime activateTime, string csDBGuid)
+        public LicenseActivate(LicenseUnit unit, DateTime activateTime)
             : this()
         {
             Unit = unit;
             ActivateTime = activateTime;
             LicenseContent = LicenseHelper.Serialize(unit);
             SignMessage = unit.Verify;
-            Verify = CreateVerify(csDBGuid);
+            Verify = CreateVerify();
         }
 
         public void LoadLicense()
@@ -53,17 +51,17 @@ namespace valderen.Dravonix.License
         }
 
         /// <summary>
-        /// The record belongs to the database of this GUID and its licence carries SignMessage.
+        /// The record is unchanged since it was stored and its licence carries SignMessage.
         /// </summary>
-        public bool CheckVerify(string csDBGuid)
+        public bool CheckVerify()
         {
-            return string.CompareOrdinal(Verify, CreateVerify(csDBGuid)) == 0
+            return string.CompareOrdinal(Verify, CreateVerify()) == 0
                 && string.CompareOrdinal(SignMessage, Unit.Verify) == 0;
         }
 
-        private string CreateVerify(string csDBGuid)
+        private string CreateVerify()
         {
-            return CollectUtil.HashEncrypt(string.Format("{0}*{1}>{2}", ActivateTime.Ticks.ToString(), csDBGuid, LicenseContent));
+            return CollectUtil.HashEncrypt(string.Format("{0}*{1}", ActivateTime.Ticks.ToString(), LicenseContent));
         }
     }
 }

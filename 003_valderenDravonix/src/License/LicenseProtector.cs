@@ -56,7 +56,7 @@ namespace valderen.Dravonix.License
                     m_apply = new ApplyTrialLicense(m_dbAccess.Property.CreateTime);
                     m_csActivateGUID = string.Empty;
                 }
-                else if (LicenseHelper.VerfiyLicense(activate.Unit) && activate.CheckVerify(m_dbAccess.Property.GUID))
+                else if (LicenseHelper.VerfiyLicense(activate.Unit) && activate.CheckVerify())
                 {
                     m_apply = new ApplyUserPreferLicense(activate.Unit, activate.ActivateTime);
                     m_csActivateGUID = activate.Unit.GUID;
@@ -125,7 +125,7 @@ namespace valderen.Dravonix.License
 
                 try
                 {
-                    LicenseActivate activate = new LicenseActivate(unit, DateTime.UtcNow, m_dbAccess.Property.GUID);
+                    LicenseActivate activate = new LicenseActivate(unit, DateTime.UtcNow);
                     m_dbAccess.InsertActivateLicense(activate);
 
                     m_apply = new ApplyUserPreferLicense(unit, activate.ActivateTime);

@@ -43,8 +43,10 @@ namespace valderen.Dravonix.MailEvent
         protected override void Send(Alarm2SmtpInfoItem mailsetting, string mailcontent)
         {
             System.Net.Mail.SmtpClient client = new System.Net.Mail.SmtpClient(mailsetting.Server, mailsetting.ServerPort);
-            // The later Credentials assignment replaces the default credentials.
-            client.UseDefaultCredentials = true;
+            // The later Credentials assignment replaces the default credentials. Mono's
+            // SmtpClient refuses default credentials, so the line is skipped there.
+            if (Type.GetType("Mono.Runtime") == null)
+                client.UseDefaultCredentials = true;
             client.DeliveryMethod = System.Net.Mail.SmtpDeliveryMethod.Network;
             client.EnableSsl = Convert.ToBoolean(mailsetting.EnableSsl);
 
