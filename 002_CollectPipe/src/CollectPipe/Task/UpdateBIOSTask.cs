@@ -1,6 +1,8 @@
 using murrayju.ProcessExtensions;
 using valderen.Dravonix;
 using valderen.Dravonix.Remote;
+using valderen.Dravonix.Task;
+using CollectPipe.Model;
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -9,6 +11,30 @@ using System.Threading;
 
 namespace CollectPipe.Task
 {
+    /// <summary>
+    /// Base of the BIOS update tasks: the update package's setting and the outcome of the flash.
+    /// </summary>
+    class UpdateBIOSTask : OTask
+    {
+        protected UpdateSetting m_setting;
+        public bool UpdateSuccess { get; set; }
+
+        public UpdateBIOSTask(UpdateSetting setting)
+        {
+            Name = "UpdateBIOSTask";
+            m_setting = setting;
+        }
+
+        public virtual UpdateProgress QueryProgress()
+        {
+            UpdateProgress progress = new UpdateProgress();
+            progress.Target = UpdateType.BIOS;
+            progress.Finish = (Status == OTaskStatus.Finish);
+            progress.Success = UpdateSuccess;
+            return progress;
+        }
+    }
+
     class UpdateValderenBIOSExeTask : UpdateOEM_BIOSTask
     {
         private int triggerCount = 0;
@@ -25,20 +51,20 @@ namespace CollectPipe.Task
             {
                 if (!Directory.Exists(m_setting.ContentFolder))
                 {
-                    RuntimeLog.Instance.Log(LogStatus.Error, "Cannot find proper BIOS location");
+                    RuntimeLog.Instance.Log(LogStatus.Critical, "Cannot find proper BIOS location");
                     return;
                 }
                 var execPath = Directory.EnumerateFiles(m_setting.ContentFolder, "VALDEREN_BIOSUpdater.exe", SearchOption.TopDirectoryOnly).FirstOrDefault();
                 if (!File.Exists(execPath))
                 {
-                    RuntimeLog.Instance.Log(LogStatus.Error, "Cannot find proper EXE file");
+                    RuntimeLog.Instance.Log(LogStatus.Critical, "Cannot find proper EXE file");
                     return;
                 }
 
                 var cert = new System.Security.Cryptography.X509Certificates.X509Certificate2(System.Security.Cryptography.X509Certificates.X509Certificate.CreateFromSignedFile(execPath));
                 if (!cert.Subject.ToUpper().Contains("VALDEREN HEALTHCARE"))
                 {
-                    RuntimeLog.Instance.Log(LogStatus.Error, "BIOS file's digital signature is not belong to NORTHWIND");
+                    RuntimeLog.Instance.Log(LogStatus.Critical, "BIOS file's digital signature is not belong to NORTHWIND");
                     return;
                 }
 
@@ -58,7 +84,7 @@ namespace CollectPipe.Task
                 process.ErrorDataReceived += (s, e) => { HandleMessage(e.Data, "WARN/ERR"); };
                 process.Start();
 
-                RuntimeLog.Instance.Log(LogStatus.Normal, "Start to update NORTHWIND exe type BIOS");
+                RuntimeLog.Instance.Log(LogStatus.Default, "Start to update NORTHWIND exe type BIOS");
                 process.BeginOutputReadLine();
                 process.BeginErrorReadLine();
             }
@@ -75,7 +101,7 @@ namespace CollectPipe.Task
                 return;
             }
 
-            RuntimeLog.Instance.Log(LogStatus.Normal, "[HandleMessage] " + data);
+            RuntimeLog.Instance.Log(LogStatus.Default, "[HandleMessage] " + data);
             if (data.IndexOf("Creating \"smbios.txt\" file", StringComparison.OrdinalIgnoreCase) >= 0)
             {
                 SetProgress(10, "Export smbios data");
@@ -101,7 +127,7 @@ namespace CollectPipe.Task
             {
                 FinishProgress(true, "Update successfully");
                 ProcessExtensions.StartProcessAsCurrentUser("cmd.exe", "/c shutdown /r /t 10", null, true);
-                RuntimeLog.Instance.Log(LogStatus.Info, "[HandleMessage] Rebooting system...");
+                RuntimeLog.Instance.Log(LogStatus.Default, "[HandleMessage] Rebooting system...");
             }
             else if (data.IndexOf("Update failed.", StringComparison.OrdinalIgnoreCase) >= 0)
             {
@@ -141,10 +167,10 @@ namespace CollectPipe.Task
             {
                 if (!Environment.Is64BitOperatingSystem)
                 {
-                    RuntimeLog.Instance.Log(LogStatus.Error, "FPT tool only support 64bit OS");
+                    RuntimeLog.Instance.Log(LogStatus.Critical, "FPT tool only support 64bit OS");
                     return;
                 }
-                RuntimeLog.Instance.Log(LogStatus.Info, "Start update FPT 11 task.");
+                RuntimeLog.Instance.Log(LogStatus.Default, "Start update FPT 11 task.");
 
                 if (!ExportSmbios())
                 {
@@ -156,7 +182,7 @@ namespace CollectPipe.Task
                     return;
                 }
 
-                m_setting.Data.Status = ClientCommandStatus.Running;
+                m_setting.Data.Status = ClientCommandStatus.Updating;
                 m_setting.Save();
 
                 UpdateSuccess = UpdateBIOS();
@@ -168,7 +194,7 @@ namespace CollectPipe.Task
                     ImportLanMac();
                     var note = "Finish update BIOS, shutdown windows";
                     FinishProgress(true, note);
-                    RuntimeLog.Instance.Log(LogStatus.Info, note);
+                    RuntimeLog.Instance.Log(LogStatus.Default, note);
 
                     Config.Instance.Data.RegisterSN = m_setting.DownloadKey;
                     Config.Instance.Save();
@@ -191,20 +217,20 @@ namespace CollectPipe.Task
             if (fileInfo.Exists)
             {
                 var csArgs = string.Format("/c {0} /dms {1}", amideWinToolPath, smbiosExportPath);
-                RuntimeLog.Instance.Log(LogStatus.Info, "Export smbios args: " + csArgs);
+                RuntimeLog.Instance.Log(LogStatus.Default, "Export smbios args: " + csArgs);
 
                 ExecShell(csArgs);
 
                 var fileSmbios = new FileInfo(smbiosExportPath);
                 if (fileSmbios.Exists)
                 {
-                    RuntimeLog.Instance.Log(LogStatus.Info, "Export smbios config file, size: " + fileSmbios.Length);
+                    RuntimeLog.Instance.Log(LogStatus.Default, "Export smbios config file, size: " + fileSmbios.Length);
                     SetProgress(10, "Export SMBIOS infomation");
                     return FilterSmbios(smbiosExportPath);
                 }
                 else
                 {
-                    RuntimeLog.Instance.Log(LogStatus.Error, "Export smbios config file failed");
+                    RuntimeLog.Instance.Log(LogStatus.Critical, "Export smbios config file failed");
                 }
             }
             return false;
@@ -237,7 +263,7 @@ namespace CollectPipe.Task
                             && string.CompareOrdinal(csLine.Substring(0, 13).ToUpper(), "STRING = BVEN") == 0)
                         {
                             csLine = string.Format("String = {0}", m_setting.Data.ContentFileName);
-                            RuntimeLog.Instance.Log(LogStatus.Info, "Success replace OEM String, value: " + csLine);
+                            RuntimeLog.Instance.Log(LogStatus.Default, "Success replace OEM String, value: " + csLine);
                             bMatchedOEMItem = false;
                         }
                     }
@@ -260,7 +286,7 @@ namespace CollectPipe.Task
             if (new FileInfo(eeUpdateToolPath).Exists)
             {
                 var csArgs = string.Format("/c {0} /bus=00 /dev=1f /fun=06 /mac_dump_file", eeUpdateToolPath);
-                RuntimeLog.Instance.Log(LogStatus.Info, "Export lan mac args: " + csArgs);
+                RuntimeLog.Instance.Log(LogStatus.Default, "Export lan mac args: " + csArgs);
 
                 ExecShell(csArgs);
 
@@ -270,7 +296,7 @@ namespace CollectPipe.Task
                     var fsReader = new StreamReader(macExportPath);
                     while ((csLine = fsReader.ReadLine()) != null)
                     {
-                        RuntimeLog.Instance.Log(LogStatus.Info, "Export lan mac file, value: " + csLine);
+                        RuntimeLog.Instance.Log(LogStatus.Default, "Export lan mac file, value: " + csLine);
                         SetProgress(30, "Export MAC infomation");
                     }
                     fsReader.Close();
@@ -278,7 +304,7 @@ namespace CollectPipe.Task
                 }
                 else
                 {
-                    RuntimeLog.Instance.Log(LogStatus.Error, "Export smbios config file failed");
+                    RuntimeLog.Instance.Log(LogStatus.Critical, "Export smbios config file failed");
                 }
             }
             return false;
@@ -294,7 +320,7 @@ namespace CollectPipe.Task
             if (fileLanInfo.Exists && fileMacInfo.Exists)
             {
                 var csArgs = string.Format("/c {0} /bus=00 /dev=1f /fun=06 /a=mac.txt", eeUpdateToolPath);
-                RuntimeLog.Instance.Log(LogStatus.Info, "Import lan mac args: " + csArgs);
+                RuntimeLog.Instance.Log(LogStatus.Default, "Import lan mac args: " + csArgs);
 
                 SetProgress(50, "Process MAC information");
                 ExecShell(csArgs);
@@ -318,7 +344,7 @@ namespace CollectPipe.Task
             if (fileFPT.Exists && fileROM.Exists)
             {
                 var csArgs = string.Format("/f \"{0}\" {1}", romPath, parameter);
-                RuntimeLog.Instance.Log(LogStatus.Info, "Prepare FPT args: " + fptWin64 + " " + csArgs);
+                RuntimeLog.Instance.Log(LogStatus.Default, "Prepare FPT args: " + fptWin64 + " " + csArgs);
 
                 SetProgress(40, "Updating BIOS firmware");
 
@@ -327,7 +353,7 @@ namespace CollectPipe.Task
                 if (!string.IsNullOrEmpty(csResult) && csResult.Length > iPatternTail)
                 {
                     string csResultParaseing = csResult.Substring(csResult.Length - iPatternTail, "FPT Operation Successful.".Length);
-                    RuntimeLog.Instance.Log(LogStatus.Info, "FPT tool result: " + csResultParaseing);
+                    RuntimeLog.Instance.Log(LogStatus.Default, "FPT tool result: " + csResultParaseing);
                     var csErrNote = string.Empty;
                     if (string.CompareOrdinal(csResultParaseing, "FPT Operation Successful.") == 0)
                     {
@@ -337,7 +363,7 @@ namespace CollectPipe.Task
                     {
                         csErrNote = string.Format("Update BIOS error, result: {0}.", csResultParaseing);
                         FinishProgress(false, csErrNote);
-                        RuntimeLog.Instance.Log(LogStatus.Error, csErrNote);
+                        RuntimeLog.Instance.Log(LogStatus.Critical, csErrNote);
                     }
                 }
             }

@@ -38,15 +38,15 @@ namespace CollectPipe.Task
 
                 var file = Path.Combine(m_setting.ContentFolder, m_setting.Data.ContentFileName);
                 var fileInfo = new FileInfo(file);
-                RuntimeLog.Instance.Log(LogStatus.Info, "Upgrade file path: " + fileInfo.FullName);
+                RuntimeLog.Instance.Log(LogStatus.Default, "Upgrade file path: " + fileInfo.FullName);
                 if(fileInfo.Exists)
                 {
-                    m_setting.Data.Status = ClientCommandStatus.Running;
+                    m_setting.Data.Status = ClientCommandStatus.Updating;
                     m_setting.Save();
 
                     Config.Instance.Data.PreviousVersion = CollectUtil.GetAPPBuildVersion();
                     int buildVersion = m_setting.Data.BuildVersion;
-                    RuntimeLog.Instance.Log(LogStatus.Normal, "APP previousVersion: " + CollectUtil.GetAPPBuildVersion());
+                    RuntimeLog.Instance.Log(LogStatus.Default, "APP previousVersion: " + CollectUtil.GetAPPBuildVersion());
                     if(file.Contains("DravonixClientSetup.exe"))
                     {
                         string csCmd = string.Format(" /s /x /b\"{0}\" /v\"/qn\"",m_setting.ContentFolder);
@@ -60,9 +60,9 @@ namespace CollectPipe.Task
                         };
                         process.Start();
                         process.WaitForExit();
-                        RuntimeLog.Instance.Log(LogStatus.Info, "Finish extract msi file args: " + csCmd);
+                        RuntimeLog.Instance.Log(LogStatus.Default, "Finish extract msi file args: " + csCmd);
                     }
-                    RuntimeLog.Instance.Log(LogStatus.Info, "Prepare upgrade build version: " + buildVersion);
+                    RuntimeLog.Instance.Log(LogStatus.Default, "Prepare upgrade build version: " + buildVersion);
 
                     var bInstallOldVersion = false;
                     if(buildVersion <= CollectUtil.GetAPPBuildVersion()
@@ -75,7 +75,7 @@ namespace CollectPipe.Task
                             {
                                 m_bRemoveValderenIO = true;
                                 m_csRemoveValderenIOProductCode = installer.GetProductCode();
-                                RuntimeLog.Instance.Log(LogStatus.Info, "Setup remove current OnxyIO flag");
+                                RuntimeLog.Instance.Log(LogStatus.Default, "Setup remove current OnxyIO flag");
                             }
                         }
                         Config.Instance.Data.PreviousVersion = 1;
@@ -86,7 +86,7 @@ namespace CollectPipe.Task
                 }
                 else
                 {
-                    RuntimeLog.Instance.Log(LogStatus.Error, "File path doesn't exist");
+                    RuntimeLog.Instance.Log(LogStatus.Critical, "File path doesn't exist");
                 }
             }
             catch (Exception ex)
@@ -139,21 +139,21 @@ namespace CollectPipe.Task
                 {
                     csCmd = string.Format("msiexec.exe /x {0} /qn", productcode);
                     Sw.WriteLine(csCmd);
-                    RuntimeLog.Instance.Log(LogStatus.Info, "Export uninstall cmd: " + csCmd);
+                    RuntimeLog.Instance.Log(LogStatus.Default, "Export uninstall cmd: " + csCmd);
 
                     if(m_bRemoveValderenIO && !string.IsNullOrEmpty(m_csRemoveValderenIOProductCode))
                     {
                         csCmd = string.Format("msiexec.exe /x {0} /qn",
                             m_csRemoveValderenIOProductCode);
                         Sw.WriteLine(csCmd);
-                        RuntimeLog.Instance.Log(LogStatus.Info, "Export uninstall ValderenIO cmd: " + csCmd);
+                        RuntimeLog.Instance.Log(LogStatus.Default, "Export uninstall ValderenIO cmd: " + csCmd);
                     }
                 }
                 else
                 {
                     csCmd = "sc stop DravonixClientService";
                     Sw.WriteLine(csCmd);
-                    RuntimeLog.Instance.Log(LogStatus.Info, "Export stop service cmd: " + csCmd);
+                    RuntimeLog.Instance.Log(LogStatus.Default, "Export stop service cmd: " + csCmd);
                 }
                 var file = Path.Combine(m_setting.ContentFolder, "DRAVONIX Client.msi");
                 if(!File.Exists(file))
@@ -161,7 +161,7 @@ namespace CollectPipe.Task
                     file = Path.Combine(m_setting.ContentFolder, m_setting.Data.ContentFileName);
                 }
                 csCmd = string.Format("msiexec.exe /i \"{0}\" /qn /norestart ALLUSERS=1", file);
-                RuntimeLog.Instance.Log(LogStatus.Info, "File: " + file + ", Save delay install cmd: " + csCmd);
+                RuntimeLog.Instance.Log(LogStatus.Default, "File: " + file + ", Save delay install cmd: " + csCmd);
                 Sw.WriteLine(csCmd);
             }
 
@@ -179,7 +179,7 @@ namespace CollectPipe.Task
 
         private void UpgradeClient(bool bInstallOldVersion)
         {
-            RuntimeLog.Instance.Log(LogStatus.Normal, "Start to upgrade client, InstallOldVersion: " + bInstallOldVersion.ToString());
+            RuntimeLog.Instance.Log(LogStatus.Default, "Start to upgrade client, InstallOldVersion: " + bInstallOldVersion.ToString());
             string productCode = string.Empty;
             if (bInstallOldVersion)
             {
@@ -188,15 +188,15 @@ namespace CollectPipe.Task
                 {
                     PipeUtil.WaitClientAPStoped();
                     RemoveDatabase();
-                    RuntimeLog.Instance.Log(LogStatus.Info, "Finish remove client database");
+                    RuntimeLog.Instance.Log(LogStatus.Default, "Finish remove client database");
                 }
                 else
                 {
-                    RuntimeLog.Instance.Log(LogStatus.Warn, "Dravonix Client product code GUID not found");
+                    RuntimeLog.Instance.Log(LogStatus.Warning, "Dravonix Client product code GUID not found");
                 }
             }
             RunDelayInstall(bInstallOldVersion, productCode);
-            RuntimeLog.Instance.Log(LogStatus.Info, "Wait for client silent upgrade");
+            RuntimeLog.Instance.Log(LogStatus.Default, "Wait for client silent upgrade");
             RuntimeLog.Instance.SaveLog();
         }
     }

@@ -24,7 +24,7 @@ namespace CollectPipe.Task
             Name = "UpdateUPowerTask";
             progress.Message = "Initializing the update task";
             progress.Progress = 0;
-            progress.Target = UpdateType.clipPower;
+            progress.Target = UpdateType.UPOWER;
 
             this.cfg = cfg;
         }
@@ -52,12 +52,12 @@ namespace CollectPipe.Task
                 // 檢查檔案是否存在
                 if (!CheckDependencyKits())
                 {
-                    RuntimeLog.Instance.Log(LogStatus.Error, "Dependency library is not found.");
+                    RuntimeLog.Instance.Log(LogStatus.Critical, "Dependency library is not found.");
                     progress.Message = "Dependency library is not found";
                     UpdateFinished(false);
                     return;
                 }
-                cfg.Data.Status = ClientCommandStatus.Running;
+                cfg.Data.Status = ClientCommandStatus.Updating;
                 cfg.Save();
                 // 開始更新UPower資料
                 UpdateFinished(StartUpdating());
@@ -195,7 +195,7 @@ namespace CollectPipe.Task
         /// </summary>
         private void UpdateFinished(bool updateSuccess)
         {
-            RuntimeLog.Instance.Log(LogStatus.Info, string.Format("Update task (PowerBoard) finished: {0}.", updateSuccess));
+            RuntimeLog.Instance.Log(LogStatus.Default, string.Format("Update task (PowerBoard) finished: {0}.", updateSuccess));
             Thread.Sleep(6000);
             progress.Success = updateSuccess;
             progress.Finish = true;

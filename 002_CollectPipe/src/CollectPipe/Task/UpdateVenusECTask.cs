@@ -19,7 +19,7 @@ namespace CollectPipe.Task
         public UpdateVenusECTask(UpdateSetting setting)
             :base(setting)
         {
-            this.Name = "UpdateFPT11Task";
+            this.Name = "UpdateVenusECTask";
         }
 
         protected override void Run()
@@ -30,13 +30,13 @@ namespace CollectPipe.Task
                 // state is saved or the batteries are touched.
                 if (!Environment.Is64BitOperatingSystem)
                 {
-                    RuntimeLog.Instance.Log(LogStatus.E_ERROR, "EC tool only support 64bit OS");
+                    RuntimeLog.Instance.Log(LogStatus.Critical, "EC tool only support 64bit OS");
                     return;
                 }
 
-                RuntimeLog.Instance.Log(LogStatus.S_INFORMATION, "Start update EC task.");
+                RuntimeLog.Instance.Log(LogStatus.Default, "Start update EC task.");
                 
-                m_setting.Data.Status = ClientCommandStatus.Running;
+                m_setting.Data.Status = ClientCommandStatus.Updating;
                 m_setting.Save();
 
                 bool bFlashed = false;
@@ -67,7 +67,7 @@ namespace CollectPipe.Task
                 {
                     string strMessage = "Finish update EC with tool, wait shutdown system";
                     FinishProgress(true, strMessage);
-                    RuntimeLog.Instance.Log(LogStatus.S_INFORMATION, strMessage);
+                    RuntimeLog.Instance.Log(LogStatus.Default, strMessage);
                     RuntimeLog.Instance.SaveLog();
                     // Shutdown is chosen only when auto power on was set up after a successful
                     // flash. Otherwise the system reboots.
@@ -93,7 +93,7 @@ namespace CollectPipe.Task
                     }
 
                     FinishProgress(false, strMessage);
-                    RuntimeLog.Instance.Log(LogStatus.E_ERROR, strMessage);
+                    RuntimeLog.Instance.Log(LogStatus.Critical, strMessage);
                     // Even a failed lock or flash ends in a reboot.
                     RebootSystem();
                 }
@@ -151,7 +151,7 @@ namespace CollectPipe.Task
                 // path with spaces intact. With an empty argument the command ends in a trailing
                 // space.
                 string csArgement = string.Format("/c \"\"{0}\" {1}\"", strHideCmd, strPar);
-                RuntimeLog.Instance.Log(LogStatus.S_INFORMATION, "Hide battery args: " + csArgement);
+                RuntimeLog.Instance.Log(LogStatus.Default, "Hide battery args: " + csArgement);
                 string strResult = ExecShell(csArgement);
                 string strCompare = "Verify OK. ";
                 // The tool's output is expected to end in "Verify OK. " followed by two
@@ -163,7 +163,7 @@ namespace CollectPipe.Task
                 if (!string.IsNullOrEmpty(strResult) && strResult.Length > nLength)
                 {
                     string strRead = strResult.Substring(strResult.Length - nLength, strCompare.Length);
-                    RuntimeLog.Instance.Log(LogStatus.S_INFORMATION, "Hide battery result: " + strRead);
+                    RuntimeLog.Instance.Log(LogStatus.Default, "Hide battery result: " + strRead);
                     string strExeResult = string.Empty;
                     if (string.CompareOrdinal(strRead, "Verify OK. ") == 0)
                     {
@@ -175,14 +175,14 @@ namespace CollectPipe.Task
                         {
                             SetProgress(80, "Unlock all battery device");
                         }
-                        RuntimeLog.Instance.Log(LogStatus.S_INFORMATION, string.Format("Lock battery, revert: {0}, ans: {1}", bRevert, strRead));
+                        RuntimeLog.Instance.Log(LogStatus.Default, string.Format("Lock battery, revert: {0}, ans: {1}", bRevert, strRead));
                         Thread.Sleep(3000);
                         return true;
                     }
                     else
                     {
                         strExeResult = string.Format("Hide battery error, result: {0}.", strRead);
-                        RuntimeLog.Instance.Log(LogStatus.E_ERROR, strExeResult);
+                        RuntimeLog.Instance.Log(LogStatus.Critical, strExeResult);
                     }
                 }
                 
@@ -243,7 +243,7 @@ namespace CollectPipe.Task
             if (toolFile.Exists && contentFile.Exists)
             {
                 string csArgement = string.Format("\"{0}\" {1}", strContentPath, strPar);
-                RuntimeLog.Instance.Log(LogStatus.S_INFORMATION, "Prepare EC update args: " + csArgement);
+                RuntimeLog.Instance.Log(LogStatus.Default, "Prepare EC update args: " + csArgement);
                 SetProgress(60, "Updating EC firmware");
 
                 string strCompare = "Verify OK. ";
@@ -253,7 +253,7 @@ namespace CollectPipe.Task
                 {
                     // This uses the same "Verify OK. " tail check as the battery lock step.
                     string strRead = strResult.Substring(strResult.Length - nLength, strCompare.Length);
-                    RuntimeLog.Instance.Log(LogStatus.S_INFORMATION, "EC tool result: " + strRead);
+                    RuntimeLog.Instance.Log(LogStatus.Default, "EC tool result: " + strRead);
                     string strExeResult = string.Empty;
                     if (string.CompareOrdinal(strRead, "Verify OK. ") == 0)
                     {

@@ -20,7 +20,7 @@ namespace CollectPipe.Task
         protected override void Run()
         {
             // NewUserName is only logged here and stays empty unless a caller sets it.
-            RuntimeLog.Instance.Log(LogStatus.S_INFORMATION, "Start wait ClientAP to stop, name: " + NewUserName);
+            RuntimeLog.Instance.Log(LogStatus.Default, "Start wait ClientAP to stop, name: " + NewUserName);
             PipeUtil.WaitClientAPStoped();
         }
     }

@@ -5,7 +5,6 @@ using System.Globalization;
 
 using valderen.Dravonix;
 using valderen.Dravonix.Model;
-using valderen.Dravonix.Utility;
 
 namespace valderen.Hardware
 {
@@ -25,7 +24,7 @@ namespace valderen.Hardware
         {
             m_bCacheEntity = true;
             DeviceSN = string.Empty;
-            Platform = valderenPlatform.invalid;
+            Platform = valderenPlatform.InvalidProduct;
         }
 
         protected override void Scan()
@@ -42,30 +41,30 @@ namespace valderen.Hardware
                 if (ValderenApiStatus.STATUS_SUCCESS == USDK4.ValderenBoardGetData(USDK4.FUNCID_BOARD.FUNCID_BOARD_ID, ref uiValue))
                 {
                     Platform = (valderenPlatform)uiValue;
-                    RuntimeLog.Instance.Log(LogStatus.NORMAL, string.Format("Scan platform, raw:{0}, platform: {1}.", uiValue, Platform));
+                    RuntimeLog.Instance.Log(LogStatus.Default, string.Format("Scan platform, raw:{0}, platform: {1}.", uiValue, Platform));
                     if (ValderenApiStatus.STATUS_SUCCESS == USDK4.ValderenBoardGetString(USDK4.FUNCID_BOARD.FUNCID_BOARD_ID, sb))
                     {
                         biosTag = sb.ToString();
-                        AddEntity(PowerDeviceProperty.NB_BIOSProduct, biosTag);
+                        AddEntity(PowerDeviceProperty.PlatformName, biosTag);
                     }
                 }
 
                 // Board ids of 41 or more are reported as unknown.
                 if ((int)Platform >= 41)
                 {
-                    Platform = valderenPlatform.unknown;
-                    RuntimeLog.Instance.Log(LogStatus.WARNING, "Scan future product, reset platform to invalid product!");
+                    Platform = valderenPlatform.FutureProduct;
+                    RuntimeLog.Instance.Log(LogStatus.Warning, "Scan future product, reset platform to invalid product!");
                 }
 
-                AddEntity(PowerDeviceProperty.NB_PlatformName, Platform);
+                AddEntity(PowerDeviceProperty.PlatformType, Platform);
 
                 USDK4.ValderenBoardGetString(USDK4.FUNCID_BOARD.FUNCID_SYSTEM_SERIAL_NUMBER, sb);
                 DeviceSN = sb.ToString();
-                AddEntity(PowerDeviceProperty.NB_BIOSSerialNo, DeviceSN);
+                AddEntity(PowerDeviceProperty.DeviceSerialNumber, DeviceSN);
 
                 // Simba takes its model from the base-board product; other platforms use the
                 // system product name.
-                if (Platform == valderenPlatform.Simba)
+                if (Platform == valderenPlatform.Dorrivex_BOX)
                 {
                     USDK4.ValderenBoardGetString(USDK4.FUNCID_BOARD.FUNCID_BASE_BOARD_PRODUCT, sb);
                 }
@@ -73,7 +72,7 @@ namespace valderen.Hardware
                 {
                     USDK4.ValderenBoardGetString(USDK4.FUNCID_BOARD.FUNCID_SYSTEM_PRODUCT_NAME, sb);
                 }
-                AddEntity(PowerDeviceProperty.NB_BIOSModel, sb.ToString().Trim());
+                AddEntity(PowerDeviceProperty.ProductName, sb.ToString().Trim());
 
                 string tempVersion = string.Empty;
                 // A 12-character board id string is used as the BIOS version instead of reading it
@@ -93,7 +92,7 @@ namespace valderen.Hardware
                 string bios = sb.ToString();
                 // Dots become slashes so dates like 05.17.2019 parse with the MM/dd/yyyy format.
                 bios = bios.Replace('.', '/');
-                AddEntity(PowerDeviceProperty.NB_BIOSBuildDate, bios);
+                AddEntity(PowerDeviceProperty.BIOSBuildDate, bios);
 
                 DateTime buildDate = ConvertBiosBuildDate(bios);
                 string strTrueBuildDate = string.Empty;
@@ -114,11 +113,11 @@ namespace valderen.Hardware
                     strTrueBuildDate = tempVersion;
                 }
 
-                AddEntity(PowerDeviceProperty.NB_BIOSRevision, strTrueBuildDate);
+                AddEntity(PowerDeviceProperty.BIOSVersion, strTrueBuildDate);
 
                 // ValderenSDK version
                 USDK4.ValderenBoardGetString(USDK4.FUNCID_BOARD.FUNCID_SDK_VERSION, sb);
-                AddEntity(PowerDeviceProperty.NB_ECVersion, sb.ToString());
+                AddEntity(PowerDeviceProperty.SDKVersion, sb.ToString());
 
                 // EC version
                 if (string.IsNullOrEmpty(m_csECVersion))
@@ -127,12 +126,12 @@ namespace valderen.Hardware
                 }
                 if (!string.IsNullOrEmpty(m_csECVersion))
                 {
-                    AddEntity(PowerDeviceProperty.NB_EcDescription, m_csECVersion);
+                    AddEntity(PowerDeviceProperty.ECVersion, m_csECVersion);
                 }
 
                 // Set only at the end, so everything above runs once until Reset.
                 m_bFirstScan = true;
-                RuntimeLog.Instance.Log(LogStatus.NORMAL, string.Format("Finish collect BIOS infomation, platform: {0}, cache count: {1}.",
+                RuntimeLog.Instance.Log(LogStatus.Default, string.Format("Finish collect BIOS infomation, platform: {0}, cache count: {1}.",
                     Platform.ToString(), m_vAllEntity.Count.ToString()));
             }
         }
@@ -170,20 +169,20 @@ namespace valderen.Hardware
                     csFull = csFull.ToLower();
                     if (csFull.Contains(".v") || csFull.Length > 8)
                     {
-                        RuntimeLog.Instance.Log(LogStatus.NORMAL, string.Format("Read EC version success, version: {0}.", sb.ToString()));
+                        RuntimeLog.Instance.Log(LogStatus.Default, string.Format("Read EC version success, version: {0}.", sb.ToString()));
                         bSuccess = true;
                     }
                     else
                     {
-                        RuntimeLog.Instance.Log(LogStatus.WARNING, string.Format("Read EC version error, version: {0}.", sb.ToString()));
+                        RuntimeLog.Instance.Log(LogStatus.Warning, string.Format("Read EC version error, version: {0}.", sb.ToString()));
                     }
                 }
             }
             else if (oStatus == ValderenApiStatus.STATUS_PRODUCT_NOT_SUPPORT || oStatus == ValderenApiStatus.STATUS_FUNCTION_NOT_SUPPORT)
             {
-                if (platform == valderenPlatform.wahoo || platform == valderenPlatform.AOSTAYA || platform == valderenPlatform.Hi8)
+                if (platform == valderenPlatform.Dorrivex_AIO || platform == valderenPlatform.KeyStone || platform == valderenPlatform.SMA_1233)
                 {
-                    RuntimeLog.Instance.Log(LogStatus.NORMAL, string.Format("Detect No EC hardware, platform: {0}.", platform.ToString()));
+                    RuntimeLog.Instance.Log(LogStatus.Default, string.Format("Detect No EC hardware, platform: {0}.", platform.ToString()));
                     bSuccess = true;
                 }
             }
@@ -196,7 +195,7 @@ namespace valderen.Hardware
             base.Reset();
             m_bFirstScan = false;
             DeviceSN = string.Empty;
-            Platform = valderenPlatform.invalid;
+            Platform = valderenPlatform.InvalidProduct;
             m_csECVersion = string.Empty;
         }
 
@@ -229,7 +228,7 @@ namespace valderen.Hardware
                     {
                         bNewer = true;
                     }
-                    RuntimeLog.Instance.Log(LogStatus.NORMAL, string.Format("Compare EC version, current: {0}, build: {1}, result: {2},", 
+                    RuntimeLog.Instance.Log(LogStatus.Default, string.Format("Compare EC version, current: {0}, build: {1}, result: {2},", 
                         ec_version, buildVersion, bNewer));
                 }
             }

@@ -38,7 +38,7 @@ namespace valderen.Hardware
             USDK4.ValderenBatteryGetEnable(USDK4.FUNCID_BATTERY.FUNCID_BAT_EXIST, m_bBat_SDK_ID, ref bValue);
             if (bValue)
             {
-                AddEntity(PowerDeviceProperty.ObjectActive, ObjectIndex);
+                AddEntity(PowerDeviceProperty.BatteryIndex, ObjectIndex);
                 // ObjectActive is added before the samples so the battery is marked present even
                 // if every sample call fails.
                 SampleAllProperty();
@@ -49,18 +49,18 @@ namespace valderen.Hardware
         {
             // Serial Number, Design Capacity, Design Voltage, Manufacture Date, Cycle Count
             // Full Charged Capacity, Charge Percentage, current, voltage, temperature, capacity, protection
-            DoBatterySample(PowerDeviceProperty.BatteryProperty_SerialNumber);
-            DoBatterySample(PowerDeviceProperty.BatteryProperty_DesignCapacity);
-            DoBatterySample(PowerDeviceProperty.BatteryProperty_DesignVoltage);
-            DoBatterySample(PowerDeviceProperty.BatteryProperty_ManufactureDate);
-            DoBatterySample(PowerDeviceProperty.BatteryProperty_CycleCount);
-            DoBatterySample(PowerDeviceProperty.BatteryProperty_FullChargedCapacity);
-            DoBatterySample(PowerDeviceProperty.BatteryPercentage);
-            DoBatterySample(PowerDeviceProperty.BatteryChargerCurrent);
-            DoBatterySample(PowerDeviceProperty.BatteryChargerVoltage);
-            DoBatterySample(PowerDeviceProperty.BatteryTempture);
-            DoBatterySample(PowerDeviceProperty.BatteryP_RemainingCapacity);
-            DoBatterySample(PowerDeviceProperty.BatteryP_BatteryHealthFlag);
+            DoBatterySample(PowerDeviceProperty.BatterySerialNumber);
+            DoBatterySample(PowerDeviceProperty.DesignCapacity);
+            DoBatterySample(PowerDeviceProperty.DesignVoltage);
+            DoBatterySample(PowerDeviceProperty.ManufactureDate);
+            DoBatterySample(PowerDeviceProperty.Cyclecount);
+            DoBatterySample(PowerDeviceProperty.FullChargeCapacity);
+            DoBatterySample(PowerDeviceProperty.RemainPercent);
+            DoBatterySample(PowerDeviceProperty.Current);
+            DoBatterySample(PowerDeviceProperty.Voltage);
+            DoBatterySample(PowerDeviceProperty.Temperature);
+            DoBatterySample(PowerDeviceProperty.RemainingCapacity);
+            DoBatterySample(PowerDeviceProperty.HealthFlag);
         }
 
         /// <summary>
@@ -73,7 +73,7 @@ namespace valderen.Hardware
             bool bOut = false;
             switch (type)
             {
-                case PowerDeviceProperty.BatteryProperty_SerialNumber:
+                case PowerDeviceProperty.BatterySerialNumber:
                     StringBuilder sb = new StringBuilder(255);
                     if (ValderenApiStatus.STATUS_SUCCESS == USDK4.ValderenBatteryGetString(USDK4.FUNCID_BATTERY.FUNCID_BAT_SERIAL_NUMBER, m_bBat_SDK_ID, sb))
                     {
@@ -82,14 +82,14 @@ namespace valderen.Hardware
                     }
                     break;
 
-                case PowerDeviceProperty.BatteryProperty_DesignCapacity:
+                case PowerDeviceProperty.DesignCapacity:
                     if (ValderenApiStatus.STATUS_SUCCESS == USDK4.ValderenBatteryGetData(USDK4.FUNCID_BATTERY.FUNCID_BAT_DESIGN_CAPACITY, m_bBat_SDK_ID, ref uiValue))
                     {
                         AddEntity(type, (int)uiValue);
                     }
                     break;
 
-                case PowerDeviceProperty.BatteryProperty_DesignVoltage:
+                case PowerDeviceProperty.DesignVoltage:
                     if (ValderenApiStatus.STATUS_SUCCESS == USDK4.ValderenBatteryGetData(USDK4.FUNCID_BATTERY.FUNCID_BAT_DESIGN_VOLTAGE, m_bBat_SDK_ID, ref uiValue))
                     {
                         // Millivolts to volts, e.g. 11100 becomes 11.1.
@@ -97,35 +97,35 @@ namespace valderen.Hardware
                     }
                     break;
 
-                case PowerDeviceProperty.BatteryProperty_ManufactureDate:
+                case PowerDeviceProperty.ManufactureDate:
                     if (ValderenApiStatus.STATUS_SUCCESS == USDK4.ValderenBatteryGetData(USDK4.FUNCID_BATTERY.FUNCID_BAT_MANUFACTURE_DATE, m_bBat_SDK_ID, ref uiValue))
                     {
                         AddEntity(type, CollectUtil.ConvertManufactureDate((ushort)uiValue));
                     }
                     break;
 
-                case PowerDeviceProperty.BatteryProperty_CycleCount:
+                case PowerDeviceProperty.Cyclecount:
                     if (ValderenApiStatus.STATUS_SUCCESS == USDK4.ValderenBatteryGetData(USDK4.FUNCID_BATTERY.FUNCID_BAT_CYCLE_COUNT, m_bBat_SDK_ID, ref uiValue))
                     {
                         AddEntity(type, (int)uiValue);
                     }
                     break;
 
-                case PowerDeviceProperty.BatteryProperty_FullChargedCapacity:
+                case PowerDeviceProperty.FullChargeCapacity:
                     if (ValderenApiStatus.STATUS_SUCCESS == USDK4.ValderenBatteryGetData(USDK4.FUNCID_BATTERY.FUNCID_BAT_FULL_CHARGE_CAPACITY, m_bBat_SDK_ID, ref uiValue))
                     {
                         AddEntity(type, (int)uiValue);
                     }
                     break;
 
-                case PowerDeviceProperty.BatteryPercentage:
+                case PowerDeviceProperty.RemainPercent:
                     if (ValderenApiStatus.STATUS_SUCCESS == USDK4.ValderenBatteryGetData(USDK4.FUNCID_BATTERY.FUNCID_BAT_REMAIN_PERCENTAGE, m_bBat_SDK_ID, ref uiValue))
                     {
                         AddEntity(type, (int)uiValue);
                     }
                     break;
 
-                case PowerDeviceProperty.BatteryChargerCurrent:
+                case PowerDeviceProperty.Current:
                     if (ValderenApiStatus.STATUS_SUCCESS == USDK4.ValderenBatteryGetData(USDK4.FUNCID_BATTERY.FUNCID_BAT_CURRENT, m_bBat_SDK_ID, ref uiValue))
                     {
                         // Values up to 32767 are negated; above that the low 16 bits are treated
@@ -147,14 +147,14 @@ namespace valderen.Hardware
                     }
                     break;
 
-                case PowerDeviceProperty.BatteryChargerVoltage:
+                case PowerDeviceProperty.Voltage:
                     if (ValderenApiStatus.STATUS_SUCCESS == USDK4.ValderenBatteryGetData(USDK4.FUNCID_BATTERY.FUNCID_BAT_PRESENT_VOLTAGE, m_bBat_SDK_ID, ref uiValue))
                     {
                         AddEntity(type, (float)uiValue / 1000.0f);
                     }
                     break;
 
-                case PowerDeviceProperty.BatteryTempture:
+                case PowerDeviceProperty.Temperature:
                     if (ValderenApiStatus.STATUS_SUCCESS == USDK4.ValderenBatteryGetData(USDK4.FUNCID_BATTERY.FUNCID_BAT_TEMPERATURE, m_bBat_SDK_ID, ref uiValue))
                     {
                         float fTemp = 0;
@@ -168,20 +168,20 @@ namespace valderen.Hardware
                     }
                     break;
 
-                case PowerDeviceProperty.BatteryP_RemainingCapacity:
+                case PowerDeviceProperty.RemainingCapacity:
                     if (ValderenApiStatus.STATUS_SUCCESS == USDK4.ValderenBatteryGetData(USDK4.FUNCID_BATTERY.FUNCID_BAT_REMAIN_CAPACITY, m_bBat_SDK_ID, ref uiValue))
                     {
                         AddEntity(type, (int)uiValue);
                     }
                     break;
 
-                case PowerDeviceProperty.BatteryP_BatteryHealthFlag:
+                case PowerDeviceProperty.HealthFlag:
                     if (ValderenApiStatus.STATUS_SUCCESS == USDK4.ValderenBatteryGetEnable(USDK4.FUNCID_BATTERY.FUNCID_BAT_PROTECTIONMODE, m_bBat_SDK_ID, ref bOut))
                     {
                         // Only protection mode on adds an entity; off or a failed read adds none.
                         if (bOut)
                         {
-                            AddEntity(type, BatteryHealthFlag.V1_1_PROTECTION);
+                            AddEntity(type, BatteryHealthFlag.OldSetting);
                         }
                     }
                     break;
@@ -197,9 +197,9 @@ namespace valderen.Hardware
         {
             if (BIOSRegister != null)
             {
-                if (BIOSRegister.Platform == valderenPlatform.Zeus ||
-                    BIOSRegister.Platform == valderenPlatform.Zeus_AL_Core2 ||
-                    BIOSRegister.Platform == valderenPlatform.Zeus_5A_I7)
+                if (BIOSRegister.Platform == valderenPlatform.Zeus_8Series ||
+                    BIOSRegister.Platform == valderenPlatform.Zeus_8BSeries ||
+                    BIOSRegister.Platform == valderenPlatform.Zeus_7Series)
                 {
                     if (string.IsNullOrEmpty(csBatSN) || !csBatSN.StartsWith("9789ZEUS02"))
                     {
@@ -208,7 +208,7 @@ namespace valderen.Hardware
                             if (string.IsNullOrEmpty(m_zeusBatSN))
                             {
                                 m_zeusBatSN = CollectUtil.ConvertUPSBatterySN(BIOSRegister.DeviceSN);
-                                RuntimeLog.Instance.Log(LogStatus.WARNING, "Create fake battery sn: " + m_zeusBatSN);
+                                RuntimeLog.Instance.Log(LogStatus.Warning, "Create fake battery sn: " + m_zeusBatSN);
                             }
                             csBatSN = m_zeusBatSN;
                         }

@@ -4,7 +4,6 @@ using System.Linq;
 
 using valderen.Dravonix;
 using valderen.Dravonix.Model;
-using valderen.Dravonix.Utility;
 
 namespace valderen.Hardware
 {
@@ -27,13 +26,13 @@ namespace valderen.Hardware
         public USDKRegisterBatteryWMI()
         {
             m_bCacheEntity = true;
-            m_vDynamicBatteryProp.Add(PowerDeviceProperty.BatteryProperty_CycleCount);
-            m_vDynamicBatteryProp.Add(PowerDeviceProperty.BatteryProperty_FullChargedCapacity);
-            m_vDynamicBatteryProp.Add(PowerDeviceProperty.BatteryPercentage);
-            m_vDynamicBatteryProp.Add(PowerDeviceProperty.BatteryChargerCurrent);
-            m_vDynamicBatteryProp.Add(PowerDeviceProperty.BatteryChargerVoltage);
-            m_vDynamicBatteryProp.Add(PowerDeviceProperty.BatteryTempture);
-            m_vDynamicBatteryProp.Add(PowerDeviceProperty.BatteryP_RemainingCapacity);
+            m_vDynamicBatteryProp.Add(PowerDeviceProperty.Cyclecount);
+            m_vDynamicBatteryProp.Add(PowerDeviceProperty.FullChargeCapacity);
+            m_vDynamicBatteryProp.Add(PowerDeviceProperty.RemainPercent);
+            m_vDynamicBatteryProp.Add(PowerDeviceProperty.Current);
+            m_vDynamicBatteryProp.Add(PowerDeviceProperty.Voltage);
+            m_vDynamicBatteryProp.Add(PowerDeviceProperty.Temperature);
+            m_vDynamicBatteryProp.Add(PowerDeviceProperty.RemainingCapacity);
         }
 
         protected override void CollectBattery()
@@ -56,7 +55,7 @@ namespace valderen.Hardware
 
                 if (bConnect)
                 {
-                    AddEntity(PowerDeviceProperty.ObjectActive, ObjectIndex);
+                    AddEntity(PowerDeviceProperty.BatteryIndex, ObjectIndex);
 
                     SampleAllProperty();
                     CheckBatterySN();
@@ -93,7 +92,7 @@ namespace valderen.Hardware
 
         void CheckBatterySN()
         {
-            PowerDeviceEntity des_sn = FindEntity(PowerDeviceProperty.BatteryProperty_SerialNumber);
+            PowerDeviceEntity des_sn = FindEntity(PowerDeviceProperty.BatterySerialNumber);
             if (des_sn != null && des_sn.Value != null)
             {
                 if (CollectUtil.IsBatterySNValid(des_sn.Value as string))
@@ -101,7 +100,7 @@ namespace valderen.Hardware
                     m_bBatterySNValid = true;
                 }
 
-                RuntimeLog.Instance.Log(LogStatus.NORMAL, string.Format("Sample All WMI property, count: {0}, SN valid: {1}.",
+                RuntimeLog.Instance.Log(LogStatus.Default, string.Format("Sample All WMI property, count: {0}, SN valid: {1}.",
                     m_vAllEntity.Count.ToString(), m_bBatterySNValid.ToString()));
             }
         }

@@ -1,5 +1,4 @@
 using valderen.Dravonix;
-using valderen.Dravonix.Utility;
 using valderen.Dravonix.Model;
 using System.Management;
 
@@ -16,7 +15,7 @@ namespace valderen.Hardware
             CollectUtil.GetSDKHandle();
 
             // Always reported with index 0, whatever this register's ObjectIndex is.
-            AddEntity(PowerDeviceProperty.DeviceCoachCanConnected, iObjectIndex);
+            AddEntity(PowerDeviceProperty.DeviceIndex, iObjectIndex);
 
             uint uiValue = 0;
             byte bBrightness = 0;
@@ -36,28 +35,28 @@ namespace valderen.Hardware
             }
 
             USDK4.ValderenDisplayGetData(USDK4.FUNCID_DISPLAY.FUNCID_BRIGHTNESS, ref bBrightness);
-            AddEntity(PowerDeviceProperty.Display_Brightness, (int)bBrightness);
+            AddEntity(PowerDeviceProperty.BrightnessValue, (int)bBrightness);
 
             USDK4.ValderenDeviceGetEnable(USDK4.FUNCID_DEVICE_ENABLE.FUNCID_DEVICE_TOUCH_PANEL, ref bValue);
-            AddEntity(PowerDeviceProperty.Device_TouchPanel, bValue);
+            AddEntity(PowerDeviceProperty.TouchPanelDetect, bValue);
 
             USDK4.ValderenDeviceGetEnable(USDK4.FUNCID_DEVICE_ENABLE.FUNCID_DEVICE_SPEAKER, ref bValue);
-            AddEntity(PowerDeviceProperty.System_Speaker, bValue);
+            AddEntity(PowerDeviceProperty.SpeakerDetect, bValue);
 
             USDK4.ValderenDeviceGetEnable(USDK4.FUNCID_DEVICE_ENABLE.FUNCID_DEVICE_READING_LIGHT, ref bValue);
-            AddEntity(PowerDeviceProperty.DeviceReadingLight, bValue);
+            AddEntity(PowerDeviceProperty.ReadingLightDetect, bValue);
 
             USDK4.ValderenDeviceGetEnable(USDK4.FUNCID_DEVICE_ENABLE.FUNCID_DEVICE_LAN1, ref bValue);
-            AddEntity(PowerDeviceProperty.Device_LAN, bValue);
+            AddEntity(PowerDeviceProperty.LAN1Detect, bValue);
 
             USDK4.ValderenDeviceGetEnable(USDK4.FUNCID_DEVICE_ENABLE.FUNCID_DEVICE_WLAN1, ref bValue);
-            AddEntity(PowerDeviceProperty.Device_WLAN1, bValue);
+            AddEntity(PowerDeviceProperty.WLAN1Detect, bValue);
 
             USDK4.ValderenDeviceGetEnable(USDK4.FUNCID_DEVICE_ENABLE.FUNCID_DEVICE_WLAN2, ref bValue);
-            AddEntity(PowerDeviceProperty.Device_WLAN2, bValue);
+            AddEntity(PowerDeviceProperty.WLAN2Detect, bValue);
 
             USDK4.ValderenDeviceGetEnable(USDK4.FUNCID_DEVICE_ENABLE.FUNCID_DEVICE_BACKLIGHT, ref bValue);
-            AddEntity(PowerDeviceProperty.Device_Backlight, bValue);
+            AddEntity(PowerDeviceProperty.BackLightDetect, bValue);
         }
     }
 }
