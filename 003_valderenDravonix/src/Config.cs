@@ -67,8 +67,7 @@ namespace valderen.Dravonix
         public bool SignLicense { get; set; }
         public bool AutoOnlineActivation { get; set; }
         public bool DisableOnlineActivation { get; set; }
-        [XmlIgnore]
-        public bool EnableMQTT { get { return UseMQTT; } set { UseMQTT = value; } }
+        public bool EnableMQTT { get; set; }
         public int QueryBufferSize { get; set; }
         public int QueryInterval { get; set; }
         [DataMember]
@@ -311,8 +310,8 @@ namespace valderen.Dravonix
                     Directory.CreateDirectory(dataFolder);
                 }
                 m_scope = source;
-                // Each role reads and writes its own file; the server console edits the service's
-                // file. A scope not listed here leaves the path empty.
+                // Each role reads and writes its own file. A scope not listed here leaves the path
+                // empty.
                 switch (m_scope)
                 {
                     case FunctionScope.ClientAP:
@@ -321,7 +320,6 @@ namespace valderen.Dravonix
                     case FunctionScope.ManagerAP:
                         m_configFilePath = Path.Combine(dataFolder, "manager.cfg");
                         break;
-                    case FunctionScope.ServerAP:
                     case FunctionScope.CollectService:
                         m_configFilePath = Path.Combine(dataFolder, "service.cfg");
                         break;

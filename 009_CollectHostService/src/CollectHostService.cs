@@ -65,7 +65,7 @@ namespace CollectHostService
 
                 ServiceHost_Open();
 
-                if (Config.Instance.Data.EnableMQTT)
+                if (Config.Instance.Data.UseMQTT)
                 {
                     MQTTBroker_Open();
                 }
