@@ -48,8 +48,15 @@ namespace Tests
             ManagerAP.Task.CheckSessionTask task = new ManagerAP.Task.CheckSessionTask();
             task.session = m_server.Admin();
             task.session.SessionValid = true;
-            Call(task, "Run");
+            // Queued as check_tick does; no TaskNotify, since that goes to the WPF dispatcher.
+            TaskAgent.Instance.Add(task);
+            DateTime limit = DateTime.UtcNow.AddSeconds(30);
+            while (task.Status != OTaskStatus.Finish && DateTime.UtcNow < limit)
+            {
+                System.Threading.Thread.Sleep(100);
+            }
 
+            Assert.Equal(OTaskStatus.Finish, task.Status);
             Assert.True(task.SessionValid);
             Assert.True(task.ConnectValid);
             Assert.True(task.AccountResult.ValidCountdown > TimeSpan.Zero);

@@ -84,10 +84,10 @@ namespace ServerAP
                 PopupCreator.Instance.CreatePopup(PopupViewType.PickIPAddress);
             }
 
-            // The service cannot initialize an empty database without an administrator in its
-            // config, so the first account is asked for before anything else.
-            if (string.IsNullOrEmpty(Config.Instance.Data.DefaultAccountName) ||
-                string.IsNullOrEmpty(Config.Instance.Data.DefaultAccountPass))
+            // The service creates its first administrator from its config when it creates the
+            // database, and then clears the account from the config, so the first account is asked
+            // for only while no database exists.
+            if (!File.Exists(Path.Combine(CollectUtil.GetDataFolder(), "Dravonix.db")))
             {
                 ShowAdminAccount();
             }

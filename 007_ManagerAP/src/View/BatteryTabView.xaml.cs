@@ -329,7 +329,7 @@ namespace ManagerAP.View
                 }
             }
 
-            BatteryTable.RefreshBattery(vBattery, FunctionScope.ManagerAP);
+            BatteryTable.RefreshBattery(vBattery, FunctionScope.Location);
         }
         #endregion constructorinitial
 

@@ -37,7 +37,7 @@ namespace ManagerAP.View
         var check = stream.QueryClientLog(req);
 
         // Any status other than ReadyDownload is passed back without downloading; the view
-        // treats Default and TransferError as final.
+        // treats TransferError (the server's answer for a missing or failed log) as final.
         if (check.Status != StreamLogStatus.ReadyDownload)
         {
           this.LogStatus = check.Status;

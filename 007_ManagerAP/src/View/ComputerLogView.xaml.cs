@@ -120,7 +120,6 @@ namespace ManagerAP.View
       if (!checkTask.DownloadFinish)
       {
         if (checkTask.DownloadException ||
-          checkTask.LogStatus == StreamLogStatus.Default ||
           checkTask.LogStatus == StreamLogStatus.TransferError)
         {
           // Marking the download finished on error stops further polling from CheckDownloadLog.

@@ -289,7 +289,7 @@ namespace ManagerAP.View
         private void UpdateComputerDetail(ComputerInfo info)
         {
             RelationTracker.Instance.UpdateRelationName(info);
-            this.ComputerTable.RefreshComputer(info,FunctionScope.ManagerAP);
+            this.ComputerTable.RefreshComputer(info,FunctionScope.Location);
         }
 
         private void UpdateCapacityData(ComputerMonitor monitor,int Limit = 200, bool AddDateLabel = false)

@@ -197,8 +197,8 @@ namespace ManagerAP.View
 
         /// <summary>
         /// Learning and ScanWarning update the bar with the reported step, e.g. 42 shows "42 %" on
-        /// a 0–100 bar. Ready and Default end the wait and show the export panel. Any other status
-        /// leaves the display unchanged.
+        /// a 0–100 bar. Ready, WaitCollect (too few readings to track yet) and Default end the wait
+        /// and show the export panel. Any other status leaves the display unchanged.
         /// </summary>
         private void AfterCheckTrackerTask(valderen.Dravonix.Task.OTask task)
         {
@@ -221,6 +221,7 @@ namespace ManagerAP.View
                     }
                     break;
                 case BatteryProgressType.Ready:
+                case BatteryProgressType.WaitCollect:
                 case BatteryProgressType.Default:
                     {
                         ShowTracker(false);
