@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Xml.Serialization;
 using ClientAP.Hardware;
@@ -142,26 +143,33 @@ public class HardwareTests
         }
     }
 
-    // ClientAP's pipe link (PipeTransfer, internal to ClientAP) sends to the monitor's pipe; the
-    // monitor side is a PipeServer listening on that name.
+    // The update tasks of 002 stop the client with PipeUtil.WaitClientAPStoped, which sends
+    // "shutdown" to the pipe ClientMainWindow opens with PipeTransfer.Start. PipeTransfer's handler
+    // goes to the WPF window through ClientWnd, and Mono has no PresentationFramework: the message
+    // arrives and the handler fails at that type, before its log line. The server's name is
+    // cleared first, so its listen after this one message fails and no listener stays open.
     [Fact]
-    public void PipeTransfer_SendToMonitor_ReachesPipeServer()
+    public void WaitClientAPStoped_SendsShutdown_ToPipeTransfer()
     {
-        string csReceived = null;
-        ManualResetEvent received = new ManualResetEvent(false);
-        PipeServer monitor = new PipeServer();
-        monitor.PipeMessage += delegate (string Reply)
-        {
-            csReceived = Reply;
-            received.Set();
-        };
-        monitor.Listen("DRAVONIX client monitor pipe");
-
         Type transferType = typeof(HardwareSampler).Assembly.GetType("ClientAP.PipeTransfer");
         object transfer = Activator.CreateInstance(transferType, true);
-        transferType.GetMethod("SendToMonitor").Invoke(transfer, new object[] { "client stopped" });
+        transferType.GetMethod("Start").Invoke(transfer, null);
+        object server = transferType.GetField("m_server", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(transfer);
+        typeof(PipeServer).GetField("m_csPipeName", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(server, null);
 
-        Assert.True(received.WaitOne(5000));
-        Assert.Equal("client stopped", csReceived);
+        int iLogStart = RuntimeLog.Instance.GetAllLog(0).Count;
+        PipeUtil.WaitClientAPStoped();
+
+        List<string> vLog = null;
+        for (int i = 0; i < 50; i++)
+        {
+            vLog = RuntimeLog.Instance.GetAllLog(0).Skip(iLogStart).Select(item => item.Message).ToList();
+            if (vLog.Any(item => item.StartsWith("Pipe server listen error,")))
+                break;
+            Thread.Sleep(100);
+        }
+        Assert.Contains("ClientAP stopped.", vLog);
+        Assert.Contains(vLog, item => item.StartsWith("Pipe server receive error, TypeLoadException") && item.Contains("PresentationFramework"));
+        Assert.Contains(vLog, item => item.StartsWith("Pipe server listen error,"));
     }
 }

@@ -646,6 +646,11 @@ namespace valderen.Dravonix
         MD_102N,
         VALDEREN_CU4,
         MD_116M,
-        FutureProduct
+        FutureProduct,
+        // Codenames the BIOS registration compares against; their board ids are not known.
+        Simba,
+        wahoo,
+        AOSTAYA,
+        Hi8
     }
 }

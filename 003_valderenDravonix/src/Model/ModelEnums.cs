@@ -11,7 +11,7 @@ namespace valderen.Dravonix.Model
     /// <summary>
     /// Device properties start at DeviceHead 100 and battery properties at BatteryHead 200. So
     /// DeviceIndex is 101, BatteryIndex is 201, HealthFlag is 215, and the device block ends at
-    /// 118.
+    /// 120.
     /// </summary>
     public enum PowerDeviceProperty
     {
@@ -36,6 +36,8 @@ namespace valderen.Dravonix.Model
         WLAN1Detect,
         WLAN2Detect,
         BackLightDetect,
+        EEPROMFirmware,
+        BatteryFirmware,
 
         BatteryHead = 200,
         BatteryIndex,

@@ -4,9 +4,6 @@ using System.Collections.Generic;
 using valderen.Hardware;
 using valderen.Dravonix;
 using valderen.Dravonix.Remote;
-using valderen.Dravonix.Export;
-using valderen.Dravonix.Task;
-using ClientAP.Task;
 
 namespace ClientAP.Alarm
 {
@@ -39,7 +36,7 @@ namespace ClientAP.Alarm
             if (bEnter)
             {
                 device.BatteryInfo.HealthTracker.HealthCount = 0;
-                // With the M2MQTT feature, the extended alert type is used and the full-charge
+                // With the DetectFCCLowBound feature, the extended alert type is used and the full-charge
                 // capacity in mAh goes out as the remark.
                 if (Config.Instance.SupportFeature(NewFeature.DetectFCCLowBound))
                 {
@@ -151,25 +148,6 @@ namespace ClientAP.Alarm
 
                 RuntimeLog.Instance.Log(LogStatus.Critical, string.Format("Detect damaged battery, SN: {0}, Slot: {1}, Cycle: {2}, FCC: {3}, Temp: {4}",
                     info.BatterySN, info.LastMonitor.SlotID, info.Cycle, info.FullChargeCapacityInmAh, info.LastMonitor.Temperature));
-
-                // The server keeps the reading at detection as a battery warning.
-                ReportBatteryWarningTask warningTask = new ReportBatteryWarningTask();
-                warningTask.WarningItem = new BatteryWarningItem
-                {
-                    BatteryID = info.BatteryID,
-                    LogTime = DateTime.UtcNow,
-                    Cycle = info.Cycle,
-                    FCC = info.FullChargeCapacityInmAh,
-                    Capacity = info.LastMonitor.Capacity,
-                    RemainCapacityInmAh = info.LastMonitor.RemainCapacityInmAh,
-                    Temperature = info.LastMonitor.Temperature,
-                    Current = info.LastMonitor.Current,
-                    Voltage = info.LastMonitor.Voltage,
-                    ComputerID = info.LastMonitor.ComputerID,
-                    SlotID = info.LastMonitor.SlotID,
-                    Reason = BatteryWarningReason.EC_Write_Flag
-                };
-                TaskAgent.Instance.Add(warningTask);
             }
             return false;
         }

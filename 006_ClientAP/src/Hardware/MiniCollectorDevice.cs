@@ -24,7 +24,7 @@ namespace ClientAP.Hardware
         }
 
         /// <summary>
-        /// An empty collection still ends as NORMAL_END, with no entries.
+        /// An empty collection still ends as Finished, with no entries.
         /// </summary>
         private void BackgroundSync(Object deviceInstance)
         {

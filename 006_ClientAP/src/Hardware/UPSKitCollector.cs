@@ -156,9 +156,9 @@ namespace ClientAP.Hardware
 
             String version = device.charger.GetVersion();
             m_csFirmwareVersion = version;
+            Add(index, PowerDeviceProperty.EEPROMFirmware, (Object)version);
             Add(index, PowerDeviceProperty.ECVersion, (Object)version);
-            Add(index, PowerDeviceProperty.ECVersion, (Object)version);
-            Add(index, PowerDeviceProperty.ECVersion, (Object)version);
+            Add(index, PowerDeviceProperty.BatteryFirmware, (Object)version);
             Add(index, PowerDeviceProperty.ProductName, (Object)device.charger.GetProductName());
 
             foreach (var b in device.battery.batteries)

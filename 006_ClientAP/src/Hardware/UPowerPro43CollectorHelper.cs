@@ -178,9 +178,9 @@ namespace ClientAP.Hardware
             // Index 0 is the charger; one version string fills all three firmware properties.
             Add(index, PowerDeviceProperty.DeviceIndex, (Object)index);
             Add(index, PowerDeviceProperty.ProductName, (Object)Board.ProjectName);
+            Add(index, PowerDeviceProperty.EEPROMFirmware, (Object)Board.Version);
             Add(index, PowerDeviceProperty.ECVersion, (Object)Board.Version);
-            Add(index, PowerDeviceProperty.ECVersion, (Object)Board.Version);
-            Add(index, PowerDeviceProperty.ECVersion, (Object)Board.Version);
+            Add(index, PowerDeviceProperty.BatteryFirmware, (Object)Board.Version);
             Add(index, PowerDeviceProperty.DeviceSerialNumber, (Object)Board.SerialNumber);
 
             if (device.charger.ACPluginStatus > 0)

@@ -1,6 +1,9 @@
 using System;
 using valderen.Dravonix;
 using valderen.Dravonix.Model;
+using valderen.Dravonix.Export;
+using valderen.Dravonix.Task;
+using ClientAP.Task;
 
 namespace ClientAP.Hardware
 {
@@ -87,6 +90,30 @@ namespace ClientAP.Hardware
             Monitor.Temperature = Convert.ToSingle(Collector.Get(Index, PowerDeviceProperty.Temperature));
             Monitor.RemainCapacityInmAh = Convert.ToInt32(Collector.Get(Index, PowerDeviceProperty.RemainingCapacity));
             Monitor.SlotID = Index;
+
+            // The tracker follows the battery's firmware health flag; a flag the firmware turns on
+            // goes to the server as a battery warning, with the reading at detection.
+            BatteryWarningReason reason = Info.HealthTracker.Monitor(Info, (BatteryHealthFlag)Convert.ToInt32(Collector.Get(Index, PowerDeviceProperty.HealthFlag)), Monitor.Temperature);
+            if (reason != BatteryWarningReason.Default)
+            {
+                ReportBatteryWarningTask warningTask = new ReportBatteryWarningTask();
+                warningTask.WarningItem = new BatteryWarningItem
+                {
+                    BatteryID = Info.BatteryID,
+                    LogTime = DateTime.UtcNow,
+                    Cycle = Info.Cycle,
+                    FCC = Info.FullChargeCapacityInmAh,
+                    Capacity = Monitor.Capacity,
+                    RemainCapacityInmAh = Monitor.RemainCapacityInmAh,
+                    Temperature = Monitor.Temperature,
+                    Current = Monitor.Current,
+                    Voltage = Monitor.Voltage,
+                    ComputerID = Monitor.ComputerID,
+                    SlotID = Monitor.SlotID,
+                    Reason = reason
+                };
+                TaskAgent.Instance.Add(warningTask);
+            }
         }
 
         /// <summary>

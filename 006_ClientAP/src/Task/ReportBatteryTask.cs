@@ -8,7 +8,7 @@ using ClientAP.Hardware;
 namespace ClientAP.Task
 {
     /// <summary>
-    /// Sends the last readings of removed batteries, marked Remove, with the computer's reading.
+    /// Sends the last readings of removed batteries, marked Offline, with the computer's reading.
     /// </summary>
     [SuppressMessage("Microsoft.Performance", "CA1001:TypesThatOwnDisposableFieldsShouldBeDisposable")]
     public class ReportBatteryTask : OTask

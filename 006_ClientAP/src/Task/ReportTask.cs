@@ -177,7 +177,7 @@ namespace ClientAP.Task
                     this.CheckUpdateSettings(pack);
                 }
 
-                // Control changes are pushed only when the pack carried no commands. A SetValue
+                // Control changes are pushed only when the pack carried no commands. An UpdateInfo
                 // command already pushes remote info and clears ControlChange.
                 if (m_computer.Controller.ControlChange && (pack.Content.Count == 0))
                 {
@@ -242,8 +242,8 @@ namespace ClientAP.Task
         }
 
         /// <summary>
-        /// SetValue with content exactly "valderenSyncAlarm" (ordinal compare) triggers a rule sync,
-        /// and any other SetValue pushes control info. The whole pack is then acknowledged as
+        /// UpdateInfo with content exactly "valderenSyncAlarm" (ordinal compare) triggers a rule sync,
+        /// and any other UpdateInfo pushes control info. The whole pack is then acknowledged as
         /// Success in one call, whatever the command types.
         /// </summary>
         private void ProcessRemoteCommand(RemotePack pack)

@@ -126,7 +126,7 @@ namespace ClientAP.View
 
                 UpdateProgress result = HardwareProxy.Instance.Channel.QueryProgress(request);
 
-                // A reply whose Target is None is ignored, so nothing is shown or sent to the
+                // A reply whose Target is Default is ignored, so nothing is shown or sent to the
                 // server for that tick.
                 if (result.Target != UpdateType.Default)
                 {

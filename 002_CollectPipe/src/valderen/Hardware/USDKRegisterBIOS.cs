@@ -64,7 +64,7 @@ namespace valderen.Hardware
 
                 // Simba takes its model from the base-board product; other platforms use the
                 // system product name.
-                if (Platform == valderenPlatform.Dorrivex_BOX)
+                if (Platform == valderenPlatform.Simba)
                 {
                     USDK4.ValderenBoardGetString(USDK4.FUNCID_BOARD.FUNCID_BASE_BOARD_PRODUCT, sb);
                 }
@@ -180,7 +180,7 @@ namespace valderen.Hardware
             }
             else if (oStatus == ValderenApiStatus.STATUS_PRODUCT_NOT_SUPPORT || oStatus == ValderenApiStatus.STATUS_FUNCTION_NOT_SUPPORT)
             {
-                if (platform == valderenPlatform.Dorrivex_AIO || platform == valderenPlatform.KeyStone || platform == valderenPlatform.SMA_1233)
+                if (platform == valderenPlatform.wahoo || platform == valderenPlatform.AOSTAYA || platform == valderenPlatform.Hi8)
                 {
                     RuntimeLog.Instance.Log(LogStatus.Default, string.Format("Detect No EC hardware, platform: {0}.", platform.ToString()));
                     bSuccess = true;
