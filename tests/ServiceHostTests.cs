@@ -46,6 +46,11 @@ namespace Tests
             config.ServerPort = port;
             config.MQTTPort = mqtt;
             config.UseMQTT = true;
+            if (!File.Exists(Path.Combine(data, "Dravonix.db")))
+            {
+                config.DefaultAccountName = CollectUtil.Encrypt("admin");
+                config.DefaultAccountPass = CollectUtil.HashEncrypt("dravonix");
+            }
             Config.Instance.Save();
 
             ProcessStartInfo start = new ProcessStartInfo("bash", Path.Combine(root, "009_CollectHostService", "start-service.sh"));
