@@ -200,6 +200,8 @@ namespace Tests
                 UploadClientLogTask.GenUploadTask(computer.Info.ComputerID);
                 csLog = Path.Combine(CollectUtil.GetDataFolder(), "ClientLog", computer.Info.ComputerID + ".log");
                 Assert.True(WaitFor(() => File.Exists(csLog) && new FileInfo(csLog).Length > 0));
+                // The server's data folder is left as it was.
+                File.Delete(csLog);
             });
         }
 

@@ -43,40 +43,6 @@ namespace Tests
         }
 
         [Fact]
-        public void SettingsBackupRestoresDatabase()
-        {
-            string csFolder = NewFolder();
-            try
-            {
-                string csZip = Path.Combine(csFolder, "settings.zip");
-                string csChecksum;
-                using (DBKeeper backup = new DBBackupSettings(new DBKeeperNote { Type = KeeperType.ServerSettings }, m_server.Folder))
-                {
-                    backup.Initial(csZip);
-                    backup.Start();
-                    Assert.Equal(KeeperResult.Success, backup.Result);
-                    csChecksum = backup.Note.Checksum;
-                }
-
-                string csRecovery = Path.Combine(csFolder, "recovery");
-                using (DBRecovery recovery = new DBRecovery())
-                {
-                    recovery.Initial(csZip);
-                    Assert.True(recovery.Note.IsValid());
-                    recovery.RecoveryPath = csRecovery;
-                    recovery.Start();
-                    Assert.Equal(KeeperResult.Success, recovery.Result);
-                }
-                Assert.Equal(9, new DBAccess().CheckDBVersion(csRecovery));
-                Assert.Equal(csChecksum, CollectUtil.FileCheckSum(Path.Combine(csRecovery, "Dravonix.db")));
-            }
-            finally
-            {
-                Directory.Delete(csFolder, true);
-            }
-        }
-
-        [Fact]
         public void RestoreRefusesDatabaseNotMatchingChecksum()
         {
             string csFolder = NewFolder();

@@ -51,8 +51,8 @@ namespace Tests
             }
             ((IClientChannel)system).Close();
 
-            // Transfer connects as the manager's server setting does; the start-up check alone
-            // finds no network here, since it skips adapters that report under 10 Mbit/s.
+            // Transfer, the client's move-to-new-server command, connects to the address given; the
+            // manager's start-up check finds no network here, since it skips adapters under 10 Mbit/s.
             OClient.Instance.InitialData(FunctionScope.ManagerAP);
             OClient.Instance.Transfer("127.0.0.1", Port.ToString());
 

@@ -1,32 +1,42 @@
-using System.Threading;
+using System.Reflection;
+using System.Text;
 using Xunit;
 using Charger116 = charger_116_api;
 using UPowerPro43 = UPowerPro43_api;
 
-// 001 charger116api without a charger attached (none exists here).
+// 001 charger116api: the charger's battery report, as the poller hands each read to its parser.
 public class Charger116ApiTests
 {
-    // As ClientAP's MiniCollector does it: the collection scans the HID interfaces and finds none.
+    // Bay in byte 2 (device bay 0 is key 1), an empty bay when a byte of the mode word is zero,
+    // little-endian words with signed currents, the serial from byte 40.
     [Fact]
-    public void Collection_WithoutCharger_HasNoDevices()
-    {
-        Charger116.Collection collection = new Charger116.Collection(false);
-        Assert.Empty(collection.devices);
-        collection.ResetDevice();
-        Assert.Empty(collection.devices);
-    }
-
-    // The poll opens the device path on each tick; the failed open is skipped, so no bay reports.
-    [Fact]
-    public void Bat_PollingWithoutDevice_ReportsNoBay()
+    public void BatteryReportParser_MapsBayPresenceAndWords()
     {
         Charger116.Bat bat = new Charger116.Bat(new Charger116.common.HIDDeviceHandle());
+        MethodInfo parse = typeof(Charger116.Bat).GetMethod("batteryInfoParser", BindingFlags.Instance | BindingFlags.NonPublic);
         bat.StartGetBatteryInfo();
         try
         {
-            Thread.Sleep(800);
-            for (int bay = 1; bay <= 6; bay++)
-                Assert.Null(bat.QueryBattery(bay));
+            byte[] report = new byte[64];
+            report[3] = 1;
+            report[4] = 1;
+            report[7] = 0x10;
+            report[8] = 0x2E;
+            report[9] = 0x9C;
+            report[10] = 0xFF;
+            Encoding.UTF8.GetBytes("CHG116SN").CopyTo(report, 40);
+            parse.Invoke(bat, new object[] { report });
+            Charger116.Bat.Variable battery = bat.QueryBattery(1);
+            Assert.Equal(1, battery.Present);
+            Assert.Equal(11792, battery.Voltage);
+            Assert.Equal(-100, battery.Current);
+            Assert.StartsWith("CHG116SN", battery.Serialnumber);
+            Assert.Null(bat.QueryBattery(2));
+
+            report[2] = 1;
+            report[4] = 0;
+            parse.Invoke(bat, new object[] { report });
+            Assert.Equal(0, bat.QueryBattery(2).Present);
         }
         finally
         {
@@ -35,19 +45,11 @@ public class Charger116ApiTests
     }
 }
 
-// 011 UPowerPro43api without a charger attached. Device starts a background poller that is never
+// 011 UPowerPro43api: the charger's error report. Device starts a background poller that is never
 // stopped, so one instance serves the whole class.
 public class UPowerPro43ApiTests
 {
     private static readonly UPowerPro43.Device s_device = new UPowerPro43.Device(false);
-
-    [Fact]
-    public void Device_WithoutCharger_IsNotDetectedAndRefusesSettings()
-    {
-        Thread.Sleep(300);
-        Assert.False(s_device._deviceDetected);
-        Assert.False(s_device.SetData(UPowerPro43.HidSet.CMD_08_RESET_BOARD, new byte[1]));
-    }
 
     // The F0 error report: low-battery flags in bytes 3-5, four flags per DC output from byte 7,
     // five flags per battery from byte 19; byte 6 is unused.

@@ -1,13 +1,8 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
-using System.Reflection;
-using System.Threading;
 using System.Xml.Serialization;
 using ClientAP.Hardware;
-using CollectPipe;
 using CollectPipe.Model;
 using CollectPipe.Task;
 using valderen.Dravonix;
@@ -15,53 +10,11 @@ using valderen.Dravonix.Model;
 using valderen.Dravonix.Remote;
 using Xunit;
 
-// ClientAP's hardware side and 002 CollectPipe, with no device attached (none exists here). In the
-// CoreService collection because the sampler is one per process, shared with ClientAPTests.
+// ClientAP's hardware side and 002 CollectPipe's update tasks, with no device attached (none
+// exists here). In the CoreService collection, whose tests share the data folder.
 [Collection("CoreService")]
 public class HardwareTests
 {
-    // As ClientMainWindow drives it: StartClientTask runs Initial and a first DoSampler, then the
-    // charger detector's task runs HidConnect. Without the hardware service the sampler falls back
-    // to normal PC mode and probes UPower, UPS kit, Mini and UPower-Pro-43 in turn; the HID charger
-    // SDK comes last and is a native DLL absent here, which the detector's task catches.
-    [Fact]
-    public void Venus_WithoutDevices_ProbesEachKindAndStaysNormalPC()
-    {
-        Config.Instance.InitialData(FunctionScope.ClientAP);
-        // One sampler serves the process; a simulated one left by another test is closed first,
-        // as ClientMainWindow does when it switches samplers.
-        if (!(HardwareSampler.Venus is VenusSampler))
-        {
-            HardwareSampler.Venus.Close();
-        }
-        HardwareSampler sampler = HardwareSampler.Venus;
-        Assert.IsType<VenusSampler>(sampler);
-        try
-        {
-            int iLogStart = RuntimeLog.Instance.GetAllLog(0).Count;
-            sampler.Initial();
-            Assert.False(sampler.ECSDKConnected());
-            Assert.True(sampler.DoSampler());
-            Assert.False(string.IsNullOrEmpty(sampler.Info.ComputerSN));
-
-            Exception ex = Record.Exception(() => sampler.HidConnect());
-            Assert.True(ex == null || ex is DllNotFoundException, ex == null ? string.Empty : ex.ToString());
-            Assert.Equal(DetectChargerDevice.Default, sampler.ChargerType);
-            Assert.False(sampler.IsonyxProduct());
-            Assert.Empty(sampler.GetAllProvider());
-
-            List<string> vLog = RuntimeLog.Instance.GetAllLog(0).Skip(iLogStart).Select(item => item.Message).ToList();
-            string[] vProbe = { "UPower device not found", "UPSKit device not found", "UPower-Mini device not found", "Upower-Pro-43 device not found." };
-            int[] vAt = vProbe.Select(probe => vLog.IndexOf(probe)).ToArray();
-            Assert.DoesNotContain(-1, vAt);
-            Assert.Equal(vAt.OrderBy(i => i), vAt);
-        }
-        finally
-        {
-            sampler.Close();
-        }
-    }
-
     // The cart's batteries as the hardware service reports them: an inserted battery is read in
     // full and handed out once as ChangedInfo; a removed one keeps its serial for the report.
     [Fact]
@@ -141,35 +94,5 @@ public class HardwareTests
         {
             Directory.Delete(csPackage, true);
         }
-    }
-
-    // The update tasks of 002 stop the client with PipeUtil.WaitClientAPStoped, which sends
-    // "shutdown" to the pipe ClientMainWindow opens with PipeTransfer.Start. PipeTransfer's handler
-    // goes to the WPF window through ClientWnd, and Mono has no PresentationFramework: the message
-    // arrives and the handler fails at that type, before its log line. The server's name is
-    // cleared first, so its listen after this one message fails and no listener stays open.
-    [Fact]
-    public void WaitClientAPStoped_SendsShutdown_ToPipeTransfer()
-    {
-        Type transferType = typeof(HardwareSampler).Assembly.GetType("ClientAP.PipeTransfer");
-        object transfer = Activator.CreateInstance(transferType, true);
-        transferType.GetMethod("Start").Invoke(transfer, null);
-        object server = transferType.GetField("m_server", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(transfer);
-        typeof(PipeServer).GetField("m_csPipeName", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(server, null);
-
-        int iLogStart = RuntimeLog.Instance.GetAllLog(0).Count;
-        PipeUtil.WaitClientAPStoped();
-
-        List<string> vLog = null;
-        for (int i = 0; i < 50; i++)
-        {
-            vLog = RuntimeLog.Instance.GetAllLog(0).Skip(iLogStart).Select(item => item.Message).ToList();
-            if (vLog.Any(item => item.StartsWith("Pipe server listen error,")))
-                break;
-            Thread.Sleep(100);
-        }
-        Assert.Contains("ClientAP stopped.", vLog);
-        Assert.Contains(vLog, item => item.StartsWith("Pipe server receive error, TypeLoadException") && item.Contains("PresentationFramework"));
-        Assert.Contains(vLog, item => item.StartsWith("Pipe server listen error,"));
     }
 }

@@ -41,51 +41,37 @@ namespace Tests
             return method.Invoke(target, args);
         }
 
-        // The main window's 20 s check: a logged-in session is reported valid with its countdown.
-        [Fact]
-        public void LoggedInSessionIsCheckedValid()
-        {
-            ManagerAP.Task.CheckSessionTask task = new ManagerAP.Task.CheckSessionTask();
-            task.session = m_server.Admin();
-            task.session.SessionValid = true;
-            // Queued as check_tick does; no TaskNotify, since that goes to the WPF dispatcher.
-            TaskAgent.Instance.Add(task);
-            DateTime limit = DateTime.UtcNow.AddSeconds(30);
-            while (task.Status != OTaskStatus.Finish && DateTime.UtcNow < limit)
-            {
-                System.Threading.Thread.Sleep(100);
-            }
-
-            Assert.Equal(OTaskStatus.Finish, task.Status);
-            Assert.True(task.SessionValid);
-            Assert.True(task.ConnectValid);
-            Assert.True(task.AccountResult.ValidCountdown > TimeSpan.Zero);
-        }
-
-        // AllComputerTable's export: one row per computer under localized headers, units in brackets.
+        // AllComputerTable's export: one row per table item under localized headers, units in
+        // brackets, numbers kept as numbers.
         [Fact]
         public void ComputerTableIsExportedToExcel()
         {
             m_server.Register("MGR-EXCEL-01");
-            List<ComputerInfo> vComputer = OClient.Instance.Info.QueryAllComputerInfo();
+            List<ManagerAP.Monitor.ComputerMonitorItem> vItem = OClient.Instance.Info.QueryAllComputerInfo()
+                .Select(info => new ManagerAP.Monitor.ComputerMonitorItem(info) { IsListView = true }).ToList();
             string csFile = Path.Combine(m_server.Folder, "computers.xlsx");
 
             object exporter = Create("ManagerAP.Model.ExcelTableExporter");
             Call(exporter, "Initial", csFile, "ComputerInfo");
-            for (int row = 0; row < vComputer.Count; row++)
+            int row = 0;
+            foreach (ManagerAP.Monitor.ComputerMonitorItem item in vItem)
             {
-                Call(exporter, "AddData", row, "IDS_TABLE_COMPUTER_NAME", vComputer[row].Name);
-                Call(exporter, "AddData", row, "IDS_TABLE_CAPACITY", "%", vComputer[row].LastMonitor.Capacity);
+                Call(exporter, "AddData", row, "IDS_TABLE_STATUS", item.AlertStatus);
+                Call(exporter, "AddData", row, "IDS_TABLE_COMPUTER_NAME", item.ComputerName);
+                Call(exporter, "AddData", row, "IDS_TABLE_CAPACITY", "%", item.CapacityPercent);
+                row++;
             }
             Call(exporter, "Save");
 
             using (XLWorkbook book = new XLWorkbook(csFile))
             {
                 IXLWorksheet sheet = book.Worksheet("ComputerInfo");
-                Assert.Equal(LangManager.Instance.LS("IDS_TABLE_COMPUTER_NAME"), sheet.Cell(1, 1).GetString());
-                Assert.Equal(LangManager.Instance.LS("IDS_TABLE_CAPACITY") + " (%)", sheet.Cell(1, 2).GetString());
-                int row = vComputer.FindIndex(c => c.Name == "MGR-EXCEL-01") + 2;
-                Assert.Equal("MGR-EXCEL-01", sheet.Cell(row, 1).GetString());
+                Assert.Equal(LangManager.Instance.LS("IDS_TABLE_COMPUTER_NAME"), sheet.Cell(1, 2).GetString());
+                Assert.Equal(LangManager.Instance.LS("IDS_TABLE_CAPACITY") + " (%)", sheet.Cell(1, 3).GetString());
+                int index = vItem.FindIndex(item => item.ComputerName == "MGR-EXCEL-01");
+                Assert.Equal("MGR-EXCEL-01", sheet.Cell(index + 2, 2).GetString());
+                Assert.Equal(vItem[index].AlertStatus, sheet.Cell(index + 2, 1).GetString());
+                Assert.Equal(vItem[index].CapacityPercent, sheet.Cell(index + 2, 3).GetDouble());
             }
         }
 

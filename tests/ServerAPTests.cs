@@ -67,8 +67,16 @@ public class ServerAPTests
         Directory.CreateDirectory(csDBPath);
         Directory.CreateDirectory(csRecovery);
         // DBRecovery keeps the replaced folder under valderen in the common data folder, the
-        // parent of the server's data folder, present wherever the server is installed.
-        Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "valderen"));
+        // parent of the server's data folder, present wherever the server is installed. A folder
+        // kept there by an earlier import is put aside and back.
+        string csValderen = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "valderen");
+        string csKept = Path.Combine(csValderen, "Dravonix_Import_backup");
+        string csAside = csKept + "_" + Guid.NewGuid().ToString("N");
+        Directory.CreateDirectory(csValderen);
+        if (Directory.Exists(csKept))
+        {
+            Directory.Move(csKept, csAside);
+        }
         try
         {
             byte[] db = new byte[4096];
@@ -80,6 +88,14 @@ public class ServerAPTests
         finally
         {
             Directory.Delete(csRoot, true);
+            if (Directory.Exists(csKept))
+            {
+                Directory.Delete(csKept, true);
+            }
+            if (Directory.Exists(csAside))
+            {
+                Directory.Move(csAside, csKept);
+            }
         }
     }
 

@@ -43,10 +43,14 @@ namespace Tests
             // values while the service reads them.
             ConfigData config = Config.Instance.Data;
             int oldPort = config.ServerPort, oldMqtt = config.MQTTPort;
+            bool oldUseMqtt = config.UseMQTT;
+            string oldName = config.DefaultAccountName, oldPass = config.DefaultAccountPass;
+            bool bNewDatabase = !File.Exists(Path.Combine(data, "Dravonix.db"));
+            bool bNewClips = !Directory.Exists(Path.Combine(data, "Clips"));
             config.ServerPort = port;
             config.MQTTPort = mqtt;
             config.UseMQTT = true;
-            if (!File.Exists(Path.Combine(data, "Dravonix.db")))
+            if (bNewDatabase)
             {
                 config.DefaultAccountName = CollectUtil.Encrypt("admin");
                 config.DefaultAccountPass = CollectUtil.HashEncrypt("dravonix");
@@ -88,10 +92,22 @@ namespace Tests
                 Process.Start("bash", "-c \"kill $(cat " + lockFile + ")\"").WaitForExit();
                 config.ServerPort = oldPort;
                 config.MQTTPort = oldMqtt;
+                config.UseMQTT = oldUseMqtt;
+                config.DefaultAccountName = oldName;
+                config.DefaultAccountPass = oldPass;
                 Config.Instance.Save();
             }
             Thread.Sleep(5000);
             Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", port));
+            // The data folder is left as it was: a database the service created is removed.
+            if (bNewDatabase)
+            {
+                File.Delete(Path.Combine(data, "Dravonix.db"));
+            }
+            if (bNewClips)
+            {
+                Directory.Delete(Path.Combine(data, "Clips"), true);
+            }
         }
     }
 }

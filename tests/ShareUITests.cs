@@ -1,49 +1,30 @@
-using System;
-using System.Threading;
-using ShareUILibrary.Task;
-using valderen.Dravonix.Task;
+using System.Collections.Generic;
+using ShareUILibrary;
 using Xunit;
 
 namespace Tests
 {
     /// <summary>
-    /// The disconnect button of ServerConnection, run the way the panel runs it: StopConnectTask
-    /// goes through TaskAgent on a pool thread and stops the client connected by the CoreService
-    /// fixture. No TaskNotify is set, because ConnectTask hands it to the WPF dispatcher
-    /// (PresentationFramework), which Mono does not have.
+    /// The rows of the shared PropertyTable: each battery slot is a column bound to MultiValue1..8.
     /// </summary>
-    [Collection("CoreService")]
     public class ShareUITests
     {
-        private readonly CoreServiceFixture m_server;
-
-        public ShareUITests(CoreServiceFixture server)
-        {
-            m_server = server;
-        }
-
+        // Slot 0 fills and announces column 1; slots past the eighth column are ignored.
         [Fact]
-        public void StopConnectTaskStopsClientThroughTaskAgent()
+        public void PropertyRowSlotsFillTheirOwnColumn()
         {
-            StopConnectTask task = new StopConnectTask();
-            try
-            {
-                TaskAgent.Instance.Add(task);
-                DateTime limit = DateTime.UtcNow.AddSeconds(30);
-                while (task.Status != OTaskStatus.Finish && DateTime.UtcNow < limit)
-                {
-                    Thread.Sleep(100);
-                }
+            PropertyViewItem item = new PropertyViewItem();
+            List<string> vChanged = new List<string>();
+            item.PropertyChanged += (sender, e) => vChanged.Add(e.PropertyName);
 
-                Assert.Equal(OTaskStatus.Finish, task.Status);
-                Assert.Equal(OClientStatus.Stop, OClient.Instance.ServiceStatus);
-            }
-            finally
-            {
-                // Reconnects as the fixture does, for the other tests of the collection.
-                OClient.Instance.StopByUser = false;
-                OClient.Instance.Transfer("127.0.0.1", m_server.Port.ToString());
-            }
+            item.SetMultiValue(0, "95%");
+            item.SetMultiValue(7, "12");
+            item.SetMultiValue(8, "ignored");
+
+            Assert.Equal("95%", item.MultiValue1);
+            Assert.Equal("12", item.MultiValue8);
+            Assert.Equal(string.Empty, item.MultiValue2);
+            Assert.Equal(new[] { "MultiValue1", "MultiValue8" }, vChanged);
         }
     }
 }

@@ -351,8 +351,7 @@ namespace valderen.Dravonix
         Group,
         Location,
         Region,
-        All,
-        PERSONAL
+        All
     }
 
     /// <summary>

@@ -12,7 +12,7 @@ namespace ClientAP
   /// </summary>
   public partial class App : Application
   {
-    Hardcodet.Wpf.TaskbarNotification.TaskbarIcon m_notifyIcon;
+    H.NotifyIcon.TaskbarIcon m_notifyIcon;
     /// <summary>
     /// Named, count-one semaphore shared across processes; only one copy can hold it.
     /// </summary>
@@ -65,9 +65,11 @@ namespace ClientAP
 
       base.OnStartup(e);
 
-      m_notifyIcon = (Hardcodet.Wpf.TaskbarNotification.TaskbarIcon)FindResource("NotifyIcon");
+      m_notifyIcon = (H.NotifyIcon.TaskbarIcon)FindResource("NotifyIcon");
       if ( m_notifyIcon != null && m_clientWnd != null )
       {
+        // An icon kept in the resources is created by hand; the process keeps its priority.
+        m_notifyIcon.ForceCreate(false);
         m_clientWnd.SetupIconResource(m_notifyIcon);
       }
       Console.WriteLine("Startup finish find notify icon");

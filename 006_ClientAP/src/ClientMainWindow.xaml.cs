@@ -11,7 +11,7 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 using Microsoft.Win32;
 
 using valderen.Dravonix;
@@ -1666,6 +1666,25 @@ namespace ClientAP
                         full.WindowState = WindowState.Normal;
                     }
                     full.Show();
+                    m_fullScreen = full;
+                };
+
+            ProcessUIResponse(task);
+        }
+
+        /// <summary>
+        /// Closes the full-screen view of an update that did not start.
+        /// </summary>
+        public void CloseFullScreen()
+        {
+            Action task =
+                delegate()
+                {
+                    if (m_fullScreen != null)
+                    {
+                        m_fullScreen.Close();
+                        m_fullScreen = null;
+                    }
                 };
 
             ProcessUIResponse(task);
@@ -1696,6 +1715,7 @@ namespace ClientAP
         private ReportMQTask m_reportMQTask;
         private PipeTransfer m_pipeTransfer = new PipeTransfer();
         private PopupCreator m_popupHelper;
+        private FullScreenWindow m_fullScreen;
         private ChargerDetector m_usbDetector;
         private DetectChargerStatus m_ChargerStatus;
         private Charger2Slot m_2SlotCharger;

@@ -270,6 +270,8 @@ namespace ServerAP
         /// </summary>
         public void UpdateServerAddress(string csAddress)
         {
+            // The file is read afresh, so what the service or ManagerAP wrote since is kept.
+            Config.Instance.Reload();
             Config.Instance.Data.ServerURL = csAddress;
             Config.Instance.Save();
             m_addressStatus = PublicAddressStatus.UserPick;
@@ -360,11 +362,22 @@ namespace ServerAP
             }
 
             // The import replaces the data folder the service holds open, so the service is
-            // stopped first.
+            // stopped first, and started again when the import view closes, however it ends.
             string csKeeperPath = dlg.FileName;
+            bool bWasRunning = (m_serverStatus == ServerStatus.Health);
             ControlService(false, delegate
             {
-                PopupCreator.Instance.CreatePopup(PopupViewType.ImportDB, CreateKeeperInfo(csKeeperPath));
+                if (PopupCreator.Instance.CreatePopup(PopupViewType.ImportDB, CreateKeeperInfo(csKeeperPath)) && bWasRunning)
+                {
+                    foreach (Window wnd in OwnedWindows)
+                    {
+                        PopupWindow popup = wnd as PopupWindow;
+                        if (popup != null && popup.Type == PopupViewType.ImportDB)
+                        {
+                            popup.Closed += delegate { ControlService(true); };
+                        }
+                    }
+                }
             });
         }
 

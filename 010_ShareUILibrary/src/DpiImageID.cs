@@ -104,7 +104,7 @@ namespace ShareUILibrary
         AlarmEventIcon_OK,
         AlarmEventIcon_MultiAlert,
 
-        // ResourceManager names no file for these, so GetImage returns null for them.
+        // Power source, monitor and alarm items
         ChargingSource,
         NormalSource,
         MONITOR_AC,

@@ -478,6 +478,44 @@ namespace ShareUILibrary
                      csImageName = @"alarm_event\icon_alarm_message.png";
                      break;
                 #endregion
+                #region Power source, monitor and alarm items
+                 case DpiImageID.ChargingSource:
+                     csImageName = "charging_source.png";
+                     break;
+                 case DpiImageID.NormalSource:
+                     csImageName = "normal_source.png";
+                     break;
+                 case DpiImageID.MONITOR_AC:
+                     csImageName = "monitor_ac.png";
+                     break;
+                 case DpiImageID.MONITOR_BATTERY_ERROR:
+                     csImageName = "monitor_battery_error.png";
+                     break;
+                 case DpiImageID.MONITOR_NA:
+                     csImageName = "monitor_na.png";
+                     break;
+                 case DpiImageID.MONITOR_OFF_LINE:
+                     csImageName = "monitor_off_line.png";
+                     break;
+                 case DpiImageID.IMG_AI_ALARM_BATTERY:
+                     csImageName = "ai_alarm_battery.png";
+                     break;
+                 case DpiImageID.IMG_AI_ALARM_ISSUE:
+                     csImageName = "ai_alarm_issue.png";
+                     break;
+                 case DpiImageID.IMG_AI_ALARM_CONNECTION:
+                     csImageName = "ai_alarm_connection.png";
+                     break;
+                 case DpiImageID.IMG_AI_ALARM_DISK:
+                     csImageName = "ai_alarm_disk.png";
+                     break;
+                 case DpiImageID.IMG_AI_ALARM_UPDATE:
+                     csImageName = "ai_alarm_update.png";
+                     break;
+                 case DpiImageID.IMG_AI_ALARM_CONTROL:
+                     csImageName = "ai_alarm_control.png";
+                     break;
+                #endregion
              }
              return csImageName;
          }

@@ -13,14 +13,12 @@ namespace uPLibrary.Networking.M2Mqtt
     public class MqttBroker
     {
         private MqttTcpCommunicationLayer m_commLayer;
-        private MqttSettings m_settings;
         private readonly List<Session> m_vSession = new List<Session>();
         private readonly Dictionary<string, byte[]> m_vRetained = new Dictionary<string, byte[]>();
 
         public MqttBroker(MqttTcpCommunicationLayer commLayer, MqttSettings settings)
         {
             m_commLayer = commLayer;
-            m_settings = settings;
         }
 
         public void Start()

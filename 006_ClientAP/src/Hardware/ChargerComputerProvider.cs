@@ -6,7 +6,7 @@ using System.Drawing.Imaging;
 using System.Timers;
 using System.ServiceModel;
 using System.Threading;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 
 namespace ClientAP.Hardware
 {

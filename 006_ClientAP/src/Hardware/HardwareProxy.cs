@@ -75,8 +75,8 @@ namespace valderen.Hardware
         }
 
         /// <summary>
-        /// True when a channel to the service is open or could be opened; a faulted channel is
-        /// replaced. False while suspended.
+        /// True when a channel to the service is open or could be opened (opening fails while no
+        /// service listens); a faulted channel is replaced. False while suspended.
         /// </summary>
         public bool CheckValid(bool bLogError = true)
         {
@@ -103,6 +103,7 @@ namespace valderen.Hardware
                         NetNamedPipeBinding binding = new NetNamedPipeBinding(NetNamedPipeSecurityMode.None);
                         m_factory = new ChannelFactory<IonyxHardware>(binding, new EndpointAddress(m_csServiceUri));
                         m_channel = m_factory.CreateChannel();
+                        ((IClientChannel)m_channel).Open();
                     }
                 }
                 catch (Exception e)

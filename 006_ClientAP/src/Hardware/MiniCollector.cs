@@ -1,7 +1,7 @@
 using System;
 using valderen.Dravonix;
 using valderen.Dravonix.Model;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 using System.Timers;
 using System.Xml.Serialization;
 using System.Windows.Threading;

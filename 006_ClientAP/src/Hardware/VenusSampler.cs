@@ -615,7 +615,7 @@ namespace ClientAP.Hardware
                 {
                     if (ClientWnd.Instance.Window != null)
                     {
-                        ClientWnd.Instance.Window.DoBatteryChange(vPlugIn, vPlugOut);
+                        ClientWnd.Instance.Window.DoBatteryChange(vPlugOut, vPlugIn);
                     }
                 }
 

@@ -61,16 +61,21 @@ namespace ClientAP.Task
                         break;
                 }
 
-                if (HardwareProxy.Instance.CheckValid(false))
+                if (!HardwareProxy.Instance.CheckValid(false))
                 {
-                    HardwareProxy.Instance.Channel.StartUpdate(cfg);
-                    RuntimeLog.Instance.Log(LogStatus.Default, string.Format("Start update task, type: {0}, command id: {1}.", cfg.Data.Type.ToString(), cmdId.ToString()));
+                    throw new InvalidOperationException("Hardware service not found.");
                 }
+                HardwareProxy.Instance.Channel.StartUpdate(cfg);
+                RuntimeLog.Instance.Log(LogStatus.Default, string.Format("Start update task, type: {0}, command id: {1}.", cfg.Data.Type.ToString(), cmdId.ToString()));
             }
             catch (Exception e)
             {
                 RuntimeLog.Instance.Exception("Execute update task error,", e);
                 CommandTracker.Instance.SetCommandFailed(cmdId, e.Message);
+                // The update never started: end it as FullScreenWindow ends a finished one.
+                ClientWnd.Instance.Window.LockForRemoteUpdate(false);
+                CommandTracker.Instance.RemoteUpdating = false;
+                ClientWnd.Instance.Window.CloseFullScreen();
             }
         }
     }

@@ -30,7 +30,7 @@ namespace ClientAP.View
       InitializeComponent();
 
       tbPopupHeader.Text = "DRAVONIX Client";
-      Hardcodet.Wpf.TaskbarNotification.TaskbarIcon.AddBalloonClosingHandler(this, OnBalloonClosing);
+      H.NotifyIcon.TaskbarIcon.AddBalloonClosingHandler(this, OnBalloonClosing);
 
       CreateTimer();
 
@@ -167,7 +167,7 @@ namespace ClientAP.View
 
     private void TerminateCountDown()
     {
-      Hardcodet.Wpf.TaskbarNotification.TaskbarIcon icon = Hardcodet.Wpf.TaskbarNotification.TaskbarIcon.GetParentTaskbarIcon(this);
+      H.NotifyIcon.TaskbarIcon icon = H.NotifyIcon.TaskbarIcon.GetParentTaskbarIcon(this);
       if ( icon != null )
       {
         icon.CloseBalloon();

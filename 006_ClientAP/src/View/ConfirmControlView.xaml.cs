@@ -2,7 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 using LanguagePack;
 using valderen.Dravonix.Task;
 

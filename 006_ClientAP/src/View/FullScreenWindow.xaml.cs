@@ -73,6 +73,8 @@ namespace ClientAP.View
         private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
             LangManager.Instance.RemoveEvent(onLanguageChange);
+            // Polling ends with the window, however it is closed.
+            m_CheckTimer.Stop();
         }
 
         private void BtnClose_Click(object sender, RoutedEventArgs e)

@@ -16,13 +16,13 @@ namespace ClientAP.View
         /// <summary>
         /// Held only so the view can drop it in Release; none of the shown members read it.
         /// </summary>
-        private Hardcodet.Wpf.TaskbarNotification.TaskbarIcon m_taskBarIcon;
+        private H.NotifyIcon.TaskbarIcon m_taskBarIcon;
 
         /// <summary>
         /// ctor
         /// </summary>
         /// <param name="bar"></param>
-        public IconInfoView(Hardcodet.Wpf.TaskbarNotification.TaskbarIcon bar)
+        public IconInfoView(H.NotifyIcon.TaskbarIcon bar)
             : base()
         {
             InitializeComponent();

@@ -1,4 +1,4 @@
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;

@@ -43,7 +43,7 @@ namespace ManagerAP.View
         /// package is read.
         /// </summary>
         private CommandItem m_updateConfig = new CommandItem();
-        private ComputerRelationType m_type = ComputerRelationType.PERSONAL; //預設為群組
+        private ComputerRelationType m_type = ComputerRelationType.Group; //預設為群組
         private System.Windows.Threading.DispatcherTimer m_CheckTimer = new System.Windows.Threading.DispatcherTimer();
         private FirmwareLoopTest m_loopTester = new FirmwareLoopTest();
         /// <summary>
@@ -196,7 +196,7 @@ namespace ManagerAP.View
                 // The Group, Location and Region options differ only in which relation type is
                 // listed.
                 if (rbShowSelectGroup.IsChecked == true)
-                    m_type = ComputerRelationType.PERSONAL;
+                    m_type = ComputerRelationType.Group;
                 else if (rbShowSelectLocation.IsChecked == true)
                     m_type = ComputerRelationType.Location;
                 else if (rbShowSelectRegion.IsChecked == true)

@@ -66,6 +66,8 @@ namespace ServerAP.View
             // This box is modal, so nothing is written to config until the user dismisses it.
             MessageBox.Show(LangManager.Instance.LS("IDS_MSG_KEEP_PASSWORD"), "DRAVONIX", MessageBoxButton.OK, MessageBoxImage.Asterisk);
 
+            // The service and ManagerAP write the same file: what they wrote since is kept.
+            valderen.Dravonix.Config.Instance.Reload();
             // get settings of display language
             valderen.Dravonix.Config.Instance.Data.UILangPrefer = LangManager.Instance.Region.Culture;
 

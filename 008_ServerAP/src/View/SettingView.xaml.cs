@@ -60,6 +60,7 @@ namespace ServerAP.View
         {
             string csCulture = cbSelectLanguage.SelectedValue as string;
             LangManager.Instance.ChangeUI(csCulture);
+            Config.Instance.Reload();
             Config.Instance.Data.UILangPrefer = csCulture;
             Config.Instance.Save();
             UpdateResetButton();
@@ -71,6 +72,7 @@ namespace ServerAP.View
             cbSelectLanguage.SelectedValue = LangManager.Instance.Region.Culture;
             // An empty preference is stored instead of the default culture, so no language choice
             // is kept.
+            Config.Instance.Reload();
             Config.Instance.Data.UILangPrefer = string.Empty;
             Config.Instance.Save();
             UpdateResetButton();
