@@ -33,21 +33,10 @@ namespace Tests
             m_server = server;
         }
 
-        private static bool WaitFor(Func<bool> done, int seconds = 30)
-        {
-            DateTime limit = DateTime.UtcNow.AddSeconds(seconds);
-            bool bDone;
-            while (!(bDone = done()) && DateTime.UtcNow < limit)
-            {
-                Thread.Sleep(200);
-            }
-            return bDone;
-        }
-
         private static void Run(OTask task)
         {
             TaskAgent.Instance.Add(task);
-            Assert.True(WaitFor(() => task.Status == OTaskStatus.Finish));
+            Assert.True(CoreServiceFixture.WaitFor(() => task.Status == OTaskStatus.Finish));
         }
 
         /// <summary>
@@ -130,10 +119,7 @@ namespace Tests
         [Fact]
         public void MqReportReachesBrokerAndServer()
         {
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = CoreServiceFixture.FreePort();
 
             MqttBroker broker = new MqttBroker(new uPLibrary.Networking.M2Mqtt.Communication.MqttTcpCommunicationLayer(port), MqttSettings.Instance);
             broker.Start();
@@ -150,7 +136,7 @@ namespace Tests
                     computer.Monitor.WLanSignal = 42;
                     try
                     {
-                        Assert.True(WaitFor(() =>
+                        Assert.True(CoreServiceFixture.WaitFor(() =>
                         {
                             Run(task);
                             Thread.Sleep(300);
@@ -199,7 +185,7 @@ namespace Tests
                 computer = Computer();
                 UploadClientLogTask.GenUploadTask(computer.Info.ComputerID);
                 csLog = Path.Combine(CollectUtil.GetDataFolder(), "ClientLog", computer.Info.ComputerID + ".log");
-                Assert.True(WaitFor(() => File.Exists(csLog) && new FileInfo(csLog).Length > 0));
+                Assert.True(CoreServiceFixture.WaitFor(() => File.Exists(csLog) && new FileInfo(csLog).Length > 0));
                 // The server's data folder is left as it was.
                 File.Delete(csLog);
             });
@@ -219,7 +205,7 @@ namespace Tests
 
             // The server lists new events after its next alarm check.
             Alarm2EventItem item = null;
-            Assert.True(WaitFor(() => (item = OClient.Instance.Info.QueryAlarm2Event().FirstOrDefault(e => e.Remark == csText)) != null, 90));
+            Assert.True(CoreServiceFixture.WaitFor(() => (item = OClient.Instance.Info.QueryAlarm2Event().FirstOrDefault(e => e.Remark == csText)) != null, 90));
             Assert.Equal(computer.Info.ComputerID, item.ObjectID);
             Assert.Equal(DeviceType.Computer, item.Type);
         }
@@ -233,11 +219,11 @@ namespace Tests
 
             // Commands reach activated computers only: a new computer enters the trial at the
             // server's next save tick.
-            Assert.True(WaitFor(() => OClient.Instance.Info.QueryComputerInfo(computer.Info.ComputerID).IsShowActivated(), 90));
+            Assert.True(CoreServiceFixture.WaitFor(() => OClient.Instance.Info.QueryComputerInfo(computer.Info.ComputerID).IsShowActivated(), 90));
 
             CommandTask task = new CommandTask();
             task.Pack.Add(new CommandItem { Command = ClientConfigType.Brightness, Value = brightness });
-            Assert.True(WaitFor(() => OClient.Instance.Info.SubmitClientCommand(m_server.Admin(), task, new List<int> { computer.Info.ComputerID }) == SystemCmdStatus.Success, 10));
+            Assert.True(CoreServiceFixture.WaitFor(() => OClient.Instance.Info.SubmitClientCommand(m_server.Admin(), task, new List<int> { computer.Info.ComputerID }) == SystemCmdStatus.Success, 10));
 
             // What ReportTask does with the pack the server answers a report with.
             AsClient(() =>
@@ -245,7 +231,7 @@ namespace Tests
                 CommandTracker.Instance.Initial(computer);
                 List<BatteryMonitor> vBatMonitor = new List<BatteryMonitor>();
                 computer.CollectResult(vBatMonitor);
-                Assert.True(WaitFor(() =>
+                Assert.True(CoreServiceFixture.WaitFor(() =>
                 {
                     RemotePack pack = OClient.Instance.Collect.UpdateComputerMonitor(computer.Monitor, vBatMonitor);
                     CommandTracker.Instance.ReceivedListener(pack);

@@ -33,25 +33,6 @@ namespace Tests
             m_server = server;
         }
 
-        private static bool WaitFor(Func<bool> done, int seconds = 30)
-        {
-            DateTime limit = DateTime.UtcNow.AddSeconds(seconds);
-            while (!done() && DateTime.UtcNow < limit)
-            {
-                Thread.Sleep(500);
-            }
-            return done();
-        }
-
-        private static int FreePort()
-        {
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
-        }
-
         /// <summary>
         /// A computer with two registered batteries, as ClientAP registers them.
         /// </summary>
@@ -171,7 +152,7 @@ namespace Tests
         public void ClientReportPublishedOverMqttBecomesMonitorData()
         {
             DeviceHWInfo device = RegisterDevice("LE-MQTT-01", "03");
-            int port = FreePort();
+            int port = CoreServiceFixture.FreePort();
             MqttBroker broker = new MqttBroker(new uPLibrary.Networking.M2Mqtt.Communication.MqttTcpCommunicationLayer(port), MqttSettings.Instance);
             broker.Start();
             MQControl control = new MQControl();
@@ -189,7 +170,7 @@ namespace Tests
                 StringWriter writer = new StringWriter();
                 new XmlSerializer(typeof(DeviceHWMonitor)).Serialize(writer, report);
 
-                Assert.True(WaitFor(() =>
+                Assert.True(CoreServiceFixture.WaitFor(() =>
                 {
                     client.Publish("valderen/dravonix/venus/LE-MQTT-01", Encoding.UTF8.GetBytes(writer.ToString()));
                     Thread.Sleep(300);
@@ -211,7 +192,7 @@ namespace Tests
             {
                 ComputerInfo computer = m_server.Register("LE-MAIL-01");
                 m_server.ReportEvent(computer, AlertMessageType.LowDiskLifespan, "2");
-                Assert.True(WaitFor(() => OClient.Instance.Info.QueryAlarm2Event().Any(e => e.ObjectID == computer.ComputerID)));
+                Assert.True(CoreServiceFixture.WaitFor(() => OClient.Instance.Info.QueryAlarm2Event().Any(e => e.ObjectID == computer.ComputerID)));
 
                 Alarm2SmtpInfoItem setting = new Alarm2SmtpInfoItem
                 {
@@ -233,7 +214,7 @@ namespace Tests
                     .GetValue(manager.GetProperty("Instance").GetValue(null));
                 mail.GetType().GetMethod("DebugScan").Invoke(mail, null);
 
-                Assert.True(WaitFor(() => sink.Mails.Any(m => m.Contains("LE-MAIL-01")), 10));
+                Assert.True(CoreServiceFixture.WaitFor(() => sink.Mails.Any(m => m.Contains("LE-MAIL-01")), 10));
             }
         }
     }

@@ -29,10 +29,7 @@ namespace Tests
         {
             Folder = Path.Combine(Path.GetTempPath(), "CoreServiceTests_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Folder);
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            Port = FreePort();
 
             Open(typeof(valderenCollectService), typeof(IonyxCollect), "CollectService", Binding());
             Open(typeof(valderenSystemService), typeof(IonyxSystem), "SystemService", Binding());
@@ -58,6 +55,29 @@ namespace Tests
 
             m_collectFactory = new ChannelFactory<IonyxCollect>(Binding());
             Collect = m_collectFactory.CreateChannel(new EndpointAddress(Uri("CollectService")));
+        }
+
+        public static int FreePort()
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
+
+        /// <summary>
+        /// Polls until done or the time is up; returns the last answer.
+        /// </summary>
+        public static bool WaitFor(Func<bool> done, int seconds = 30)
+        {
+            DateTime limit = DateTime.UtcNow.AddSeconds(seconds);
+            bool bDone;
+            while (!(bDone = done()) && DateTime.UtcNow < limit)
+            {
+                Thread.Sleep(200);
+            }
+            return bDone;
         }
 
         private Uri Uri(string service)
@@ -202,14 +222,6 @@ namespace Tests
             m_server = server;
         }
 
-        private static void WaitFor(Func<bool> done, int seconds = 30)
-        {
-            DateTime limit = DateTime.UtcNow.AddSeconds(seconds);
-            while (!done() && DateTime.UtcNow < limit)
-            {
-                Thread.Sleep(500);
-            }
-        }
 
         [Fact]
         public void DefaultAccountLogsInAndSessionIsValid()
@@ -262,7 +274,7 @@ namespace Tests
             m_server.ReportEvent(computer, AlertMessageType.LowDiskLifespan, "2");
             m_server.ReportEvent(computer, AlertMessageType.LowDiskLifespan, "1");
 
-            WaitFor(() => OClient.Instance.Info.QueryAlarm2Event().Any(e => e.ObjectID == computer.ComputerID));
+            CoreServiceFixture.WaitFor(() => OClient.Instance.Info.QueryAlarm2Event().Any(e => e.ObjectID == computer.ComputerID));
 
             Alarm2EventItem item = OClient.Instance.Info.QueryAlarm2Event().Single(e => e.ObjectID == computer.ComputerID);
             Assert.Equal(AlertMessageType.LowDiskLifespan, item.AlertType);
@@ -347,7 +359,7 @@ namespace Tests
             RemotePack pack = m_server.Report(computer.ComputerID);
             pack.Status = CommandStatus.Success;
             m_server.Collect.FinishRemoteCommand(pack);
-            WaitFor(() => !string.IsNullOrEmpty(m_server.Report(computer.ComputerID).LastCommandKey), 20);
+            CoreServiceFixture.WaitFor(() => !string.IsNullOrEmpty(m_server.Report(computer.ComputerID).LastCommandKey), 20);
 
             DownloadRequest request = new DownloadRequest();
             request.ComputerID = computer.ComputerID;

@@ -17,15 +17,6 @@ namespace Tests
     [Collection("CoreService")]
     public class ServiceHostTests
     {
-        private static int FreePort()
-        {
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
-        }
-
         private static T Channel<T>(int port, string service, BasicHttpBinding binding)
         {
             Uri uri = new UriBuilder("http", "127.0.0.1", port, "valderen/" + service).Uri;
@@ -38,7 +29,7 @@ namespace Tests
             string root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", ".."));
             string data = CollectUtil.GetDataFolder();
             string lockFile = Path.Combine(Path.GetTempPath(), "svc_" + Guid.NewGuid().ToString("N") + ".lock");
-            int port = FreePort(), mqtt = FreePort();
+            int port = CoreServiceFixture.FreePort(), mqtt = CoreServiceFixture.FreePort();
             // This process shares service.cfg and may save it at any time: it holds the same
             // values while the service reads them.
             ConfigData config = Config.Instance.Data;
