@@ -7,7 +7,7 @@ using UPowerPro43 = UPowerPro43_api;
 // 001 charger116api: the charger's battery report, as the poller hands each read to its parser.
 public class Charger116ApiTests
 {
-    // Bay in byte 2 (device bay 0 is key 1), an empty bay when a byte of the mode word is zero,
+    // Bay in byte 2 (device bay 0 is key 1), an empty bay when both bytes of the mode word are zero,
     // little-endian words with signed currents, the serial from byte 40.
     [Fact]
     public void BatteryReportParser_MapsBayPresenceAndWords()
@@ -35,6 +35,9 @@ public class Charger116ApiTests
 
             report[2] = 1;
             report[4] = 0;
+            parse.Invoke(bat, new object[] { report });
+            Assert.Equal(1, bat.QueryBattery(2).Present);
+            report[3] = 0;
             parse.Invoke(bat, new object[] { report });
             Assert.Equal(0, bat.QueryBattery(2).Present);
         }

@@ -458,8 +458,8 @@ namespace charger_116_api
                 // Converts to the 1-based dictionary key: device bay 0 becomes key 1.
                 bBatteryIndex++;
                 // Bytes 3 and 4 are also the two bytes of BatteryMode, so a bay counts as empty
-                // when either byte of that word is zero.
-                if ((batInfo[3] == 0) || (batInfo[4] == 0))
+                // when both bytes of that word are zero.
+                if ((batInfo[3] == 0) && (batInfo[4] == 0))
                 {
                     //No battery  present
                     battery[bBatteryIndex].Present = (byte)0;
