@@ -57,6 +57,10 @@ namespace charger_116_api
                     _instances.Add(new Dev(new common.HIDDeviceHandle { DevPath = info.DevPath, WriteDeviceHandle = info.WriteDeviceHandle, ReadDeviceHandle = info.ReadDeviceHandle, hwid = info.hwid, api = winapi }));
 
                 }
+                else
+                {
+                    common.CloseHidDevice(new common.HIDDeviceHandle { DevPath = info.DevPath, WriteDeviceHandle = info.WriteDeviceHandle, ReadDeviceHandle = info.ReadDeviceHandle, hwid = info.hwid, api = winapi });
+                }
 
             }
             return _instances;
