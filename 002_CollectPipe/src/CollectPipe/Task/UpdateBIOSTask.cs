@@ -131,7 +131,7 @@ namespace CollectPipe.Task
             }
             else if (data.IndexOf("Update failed.", StringComparison.OrdinalIgnoreCase) >= 0)
             {
-                SetProgress(0, "Update failed");
+                FinishProgress(false, "Update failed");
             }
             else
             {
@@ -216,7 +216,7 @@ namespace CollectPipe.Task
             var fileInfo = new FileInfo(amideWinToolPath);
             if (fileInfo.Exists)
             {
-                var csArgs = string.Format("/c {0} /dms {1}", amideWinToolPath, smbiosExportPath);
+                var csArgs = string.Format("/c \"\"{0}\" /dms \"{1}\"\"", amideWinToolPath, smbiosExportPath);
                 RuntimeLog.Instance.Log(LogStatus.Default, "Export smbios args: " + csArgs);
 
                 ExecShell(csArgs);
@@ -285,7 +285,7 @@ namespace CollectPipe.Task
 
             if (new FileInfo(eeUpdateToolPath).Exists)
             {
-                var csArgs = string.Format("/c {0} /bus=00 /dev=1f /fun=06 /mac_dump_file", eeUpdateToolPath);
+                var csArgs = string.Format("/c \"\"{0}\" /bus=00 /dev=1f /fun=06 /mac_dump_file\"", eeUpdateToolPath);
                 RuntimeLog.Instance.Log(LogStatus.Default, "Export lan mac args: " + csArgs);
 
                 ExecShell(csArgs);
@@ -319,7 +319,7 @@ namespace CollectPipe.Task
             var fileMacInfo = new FileInfo(macExportPath);
             if (fileLanInfo.Exists && fileMacInfo.Exists)
             {
-                var csArgs = string.Format("/c {0} /bus=00 /dev=1f /fun=06 /a=mac.txt", eeUpdateToolPath);
+                var csArgs = string.Format("/c \"\"{0}\" /bus=00 /dev=1f /fun=06 /a=mac.txt\"", eeUpdateToolPath);
                 RuntimeLog.Instance.Log(LogStatus.Default, "Import lan mac args: " + csArgs);
 
                 SetProgress(50, "Process MAC information");
