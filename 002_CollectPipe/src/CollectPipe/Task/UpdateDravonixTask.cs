@@ -114,7 +114,11 @@ namespace CollectPipe.Task
         {
             var folder = CollectUtil.GetDataFolder();
             File.Delete(Path.Combine(folder, "DravonixClient.db"));
-            Directory.Delete(Path.Combine(folder, "Clips_Client"),true);
+            var clipsFolder = Path.Combine(folder, "Clips_Client");
+            if(Directory.Exists(clipsFolder))
+            {
+                Directory.Delete(clipsFolder, true);
+            }
 
             var licensePath = Path.Combine(folder, "client.alm");
             if(File.Exists(licensePath))
@@ -170,7 +174,7 @@ namespace CollectPipe.Task
                 StartInfo =
                 {
                     FileName = "cmd.exe",
-                    Arguments = string.Format("/c {0}", csDelayInstall),
+                    Arguments = string.Format("/c \"{0}\"", csDelayInstall),
                     UseShellExecute = false,
                     CreateNoWindow = true
                 }
