@@ -72,9 +72,10 @@ public class HardwareTests
             File.WriteAllText(Path.Combine(csFolder, "charger_116_api.dll"), string.Empty);
             File.WriteAllText(Path.Combine(csFolder, "mini62.bin"), "firmware");
             string csTool = Path.Combine(csFolder, "UPowerMini62Console.exe");
-            File.WriteAllText(csTool, "#!/bin/sh\necho \"$0 $@\" > \"$(dirname \"$0\")/tool_args.txt\"\n");
+            File.WriteAllText(csTool, "#!/bin/sh\necho \"$0 $@\" > \"$(dirname \"$0\")/tool_args.txt\"\nprintf Done > \"$(dirname \"$0\")/update_upower_result.txt\"\n");
             Process.Start("chmod", "+x \"" + csTool + "\"").WaitForExit();
-            File.WriteAllText(Path.Combine(csFolder, "update_upower_result.txt"), "Done");
+            // A result left from an earlier update is not read as this one's.
+            File.WriteAllText(Path.Combine(csFolder, "update_upower_result.txt"), "Failed");
 
             UpdateSetting cfg = new UpdateSetting();
             cfg.InitialDownload(UpdateType.UPOWER, csKey);

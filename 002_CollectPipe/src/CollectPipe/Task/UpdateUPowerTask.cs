@@ -129,6 +129,7 @@ namespace CollectPipe.Task
         private bool StartUpdating()
         {
             var resultFile = Path.Combine(downloadPath, "update_upower_result.txt");
+            File.Delete(resultFile);
             string strPowerBetaResult = string.Empty;
 
             Process proc = new Process();
