@@ -103,6 +103,7 @@ namespace CollectPipe.Task
             catch (Exception e)
             {
                 RuntimeLog.Instance.Exception("Update BIOS error,", e);
+                FinishProgress(false, "Update EC error: " + e.Message);
             }
         }
 
@@ -129,7 +130,7 @@ namespace CollectPipe.Task
             return lines;
         }
 
-        private bool m_bSupport68Port;
+        private bool m_bSupport68Port = true;
         private bool m_bSupportPowerOn;
         private static readonly object _operateKey = new object();
 
