@@ -103,9 +103,9 @@ namespace valderen.Hardware
                     strTrueBuildDate = buildDate.ToString("yyyy/M/d");
                     if (!string.IsNullOrEmpty(tempVersion))
                     {
-                        // The appended text is biosTag, which is empty when the version came from
-                        // the separate BIOS version call.
-                        strTrueBuildDate += " " + biosTag;
+                        // The appended text is the BIOS version, from the board id string or the
+                        // separate BIOS version call.
+                        strTrueBuildDate += " " + tempVersion;
                     }
                 }
                 else
