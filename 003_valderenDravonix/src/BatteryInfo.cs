@@ -100,6 +100,13 @@ namespace valderen.Dravonix
             info.LowFCC = LowFCC;
             info.DeviceName = DeviceName;
             info.Location = Location;
+            info.Owner = Owner;
+            info.GaugeStatus = GaugeStatus;
+            info.ComputerName = ComputerName;
+            info.GroupName = GroupName;
+            info.RegionName = RegionName;
+            info.AlarmCount = AlarmCount;
+            info.LastAlarmType = LastAlarmType;
             return info;
         }
 
