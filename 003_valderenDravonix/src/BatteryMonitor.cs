@@ -115,6 +115,8 @@ namespace valderen.Dravonix
             info.PowerStatus = PowerStatus;
             info.AlertType = AlertType;
             info.RunStatus = RunStatus;
+            info.ChargeCycle = ChargeCycle;
+            info.AvgChargerSlotCapacity = AvgChargerSlotCapacity;
             return info;
         }
 
