@@ -153,6 +153,8 @@ namespace valderen.Dravonix
             info.HardDiskReadSpeed = HardDiskReadSpeed;
             info.HardDiskWriteSpeed = HardDiskWriteSpeed;
             info.DiskHealth = DiskHealth;
+            info.DiskCapacity = DiskCapacity;
+            info.SumConsumption = SumConsumption;
             return info;
         }
 
