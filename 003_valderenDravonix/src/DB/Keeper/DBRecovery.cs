@@ -84,7 +84,21 @@ namespace valderen.Dravonix.DB.Keeper
 
             // New database file path. Replace current database.
             UpdateDBFileCount();
-            m_zip.ExtractAll(recoveryFolder, Ionic.Zip.ExtractExistingFileAction.OverwriteSilently);
+            try
+            {
+                string rootPath = Path.GetFullPath(recoveryFolder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+                foreach (Ionic.Zip.ZipEntry entry in m_zip)
+                {
+                    if (!Path.GetFullPath(Path.Combine(rootPath, entry.FileName)).StartsWith(rootPath, StringComparison.OrdinalIgnoreCase))
+                        throw new InvalidDataException("Invalid entry path in import archive.");
+                }
+                m_zip.ExtractAll(recoveryFolder, Ionic.Zip.ExtractExistingFileAction.OverwriteSilently);
+            }
+            catch
+            {
+                RevertRecovery();
+                throw;
+            }
 
             if (Canceled)
             {
