@@ -74,9 +74,16 @@ namespace valderen.Dravonix
 			{
 				if (m_vRegisterComputer.Count > 0 || m_vRegisterBattery.Count > 0)
 				{
-					m_dbAccess.InserDeviceRegister(m_vRegisterComputer, m_vRegisterBattery);
-					m_vRegisterComputer.Clear();
-					m_vRegisterBattery.Clear();
+					try
+					{
+						m_dbAccess.InserDeviceRegister(m_vRegisterComputer, m_vRegisterBattery);
+						m_vRegisterComputer.Clear();
+						m_vRegisterBattery.Clear();
+					}
+					catch (Exception ex)
+					{
+						RuntimeLog.Instance.Exception("Register new device error,", ex);
+					}
 				}
 				else
 				{
