@@ -146,6 +146,11 @@ namespace Tests
                 }
                 Assert.NotNull(zip["BatteryStatistic.csv"]);
             }
+
+            // The voltage statistic counts a reading on a grid voltage in its own 0.1 V row.
+            ExportVoltageTable table = new ExportVoltageTable();
+            table.Fill(new List<BatteryMonitor> { new BatteryMonitor { Voltage = 8.2f, Capacity = 50 } });
+            Assert.Equal(1, table.GetCounter(6, 10));
         }
 
         [Fact]

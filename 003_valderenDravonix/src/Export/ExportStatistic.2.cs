@@ -160,7 +160,7 @@ namespace valderen.Dravonix.Export
             {
                 // For example, 8.05 gives (8.05 - 7.6) / 0.1, which is about 4.5 and truncates to
                 // row 4.
-                int new_row = (int)((voltage - m_lowBoundV)/m_voltageStep);
+                int new_row = (int)(((decimal)voltage - (decimal)m_lowBoundV)/(decimal)m_voltageStep);
                 return new_row;
             }
             else
@@ -718,8 +718,8 @@ namespace valderen.Dravonix.Export
             {
                 DEF_MIN_DATA_SIZE = data_size;
 
-                // Moving Window Size = DEF_MIN_DATA_SIZE / 20 (5% of DEF_MIN_DATA_SIZE)
-                DEF_WINDOW_SIZE = (int)(0.05 * DEF_MIN_DATA_SIZE);
+                // Moving Window Size = DEF_MIN_DATA_SIZE / 20 (5% of DEF_MIN_DATA_SIZE), at least 2
+                DEF_WINDOW_SIZE = Math.Max(2, (int)(0.05 * DEF_MIN_DATA_SIZE));
 
                 // MDSDC = DEF_MIN_DATA_SIZE / 10 (10% of DEF_MIN_DATA_SIZE)
                 DEF_MDSDC_TH = (int)(0.10 * DEF_MIN_DATA_SIZE);
