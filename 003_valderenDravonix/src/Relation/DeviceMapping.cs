@@ -178,19 +178,22 @@ namespace valderen.Dravonix.Relation
         }
 
         /// <summary>
-        /// Reads the map without the lock. Unknown IDs get the localized N/A text.
+        /// Reads the map under the lock. Unknown IDs get the localized N/A text.
         /// </summary>
         public string TranslateName(Int32 ID)
         {
             String strValue = String.Empty;
-            if (m_mapDevice.ContainsKey(ID))
+            lock (_accessKey)
             {
-                // 由下往上關聯
-                strValue = m_mapDevice[ID].Name;
-            }
-            else
-            {
-                strValue = m_NAComputerName;
+                if (m_mapDevice.ContainsKey(ID))
+                {
+                    // 由下往上關聯
+                    strValue = m_mapDevice[ID].Name;
+                }
+                else
+                {
+                    strValue = m_NAComputerName;
+                }
             }
 
             return strValue;
@@ -199,9 +202,12 @@ namespace valderen.Dravonix.Relation
         public bool IsDeviceExist(Int32 ID)
         {
             bool bResult = false;
-            if (m_mapDevice.ContainsKey(ID))
+            lock (_accessKey)
             {
-                bResult = true;
+                if (m_mapDevice.ContainsKey(ID))
+                {
+                    bResult = true;
+                }
             }
 
             return bResult;
@@ -213,12 +219,15 @@ namespace valderen.Dravonix.Relation
         public string QueryRelationName(ComputerRelationType type, Int32 ComputerID)
         {
             string strParentName = String.Empty;
-            if (m_mapDevice.ContainsKey(ComputerID))
+            lock (_accessKey)
             {
-                int iRelationID = m_mapDevice[ComputerID].GetRelationID(type);
-                if (m_relationPool != null)
+                if (m_mapDevice.ContainsKey(ComputerID))
                 {
-                    strParentName = m_relationPool.TranslateName(iRelationID);
+                    int iRelationID = m_mapDevice[ComputerID].GetRelationID(type);
+                    if (m_relationPool != null)
+                    {
+                        strParentName = m_relationPool.TranslateName(iRelationID);
+                    }
                 }
             }
 
@@ -228,12 +237,15 @@ namespace valderen.Dravonix.Relation
         public int QueryRelationOrder(ComputerRelationType type, Int32 ComputerID)
         {
             int iOrder = 0;
-            if (m_mapDevice.ContainsKey(ComputerID))
+            lock (_accessKey)
             {
-                int iRelationID = m_mapDevice[ComputerID].GetRelationID(type);
-                if (m_relationPool != null)
+                if (m_mapDevice.ContainsKey(ComputerID))
                 {
-                    iOrder = m_relationPool.GetDisplayOrder(iRelationID);
+                    int iRelationID = m_mapDevice[ComputerID].GetRelationID(type);
+                    if (m_relationPool != null)
+                    {
+                        iOrder = m_relationPool.GetDisplayOrder(iRelationID);
+                    }
                 }
             }
 
@@ -250,18 +262,21 @@ namespace valderen.Dravonix.Relation
             StringBuilder strRelation = new StringBuilder();
             strRelation.Append(QueryRelationName(ComputerRelationType.Group, ComputerID));
 
-            if (m_mapDevice.ContainsKey(ComputerID))
+            lock (_accessKey)
             {
-                int iLocationID = m_mapDevice[ComputerID].GetRelationID(ComputerRelationType.Location);
-                if (iLocationID > 0)
+                if (m_mapDevice.ContainsKey(ComputerID))
                 {
-                    strRelation.AppendFormat("/{0}", m_relationPool.TranslateName(iLocationID));
-                }
+                    int iLocationID = m_mapDevice[ComputerID].GetRelationID(ComputerRelationType.Location);
+                    if (iLocationID > 0)
+                    {
+                        strRelation.AppendFormat("/{0}", m_relationPool.TranslateName(iLocationID));
+                    }
 
-                int iRegionID = m_mapDevice[ComputerID].GetRelationID(ComputerRelationType.Region);
-                if (iRegionID > 0)
-                {
-                    strRelation.AppendFormat("/{0}", m_relationPool.TranslateName(iRegionID));
+                    int iRegionID = m_mapDevice[ComputerID].GetRelationID(ComputerRelationType.Region);
+                    if (iRegionID > 0)
+                    {
+                        strRelation.AppendFormat("/{0}", m_relationPool.TranslateName(iRegionID));
+                    }
                 }
             }
 
