@@ -6,8 +6,8 @@ namespace valderen.Dravonix.Remote
 {
     /// <summary>
     /// Process-wide singleton that coordinates the monitor pool, the event collector and the
-    /// database. Every public member except GetHistoryEvent takes the same _accessKey lock that
-    /// guards instance creation.
+    /// database. Every public member takes the same _accessKey lock that guards instance creation;
+    /// GetHistoryEvent takes it only after its database query.
     /// </summary>
     class Alarm2Manager
     {
@@ -223,31 +223,34 @@ namespace valderen.Dravonix.Remote
         }
 
         /// <summary>
-        /// Runs without the lock. For a computer event the monitor is looked up by the event's
+        /// Queries the database without the lock, then reads the pool under it. For a computer event the monitor is looked up by the event's
         /// ObjectID, and for a battery event by its ParentID. The stored remark is translated only
         /// when empty.
         /// </summary>
         public List<Alarm2EventItem> GetHistoryEvent(TimeSpan range)
         {
             List<Alarm2EventItem> vHistory = m_dbAccess.QueryHistoryEvent(DateTime.UtcNow - range);
-            foreach (Alarm2EventItem item in vHistory)
+            lock (_accessKey)
             {
-                Alarm2Monitor monitor = null;
-                if (item.Type == DeviceType.Computer)
+                foreach (Alarm2EventItem item in vHistory)
                 {
-                    monitor = m_monitorPool.GetMonitor(item.ObjectID);
-                }
-                else if (item.Type == DeviceType.Battery)
-                {
-                    monitor = m_monitorPool.GetMonitor(item.ParentID);
-                }
-                if (monitor != null && monitor.IsValid())
-                {
-                    monitor.UpdateEventProperty(item);
-                }
-                if (string.IsNullOrEmpty(item.DisplayRemark))
-                {
-                    item.DisplayRemark = TranslateUtil.TranslateRemark(item);
+                    Alarm2Monitor monitor = null;
+                    if (item.Type == DeviceType.Computer)
+                    {
+                        monitor = m_monitorPool.GetMonitor(item.ObjectID);
+                    }
+                    else if (item.Type == DeviceType.Battery)
+                    {
+                        monitor = m_monitorPool.GetMonitor(item.ParentID);
+                    }
+                    if (monitor != null && monitor.IsValid())
+                    {
+                        monitor.UpdateEventProperty(item);
+                    }
+                    if (string.IsNullOrEmpty(item.DisplayRemark))
+                    {
+                        item.DisplayRemark = TranslateUtil.TranslateRemark(item);
+                    }
                 }
             }
             return vHistory;
