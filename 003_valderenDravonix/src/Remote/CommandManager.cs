@@ -316,11 +316,12 @@ namespace valderen.Dravonix.Remote
         {
             lock (_accessKey)
             {
+                List<CommandExchange> vApply = new List<CommandExchange>();
                 foreach (CommandExchange exchange in vList)
                 {
                     // Failed reports from v164 clients on an Dravonix update are turned into a patch.
-                    // The return that follows leaves the whole method, so no exchange in vList is
-                    // applied through UpdateCommand, including ones before it.
+                    // Such an exchange is left out of the pool update; the others in vList are
+                    // still applied through UpdateCommand.
                     if (exchange.Status == ClientCommandStatus.DownloadError)
                     {
                         ProcDownloadReport(exchange);
@@ -339,13 +340,14 @@ namespace valderen.Dravonix.Remote
                                     RuntimeLog.Instance.Log(LogStatus.Success, "Receive Client(v164) report update failed, ComputerID: " +
                                         exchange.ComputerID.ToString());
                                     m_clientPool.AddPatch(exchange, cmdItem.Param);
-                                    return;
+                                    continue;
                                 }
                             }
                         }
                     }
+                    vApply.Add(exchange);
                 }
-                m_clientPool.UpdateCommand(vList);
+                m_clientPool.UpdateCommand(vApply);
             }
         }
 
