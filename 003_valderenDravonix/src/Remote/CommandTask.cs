@@ -237,6 +237,7 @@ namespace valderen.Dravonix.Remote
                 else if ((finishCount + errorCount) == vList.Count)
                 {
                     UpdateStatus(CommandTaskStatus.FinishWithError);
+                    CommandFinish(bClientSide);
                     return;
                 }
 
