@@ -127,7 +127,9 @@ namespace valderen.Dravonix.Remote
 
         private bool CheckFailedProductSN(BatteryInfo info)
         {
-            // Reads four characters from index 11, so serials shorter than 15 characters throw.
+            // Reads four characters from index 11; serials shorter than 15 characters match no series.
+            if (info.BatterySN == null || info.BatterySN.Length < 15)
+                return false;
             string series = info.BatterySN.Substring(11, 4);
 
             switch (info.GetSpecType())
