@@ -994,7 +994,14 @@ namespace valderen.Dravonix.Task
         {
             // Changed before the reload, since _Reload may run FinishCheckClient, which disposes
             // the timer. The Change call then must not touch a null reference.
-            m_checkTimer.Change(second * 1000, second * 1000);
+            lock (_accessKey)
+            {
+                if (m_checkTimer == null)
+                {
+                    return;
+                }
+                m_checkTimer.Change(second * 1000, second * 1000);
+            }
 
             if (ServiceStatus != OClientStatus.NoNetwork)
             {
