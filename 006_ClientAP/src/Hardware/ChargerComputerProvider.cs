@@ -123,7 +123,8 @@ namespace ClientAP.Hardware
                         }
                     }
                     // p can be null here when the slot is not a FakeBatteryProvider.
-                    p.UpdateAdaptorStatus();
+                    if (p != null)
+                        p.UpdateAdaptorStatus();
                 }
 
                 // Make highest slot discharge to up its capacity a bit.
