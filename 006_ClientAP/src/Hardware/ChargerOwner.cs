@@ -95,6 +95,7 @@ namespace ClientAP.Hardware
 
                 // 解析 bat 資料
                 GetBatDetect();
+                m_vAllBattery.Clear();
                 for (int i = 0; i < BatteryPort_Amount; i++)
                 {
                     if (_batExist[i] == true)
