@@ -631,6 +631,7 @@ namespace ClientAP.Hardware
                         catch (Exception ex)
                         {
                             RuntimeLog.Instance.Exception("Initial database error,", ex);
+                            m_database = null;
                         }
                     }
                 }
