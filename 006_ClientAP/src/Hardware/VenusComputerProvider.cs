@@ -20,9 +20,9 @@ namespace ClientAP.Hardware
             if (Collector.Plugged)
             {
                 string str = Collector.Get(0, PowerDeviceProperty.DeviceSerialNumber) as string;
-                // str is trimmed without a null check, so this requires the SDK to return a string
-                // for the serial.
-                VerifyComputerSN(str.Trim());
+                // str is trimmed only when the SDK returns a string for the serial; otherwise null
+                // is passed on.
+                VerifyComputerSN((str == null) ? null : str.Trim());
                 Info.Name = SimulateHelper.GetHostName(0);
                 string str2 = Collector.Get(0, PowerDeviceProperty.ProductName) as string;
                 if (string.IsNullOrEmpty(str2))
