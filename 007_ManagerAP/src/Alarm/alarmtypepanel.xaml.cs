@@ -25,6 +25,7 @@ namespace ManagerAP.Alarm
         /// </summary>
         public AlarmTypePanel()
         {
+            MyAlarmTypeCollection = new ObservableCollection<AlarmControlItem>();
             InitializeComponent();
             InitialType();
             m_delayLoadTimer.Tick += new EventHandler(delayload_tick);
