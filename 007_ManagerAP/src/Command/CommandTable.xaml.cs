@@ -713,6 +713,7 @@ namespace ManagerAP.Command
                     return;
                 }
 
+                CommandTaskItem selectedItem = null;
                 foreach (CommandTask info in task.vCommands)
                 {
                     CommandTaskItem item = new CommandTaskItem(info);
@@ -728,11 +729,19 @@ namespace ManagerAP.Command
                     if (item.CommandID == task.SelectedCommandID)
                     {
                         m_bSelectByRefresh = true;
+                        selectedItem = item;
                     }
                 }
 
-                //Select first row
-                this.MyDataGrid.SelectedIndex = 0;
+                //Select the previously chosen row, else the first row
+                if (selectedItem != null)
+                {
+                    this.MyDataGrid.SelectedItem = selectedItem;
+                }
+                else
+                {
+                    this.MyDataGrid.SelectedIndex = 0;
+                }
             }
             else            //ONLY: Update Columns
             {
