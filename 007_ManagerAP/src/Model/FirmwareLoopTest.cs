@@ -69,8 +69,8 @@ namespace ManagerAP.Model
                 }
                 else
                 {
-                    // With a single file m_vOlderFile is empty and this throws on the older turn.
-                    ret = m_vOlderFile[m_olderIndex];
+                    // With a single file m_vOlderFile is empty and the latest file is used on the older turn.
+                    ret = m_vOlderFile.Count > 0 ? m_vOlderFile[m_olderIndex] : m_latestFile;
 
                     ++m_olderIndex;
                     if (m_olderIndex >= m_vOlderFile.Count)
