@@ -332,7 +332,7 @@ namespace ManagerAP.Alarm
         private void BtnDelete_Click(object sender, RoutedEventArgs e)
         {
             List<Alarm2EventItem> lstDelEvent = new List<Alarm2EventItem>();
-            foreach (var y in AlarmCollection)
+            foreach (AlarmEventItem y in ViewSource.View)
             {
                 if (y.Selected)
                 {

@@ -943,7 +943,7 @@ namespace ManagerAP.Monitor
         private void BtnDelete_Click(object sender, RoutedEventArgs e)
         {
             List<BatteryInfo> vAllInfo = new List<BatteryInfo>();
-            foreach (BatteryMonitorItem item in BatteryTableCollection)
+            foreach (BatteryMonitorItem item in ViewSource.View)
             {
                 if (item.Selected)
                 {

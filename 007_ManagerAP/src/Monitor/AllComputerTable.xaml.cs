@@ -1116,7 +1116,7 @@ namespace ManagerAP.Monitor
         private void BtnDelete_Click(object sender, RoutedEventArgs e)
         {
             List<valderen.Dravonix.ComputerInfo> selectItem = new List<valderen.Dravonix.ComputerInfo>();
-            foreach (ComputerMonitorItem item in this.ComputerTableCollection)
+            foreach (ComputerMonitorItem item in this.ViewSource.View)
             {
                 if (item.Selected)
                 {
