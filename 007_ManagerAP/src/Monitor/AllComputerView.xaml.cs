@@ -40,6 +40,7 @@ namespace ManagerAP.Monitor
 
         public AllComputerView()
         {
+            SetCurrentValue(CustomListProperty, new ObservableCollection<GroupViewItem>());
             this.InitializeComponent();
 
             LangManager.Instance.AddLanguageEvent(new LangManager.ChangeLanguageHandler(OnChangeLanguage));
