@@ -415,6 +415,8 @@ namespace ManagerAP.Monitor
                 OnPropertyChanged("NetworkDown");
                 OnPropertyChanged("HarddiskRead");
                 OnPropertyChanged("HarddiskWrite");
+                OnPropertyChanged("DiskHealth");
+                OnPropertyChanged("Activation");
             }
         }
 
