@@ -36,6 +36,7 @@ namespace ManagerAP.Monitor
         /// </summary>
         Dictionary<int, BatteryMonitorItem> m_mapBatteryInfo = new Dictionary<int,BatteryMonitorItem>();
         public AllBatteryView() {
+            this.BatteryGridCollection = new ObservableCollection<GroupBatteryViewItem>();
             this.InitializeComponent();
         }
         /// <summary>
