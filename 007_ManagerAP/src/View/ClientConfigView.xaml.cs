@@ -1396,6 +1396,7 @@ namespace ManagerAP.View
                 catch (Exception e)
                 {
                     RuntimeLog.Instance.Exception("Select update file error,", e);
+                    ResetUpdateFile();
                 }
             }
         }
@@ -1443,6 +1444,7 @@ namespace ManagerAP.View
                 }
                 
                 m_loopTester.SetupFile(openFileDlg.FileNames);
+                m_CheckTimer.Tick -= CheckLoopTest_tick;
                 m_CheckTimer.Tick += CheckLoopTest_tick;
                 // Polls every 6 seconds. The next loop file is sent only after the command viewer
                 // reports all earlier commands done.
