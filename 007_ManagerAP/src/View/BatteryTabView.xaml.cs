@@ -733,7 +733,7 @@ namespace ManagerAP.View
             // The 20 pixels are held back and the rest is split 5:12 between the charts. For
             // example, a height of 360 gives 340, split into 100 for current and 240 for the
             // others.
-            double avail_height = e.NewSize.Height - 20;
+            double avail_height = Math.Max(0, e.NewSize.Height - 20);
             CurrentChart.Height = avail_height  * 0.294117647058824;
             CapacityChart.Height = avail_height * 0.705882352941176;
         }

@@ -644,10 +644,10 @@ namespace ManagerAP.View
             this.CapacityChart.Width = e.NewSize.Width;
             // 60 is the combined height of the two 30-high option rows. Each chart gets half of
             // what remains. For example, a 460-high grid gives two charts 200 high each.
-            this.CapacityChart.Height = (e.NewSize.Height - 60) / 2;
+            this.CapacityChart.Height = Math.Max(0, (e.NewSize.Height - 60) / 2);
 
             this.SpeedChart.Width = e.NewSize.Width;
-            this.SpeedChart.Height = (e.NewSize.Height - 60) / 2;
+            this.SpeedChart.Height = Math.Max(0, (e.NewSize.Height - 60) / 2);
         }
 
         #region Log
