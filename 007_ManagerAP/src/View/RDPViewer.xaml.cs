@@ -39,6 +39,7 @@ namespace ManagerAP.View
         public void Initial(valderen.Dravonix.ComputerInfo info)
         {
             m_csHostName = info.Name;
+            RDPRootGrid.IsEnabled = true;
             txAddress.Text = info.NetworkIP;
             txUsername.Text = string.Empty;
             txPassword.Password = string.Empty;
@@ -49,7 +50,7 @@ namespace ManagerAP.View
             var rdpclient = new RemoteDesktopWindow();
             rdpclient.Setup(m_csHostName, txAddress.Text, txUsername.Text, txPassword.Password);
             rdpclient.Show();
-            // Disabling the root grid stops a second connect from this view; nothing here turns it
+            // Disabling the root grid stops a second connect from this view; Initial turns it
             // back on.
             RDPRootGrid.IsEnabled = false;
         }
