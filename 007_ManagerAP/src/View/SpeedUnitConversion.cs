@@ -138,7 +138,8 @@ namespace ManagerAP.View
             {
                 reports.Clear();
                 buffer.Clear();
-                state.highestValue = state.LastuintLV = state.uintLV = 0;
+                state.highestValue = state.uintLV = 0;
+                state.LastuintLV = -1;
             }
 
             public void removeAt(int index)
@@ -207,9 +208,15 @@ namespace ManagerAP.View
             target.buffer.Add(value);
             target.findoutHighestLV();
             if (target == disk_read || target == disk_wrt)
+            {
+                disk_read.findoutHighestLV(); disk_wrt.findoutHighestLV();
                 target.state.highestValue = compareMaxValue(disk_read, disk_wrt);
+            }
             if (target == net_dw || target == net_up)
+            {
+                net_dw.findoutHighestLV(); net_up.findoutHighestLV();
                 target.state.highestValue = compareMaxValue(net_dw, net_up);
+            }
             target.MeasureUintLv();
            
             // When the unit level changes, every earlier point has to be scaled again. For
