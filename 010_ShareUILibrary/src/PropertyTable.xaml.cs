@@ -98,6 +98,7 @@ namespace ShareUILibrary
 
                 m_mapProperty.Add(key, item);
                 m_vAllProperty.Add(item);
+                if (m_bBinding) this.PropertyDataGrid.Items.Refresh();
             }
             else
             {
@@ -229,6 +230,7 @@ namespace ShareUILibrary
 
                 m_mapProperty.Add(key, item);
                 m_vAllProperty.Add(item);
+                if (m_bBinding) this.PropertyDataGrid.Items.Refresh();
             }
             else
             {
@@ -361,9 +363,9 @@ namespace ShareUILibrary
 
         void CheckColumn(List<BatteryInfo> vList)
         {
-            // Leaving multi-slot mode for one or two batteries clears every slot filled before, up
+            // Shrinking below the multi-slot column count clears every slot filled before, up
             // to m_lastColumnCount, so stale values do not stay in the reused columns.
-            if (this.m_viewMode == PropertyViewMode.MultiSlot && vList.Count <= 2)
+            if (this.m_viewMode == PropertyViewMode.MultiSlot && vList.Count < m_lastColumnCount)
             {
                 if(this.m_bBinding && this.m_lastColumnCount > 0)
                 {
@@ -383,6 +385,9 @@ namespace ShareUILibrary
 
             // Battery views never use the info column; slot 0 is shown in Column1 instead.
             this.InfomationColumn.Visibility = System.Windows.Visibility.Collapsed;
+
+            foreach (DataGridColumn wColumn in new DataGridColumn[] { Column2, Column3, Column4, Column5, Column6, Column7, Column8 })
+                wColumn.Visibility = System.Windows.Visibility.Collapsed;
 
             if (vList.Count == 1)
             {
