@@ -464,6 +464,11 @@ namespace ShareUILibrary
                     searchTask.TaskNotify = new valderen.Dravonix.Task.OTask.FinishHandler(AfterSearchClient);
                     valderen.Dravonix.Task.TaskAgent.Instance.Add(searchTask);
                 }
+                else
+                {
+                    BtnSelectUrl_Click(sender, e);
+                    return;
+                }
             }
             else if (rbManualAddress.IsChecked == true)
             {
