@@ -82,4 +82,26 @@ public class UPowerPro43ApiTests
         s_device.ErrorStatusParser(null);
         Assert.True(board.LowBatteryOutputSet2);
     }
+
+    // The board sends dotted numbers, read alike whatever the host's culture.
+    [Fact]
+    public void BoardInfoParser_ReadsDottedTemperatures()
+    {
+        byte[] report = new byte[64];
+        report[1] = (byte)UPowerPro43.HidGet.CMD_0A_GET_BOARD_TEMPERATURE;
+        report[2] = 9;
+        Encoding.UTF8.GetBytes("25.5 31.0").CopyTo(report, 3);
+        System.Globalization.CultureInfo culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+        System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try
+        {
+            typeof(UPowerPro43.Device).GetMethod("BoardInfoParser", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(s_device, new object[] { report });
+        }
+        finally
+        {
+            System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+        }
+        Assert.Equal(25.5, s_device.charger.BoardTemperature);
+        Assert.Equal(31.0, s_device.charger.MCUTemperature);
+    }
 }

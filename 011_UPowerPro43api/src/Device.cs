@@ -3,6 +3,7 @@
  */
 using System;
 using System.IO;
+using System.Globalization;
 using System.Runtime.InteropServices;
 using Microsoft.Win32.SafeHandles;
 using System.Linq;
@@ -156,13 +157,14 @@ namespace UPowerPro43_api
                 // Any earlier stream and handle are released first, because this runs again after
                 // resume, hot plug and upgrade.
                 CloseCommunications();
+                deviceFound = false;
                 Guid HidGuid = _myHid.GetHidGuid();
                 DeviceManagement HidDeviceManagement = new DeviceManagement();
                 if (HidDeviceManagement.FindDeviceFromGuid(HidGuid, ref DevicePath))
                 {
                     int listIdx = 0;
-                    // deviceFound keeps its old value until a handle opens here, so a stale true
-                    // can end the scan early. The scan never goes past the 128 path slots.
+                    // deviceFound is cleared before the scan and set once a matching handle opens.
+                    // The scan never goes past the 128 path slots.
                     do
                     {
                         _hidHandle = _myHid.OpenHandle(DevicePath[listIdx], false);
@@ -368,9 +370,12 @@ namespace UPowerPro43_api
             {
                 FindDeviceUsingWmi();
 
-                if (FindTheHid())
+                lock (_operateKey)
                 {
-                    deviceFound = true;
+                    if (FindTheHid())
+                    {
+                        deviceFound = true;
+                    }
                 }
             }
             catch
@@ -388,7 +393,12 @@ namespace UPowerPro43_api
             {
                 FindDeviceUsingWmi();
 
-                if (!FindTheHid())
+                bool found;
+                lock (_operateKey)
+                {
+                    found = FindTheHid();
+                }
+                if (!found)
                 {
                     charger = new ChargerInfo()
                     {
@@ -601,13 +611,13 @@ namespace UPowerPro43_api
                                 string[] rText = rBuffer.Split(' ');
                                 if (rText.Length == 1)
                                 {
-                                    charger.BoardTemperature = Convert.ToDouble(rText[0]);
+                                    charger.BoardTemperature = Convert.ToDouble(rText[0], CultureInfo.InvariantCulture);
                                     charger.MCUTemperature = 0;
                                 }
                                 else if (rText.Length == 2)
                                 {
-                                    charger.BoardTemperature = Convert.ToDouble(rText[0]);
-                                    charger.MCUTemperature = Convert.ToDouble(rText[1]);
+                                    charger.BoardTemperature = Convert.ToDouble(rText[0], CultureInfo.InvariantCulture);
+                                    charger.MCUTemperature = Convert.ToDouble(rText[1], CultureInfo.InvariantCulture);
                                 }
                             }
                             break;
@@ -694,23 +704,23 @@ namespace UPowerPro43_api
                                     string[] iText = rText[0].Split(' ');
                                     if (iText.Length == 3)
                                     {
-                                        charger.Ch1Voltage = Convert.ToDouble(iText[0]);
-                                        charger.Ch1Current = Convert.ToDouble(iText[1]);
-                                        charger.Ch1Power = Convert.ToDouble(iText[2]);
+                                        charger.Ch1Voltage = Convert.ToDouble(iText[0], CultureInfo.InvariantCulture);
+                                        charger.Ch1Current = Convert.ToDouble(iText[1], CultureInfo.InvariantCulture);
+                                        charger.Ch1Power = Convert.ToDouble(iText[2], CultureInfo.InvariantCulture);
                                     }
                                     iText = rText[1].Split(' ');
                                     if (iText.Length == 3)
                                     {
-                                        charger.Ch2Voltage = Convert.ToDouble(iText[0]);
-                                        charger.Ch2Current = Convert.ToDouble(iText[1]);
-                                        charger.Ch2Power = Convert.ToDouble(iText[2]);
+                                        charger.Ch2Voltage = Convert.ToDouble(iText[0], CultureInfo.InvariantCulture);
+                                        charger.Ch2Current = Convert.ToDouble(iText[1], CultureInfo.InvariantCulture);
+                                        charger.Ch2Power = Convert.ToDouble(iText[2], CultureInfo.InvariantCulture);
                                     }
                                     iText = rText[2].Split(' ');
                                     if (iText.Length == 3)
                                     {
-                                        charger.Ch3Voltage = Convert.ToDouble(iText[0]);
-                                        charger.Ch3Current = Convert.ToDouble(iText[1]);
-                                        charger.Ch3Power = Convert.ToDouble(iText[2]);
+                                        charger.Ch3Voltage = Convert.ToDouble(iText[0], CultureInfo.InvariantCulture);
+                                        charger.Ch3Current = Convert.ToDouble(iText[1], CultureInfo.InvariantCulture);
+                                        charger.Ch3Power = Convert.ToDouble(iText[2], CultureInfo.InvariantCulture);
                                     }
                                 }
                             }
@@ -751,10 +761,10 @@ namespace UPowerPro43_api
                                 string[] rText = rBuffer.Split(' ');
                                 if (rText.Length == 4)
                                 {
-                                    charger.ChargeCurrentOut1 = Convert.ToDouble(rText[0]);
-                                    charger.ChargeCurrentOut2 = Convert.ToDouble(rText[1]);
-                                    charger.ChargeCurrentOut3 = Convert.ToDouble(rText[2]);
-                                    charger.ChargeCurrentOut4 = Convert.ToDouble(rText[3]);
+                                    charger.ChargeCurrentOut1 = Convert.ToDouble(rText[0], CultureInfo.InvariantCulture);
+                                    charger.ChargeCurrentOut2 = Convert.ToDouble(rText[1], CultureInfo.InvariantCulture);
+                                    charger.ChargeCurrentOut3 = Convert.ToDouble(rText[2], CultureInfo.InvariantCulture);
+                                    charger.ChargeCurrentOut4 = Convert.ToDouble(rText[3], CultureInfo.InvariantCulture);
                                     charger.ChargeCurrentOutTotal = charger.ChargeCurrentOut1 + charger.ChargeCurrentOut2 + charger.ChargeCurrentOut3 + charger.ChargeCurrentOut4;
                                 }
                             }
@@ -1156,6 +1166,10 @@ namespace UPowerPro43_api
                         break;
                 }
             }
+            else
+            {
+                retVal = false;
+            }
 
             return retVal;
         }
@@ -1375,6 +1389,7 @@ namespace UPowerPro43_api
                     charger.UpgradeFirmware.DebugMessage = "MCU Status Failed";
                     Thread.Sleep(1000);
                     charger.UpgradeFirmware.InProgress = false;
+                    getStatusTimerWait.Set();
                     return false;
                 }
 
@@ -1466,6 +1481,8 @@ namespace UPowerPro43_api
                         ResetUpgrade();
                         return false;
                     }
+                    ResetUpgrade();
+                    return false;
                 }
 
                 Thread.Sleep(500);
@@ -1490,7 +1507,8 @@ namespace UPowerPro43_api
             catch (Exception)
             {
                 charger.UpgradeFirmware.InProgress = false;
-                return true;
+                getStatusTimerWait.Set();
+                return false;
             }
 
             return true;
@@ -1524,6 +1542,7 @@ namespace UPowerPro43_api
             SetData(HidSet.CMD_08_RESET_BOARD, patch);
             Thread.Sleep(10000);
             FindTheHid();
+            getStatusTimerWait.Set();
             if (!getStatusTimer.IsAlive)
             {
                 getStatusTimerEnable = true;
