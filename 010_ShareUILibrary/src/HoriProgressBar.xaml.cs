@@ -51,10 +51,10 @@ namespace ShareUILibrary
 
         private static void ValueProperty_PropertyChanged(DependencyObject obj, DependencyPropertyChangedEventArgs e)
         {
-            HoriProgressBar myaudiobooks = obj as HoriProgressBar;
-            if (myaudiobooks != null)
+            HoriProgressBar hpb = obj as HoriProgressBar;
+            if (hpb != null)
             {
-                myaudiobooks.RefreshPosition();
+                hpb.RefreshPosition();
             }
         }
 

@@ -17,10 +17,10 @@ namespace ShareUILibrary
             // (to avoid crash bugs for views in the designer)
             if (values[0] is bool && values[1] is bool)
             {
-                bool mIsMouseOver = !(bool)values[0];
+                bool bMouseAway = !(bool)values[0];
                 bool hasText = (bool)values[1];
 
-                if (hasText || mIsMouseOver)
+                if (hasText || bMouseAway)
                 {
                     return Visibility.Collapsed;
                     // Hide the watermark

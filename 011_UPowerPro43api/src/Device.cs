@@ -173,7 +173,7 @@ namespace UPowerPro43_api
                             _myHid.DeviceAttributes.Size = Marshal.SizeOf(_myHid.DeviceAttributes);
                             if (_myHid.GetAttributes(_hidHandle, ref _myHid.DeviceAttributes)) // And it's got the VID and PID we expect..
                             {
-                                if (_myHid.DeviceAttributes.VendorID == 0x0483 && _myHid.DeviceAttributes.ProductID == 0x0025)
+                                if (_myHid.DeviceAttributes.VendorID == Constant.myVendorId && _myHid.DeviceAttributes.ProductID == Constant.myProductId)
                                 {
                                     deviceFound = true;
                                     path = DevicePath[listIdx];
@@ -426,7 +426,7 @@ namespace UPowerPro43_api
         {
             bool deviceFound = false;
 
-            string deviceIdToFind = "USB\\VID_" + 0x0483.ToString("X4") + "&PID_" + 0x0025.ToString("X4");
+            string deviceIdToFind = "USB\\VID_" + Constant.myVendorId.ToString("X4") + "&PID_" + Constant.myProductId.ToString("X4");
 
             ManagementObjectSearcher searcher = new ManagementObjectSearcher(@"root\CIMV2", "SELECT PNPDeviceID FROM Win32_PnPEntity");
 
@@ -1290,7 +1290,7 @@ namespace UPowerPro43_api
                     return charger.UpgradeFirmware.Status;
                 }
                 else if (((byte)HidSet.CMD_10_UPGRADE) == inputBuffer[1] &&
-                    (byte)inputBuffer[3] == 0x0F)
+                    inputBuffer[3] == (byte)UpgradeCommand.UPGRADE_ERROR_FAILED)
                 {   // Flash Error?
                     charger.UpgradeFirmware.Status = UpgradeCommand.UPGRADE_ERROR_FAILED;
                     return UpgradeCommand.UPGRADE_ERROR_FAILED;
@@ -1318,7 +1318,7 @@ namespace UPowerPro43_api
                         break;
                     }
                     else if (((byte)HidSet.CMD_10_UPGRADE) == inputBuffer[1] &&
-                        inputBuffer[3] == 0x0F)
+                        inputBuffer[3] == (byte)UpgradeCommand.UPGRADE_ERROR_FAILED)
                     {   // Flash Error?
                         charger.UpgradeFirmware.Status = UpgradeCommand.UPGRADE_ERROR_FAILED;
                         break;
@@ -1379,7 +1379,7 @@ namespace UPowerPro43_api
                 retVal = SendUpgradeCommand(UpgradeCommand.UPGRADE_START, Buffer, 0);
                 // A status of zero is treated as no valid answer; the board is reset and the
                 // upgrade abandoned.
-                if ((byte)retVal == 0)
+                if (retVal == UpgradeCommand.UPGRADE_UNKNOWN)
                 {
                     ResetUpgrade();
                     return false;
@@ -1402,7 +1402,7 @@ namespace UPowerPro43_api
                 // A length byte of 4 is sent although three bytes of info are filled; the fourth
                 // byte is left at whatever Buffer holds, zero here.
                 retVal = SendUpgradeCommand(UpgradeCommand.UPGRADE_SET_FW_INFO, Buffer, 4);
-                if ((byte)retVal == 0)
+                if (retVal == UpgradeCommand.UPGRADE_UNKNOWN)
                 {
                     ResetUpgrade();
                     return false;
@@ -1411,7 +1411,7 @@ namespace UPowerPro43_api
                 charger.UpgradeFirmware.DebugMessage = "Erase Recover area";
                 //erase the firmware page.
                 retVal = SendUpgradeCommand(UpgradeCommand.UPGRADE_ERASE_RECOVER, Buffer, 0);
-                if ((byte)retVal == 0)
+                if (retVal == UpgradeCommand.UPGRADE_UNKNOWN)
                 {
                     ResetUpgrade();
                     return false;
@@ -1458,7 +1458,7 @@ namespace UPowerPro43_api
                 
                 //Check CheckSum. If pass to over write code in the application page. otherwise erase the recover area.
                 retVal = SendUpgradeCommand(UpgradeCommand.UPGRADE_GET_FW_INFO, Buffer, 0);
-                if ((byte)retVal == 0)
+                if (retVal == UpgradeCommand.UPGRADE_UNKNOWN)
                 {
                     ResetUpgrade();
                     return false;
@@ -1476,7 +1476,7 @@ namespace UPowerPro43_api
                 {
                     charger.UpgradeFirmware.DebugMessage = "Check sum is inconsistent!";
                     retVal = SendUpgradeCommand(UpgradeCommand.UPGRADE_ERASE_RECOVER, Buffer, 0);
-                    if ((byte)retVal == 0)
+                    if (retVal == UpgradeCommand.UPGRADE_UNKNOWN)
                     {
                         ResetUpgrade();
                         return false;

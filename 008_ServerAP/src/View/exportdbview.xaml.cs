@@ -81,9 +81,9 @@ namespace ServerAP.View
             }
 
             DBKeeper keeper = null;
-            // Starts at 0 so that, if neither radio is checked, no case matches, keeper stays null
+            // Starts at Default so that, if neither radio is checked, no case matches, keeper stays null
             // and nothing is exported.
-            KeeperType type = 0;
+            KeeperType type = KeeperType.Default;
             if (rbExportSettings.IsChecked == true)
             {
                 type = KeeperType.ServerSettings;
@@ -133,23 +133,23 @@ namespace ServerAP.View
 
         public void ExportDBProgress(OTask task)
         {
-            ExportDBTask params1 = task as ExportDBTask;
-            if (params1 == null)
+            ExportDBTask exportTask = task as ExportDBTask;
+            if (exportTask == null)
             {
                 return;
             }
 
             // TotalProgress lines up with the bar's 0–100 range; for example 42.35 shows as "42.4
             // %".
-            KeeperProgressBar.Value = params1.TotalProgress;
+            KeeperProgressBar.Value = exportTask.TotalProgress;
 
-            tbProgressValue.Text = string.Format("{0:n1} %", params1.TotalProgress);
+            tbProgressValue.Text = string.Format("{0:n1} %", exportTask.TotalProgress);
         }
 
         private void AfterExportDB(OTask task)
         {
-            ExportDBTask params1 = task as ExportDBTask;
-            if (params1 == null)
+            ExportDBTask exportTask = task as ExportDBTask;
+            if (exportTask == null)
             {
                 return;
             }
@@ -157,9 +157,9 @@ namespace ServerAP.View
             string finishMsg = string.Empty;
 
             // A cancel counts as no error, so it also ends with the success text.
-            if (!params1.Success && !params1.Canceled)
+            if (!exportTask.Success && !exportTask.Canceled)
             {
-                finishMsg = LanguagePack.LangManager.Instance.LS("IDS_MSG_EXPORT_DB_ERROR") + params1.Keeper.ResponseMessage;
+                finishMsg = LanguagePack.LangManager.Instance.LS("IDS_MSG_EXPORT_DB_ERROR") + exportTask.Keeper.ResponseMessage;
             }
 
             FinishExport(finishMsg);
