@@ -160,24 +160,24 @@ namespace valderen.Dravonix
 
         public static bool CheckInputSession(AccountSession session, bool bLogError = true)
         {
-            bool flag = false;
+            bool bValid = false;
             if (session != null)
             {
                 if (!string.IsNullOrWhiteSpace(session.UserKey))
                 {
                     if ((session.CheckTime.Ticks > 0L) && !string.IsNullOrWhiteSpace(session.EncryptTime))
                     {
-                        flag = true;
+                        bValid = true;
                     }
                 }
             }
-            if (!flag && bLogError)
+            if (!bValid && bLogError)
             {
-                AccountSession session2 = new AccountSession();
-                session2.UserKey = "admin";
-                DataManager.Instance.LogAccountEvent(session2, AccountEvent.InvalidSession, string.Empty, false);
+                AccountSession adminSession = new AccountSession();
+                adminSession.UserKey = "admin";
+                DataManager.Instance.LogAccountEvent(adminSession, AccountEvent.InvalidSession, string.Empty, false);
             }
-            return flag;
+            return bValid;
         }
 
         public static IntPtr GetSDKHandle()
@@ -200,19 +200,19 @@ namespace valderen.Dravonix
 
         public static float CalcLargeBlock(float input, float block)
         {
-            float num = input;
-            float num2 = input % block;
-            if (num2 != 0f)
+            float result = input;
+            float remainder = input % block;
+            if (remainder != 0f)
             {
-                float num3 = (input - num2) / block;
-                int num4 = 1;
+                float blockCount = (input - remainder) / block;
+                int step = 1;
                 if (input < 0f)
                 {
-                    num4 = -1;
+                    step = -1;
                 }
-                num = block * (((int) num3) + num4);
+                result = block * (((int) blockCount) + step);
             }
-            return num;
+            return result;
         }
 
         public static string FileCheckSum(string path)
@@ -303,14 +303,14 @@ namespace valderen.Dravonix
             binding.TransferMode = TransferMode.Streamed;
             binding.MessageEncoding = WSMessageEncoding.Text;
             binding.TextEncoding = Encoding.UTF8;
-            int num = 0x7d000000;
-            binding.MaxReceivedMessageSize = num;
-            binding.MaxBufferSize = num;
-            binding.MaxBufferPoolSize = num;
-            binding.ReaderQuotas.MaxArrayLength = num;
-            binding.ReaderQuotas.MaxStringContentLength = num;
-            binding.ReaderQuotas.MaxBytesPerRead = num;
-            binding.ReaderQuotas.MaxNameTableCharCount = num;
+            int maxSize = 0x7d000000;
+            binding.MaxReceivedMessageSize = maxSize;
+            binding.MaxBufferSize = maxSize;
+            binding.MaxBufferPoolSize = maxSize;
+            binding.ReaderQuotas.MaxArrayLength = maxSize;
+            binding.ReaderQuotas.MaxStringContentLength = maxSize;
+            binding.ReaderQuotas.MaxBytesPerRead = maxSize;
+            binding.ReaderQuotas.MaxNameTableCharCount = maxSize;
             TimeSpan span = new TimeSpan(0, 2, 0);
             binding.OpenTimeout = span;
             binding.CloseTimeout = span;
@@ -324,10 +324,10 @@ namespace valderen.Dravonix
             {
                 limit = 50;
             }
-            int num = limit * 0x100000;
-            binding.MaxReceivedMessageSize = num;
-            binding.MaxBufferSize = num;
-            binding.MaxBufferPoolSize = num;
+            int maxSize = limit * 0x100000;
+            binding.MaxReceivedMessageSize = maxSize;
+            binding.MaxBufferSize = maxSize;
+            binding.MaxBufferPoolSize = maxSize;
             TimeSpan span = new TimeSpan(0, 0, 15);
             binding.OpenTimeout = span;
             binding.SendTimeout = span;
@@ -335,7 +335,7 @@ namespace valderen.Dravonix
 
         public static int GetUpgradeFileVersion()
         {
-            int num = 0;
+            int build = 0;
             string path = Path.Combine(GetDataFolder(), @"Stream\upgrade");
             if (!Directory.Exists(path))
             {
@@ -344,9 +344,9 @@ namespace valderen.Dravonix
             path = Path.Combine(path, "DravonixClientSetup.exe");
             if (new FileInfo(path).Exists)
             {
-                num = FileVersionInfo.GetVersionInfo(path).ProductBuildPart;
+                build = FileVersionInfo.GetVersionInfo(path).ProductBuildPart;
             }
-            return num;
+            return build;
         }
 
         public static string GetUpgradeFileFullVersion()
@@ -389,9 +389,7 @@ namespace valderen.Dravonix
         public static int GetClientBuildVersion()
         {
             int upgradeFileVersion = GetUpgradeFileVersion();
-            int val = 0;
-            val = GetAPPBuildVersion();
-            return Math.Max(upgradeFileVersion, val);
+            return Math.Max(upgradeFileVersion, GetAPPBuildVersion());
         }
 
         public static ServerProperty GetAPPProperty()
@@ -440,12 +438,12 @@ namespace valderen.Dravonix
 
         public static bool IsColumnNull(DataRow record, int position)
         {
-            bool flag = true;
+            bool bNull = true;
             if ((position < record.ItemArray.Length) && (record.ItemArray[position] != DBNull.Value))
             {
-                flag = false;
+                bNull = false;
             }
-            return flag;
+            return bNull;
         }
 
         public static bool IsNumeric(string csInput)
@@ -495,7 +493,7 @@ namespace valderen.Dravonix
 
         public static bool IsBatterySNValid(string csBatSN)
         {
-            bool flag = false;
+            bool bValid = false;
             if (!string.IsNullOrWhiteSpace(csBatSN) && (csBatSN.Length >= 0x12))
             {
                 if (((csBatSN.Length == 0x13) || (csBatSN.Length == 20)) && ((csBatSN.IndexOf('-') == 10) && IsNumeric(csBatSN.Substring(8, 2)) && IsNumeric(csBatSN.Substring(11, 4))))
@@ -503,7 +501,7 @@ namespace valderen.Dravonix
                     BatterySpecType type = ConvertBatterySpec(csBatSN);
                     if (type == BatterySpecType.Unknown)
                     {
-                        return flag;
+                        return bValid;
                     }
                     if (type == BatterySpecType.UPowerXXL)
                     {
@@ -513,11 +511,11 @@ namespace valderen.Dravonix
                         }
                         if (!IsMonthValid(csBatSN.Substring(13, 2)))
                         {
-                            return flag;
+                            return bValid;
                         }
                         if (!IsHexNumeric(csBatSN.Substring(15, 4)))
                         {
-                            return flag;
+                            return bValid;
                         }
                     }
                     else
@@ -532,21 +530,21 @@ namespace valderen.Dravonix
                         }
                         if (!IsMonthValid(csBatSN.Substring(13, 2)))
                         {
-                            return flag;
+                            return bValid;
                         }
                         if (!IsNumeric(csBatSN.Substring(15, 4)))
                         {
-                            return flag;
+                            return bValid;
                         }
                     }
-                    flag = true;
+                    bValid = true;
                 }
                 else if ((csBatSN.Length == 0x12) && (IsNumeric(csBatSN.Substring(6, 12)) && (csBatSN.IndexOf('-') == 5)))
                 {
-                    flag = true;
+                    bValid = true;
                 }
             }
-            return flag;
+            return bValid;
         }
 
         public static bool IsMonthValid(string csMonth)
@@ -649,9 +647,7 @@ namespace valderen.Dravonix
 
         public static string ConvertRemotePack(RemotePack pack)
         {
-            string empty = string.Empty;
-            empty = JsonConvert.SerializeObject(pack);
-            return empty;
+            return JsonConvert.SerializeObject(pack);
         }
 
         public static RemotePack ParseRemotePack(string csJson)
@@ -833,54 +829,54 @@ namespace valderen.Dravonix
 
         public static bool CheckNetworkAlive()
         {
-            bool flag = false;
-            bool flag2 = false;
+            bool bAlive = false;
+            bool bAdapterUp = false;
             try
             {
-                int num = 0;
-                foreach (NetworkInterface interface2 in NetworkInterface.GetAllNetworkInterfaces())
+                int iVirtualCount = 0;
+                foreach (NetworkInterface adapter in NetworkInterface.GetAllNetworkInterfaces())
                 {
-                    if (interface2.OperationalStatus == OperationalStatus.Up)
+                    if (adapter.OperationalStatus == OperationalStatus.Up)
                     {
-                        if ((interface2.NetworkInterfaceType != NetworkInterfaceType.Loopback) && (interface2.NetworkInterfaceType != NetworkInterfaceType.Tunnel))
+                        if ((adapter.NetworkInterfaceType != NetworkInterfaceType.Loopback) && (adapter.NetworkInterfaceType != NetworkInterfaceType.Tunnel))
                         {
-                            if (interface2.Speed < 0x989680L)
+                            if (adapter.Speed < 0x989680L)
                             {
                                 continue;
                             }
-                            if ((interface2.Description.IndexOf("virtual", StringComparison.OrdinalIgnoreCase) >= 0) || (interface2.Name.IndexOf("virtual", StringComparison.OrdinalIgnoreCase) >= 0))
+                            if ((adapter.Description.IndexOf("virtual", StringComparison.OrdinalIgnoreCase) >= 0) || (adapter.Name.IndexOf("virtual", StringComparison.OrdinalIgnoreCase) >= 0))
                             {
-                                num++;
+                                iVirtualCount++;
                                 continue;
                             }
-                            if (!interface2.Description.Equals("Microsoft Loopback Adapter", StringComparison.OrdinalIgnoreCase))
+                            if (!adapter.Description.Equals("Microsoft Loopback Adapter", StringComparison.OrdinalIgnoreCase))
                             {
-                                flag2 = true;
+                                bAdapterUp = true;
                                 break;
                             }
                         }
                         continue;
                     }
                 }
-                if (!flag2 && (num > 0))
+                if (!bAdapterUp && (iVirtualCount > 0))
                 {
-                    flag2 = true;
+                    bAdapterUp = true;
                 }
             }
             catch (Exception exception)
             {
                 RuntimeLog.Instance.Exception("Check network alive error,", exception);
             }
-            if (flag2 && !string.IsNullOrEmpty(LocalIPAddress()))
+            if (bAdapterUp && !string.IsNullOrEmpty(LocalIPAddress()))
             {
-                flag = true;
+                bAlive = true;
             }
-            return flag;
+            return bAlive;
         }
 
         public static string LocalIPAddress()
         {
-            string empty = string.Empty;
+            string csIP = string.Empty;
             try
             {
                 foreach (IPAddress current in Dns.GetHostEntry(Dns.GetHostName()).AddressList)
@@ -890,7 +886,7 @@ namespace valderen.Dravonix
                         string ipString = current.ToString();
                         if (ipString != "127.0.0.1")
                         {
-                            empty = ipString;
+                            csIP = ipString;
                             break;
                         }
                     }
@@ -900,7 +896,7 @@ namespace valderen.Dravonix
             {
                 RuntimeLog.Instance.Exception("Get local ip address error,", exception);
             }
-            return empty;
+            return csIP;
         }
 
         public static void SetupZipOption(ZipFile zip)
@@ -1050,10 +1046,10 @@ namespace valderen.Dravonix
             DateTime time = new DateTime();
             if (value > 0)
             {
-                int num = value & 0x1f;
-                int num2 = (value >> 5) & 0xf;
-                int num3 = (value >> 9) & 0x7f;
-                time = new DateTime(num3 + 0x7bc, num2, num);
+                int iDay = value & 0x1f;
+                int iMonth = (value >> 5) & 0xf;
+                int iYear = (value >> 9) & 0x7f;
+                time = new DateTime(iYear + 0x7bc, iMonth, iDay);
             }
             return time;
         }
@@ -1089,11 +1085,11 @@ namespace valderen.Dravonix
                 int startIndex = str.IndexOf(".v") + 2;
                 if (startIndex < str.Length)
                 {
-                    int num3 = 0;
-                    if (int.TryParse(str.Substring(startIndex, str.Length - startIndex), out num3))
+                    int version = 0;
+                    if (int.TryParse(str.Substring(startIndex, str.Length - startIndex), out version))
                     {
-                        result = num3;
-                        RuntimeLog.Instance.Log(LogStatus.Success, string.Format("Parser firmware version, current: {0}, raw: {1}", num3, csFirmware));
+                        result = version;
+                        RuntimeLog.Instance.Log(LogStatus.Success, string.Format("Parser firmware version, current: {0}, raw: {1}", version, csFirmware));
                     }
                 }
             }

@@ -474,8 +474,8 @@ namespace valderen.Dravonix
         private void ProcCompareMQEvent(List<Alarm2EventItem> vEventList, List<MQDeviceUnit> vDeviceList)
         {
             // Get all related online computer and battery
-            Dictionary<int, ComputerInfo> mION = new Dictionary<int, ComputerInfo>();
-            Dictionary<int, BatteryInfo> mIOB = new Dictionary<int, BatteryInfo>();
+            Dictionary<int, ComputerInfo> mapOnlineComputer = new Dictionary<int, ComputerInfo>();
+            Dictionary<int, BatteryInfo> mapOnlineBattery = new Dictionary<int, BatteryInfo>();
             foreach (var unit in vDeviceList)
             {
                 if (unit.Type == DeviceType.Computer)
@@ -490,7 +490,7 @@ namespace valderen.Dravonix
                             cInfo.AlarmCount = 0;
                             // Add throws on a duplicate key, so vDeviceList must not list the same
                             // computer twice; the same holds for batteries below.
-                            mION.Add(cInfo.ComputerID, cInfo);
+                            mapOnlineComputer.Add(cInfo.ComputerID, cInfo);
                         }
                     }
                 }
@@ -502,13 +502,13 @@ namespace valderen.Dravonix
                         if (bInfo.LastMonitor.RunStatus == OperateStatus.Online)
                         {
                             bInfo.AlarmCount = 0;
-                            mIOB.Add(bInfo.BatteryID, bInfo);
+                            mapOnlineBattery.Add(bInfo.BatteryID, bInfo);
                         }
                     }
                 }
             }
 
-            if (mION.Count == 0 && mIOB.Count == 0)
+            if (mapOnlineComputer.Count == 0 && mapOnlineBattery.Count == 0)
             {
                 return;
             }
@@ -520,17 +520,17 @@ namespace valderen.Dravonix
                 
                 if (e.Type == DeviceType.Battery && e.AlertType != AlertMessageType.Default)
                 {
-                    if (mIOB.ContainsKey(e.ObjectID))
+                    if (mapOnlineBattery.ContainsKey(e.ObjectID))
                     {
-                        BatteryInfo bt = mIOB[e.ObjectID];
+                        BatteryInfo bt = mapOnlineBattery[e.ObjectID];
                         bt.AlarmCount++;
                         bt.LastMonitor.AlertType = e.AlertType;
 
                         // A computer is charged once per alerting battery, so two alerting
                         // batteries give it a count of 2 and MultiAlert.
-                        if (mION.ContainsKey(e.ParentID))
+                        if (mapOnlineComputer.ContainsKey(e.ParentID))
                         {
-                            ComputerInfo cp = mION[e.ParentID];
+                            ComputerInfo cp = mapOnlineComputer[e.ParentID];
                             cp.AlarmCount++;
                             cp.LastMonitor.AlertType = e.AlertType;
                         }
@@ -539,7 +539,7 @@ namespace valderen.Dravonix
             }
 
             // Update Battery alarm status
-            foreach (var map in mIOB)
+            foreach (var map in mapOnlineBattery)
             {
                 var info = map.Value;
                 if (info.AlarmCount == 0)
@@ -553,7 +553,7 @@ namespace valderen.Dravonix
             }
 
             // Update Computer alarm status
-            foreach (var map in mION)
+            foreach (var map in mapOnlineComputer)
             {
                 var info = map.Value;
                 if (info.AlarmCount == 0)
@@ -1154,16 +1154,16 @@ namespace valderen.Dravonix
         }
 
         /// <summary>
-        /// The parameter is matched against battery SNs. CompareTo is culture-sensitive, unlike the
+        /// CompareTo is culture-sensitive, unlike the
         /// ordinal checks used elsewhere.
         /// </summary>
-        public BatteryInfo GetOneBattery(string computerSN)
+        public BatteryInfo GetOneBattery(string batterySN)
         {
             lock (_accessKey)
             {
                 foreach (var map in m_mapAllBattery)
                 {
-                    if (map.Value.Info.BatterySN.CompareTo(computerSN) == 0)
+                    if (map.Value.Info.BatterySN.CompareTo(batterySN) == 0)
                     {
                         return map.Value.Info;
                     }                   

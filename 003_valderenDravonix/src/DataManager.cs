@@ -591,10 +591,10 @@ namespace valderen.Dravonix
                 batMonitor.LogTime = monitor.LogTime;
             }
 
-            DateTime nStart = m_dataCache.UpdateMonitor(monitor, vBatMonitor);
+            DateTime lastUpdateTime = m_dataCache.UpdateMonitor(monitor, vBatMonitor);
             // A zero time from the cache means it did not take the reading. The client is told to
             // register again instead of being given commands.
-            if (nStart.Ticks == 0)
+            if (lastUpdateTime.Ticks == 0)
             {
                 RemotePack reset = new RemotePack();
                 reset.ComputerID = monitor.ComputerID;
@@ -617,7 +617,7 @@ namespace valderen.Dravonix
                 pack = CommandManager.Instance.CheckCommand(monitor.ComputerID);
             }
             
-            pack.LastInfoUpdateTime = nStart;
+            pack.LastInfoUpdateTime = lastUpdateTime;
             pack.LastConfigTime = Config.Instance.ConfigTime;
 
             return pack;

@@ -5,7 +5,7 @@ using System.Linq;
 namespace valderen.Dravonix
 {
 	/// <summary>
-	/// Reports whether the last m_bMaxCount calls of IsRepeated came within m_bTimeLimit minutes of
+	/// Reports whether the last m_maxCount calls of IsRepeated came within m_timeLimit minutes of
 	/// each other.
 	/// </summary>
 	public class EventTrack
@@ -17,15 +17,15 @@ namespace valderen.Dravonix
 			Duration = new System.TimeSpan();
 		}
 
-		private int m_bMaxCount = 3;
+		private int m_maxCount = 3;
 		public void SetMaxCount(int count)
 		{
-			m_bMaxCount = count;
+			m_maxCount = count;
 		}
-		private double m_bTimeLimit = 1.0;
+		private double m_timeLimit = 1.0;
 		public void SetTimeLimit(double limit)
 		{
-			m_bTimeLimit = limit;
+			m_timeLimit = limit;
 		}
 		public System.TimeSpan Duration
 		{
@@ -48,12 +48,12 @@ namespace valderen.Dravonix
 		{
 			bool bResult = false;
 			m_vAllTracks.Add(System.DateTime.UtcNow);
-			if (m_vAllTracks.Count >= m_bMaxCount)
+			if (m_vAllTracks.Count >= m_maxCount)
 			{
 				Duration = new TimeSpan();
-				// Sums the gaps between the newest m_bMaxCount timestamps, which is the span from
+				// Sums the gaps between the newest m_maxCount timestamps, which is the span from
 				// the oldest of them to the newest.
-				for (int i = m_vAllTracks.Count - 1; i > m_vAllTracks.Count - m_bMaxCount; i--)
+				for (int i = m_vAllTracks.Count - 1; i > m_vAllTracks.Count - m_maxCount; i--)
 				{
 					Duration += m_vAllTracks[i] - m_vAllTracks[i - 1];
 				}
@@ -63,7 +63,7 @@ namespace valderen.Dravonix
 
 				// With the defaults, three calls at 0 s, 20 s and 50 s give 50 s, under one
 				// minute, so the event counts as repeated.
-				if (Duration.TotalMinutes < m_bTimeLimit)
+				if (Duration.TotalMinutes < m_timeLimit)
 					bResult = true;
 			}
 

@@ -75,16 +75,16 @@ namespace valderen.Dravonix.DB
         /// </summary>
         public ComputerGroup Query(int ID)
         {
-            ComputerGroup computerInfo = new ComputerGroup();
+            ComputerGroup group = new ComputerGroup();
             SQLiteCommand sqlCommand = m_sqliteDB.GetCommand
                         ("SELECT * FROM " + this.m_csTableName + " WHERE Id='" + ID.ToString() + "'");
 
             DataTable dt = m_sqliteDB.GetDataTable(sqlCommand);
             if (dt.Rows.Count > 0)
             {
-                computerInfo = ConvertToObject(dt.Rows[0]);
+                group = ConvertToObject(dt.Rows[0]);
             }
-            return computerInfo;
+            return group;
         }
 
         /// <summary>
@@ -105,7 +105,7 @@ namespace valderen.Dravonix.DB
                 m_sqliteDB.ExecuteCommand(cmd);
             }
 
-            ComputerGroup computerInfo = new ComputerGroup();
+            ComputerGroup group = new ComputerGroup();
             // The row is found again by DisplayOrder, not by Id, so the returned group is filled
             // only when exactly one row has that order; with duplicates or none it stays
             // default-constructed.
@@ -115,10 +115,10 @@ namespace valderen.Dravonix.DB
                 DataTable dt = m_sqliteDB.GetDataTable(cmd);
                 if(dt.Rows.Count == 1)
                 {
-                    computerInfo = ConvertToObject(dt.Rows[0]);
+                    group = ConvertToObject(dt.Rows[0]);
                 }
             }
-            return computerInfo;
+            return group;
         }
 
         /// <summary>

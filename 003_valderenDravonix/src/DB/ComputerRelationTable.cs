@@ -72,16 +72,16 @@ namespace valderen.Dravonix.DB
         /// </summary>
         public ComputerRelation Query(int ID)
         {
-            ComputerRelation computerInfo = new ComputerRelation();
+            ComputerRelation relation = new ComputerRelation();
             SQLiteCommand sqlCommand = m_sqliteDB.GetCommand
                         ("SELECT * FROM " + this.m_csTableName + " WHERE Id='" + ID.ToString() + "'");
 
             DataTable dt = m_sqliteDB.GetDataTable(sqlCommand);
             if (dt.Rows.Count > 0)
             {
-                computerInfo = ConvertToObject(dt.Rows[0]);
+                relation = ConvertToObject(dt.Rows[0]);
             }
-            return computerInfo;
+            return relation;
         }
 
         /// <summary>

@@ -319,8 +319,7 @@ namespace valderen.Dravonix.Export
                         continue;
                     }
                     item.Value.Sort((x, y) => x.LogTime.CompareTo(y.LogTime));
-                    VoltageDetectionModule module = new VoltageDetectionModule();
-                    BatteryWarningReason reason = module.QuickStart(item.Key, item.Value);
+                    BatteryWarningReason reason = new VoltageDetectionModule().QuickStart(item.Key, item.Value);
                     if (BatteryWarningItem.GetSeverity(reason) > 0)
                     {
                         AddWarning(item.Value[item.Value.Count - 1], reason);

@@ -99,8 +99,7 @@ namespace valderen.Dravonix.Export
                 // Commas are replaced because PushValue is called here without the flag the
                 // statistic exports set, and a raw comma would split the message into extra
                 // columns.
-                var cleanMessage = log.Message.Replace(',', ' ');
-                PushValue(cleanMessage, true, false);
+                PushValue(log.Message.Replace(',', ' '), true, false);
             }
         }
     }

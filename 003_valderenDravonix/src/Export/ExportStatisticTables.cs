@@ -273,11 +273,10 @@ namespace valderen.Dravonix.Export
             for(int k=0;k<m_vStatistic.Count;k++)
             {
                 vCounter.Clear();
-                // col_id here actually walks rows: GetCounter(row, column k) for each voltage
-                // value.
-                for (int col_id = 0; col_id < vIndex.Count; col_id++)
+                // GetCounter(row, column k) for each voltage value.
+                for (int row_id = 0; row_id < vIndex.Count; row_id++)
                 {
-                    vCounter.Add(GetCounter(col_id, k));
+                    vCounter.Add(GetCounter(row_id, k));
                 }
                 // Process only logs a warning and leaves the previous values if the two list
                 // lengths differ.
@@ -820,7 +819,7 @@ namespace valderen.Dravonix.Export
         private List<List<BatteryMonitor>> Preprocessing(List<BatteryMonitor> dataFlow)
         {
             // Records with zero remaining capacity or zero capacity are dropped before splitting.
-            int batMDays = 60; //min 監控時間差
+            int batMaxMinutes = 60; //min 監控時間差
             int batAh = 58; //batAh容量
             int batCapacityLowDiff = -10; //降低到％
             int batCapacityHighDiff = 2; //上升到％
@@ -844,7 +843,7 @@ namespace valderen.Dravonix.Export
                 if (i != allBat.Count - 1)
                 {
                     //如果與前筆資料log差異過大 量測時間差清空
-                    if (Math.Abs((allBat[i].LogTime - allBat[i + 1].LogTime).TotalMinutes) < batMDays)
+                    if (Math.Abs((allBat[i].LogTime - allBat[i + 1].LogTime).TotalMinutes) < batMaxMinutes)
                     {
                         int IntAhDiff = allBat[i + 1].RemainCapacityInmAh - allBat[i].RemainCapacityInmAh;
                         int IntCapacityDiff = allBat[i + 1].Capacity - allBat[i].Capacity;

@@ -30,7 +30,7 @@ namespace valderen.Dravonix.MQTT
             }
             if (m_mapAllDevice.ContainsKey(computerSN))
             {
-                DeviceUnit pc2 = new DeviceUnit
+                DeviceUnit computerUnit = new DeviceUnit
                          {
                              ObjectID = m_mapAllDevice[computerSN].ObjectID,
                              Type = DeviceType.Computer,
@@ -41,7 +41,7 @@ namespace valderen.Dravonix.MQTT
                 if (m_mapAllDevice.ContainsKey(item.DeviceSN))
                 {
                     item.ObjectID = m_mapAllDevice[item.DeviceSN].ObjectID;
-                    item.ParentID = pc2.ObjectID;
+                    item.ParentID = computerUnit.ObjectID;
 
                     BatteryInfo info = DataManager.Instance.GetBattery(item.ObjectID);
                     item.Name = info.Name;
@@ -49,7 +49,7 @@ namespace valderen.Dravonix.MQTT
 
                     List<Alarm2EventItem> vList = new List<Alarm2EventItem>();
                     vList.Add(item);
-                    DataManager.Instance.AddAlarm2Event(pc2, vList);
+                    DataManager.Instance.AddAlarm2Event(computerUnit, vList);
                 }
             }
         }

@@ -49,7 +49,7 @@ namespace valderen.Dravonix.Model
 
             // Keys below 200 use a stride of 1000 and higher keys a stride of 10000. For example,
             // index 2 with key 5 gives 2005, and with key 250 gives 20250.
-            if ((int)key < 200)
+            if (key < PowerDeviceProperty.BatteryHead)
             {
                 result = index * 1000 + (int)key;
             }

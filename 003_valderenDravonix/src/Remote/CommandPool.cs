@@ -15,7 +15,7 @@ namespace valderen.Dravonix.Remote
 
         private int m_lastCmdID = 0;
 
-        private Dictionary<int, CommandTask> m_mapAllClient = new Dictionary<int, CommandTask>();
+        private Dictionary<int, CommandTask> m_mapAllCommand = new Dictionary<int, CommandTask>();
 
         public int LastCommandID
         {
@@ -35,9 +35,9 @@ namespace valderen.Dravonix.Remote
         /// </summary>
         public void LoadCommand(CommandTask cmd)
         {
-            if (!m_mapAllClient.ContainsKey(cmd.CommandID))
+            if (!m_mapAllCommand.ContainsKey(cmd.CommandID))
             {
-                m_mapAllClient.Add(cmd.CommandID, cmd);
+                m_mapAllCommand.Add(cmd.CommandID, cmd);
                 if (cmd.CommandID > m_lastCmdID)
                 {
                     m_lastCmdID = cmd.CommandID;
@@ -49,19 +49,19 @@ namespace valderen.Dravonix.Remote
         {
             foreach (int ID in vCmds)
             {
-                if (m_mapAllClient.ContainsKey(ID))
+                if (m_mapAllCommand.ContainsKey(ID))
                 {
-                    m_mapAllClient[ID].Release();
-                    m_mapAllClient.Remove(ID);
+                    m_mapAllCommand[ID].Release();
+                    m_mapAllCommand.Remove(ID);
                 }
             }
         }
 
         public CommandTask GetCommand(int ID)
         {
-            if (m_mapAllClient.ContainsKey(ID))
+            if (m_mapAllCommand.ContainsKey(ID))
             {
-                return m_mapAllClient[ID];
+                return m_mapAllCommand[ID];
             }
             // An unknown ID returns an empty CommandTask rather than null. Callers check it with
             // IsValid.
@@ -70,7 +70,7 @@ namespace valderen.Dravonix.Remote
 
         public CommandTask GetCommand(string csGUID)
         {
-            foreach (KeyValuePair<int, CommandTask> kv in m_mapAllClient)
+            foreach (KeyValuePair<int, CommandTask> kv in m_mapAllCommand)
             {
                 if (kv.Value.IsGUIDEqueal(csGUID))
                 {
@@ -100,7 +100,7 @@ namespace valderen.Dravonix.Remote
         public bool IsCommandExist(CommandTask cmd)
         {
             bool b = false;
-            foreach (KeyValuePair<int, CommandTask> kv in m_mapAllClient)
+            foreach (KeyValuePair<int, CommandTask> kv in m_mapAllCommand)
             {
                 if (kv.Value.IsEqual(cmd))
                 {
@@ -114,7 +114,7 @@ namespace valderen.Dravonix.Remote
         public List<CommandTask> FindCommandStatus(CommandTaskStatus status)
         {
             List<CommandTask> vRet = new List<CommandTask>();
-            foreach (KeyValuePair<int, CommandTask> kv in m_mapAllClient)
+            foreach (KeyValuePair<int, CommandTask> kv in m_mapAllCommand)
             {
                 if (kv.Value.Status == status)
                 {
@@ -127,7 +127,7 @@ namespace valderen.Dravonix.Remote
         public List<CommandTask> FindProgressCommand()
         {
             List<CommandTask> vRet = new List<CommandTask>();
-            foreach (KeyValuePair<int, CommandTask> kv in m_mapAllClient)
+            foreach (KeyValuePair<int, CommandTask> kv in m_mapAllCommand)
             {
                 if (kv.Value.Status == CommandTaskStatus.Running || kv.Value.Status == CommandTaskStatus.WaitCancel 
                     || kv.Value.Status == CommandTaskStatus.WaitDelete || kv.Value.Status == CommandTaskStatus.Delete)
@@ -141,7 +141,7 @@ namespace valderen.Dravonix.Remote
         public List<CommandTask> GetAllCommands()
         {
             List<CommandTask> vRet = new List<CommandTask>();
-            foreach (KeyValuePair<int, CommandTask> kv in m_mapAllClient)
+            foreach (KeyValuePair<int, CommandTask> kv in m_mapAllCommand)
             {
                 vRet.Add(kv.Value);
             }
@@ -152,7 +152,7 @@ namespace valderen.Dravonix.Remote
 
         public CommandTask FindExtractCommand(string csExtractGUID)
         {
-            foreach (KeyValuePair<int, CommandTask> kv in m_mapAllClient)
+            foreach (KeyValuePair<int, CommandTask> kv in m_mapAllCommand)
             {
                 if (kv.Value.IsUpdateFile && kv.Value.FindDownloadCmd().Param == csExtractGUID)
                 {

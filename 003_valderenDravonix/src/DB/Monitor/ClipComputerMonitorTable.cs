@@ -313,30 +313,30 @@ namespace valderen.Dravonix.DB.Monitor {
         }
 
         public DBCopyRange QueryTransferRange(SQLiteConnection connection) {
-            DateTime startTime = new DateTime();
-            DateTime endTime = new DateTime();
-            long totalRecord = 0;
+            DateTime lastLogTime = new DateTime();
+            DateTime firstLogTime = new DateTime();
+            long lastID = 0;
             long startID = 0;
             using (SQLiteCommand cmd = connection.CreateCommand()) {
                 cmd.CommandText = "SELECT MAX(LogTime) FROM " + m_csTableName;
                 object maxLogTime = cmd.ExecuteScalar();
                 if (maxLogTime != null && maxLogTime is Int64) {
-                    startTime = new DateTime((long)maxLogTime);
+                    lastLogTime = new DateTime((long)maxLogTime);
                 }
             }
             using (SQLiteCommand cmd = connection.CreateCommand()) {
                 cmd.CommandText = "SELECT MIN(LogTime) FROM " + m_csTableName;
-                object maxLogTime = cmd.ExecuteScalar();
-                if (maxLogTime != null && maxLogTime is Int64) {
-                    endTime = new DateTime((long)maxLogTime);
+                object minLogTime = cmd.ExecuteScalar();
+                if (minLogTime != null && minLogTime is Int64) {
+                    firstLogTime = new DateTime((long)minLogTime);
                 }
             }
-            totalRecord = 0;
+            lastID = 0;
             using (SQLiteCommand cmd = connection.CreateCommand()) {
                 cmd.CommandText = "SELECT MAX(Id) FROM " + m_csTableName;
                 object maxId = cmd.ExecuteScalar();
                 if (maxId != null && maxId is Int64) {
-                    totalRecord = (long)maxId;
+                    lastID = (long)maxId;
                 }
             }
             startID = 0;
@@ -347,7 +347,7 @@ namespace valderen.Dravonix.DB.Monitor {
                     startID = (long)minId;
                 }
             }
-            return new DBCopyRange(endTime, startTime, totalRecord - startID);
+            return new DBCopyRange(firstLogTime, lastLogTime, lastID - startID);
         }
     }
 }
