@@ -580,7 +580,7 @@ namespace ClientAP
 
             // Drives the detector's device-change handling once, without waiting for a system
             // notification.
-            m_usbDetector.OnDeviceChange(new IntPtr(0x8000), false);
+            m_usbDetector.OnDeviceChange(new IntPtr(Win32.DBT_DEVICEARRIVAL), false);
 
             LoadDataProgressBar.IsIndeterminate = false;
             LoadDataGrid.Visibility = Visibility.Hidden;

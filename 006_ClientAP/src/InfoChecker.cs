@@ -47,7 +47,7 @@ namespace ClientAP
             try
             {
                 ComputerInfo new_info = new ComputerInfo();
-                List<string> esns = new List<string>();
+                List<string> vBatterySN = new List<string>();
                 List<BatteryInfo> new_bat_infos = new List<BatteryInfo>();
                 List<BatteryInfo> new_external_infos = new List<BatteryInfo>();
 
@@ -56,12 +56,12 @@ namespace ClientAP
                 m_computer.QueryAllBatteryInfo(new_bat_infos);
                 foreach (BatteryInfo one in new_bat_infos)
                 {
-                    esns.Add(one.BatterySN);
+                    vBatterySN.Add(one.BatterySN);
                 }
 
                 // Properties are applied only when the query reports success; on failure the
                 // sampler keeps its old data, though the finish message is still logged.
-                if (collect.QueryDeviceInfo(m_computer.Info.ComputerSN, out new_info, esns, out new_external_infos) == true)
+                if (collect.QueryDeviceInfo(m_computer.Info.ComputerSN, out new_info, vBatterySN, out new_external_infos) == true)
                 {
                     m_computer.UpdateComputerProperty(new_info);
                     m_computer.UpdateBatteryProperty(new_external_infos);

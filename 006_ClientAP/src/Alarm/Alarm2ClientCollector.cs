@@ -59,12 +59,12 @@ namespace ClientAP.Alarm
             });
 
             List<Alarm2EventItem> vHistory = new List<Alarm2EventItem>();
-            DateTime tmStableOne = DateTime.UtcNow - m_oneWeekSpan;
+            DateTime tmOneWeekAgo = DateTime.UtcNow - m_oneWeekSpan;
             for (LinkedListNode<Alarm2EventItem> itemNode = m_vHistoryEvent.First; 
                 itemNode != null; 
                 itemNode = itemNode.Next)
             {
-                if (itemNode.Value.LogTime > tmStableOne)
+                if (itemNode.Value.LogTime > tmOneWeekAgo)
                 {
                     vHistory.Add(itemNode.Value);
                 }
@@ -96,7 +96,7 @@ namespace ClientAP.Alarm
 				m_vHistoryEvent.AddFirst(historyEvent);
 			}
 
-			DateTime tmStableOne = DateTime.UtcNow - m_oneWeekSpan;
+			DateTime tmOneWeekAgo = DateTime.UtcNow - m_oneWeekSpan;
 			LinkedListNode<Alarm2EventItem> prevNode;
 			// Trims from the tail and stops at the first event within the week. This assumes the
 			// list is ordered by time; an older event behind a newer one survives.
@@ -105,7 +105,7 @@ namespace ClientAP.Alarm
 				itemNode = prevNode)
 			{
 				prevNode = itemNode.Previous;
-				if (itemNode.Value.LogTime < tmStableOne)
+				if (itemNode.Value.LogTime < tmOneWeekAgo)
 				{
 					m_vHistoryEvent.RemoveLast();
 				}

@@ -157,18 +157,18 @@ namespace ClientAP.Alarm
                 device.CompareTime = DateTime.UtcNow;
                 while (pack.IsComputerValid)
                 {
-                    Alarm2Passport p1 = pack.GetComputer(device);
-                    if (p1 != null)
+                    Alarm2Passport computerPassport = pack.GetComputer(device);
+                    if (computerPassport != null)
                     {
-                        m_monitor.Compare(p1);
+                        m_monitor.Compare(computerPassport);
                     }
                 }
                 while (pack.IsBatteryValid)
                 {
-                    Alarm2Passport p2 = pack.GetBattery(device);
-                    if (p2 != null && p2.ComputerID == info.ComputerID)
+                    Alarm2Passport batteryPassport = pack.GetBattery(device);
+                    if (batteryPassport != null && batteryPassport.ComputerID == info.ComputerID)
                     {
-                        m_monitor.Compare(p2);
+                        m_monitor.Compare(batteryPassport);
                     }
                 }
                 m_collector.CollectEvent();

@@ -355,13 +355,13 @@ namespace ClientAP.Hardware
         }
 
         /// <summary>
-        /// Fills the present voltage from bytes 4 and 5, despite the parameter name.
+        /// Fills the present voltage from bytes 4 and 5.
         /// </summary>
-        private void GetVoltage(byte[] rowData, ref int designVoltage)
+        private void GetVoltage(byte[] rowData, ref int voltage)
         {
             _lowBuf = Convert.ToByte(rowData[4]);
             _highBuf = Convert.ToByte(rowData[5]) << 8;
-            designVoltage = _lowBuf + _highBuf;
+            voltage = _lowBuf + _highBuf;
         }
 
         private void GetManufactureDate(byte[] rowData, ref DateTime manufactureDate)
@@ -420,10 +420,10 @@ namespace ClientAP.Hardware
             String result = string.Empty;
             // Bytes 36 to 54 give 19 characters, one byte per char. Zero bytes stay in the string
             // as '\0'.
-            for (int century = 36; century <= 54; century++)
+            for (int i = 36; i <= 54; i++)
             {
-                char steelChar = Convert.ToChar(rowData[century]);
-                result = result + steelChar;
+                char serChar = Convert.ToChar(rowData[i]);
+                result = result + serChar;
             }
             serNum = result;
         }

@@ -172,21 +172,21 @@ namespace ClientAP.Hardware
             {
                 try
                 {
-                    uint vf = 0, vg = 0;
+                    uint inBytesPerSec = 0, outBytesPerSec = 0;
                     MeasureObjList[i].Action();
-                    MeasureObjList[i].feedbackData(out vf, out vg);
+                    MeasureObjList[i].feedbackData(out inBytesPerSec, out outBytesPerSec);
                     if (MeasureObjList[i].GetType().Name == typeof(NetworkMeasure).Name)
                     {
                         // Reinterprets the unsigned value as signed and clamps it to 0, so a value
                         // at or above 2^31 (for example 0xFFFFFFFF, which is -1) becomes 0 instead
                         // of a negative speed.
-                        Monitor.NetworkDownSpeed = (int)((int)vf < 0 ? 0 : vf);
-                        Monitor.NetworkUpSpeed = (int)((int)vg < 0 ? 0 : vg);
+                        Monitor.NetworkDownSpeed = (int)((int)inBytesPerSec < 0 ? 0 : inBytesPerSec);
+                        Monitor.NetworkUpSpeed = (int)((int)outBytesPerSec < 0 ? 0 : outBytesPerSec);
                     }
                     else if (MeasureObjList[i].GetType().Name == typeof(HardDiskMeasure).Name)
                     {
-                        Monitor.HardDiskReadSpeed = (int)((int)vf < 0 ? 0 : vf);
-                        Monitor.HardDiskWriteSpeed = (int)((int)vg < 0 ? 0 : vg);
+                        Monitor.HardDiskReadSpeed = (int)((int)inBytesPerSec < 0 ? 0 : inBytesPerSec);
+                        Monitor.HardDiskWriteSpeed = (int)((int)outBytesPerSec < 0 ? 0 : outBytesPerSec);
                     }
                 }
                 catch (Exception ex)

@@ -667,15 +667,15 @@ namespace ClientAP.Hardware
         /// </summary>
         public int GetRemainPower()
         {
-            int iMax=0;
+            int iTotal=0;
             foreach (var data in m_vAllBatteryData)
             {
                 if (data.Info.Status == BatteryStatus.Present)
                 {
-                    iMax += data.Monitor.RemainCapacityInmAh;
+                    iTotal += data.Monitor.RemainCapacityInmAh;
                 }
             }
-            return iMax;
+            return iTotal;
         }
     }
 }

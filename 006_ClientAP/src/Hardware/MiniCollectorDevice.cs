@@ -81,8 +81,7 @@ namespace ClientAP.Hardware
 
         private void CollectBattery(int index, Bat.Variable batInfo)
         {
-            int iElementIndex = index;
-            Add(index, PowerDeviceProperty.BatteryIndex, (Object)iElementIndex);
+            Add(index, PowerDeviceProperty.BatteryIndex, (Object)index);
             Add(index, PowerDeviceProperty.Owner, (Object)BatteryOwner.PrimaryBBat);
 
             // The serial is a fixed 19-byte field; unused bytes come as NUL.

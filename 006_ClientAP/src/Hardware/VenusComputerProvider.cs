@@ -19,38 +19,38 @@ namespace ClientAP.Hardware
         {
             if (Collector.Plugged)
             {
-                string str = Collector.Get(0, PowerDeviceProperty.DeviceSerialNumber) as string;
-                // str is trimmed only when the SDK returns a string for the serial; otherwise null
+                string csSN = Collector.Get(0, PowerDeviceProperty.DeviceSerialNumber) as string;
+                // csSN is trimmed only when the SDK returns a string for the serial; otherwise null
                 // is passed on.
-                VerifyComputerSN((str == null) ? null : str.Trim());
+                VerifyComputerSN((csSN == null) ? null : csSN.Trim());
                 Info.Name = SimulateHelper.GetHostName(0);
-                string str2 = Collector.Get(0, PowerDeviceProperty.ProductName) as string;
-                if (string.IsNullOrEmpty(str2))
+                string csProductName = Collector.Get(0, PowerDeviceProperty.ProductName) as string;
+                if (string.IsNullOrEmpty(csProductName))
                 {
-                    str2 = "valderenDevice";
+                    csProductName = "valderenDevice";
                 }
                 else
                 {
-                    RuntimeLog.Instance.Log(LogStatus.Default, "Query product name by SDK: " + str2);
+                    RuntimeLog.Instance.Log(LogStatus.Default, "Query product name by SDK: " + csProductName);
                 }
-                Info.ProductName = str2;
-                string str3 = Collector.Get(0, PowerDeviceProperty.PlatformName) as string;
-                Info.PlatformName = str3;
-                RuntimeLog.Instance.Log(LogStatus.Default, "Query platform name by SDK: " + str3);
+                Info.ProductName = csProductName;
+                string csPlatformName = Collector.Get(0, PowerDeviceProperty.PlatformName) as string;
+                Info.PlatformName = csPlatformName;
+                RuntimeLog.Instance.Log(LogStatus.Default, "Query platform name by SDK: " + csPlatformName);
                 valderenPlatform platform = (valderenPlatform) Collector.Get(0, PowerDeviceProperty.PlatformType);
                 Info.SDKPlatform = platform;
                 RuntimeLog.Instance.Log(LogStatus.Default, "Query platform type: " + platform.ToString());
                 Info.BIOSVersion = Collector.Get(0, PowerDeviceProperty.BIOSVersion) as string;
                 Info.BIOSBuildDate = Collector.Get(0, PowerDeviceProperty.BIOSBuildDate) as string;
-                string str4 = Collector.Get(0, PowerDeviceProperty.ECVersion) as string;
-                if (!string.IsNullOrEmpty(str4))
+                string csECVersion = Collector.Get(0, PowerDeviceProperty.ECVersion) as string;
+                if (!string.IsNullOrEmpty(csECVersion))
                 {
-                    Info.ECVersion = str4;
+                    Info.ECVersion = csECVersion;
                 }
-                string str5 = Collector.Get(0, PowerDeviceProperty.SDKVersion) as string;
-                if (!string.IsNullOrEmpty(str5))
+                string csSDKVersion = Collector.Get(0, PowerDeviceProperty.SDKVersion) as string;
+                if (!string.IsNullOrEmpty(csSDKVersion))
                 {
-                    Info.ECSDKVersion = str5;
+                    Info.ECSDKVersion = csSDKVersion;
                 }
                 ComputerSpecType specType = Info.GetSpecType();
                 if (((specType == ComputerSpecType.Chantilly) || (specType == ComputerSpecType.Spain)) || (specType == ComputerSpecType.Italy))
@@ -68,12 +68,12 @@ namespace ClientAP.Hardware
             // serial, and the result is persisted.
             if (string.IsNullOrEmpty(Config.Instance.Data.RegisterSN) || (string.CompareOrdinal(csSN, Config.Instance.Data.RegisterSN) != 0))
             {
-                bool flag = false;
+                bool bValidSN = false;
                 if (!string.IsNullOrEmpty(csSN) && (csSN.Length == 9))
                 {
-                    flag = true;
+                    bValidSN = true;
                 }
-                if (flag)
+                if (bValidSN)
                 {
                     RuntimeLog.Instance.Log(LogStatus.Default, "Query computer sn by SDK: " + csSN);
                 }
@@ -110,18 +110,18 @@ namespace ClientAP.Hardware
 
         protected virtual AdaptorStatus DetectPower()
         {
-            AdaptorStatus noCharge = AdaptorStatus.Default;
+            AdaptorStatus status = AdaptorStatus.Default;
             if (Collector.Plugged)
             {
-                noCharge = (AdaptorStatus) Collector.Get(0, PowerDeviceProperty.AdaptorStatus);
+                status = (AdaptorStatus) Collector.Get(0, PowerDeviceProperty.AdaptorStatus);
             }
             // Discharging with chargers drawing over 2 W is reported as Charging, so the slots count as a
             // charge source. m_chargerWatt comes from the previous EstimateTotalPower pass.
-            if (((this.m_chargerWatt != 0f) && (noCharge == AdaptorStatus.Discharging)) && (this.m_chargerWatt > 2f))
+            if (((this.m_chargerWatt != 0f) && (status == AdaptorStatus.Discharging)) && (this.m_chargerWatt > 2f))
             {
-                noCharge = AdaptorStatus.Charging;
+                status = AdaptorStatus.Charging;
             }
-            return noCharge;
+            return status;
         }
 
         public override bool DetectChange()
@@ -132,11 +132,11 @@ namespace ClientAP.Hardware
                 Collector.Sync();
             }
             AdaptorStatus powerStatus = Monitor.PowerStatus;
-            AdaptorStatus status2 = this.DetectPower();
-            if (status2 != powerStatus)
+            AdaptorStatus newStatus = this.DetectPower();
+            if (newStatus != powerStatus)
             {
-                Monitor.PowerStatus = status2;
-                RuntimeLog.Instance.Log(LogStatus.Default, "Detect power status: " + status2.ToString());
+                Monitor.PowerStatus = newStatus;
+                RuntimeLog.Instance.Log(LogStatus.Default, "Detect power status: " + newStatus.ToString());
                 return true;
             }
             return false;
@@ -153,7 +153,7 @@ namespace ClientAP.Hardware
         private void UpdateCapacity(List<BatteryProvider> vBattery)
         {
             List<BatteryMonitor> vList = new List<BatteryMonitor>();
-            List<BatteryMonitor> list2 = new List<BatteryMonitor>();
+            List<BatteryMonitor> vHostList = new List<BatteryMonitor>();
             List<ChargerBatteryProvider> vChargerSlot = new List<ChargerBatteryProvider>();
             foreach (BatteryProvider provider in vBattery)
             {
@@ -162,7 +162,7 @@ namespace ClientAP.Hardware
                     vList.Add(provider.Monitor);
                     if (!provider.Monitor.IsCharger())
                     {
-                        list2.Add(provider.Monitor);
+                        vHostList.Add(provider.Monitor);
                     }
                     else
                     {
@@ -184,8 +184,8 @@ namespace ClientAP.Hardware
             {
                 Monitor.Capacity = this.CalcAvgCapacity(vList);
             }
-            Monitor.AvgHostCapacity = this.CalcAvgCapacity(list2);
-            Monitor.HostBatteryCount = list2.Count;
+            Monitor.AvgHostCapacity = this.CalcAvgCapacity(vHostList);
+            Monitor.HostBatteryCount = vHostList.Count;
             if (vChargerSlot.Count > 0)
             {
                 this.ProcChargerSlot(vChargerSlot);
@@ -202,14 +202,14 @@ namespace ClientAP.Hardware
             }
             else if (count > 1)
             {
-                float num3 = 0f;
+                float fSum = 0f;
                 foreach (BatteryMonitor monitor in vList)
                 {
-                    num3 += monitor.Capacity;
+                    fSum += monitor.Capacity;
                 }
                 // This is the mean rounded half away from zero. For example, 50 and 51 give 50.5,
                 // which becomes 51. An empty list yields 0.
-                capacity = (int) Math.Round((double) (num3 / ((float) count)), 0, MidpointRounding.AwayFromZero);
+                capacity = (int) Math.Round((double) (fSum / ((float) count)), 0, MidpointRounding.AwayFromZero);
             }
             return capacity;
         }
@@ -220,10 +220,10 @@ namespace ClientAP.Hardware
             // charger's average. Other IDs are ignored and keep their old value.
             int chargerSlotCapacity = 0;
             List<BatteryMonitor> vList = new List<BatteryMonitor>();
-            int num2 = 0;
-            List<BatteryMonitor> list2 = new List<BatteryMonitor>();
-            int num3 = 0;
-            List<BatteryMonitor> list3 = new List<BatteryMonitor>();
+            int charger1Capacity = 0;
+            List<BatteryMonitor> vCharger1List = new List<BatteryMonitor>();
+            int charger2Capacity = 0;
+            List<BatteryMonitor> vCharger2List = new List<BatteryMonitor>();
             foreach (ChargerBatteryProvider provider in vChargerSlot)
             {
                 if (provider.ChargerID == 0)
@@ -233,32 +233,32 @@ namespace ClientAP.Hardware
                 }
                 if (provider.ChargerID == 1)
                 {
-                    list2.Add(provider.Monitor);
+                    vCharger1List.Add(provider.Monitor);
                     continue;
                 }
                 if (provider.ChargerID == 2)
                 {
-                    list3.Add(provider.Monitor);
+                    vCharger2List.Add(provider.Monitor);
                 }
             }
             chargerSlotCapacity = this.CalcAvgCapacity(vList);
-            num2 = this.CalcAvgCapacity(list2);
-            num3 = this.CalcAvgCapacity(list3);
-            foreach (ChargerBatteryProvider provider2 in vChargerSlot)
+            charger1Capacity = this.CalcAvgCapacity(vCharger1List);
+            charger2Capacity = this.CalcAvgCapacity(vCharger2List);
+            foreach (ChargerBatteryProvider provider in vChargerSlot)
             {
-                if (provider2.ChargerID == 0)
+                if (provider.ChargerID == 0)
                 {
-                    provider2.Monitor.AvgChargerSlotCapacity = chargerSlotCapacity;
+                    provider.Monitor.AvgChargerSlotCapacity = chargerSlotCapacity;
                     continue;
                 }
-                if (provider2.ChargerID == 1)
+                if (provider.ChargerID == 1)
                 {
-                    provider2.Monitor.AvgChargerSlotCapacity = num2;
+                    provider.Monitor.AvgChargerSlotCapacity = charger1Capacity;
                     continue;
                 }
-                if (provider2.ChargerID == 2)
+                if (provider.ChargerID == 2)
                 {
-                    provider2.Monitor.AvgChargerSlotCapacity = num3;
+                    provider.Monitor.AvgChargerSlotCapacity = charger2Capacity;
                 }
             }
         }
@@ -269,71 +269,71 @@ namespace ClientAP.Hardware
             // ProcChargerSlot before the watt sum is rebuilt below.
             this.UpdateCapacity(vBattery);
             this.m_chargerWatt = 0f;
-            int num = 0;
-            float num2 = 0f;
-            float num3 = 0f;
-            float num4 = 0f;
-            float num5 = 0f;
-            float num6 = 0f;
+            int iPresentCount = 0;
+            float fRemainCapacity = 0f;
+            float fDesignCapacity = 0f;
+            float fSumCurrent = 0f;
+            float fSumPower = 0f;
+            float fChargerCurrent = 0f;
             Monitor.RemainTime = TimeSpan.FromHours(0.0);
             Monitor.RemainTimeInWatt = TimeSpan.FromHours(0.0);
             foreach (BatteryProvider provider in vBattery)
             {
                 if (provider.Info.Status == BatteryStatus.Present)
                 {
-                    num++;
-                    num2 += provider.Monitor.RemainCapacityInmAh;
-                    num3 += provider.Info.DesignCapacityInmAh;
-                    num4 += provider.Monitor.Current;
+                    iPresentCount++;
+                    fRemainCapacity += provider.Monitor.RemainCapacityInmAh;
+                    fDesignCapacity += provider.Info.DesignCapacityInmAh;
+                    fSumCurrent += provider.Monitor.Current;
                     // mA times mV is scaled by 0.001, so the product is taken as mW-range power.
                     // The slot share accumulates into m_chargerWatt.
-                    float num7 = (provider.Monitor.Current * provider.Monitor.Voltage) * 0.001f;
-                    num5 += num7;
+                    float fPower = (provider.Monitor.Current * provider.Monitor.Voltage) * 0.001f;
+                    fSumPower += fPower;
                     if (provider.Monitor.IsCharger())
                     {
-                        this.m_chargerWatt += num7;
-                        num6 += provider.Monitor.Current;
+                        this.m_chargerWatt += fPower;
+                        fChargerCurrent += provider.Monitor.Current;
                     }
                 }
             }
             // When charger slots together draw more than 100 mA the other way, their current is
             // taken back out of the sum so that the run-time estimate reflects only the host
             // batteries. For example, a sum of 1500 with slots at -400 gives 1900.
-            if (num6 < -100f)
+            if (fChargerCurrent < -100f)
             {
-                num4 -= num6;
+                fSumCurrent -= fChargerCurrent;
             }
-            Monitor.SumCurrent = num4;
+            Monitor.SumCurrent = fSumCurrent;
             // Consumption is rounded to 2 decimals.
-            Monitor.SumConsumption = (float) Math.Round((double) num5, 2);
-            if ((Monitor.PowerStatus == AdaptorStatus.Charging) && (num > 0))
+            Monitor.SumConsumption = (float) Math.Round((double) fSumPower, 2);
+            if ((Monitor.PowerStatus == AdaptorStatus.Charging) && (iPresentCount > 0))
             {
-                float num8 = 50f;
-                float num9 = 1900f;
+                float fBlockSize = 50f;
+                float fEstimateCurrent = 1900f;
                 if (base.PowerOutput == PowerOutputStatus.Stable)
                 {
                     // Stable output rounds the live current into 50 mA blocks. The baseline is
                     // only replaced when it drifts by more than 50 mA, so small jitter does not
                     // move the estimate.
-                    num9 = CollectUtil.CalcLargeBlock(num4, num8);
-                    if (Math.Abs((float) (this.m_previousEstimateCurrent - num4)) > num8)
+                    fEstimateCurrent = CollectUtil.CalcLargeBlock(fSumCurrent, fBlockSize);
+                    if (Math.Abs(this.m_previousEstimateCurrent - fSumCurrent) > fBlockSize)
                     {
-                        this.m_previousEstimateCurrent = num4;
+                        this.m_previousEstimateCurrent = fSumCurrent;
                     }
                 }
                 else
                 {
                     // While output is still being sampled, the last settled current is used so the
                     // estimate does not jump on transient readings.
-                    num9 = CollectUtil.CalcLargeBlock(this.m_previousEstimateCurrent, num8);
+                    fEstimateCurrent = CollectUtil.CalcLargeBlock(this.m_previousEstimateCurrent, fBlockSize);
                 }
                 // A non-positive block would give a zero or negative time, so the remaining time
                 // is then left at zero.
-                if (num9 > 0f)
+                if (fEstimateCurrent > 0f)
                 {
                     // Remaining mAh divided by mA gives hours. For example, 3800 mAh at 1900 mA is
                     // 2 h, floored to whole minutes.
-                    TimeSpan span = TimeSpan.FromHours((double) (num2 / num9));
+                    TimeSpan span = TimeSpan.FromHours((double) (fRemainCapacity / fEstimateCurrent));
                     Monitor.RemainTime = TimeSpan.FromMinutes(Math.Floor(span.TotalMinutes));
                 }
             }
@@ -343,7 +343,7 @@ namespace ClientAP.Hardware
                 // are skipped.
                 if ((DateTime.UtcNow - base.PowerChangeTime).TotalSeconds >= 3.0)
                 {
-                    this.CheckPowerOutput(num4);
+                    this.CheckPowerOutput(fSumCurrent);
                 }
             }
         }
@@ -364,36 +364,36 @@ namespace ClientAP.Hardware
         {
             if (base.PowerOutput == PowerOutputStatus.SampleData)
             {
-                float num = 0f;
+                float fAverage = 0f;
                 this.m_vPowerMonitor.Add(fSumCurrent);
-                int num2 = 3;
-                if (this.m_vPowerMonitor.Count >= num2)
+                int iSampleCount = 3;
+                if (this.m_vPowerMonitor.Count >= iSampleCount)
                 {
-                    int num3 = 0;
-                    for (int i = this.m_vPowerMonitor.Count - 1; i >= (this.m_vPowerMonitor.Count - num2); i--)
+                    int iCount = 0;
+                    for (int i = this.m_vPowerMonitor.Count - 1; i >= (this.m_vPowerMonitor.Count - iSampleCount); i--)
                     {
-                        num += this.m_vPowerMonitor[i];
-                        num3++;
+                        fAverage += this.m_vPowerMonitor[i];
+                        iCount++;
                     }
-                    num /= (float) num3;
-                    bool flag = true;
-                    for (int j = this.m_vPowerMonitor.Count - 1; j >= (this.m_vPowerMonitor.Count - num2); j--)
+                    fAverage /= (float) iCount;
+                    bool bStable = true;
+                    for (int j = this.m_vPowerMonitor.Count - 1; j >= (this.m_vPowerMonitor.Count - iSampleCount); j--)
                     {
-                        if (Math.Abs((float) (this.m_vPowerMonitor[j] - num)) > 10f)
+                        if (Math.Abs(this.m_vPowerMonitor[j] - fAverage) > 10f)
                         {
-                            flag = false;
+                            bStable = false;
                             break;
                         }
                     }
-                    if (flag)
+                    if (bStable)
                     {
-                        this.FinishPowerOutput(num);
+                        this.FinishPowerOutput(fAverage);
                     }
                 }
                 // This cap guarantees sampling ends even when readings never settle.
                 if (this.m_vPowerMonitor.Count >= 30)
                 {
-                    this.FinishPowerOutput(num);
+                    this.FinishPowerOutput(fAverage);
                 }
             }
         }
@@ -415,46 +415,46 @@ namespace ClientAP.Hardware
             if (Collector.Plugged)
             {
                 this.CheckECVersion();
-                string str = Collector.Get(0, PowerDeviceProperty.SDKVersion) as string;
+                string csSDKVersion = Collector.Get(0, PowerDeviceProperty.SDKVersion) as string;
                 // Any change here sets NeedReport so the new value gets reported. This applies
                 // equally to BIOS and product name.
-                if (str != Info.ECSDKVersion)
+                if (csSDKVersion != Info.ECSDKVersion)
                 {
-                    Info.ECSDKVersion = str;
+                    Info.ECSDKVersion = csSDKVersion;
                     if (!NeedReport)
                     {
                         NeedReport = true;
                     }
-                    RuntimeLog.Instance.Log(LogStatus.Default, "Detect ECSDKVersion changed, ver: " + str);
+                    RuntimeLog.Instance.Log(LogStatus.Default, "Detect ECSDKVersion changed, ver: " + csSDKVersion);
                 }
-                string str2 = Collector.Get(0, PowerDeviceProperty.BIOSVersion) as string;
-                if (str2 != Info.BIOSVersion)
+                string csBIOSVersion = Collector.Get(0, PowerDeviceProperty.BIOSVersion) as string;
+                if (csBIOSVersion != Info.BIOSVersion)
                 {
-                    Info.BIOSVersion = str2;
+                    Info.BIOSVersion = csBIOSVersion;
                     if (!NeedReport)
                     {
                         NeedReport = true;
                     }
-                    RuntimeLog.Instance.Log(LogStatus.Default, "Detect BIOSVersion changed, ver: " + str2);
+                    RuntimeLog.Instance.Log(LogStatus.Default, "Detect BIOSVersion changed, ver: " + csBIOSVersion);
                 }
                 // The build date is refreshed silently and never triggers a report.
                 Info.BIOSBuildDate = Collector.Get(0, PowerDeviceProperty.BIOSBuildDate) as string;
-                string str3 = Collector.Get(0, PowerDeviceProperty.ProductName) as string;
-                if (str3 != Info.ProductName)
+                string csProductName = Collector.Get(0, PowerDeviceProperty.ProductName) as string;
+                if (csProductName != Info.ProductName)
                 {
-                    Info.ProductName = str3;
+                    Info.ProductName = csProductName;
                     if (!NeedReport)
                     {
                         NeedReport = true;
                     }
-                    RuntimeLog.Instance.Log(LogStatus.Default, "Detect ProductName changed, ver: " + str3);
+                    RuntimeLog.Instance.Log(LogStatus.Default, "Detect ProductName changed, ver: " + csProductName);
                 }
                 // Platform name and type are only re-queried while still unknown, so a known value
                 // is never overwritten.
                 if (string.IsNullOrEmpty(Info.PlatformName))
                 {
-                    string str4 = Collector.Get(0, PowerDeviceProperty.PlatformName) as string;
-                    Info.PlatformName = str4;
+                    string csPlatformName = Collector.Get(0, PowerDeviceProperty.PlatformName) as string;
+                    Info.PlatformName = csPlatformName;
                 }
                 if ((Info.SDKPlatform == valderenPlatform.Empty) || (Info.SDKPlatform == valderenPlatform.Default))
                 {
@@ -467,16 +467,16 @@ namespace ClientAP.Hardware
 
         private void CheckECVersion()
         {
-            string str = Collector.Get(0, PowerDeviceProperty.ECVersion) as string;
+            string csECVersion = Collector.Get(0, PowerDeviceProperty.ECVersion) as string;
             // An empty reading never clears a known EC version.
-            if (!string.IsNullOrEmpty(str) && (str != Info.ECVersion))
+            if (!string.IsNullOrEmpty(csECVersion) && (csECVersion != Info.ECVersion))
             {
-                Info.ECVersion = str;
+                Info.ECVersion = csECVersion;
                 if (!NeedReport)
                 {
                     NeedReport = true;
                 }
-                RuntimeLog.Instance.Log(LogStatus.Default, "Detect ECVersion changed, ver: " + str);
+                RuntimeLog.Instance.Log(LogStatus.Default, "Detect ECVersion changed, ver: " + csECVersion);
             }
         }
     }

@@ -29,7 +29,7 @@ namespace ClientAP.Hardware
 
         protected override bool ChangeControl(RemoteCommandType command, int value)
         {
-            bool flag = false;
+            bool bSuccess = false;
             try
             {
                 if (command == RemoteCommandType.Speaker)
@@ -37,19 +37,19 @@ namespace ClientAP.Hardware
                     // A non-zero value passes false to ControlSpeaker and zero passes true, so the
                     // argument is inverted relative to the value. The speaker path always returns
                     // false.
-                    bool send = value != 0;
-                    this.ControlSpeaker(!send);
+                    bool isMute = value != 0;
+                    this.ControlSpeaker(!isMute);
                 }
                 else if (HardwareProxy.Instance.CheckValid(false))
                 {
-                    flag = HardwareProxy.Instance.Channel.ControlSDK(command, value);
+                    bSuccess = HardwareProxy.Instance.Channel.ControlSDK(command, value);
                 }
             }
             catch (Exception exception)
             {
                 RuntimeLog.Instance.Exception("SDK command error, ", exception);
             }
-            return flag;
+            return bSuccess;
         }
     }
 }

@@ -51,9 +51,9 @@ namespace ClientAP.View
       {
         // Serial numbers are appended, not replaced; repeated calls accumulate them, duplicates
         // included.
-        foreach ( string log_str in vBatSN )
+        foreach ( string csBatSN in vBatSN )
         {
-          m_vTargetBatSN.Add(log_str);
+          m_vTargetBatSN.Add(csBatSN);
         }
 
         m_computer = computer;

@@ -47,7 +47,7 @@ namespace ClientAP.View
             // Bar width is the capacity's share of ProgressGrid's fixed width: at 100 wide, 45
             // gives 45. Capacity is not clamped, so a negative value throws when assigned to
             // Width, and over 100 overruns the frame.
-            double iWidth = (double)ProgressGrid.Width * iRate / 100.0f;
+            double iWidth = ProgressGrid.Width * iRate / 100.0f;
 
             Progress.Width = iWidth;
 

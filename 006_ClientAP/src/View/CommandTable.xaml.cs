@@ -118,14 +118,14 @@ namespace ClientAP.View
         {
             try
             {
-                RefreshCommandTask objGetAlarm = task as RefreshCommandTask;
-                if (objGetAlarm == null) return;
+                RefreshCommandTask refreshTask = task as RefreshCommandTask;
+                if (refreshTask == null) return;
 
                 // A null or empty result leaves the table unchanged rather than clearing it, so a
                 // failed query does not wipe the rows.
-                if (objGetAlarm.AllCommand != null && objGetAlarm.AllCommand.Count > 0)
+                if (refreshTask.AllCommand != null && refreshTask.AllCommand.Count > 0)
                 {
-                    CompareResult(objGetAlarm.AllCommand);
+                    CompareResult(refreshTask.AllCommand);
                 }
             }
             catch (Exception ex)

@@ -231,7 +231,7 @@ namespace ClientAP.View
             tbRemainMin.Visibility = Visibility.Collapsed;
             tbMinUnit.Visibility = Visibility.Collapsed;
             // "%m" gives the minutes component alone, 0 to 59, without a leading zero.
-            string strFormatHour = "{0:%m}";
+            string strFormatMinute = "{0:%m}";
             if (span.TotalHours > 1)///可以顯示小時
             {
                 // The cast truncates, so 2h50m shows 2 hours.
@@ -242,7 +242,7 @@ namespace ClientAP.View
                 tbHourUnit.Visibility = Visibility.Visible;
                 if (span.Minutes != 0)
                 {
-                    tbRemainMin.Text = string.Format(strFormatHour, span);
+                    tbRemainMin.Text = string.Format(strFormatMinute, span);
                     tbRemainMin.Visibility = Visibility.Visible;
                     tbMinUnit.Visibility = Visibility.Visible;
                 }
@@ -250,7 +250,7 @@ namespace ClientAP.View
             }
             else if (span.Minutes > 1)
             {
-                tbRemainMin.Text = string.Format(strFormatHour, span);
+                tbRemainMin.Text = string.Format(strFormatMinute, span);
                 tbRemainMin.Visibility = Visibility.Visible;
                 tbMinUnit.Visibility = Visibility.Visible;
 

@@ -75,8 +75,7 @@ namespace ClientAP.View
 
         private void RefreshPosition()
         {
-            double capacity = m_capacity;
-            Progress.Height = ProgressGrid.Height * capacity / 100;
+            Progress.Height = ProgressGrid.Height * m_capacity / 100;
 
             SolidColorBrush brush = ResourceManager.Instance.GetCapacityBrush(m_capacity);
             if (brush != null) Progress.Background = brush;
