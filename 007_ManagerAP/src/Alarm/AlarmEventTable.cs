@@ -134,17 +134,17 @@ namespace ManagerAP.Alarm
             // row.
             if (this.MyDataGrid.SelectedItems.Count > 1)
             {
-                bool bFd = false;
+                bool bFound = false;
                 foreach (var y in this.MyDataGrid.SelectedItems)
                 {
                     if (y == item)
                     {
-                        bFd = true;
+                        bFound = true;
                         break;
                     }
                 }
 
-                if (bFd == true)
+                if (bFound == true)
                 {
                     bool bSelect = (tggBtn.IsChecked == true) ? true : false;
 
@@ -173,20 +173,20 @@ namespace ManagerAP.Alarm
         /// </summary>
         private void UpdateSelectRecords(int count = -1)
         {
-            int x = count;
-            if (x < 0)
+            int total = count;
+            if (total < 0)
             {
-                x = 0;
+                total = 0;
                 foreach (var y in AlarmCollection)
                 {
                     if (y.Selected)
                     {
-                        x++;
+                        total++;
                     }
                 }
             }
 
-            if (x > 0)
+            if (total > 0)
             {
                 BtnDelete.IsEnabled = true;
             }

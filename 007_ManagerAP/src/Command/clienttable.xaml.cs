@@ -307,16 +307,16 @@ namespace ManagerAP.Command
                 factory.SetValue(SearchableTextControl.IsHighlightProperty, new Binding("IsHightLight") { Source = m_searchModel, Mode = BindingMode.OneWay });
                 factory.SetValue(SearchableTextControl.IsMatchCaseProperty, new Binding("IsMatchCase") { Source = m_searchModel, Mode = BindingMode.OneWay });
 
-                Binding updateDateBinding = new Binding(data.BindingPath);
-                factory.SetBinding(SearchableTextControl.TextProperty, updateDateBinding);
+                Binding textBinding = new Binding(data.BindingPath);
+                factory.SetBinding(SearchableTextControl.TextProperty, textBinding);
             }
             else
             {
                 factory = new FrameworkElementFactory(typeof(TextBlock));
                 factory.SetValue(FrameworkElement.StyleProperty, titleStyle);
 
-                Binding updateDateBinding = new Binding(data.BindingPath);
-                factory.SetBinding(TextBlock.TextProperty, updateDateBinding);
+                Binding textBinding = new Binding(data.BindingPath);
+                factory.SetBinding(TextBlock.TextProperty, textBinding);
             }
 
             dataTempalte.VisualTree = factory;

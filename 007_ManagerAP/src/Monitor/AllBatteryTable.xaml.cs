@@ -460,7 +460,6 @@ namespace ManagerAP.Monitor
         // Display index have changed.
         private void MyDataGrid_ColumnDisplayIndexChanged(object sender, DataGridColumnEventArgs e)
         {
-            DataGridColumn tmp = e.Column;
             // Saves every reorder under the column's SortPath. The XAML Status and Name columns
             // match their disabled entries too, so their new positions are saved as well.
             TableColumnData data = FindColumnData(e.Column.SortMemberPath);

@@ -272,9 +272,9 @@ namespace ManagerAP.Monitor
 
             // Removal is done in a second pass because the Columns collection cannot change while
             // it is being enumerated.
-            foreach (System.Windows.Controls.DataGridColumn smsColumn in checkColumn)
+            foreach (System.Windows.Controls.DataGridColumn column in checkColumn)
             {
-                this.MyDataGrid.Columns.Remove(smsColumn);
+                this.MyDataGrid.Columns.Remove(column);
             }
 
             UserSetting.Instance.Data.ComputerTableColumn.Clear();
@@ -338,17 +338,17 @@ namespace ManagerAP.Monitor
             int pos = 0;
             try
             {
-                foreach (TableColumnData smsColumn in UserSetting.Instance.Data.ComputerTableColumn)
+                foreach (TableColumnData tableColumn in UserSetting.Instance.Data.ComputerTableColumn)
                 {
-                    if (smsColumn.SortPath == tag)
+                    if (tableColumn.SortPath == tag)
                     {
-                        smsColumn.Visible = true;
-                        smsColumn.DisplayIndex = pos;
-                        this.MyDataGrid.Columns.Add(this.GenTableColumn(smsColumn));
+                        tableColumn.Visible = true;
+                        tableColumn.DisplayIndex = pos;
+                        this.MyDataGrid.Columns.Add(this.GenTableColumn(tableColumn));
                         UserSetting.Instance.Save();
                         break;
                     }
-                    else if (smsColumn.Enable == false || smsColumn.Visible)
+                    else if (tableColumn.Enable == false || tableColumn.Visible)
                     {
                         pos++;
                     }
@@ -694,12 +694,12 @@ namespace ManagerAP.Monitor
         /// </summary>
         private void UpdateRelationLanguage(LanguageChangeEvent ChangeEvent)
         {
-            string text = ChangeEvent.Link.LS("IDS_BUTTON_GROUP");
-            this.AddGroupMenuItem.Header = text;
-            string text2 = ChangeEvent.Link.LS("IDS_BUTTON_LOCATION");
-            this.AddLocationMenuItem.Header = text2;
-            string text3 = ChangeEvent.Link.LS("IDS_BUTTON_REGION");
-            this.AddRegionMenuItem.Header = text3;
+            string groupText = ChangeEvent.Link.LS("IDS_BUTTON_GROUP");
+            this.AddGroupMenuItem.Header = groupText;
+            string locationText = ChangeEvent.Link.LS("IDS_BUTTON_LOCATION");
+            this.AddLocationMenuItem.Header = locationText;
+            string regionText = ChangeEvent.Link.LS("IDS_BUTTON_REGION");
+            this.AddRegionMenuItem.Header = regionText;
             if (this.BtnAddTo.Tag == null)
             {
                 return;
@@ -707,13 +707,13 @@ namespace ManagerAP.Monitor
             switch ((valderen.Dravonix.ComputerRelationType)this.BtnAddTo.Tag)
             {
                 case valderen.Dravonix.ComputerRelationType.Group:
-                    this.tbBtnAddToTitle.Text = text;
+                    this.tbBtnAddToTitle.Text = groupText;
                     return;
                 case valderen.Dravonix.ComputerRelationType.Location:
-                    this.tbBtnAddToTitle.Text = text2;
+                    this.tbBtnAddToTitle.Text = locationText;
                     return;
                 case valderen.Dravonix.ComputerRelationType.Region:
-                    this.tbBtnAddToTitle.Text = text3;
+                    this.tbBtnAddToTitle.Text = regionText;
                     return;
                 default:
                     return;
@@ -887,8 +887,8 @@ namespace ManagerAP.Monitor
         /// </summary>
         private void SelectOneComputer_Click(object sender, RoutedEventArgs e)
         {
-            ToggleButton splitter = sender as ToggleButton;
-            if (splitter == null)
+            ToggleButton tButton = sender as ToggleButton;
+            if (tButton == null)
             {
                 return;
             }
@@ -913,7 +913,7 @@ namespace ManagerAP.Monitor
 
                 if (isSelected)
                 {
-                    bool check = (splitter.IsChecked == true);
+                    bool check = (tButton.IsChecked == true);
                     foreach (object item in this.MyDataGrid.SelectedItems)
                     {
                         ComputerMonitorItem toUpdate = item as ComputerMonitorItem;

@@ -183,7 +183,7 @@ namespace ManagerAP.Monitor
             int iComputerAmount = m_vAllComputer.Count;
 
             int iComputerID = 1;
-            int iCycle = 0;
+            int iSlotID = 0;
             int iSingleSum = 2;
 
             int iAllBattery = 1;
@@ -225,14 +225,14 @@ namespace ManagerAP.Monitor
 
                     // SlotID counts 0 to iSingleSum - 1 within a cart; when it wraps, ComputerID
                     // moves on, so ComputerID tracks i + 1.
-                    pInfo.LastMonitor.SlotID = iCycle;
+                    pInfo.LastMonitor.SlotID = iSlotID;
                     pInfo.LastMonitor.ComputerID = iComputerID;
                     pInfo.LastMonitor.AlertType = RandomAlertType(false);
 
-                    ++iCycle;
-                    if (iCycle > iSingleSum - 1)
+                    ++iSlotID;
+                    if (iSlotID > iSingleSum - 1)
                     {
-                        iCycle = 0;
+                        iSlotID = 0;
                         ++iComputerID;
                     }
 

@@ -1152,11 +1152,11 @@ namespace ManagerAP.View
 				}
 
 				AccountSession session = m_connect.RequestSessionCheck(m_account);
-				AccountInfo id = new AccountInfo();
+				AccountInfo accountInfo = new AccountInfo();
 				// Only SessionExpired is filled. The server knows whose account to update from the
 				// session.
-				id.SessionExpired = (TimeSpan)cbAccountExpire.SelectedValue;
-				SystemCmdStatus status = OClient.Instance.System.SaveAccountSessionExpired(session, id);
+				accountInfo.SessionExpired = (TimeSpan)cbAccountExpire.SelectedValue;
+				SystemCmdStatus status = OClient.Instance.System.SaveAccountSessionExpired(session, accountInfo);
 				if (status != SystemCmdStatus.Success)
 				{
 					ShowLoginMessage(true, status);
@@ -1167,7 +1167,7 @@ namespace ManagerAP.View
 					BtnApplySession.IsEnabled = false;
 					// The local value is updated only after the server accepts it, so
 					// CheckApplyEnable compares against the saved setting.
-					m_account.SessionExpired = id.SessionExpired;
+					m_account.SessionExpired = accountInfo.SessionExpired;
 					ShowSuccessMessage(SystemCmdStatus.Success);
 					RuntimeLog.Instance.Log(LogStatus.Success, "Apply session expired, name: " + CollectUtil.Decrypt(session.UserKey));
 				}

@@ -182,8 +182,8 @@ namespace ManagerAP.View
 
                 // The last entry is taken as the newest. AfterQueryMonitor then appends only
                 // readings logged after it.
-                BatteryMonitor From = qbiTask.vRecentMonitor.Last();
-                m_lastLogTime = From.LogTime;
+                BatteryMonitor last = qbiTask.vRecentMonitor.Last();
+                m_lastLogTime = last.LogTime;
             }
 
             // The timer is null after Release, so a reply that arrives late does not restart
@@ -311,7 +311,7 @@ namespace ManagerAP.View
             // the guard.
             if (chk.IsChecked == false)
             {
-                int iCheckCount = 0;
+                int iUncheckedCount = 0;
                 int iControlCount = 0;
 
                 foreach (object item in ChartOptionGrid.Children)
@@ -323,13 +323,13 @@ namespace ManagerAP.View
 
                         if (chkBox.IsChecked == false)
                         {
-                            ++iCheckCount;
+                            ++iUncheckedCount;
                         }
                     }
                 }
 
                 // 全部都沒選的話，保留目前這個不取消
-                if (iCheckCount == iControlCount)
+                if (iUncheckedCount == iControlCount)
                 {
                     chk.IsChecked = true;
                     return;

@@ -486,7 +486,7 @@ namespace ManagerAP.View
 
             if (chkObj.IsChecked == false)
             {
-                int selectCount = 0;
+                int uncheckedCount = 0;
                 int totalCount = 0;
                 // All checkboxes in the option panel are counted, including a collapsed one.
                 foreach (Object obj in ChartOptionGrid.Children)
@@ -495,12 +495,12 @@ namespace ManagerAP.View
                     if (chk != null)
                     {
                         totalCount++;
-                        if (chk.IsChecked == false) selectCount++;
+                        if (chk.IsChecked == false) uncheckedCount++;
                     }
                 }
 
                 // restore check flag
-                if (selectCount == totalCount)
+                if (uncheckedCount == totalCount)
                 {
                     chkObj.IsChecked = true;
                     return;

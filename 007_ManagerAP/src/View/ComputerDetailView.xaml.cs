@@ -290,7 +290,7 @@ namespace ManagerAP.View
 			if (chkItem.IsChecked == false)
 			{
 				//if all unchecked,make it checked
-				int iChecked = 0;
+				int iUnchecked = 0;
 				int iTotal = 0;
 				foreach (Object item in ChartOptionGrid.Children)
 				{
@@ -300,12 +300,11 @@ namespace ManagerAP.View
 						iTotal++;
 						if (chkBox.IsChecked == false)
 						{
-							// Despite its name, this counts unchecked boxes.
-							iChecked++;
+							iUnchecked++;
 						}
 					}
 				}
-				if (iChecked == iTotal)
+				if (iUnchecked == iTotal)
 				{
 					chkItem.IsChecked = true;
 					return;

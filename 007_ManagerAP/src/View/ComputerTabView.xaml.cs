@@ -47,13 +47,13 @@ namespace ManagerAP.View
 
 			// Insert code required on object creation below this point.
             this.CapacityDataSource = new DataPointCollection();
-            ((DataSeries)this.CapacityChart.Series[(int)ChartSource.Capacity]).DataPoints = this.CapacityDataSource;
+            this.CapacityChart.Series[(int)ChartSource.Capacity].DataPoints = this.CapacityDataSource;
 
             this.CpuUsageDataSource = new DataPointCollection();
-            ((DataSeries)this.CapacityChart.Series[(int)ChartSource.CpuUsage]).DataPoints = this.CpuUsageDataSource;
+            this.CapacityChart.Series[(int)ChartSource.CpuUsage].DataPoints = this.CpuUsageDataSource;
 
             this.WLanSignalDataSource = new DataPointCollection();
-            ((DataSeries)this.CapacityChart.Series[(int)ChartSource.WLanSignal]).DataPoints = this.WLanSignalDataSource;
+            this.CapacityChart.Series[(int)ChartSource.WLanSignal].DataPoints = this.WLanSignalDataSource;
 
             this.SpeedData = new SpeedUnitConversion();
             this.SpeedData.reference(ref this.SpeedChart);
@@ -102,9 +102,9 @@ namespace ManagerAP.View
 
         public void OnChangeLanguage(LanguagePack.LanguageChangeEvent ChangeEvent)
         {
-            ((DataSeries)this.CapacityChart.Series[(int)ChartSource.Capacity]).Name = ChangeEvent.Link.LS("IDS_TABLE_CAPACITY");
-            ((DataSeries)this.CapacityChart.Series[(int)ChartSource.CpuUsage]).Name = ChangeEvent.Link.LS("IDS_TABLE_CPUUSAGE");
-            ((DataSeries)this.CapacityChart.Series[(int)ChartSource.WLanSignal]).Name = ChangeEvent.Link.LS("IDS_TABLE_WIFI_SIGNAL");
+            this.CapacityChart.Series[(int)ChartSource.Capacity].Name = ChangeEvent.Link.LS("IDS_TABLE_CAPACITY");
+            this.CapacityChart.Series[(int)ChartSource.CpuUsage].Name = ChangeEvent.Link.LS("IDS_TABLE_CPUUSAGE");
+            this.CapacityChart.Series[(int)ChartSource.WLanSignal].Name = ChangeEvent.Link.LS("IDS_TABLE_WIFI_SIGNAL");
             this.SpeedData.ChangeLanguage(ref this.SpeedChart, ChangeEvent);
 
             this.CapacityChart.Legends.Clear();

@@ -33,14 +33,14 @@ namespace ManagerAP.View
             {
                 return;
             }
-            var m = valderen.Dravonix.Task.OClient.Instance.Info;
-            if (m == null)
+            var info = valderen.Dravonix.Task.OClient.Instance.Info;
+            if (info == null)
             {
                 return;
             }
             try
             {
-                this.vHistoryMonitor = m.DumpBatMonitorHistory(this.BatteryID, this.Limit);
+                this.vHistoryMonitor = info.DumpBatMonitorHistory(this.BatteryID, this.Limit);
                 
                 // Sorts ascending by LogTime, so the oldest entry comes first.
                 this.vHistoryMonitor.Sort((x, y) =>

@@ -92,15 +92,15 @@ namespace ManagerAP.View
                     // Row 1 holds the headers, so item i goes to row i + 2, e.g. the first item is
                     // written to A2, B2 and C2.
                     int iIndex = i + 2;
-                    string sRow1 = "A" + iIndex;
-                    string sRow2 = "B" + iIndex;
-                    string sRow3 = "C" + iIndex;
+                    string sCellA = "A" + iIndex;
+                    string sCellB = "B" + iIndex;
+                    string sCellC = "C" + iIndex;
 
                     // Low-order ASCII control characters are replaced before writing so that text
                     // the workbook cannot store does not fail SaveAs.
-                    oWorkSheet.Cell(sRow1).Value = CollectUtil.ReplaceLowOrderASCIICharacters(vExportList[i].Time.ToString());
-                    oWorkSheet.Cell(sRow2).Value = CollectUtil.ReplaceLowOrderASCIICharacters(vExportList[i].Status.ToString());
-                    oWorkSheet.Cell(sRow3).Value = CollectUtil.ReplaceLowOrderASCIICharacters(vExportList[i].Message);
+                    oWorkSheet.Cell(sCellA).Value = CollectUtil.ReplaceLowOrderASCIICharacters(vExportList[i].Time.ToString());
+                    oWorkSheet.Cell(sCellB).Value = CollectUtil.ReplaceLowOrderASCIICharacters(vExportList[i].Status.ToString());
+                    oWorkSheet.Cell(sCellC).Value = CollectUtil.ReplaceLowOrderASCIICharacters(vExportList[i].Message);
                 }
 
                 // Save excel

@@ -31,15 +31,15 @@ namespace ManagerAP.View
 
             // Null when the client is not valid or the query threw; each relation view receives
             // that null as is.
-            var lstAllComputers = DownloadAllRelation();
+            var lstAllRelations = DownloadAllRelation();
 
-            m_groupView = new AllRelationView(ComputerRelationType.Group, lstAllComputers);
+            m_groupView = new AllRelationView(ComputerRelationType.Group, lstAllRelations);
             GroupGrid.Children.Add(m_groupView);
 
-            m_locationView = new AllRelationView(ComputerRelationType.Location, lstAllComputers);
+            m_locationView = new AllRelationView(ComputerRelationType.Location, lstAllRelations);
             LocationGrid.Children.Add(m_locationView);
 
-            m_regionView = new AllRelationView(ComputerRelationType.Region, lstAllComputers);
+            m_regionView = new AllRelationView(ComputerRelationType.Region, lstAllRelations);
             RegionGrid.Children.Add(m_regionView);
 
             m_serverView          = new ServerConnection();

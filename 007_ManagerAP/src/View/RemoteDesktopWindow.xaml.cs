@@ -44,7 +44,7 @@ namespace ManagerAP.View
                 RDPHostPanel.Child = oRDPClient;
                 oRDPClient.Server = m_csAddress;
                 oRDPClient.UserName = m_csUsername;
-                object oRDPClientObj = (object)oRDPClient.GetOcx();
+                object oRDPClientObj = oRDPClient.GetOcx();
                 // The password and CredSSP are set through the MsRdpClient8 interface because the
                 // wrapper does not expose them.
                 MsRdpClient8NotSafeForScripting oMSTscAxNotSafe = (MsRdpClient8NotSafeForScripting)oRDPClientObj;

@@ -30,7 +30,7 @@ namespace ManagerAP.View
         /// changed last sets it. Apply reads it only when the record already has a valid ID.
         /// </summary>
         bool m_bMailAddressValid = true;
-        int m_bDefaultSMTPPort = 25;
+        int m_iDefaultSMTPPort = 25;
         public SMTPView()
         {
             InitializeComponent();
@@ -136,15 +136,15 @@ namespace ManagerAP.View
             // The record is keyed by the encrypted name of the logged-in account, the same key the
             // query task uses.
             m_userSmtpInfo.UserKey = PopupCreator.Instance.GetAccountName().Encrypt();
-            m_userSmtpInfo.SendAccount = txAccount.Text.ToString();
-            m_userSmtpInfo.SendPassword = (txPassword.Password.ToString()).Encrypt();
-            m_userSmtpInfo.Server = txServer.Text.ToString();
+            m_userSmtpInfo.SendAccount = txAccount.Text;
+            m_userSmtpInfo.SendPassword = txPassword.Password.Encrypt();
+            m_userSmtpInfo.Server = txServer.Text;
             
-            int iPortNumber = m_bDefaultSMTPPort;
+            int iPortNumber = m_iDefaultSMTPPort;
             // An empty port box keeps the default of 25. Text that will not parse also falls back
             // to 25, because TryParse writes 0 to the out value on failure.
             if (!string.IsNullOrEmpty(txPort.Text) && !int.TryParse(txPort.Text, out iPortNumber)) {
-                iPortNumber = m_bDefaultSMTPPort;
+                iPortNumber = m_iDefaultSMTPPort;
             }
             m_userSmtpInfo.ServerPort = iPortNumber;
             
@@ -406,7 +406,7 @@ namespace ManagerAP.View
 
         private void txAccount_TextChanged(object sender, TextChangedEventArgs e)
         {
-            if(this.BoolMailTextCheck(txAccount.Text.ToString())==true)
+            if(this.BoolMailTextCheck(txAccount.Text)==true)
             {
                 m_bMailAddressValid = true;
             }
@@ -421,7 +421,7 @@ namespace ManagerAP.View
         {
             // Each comma-separated part must pass on its own, and the loop stops at the first one
             // that fails. An empty field splits into one empty part, which fails the check.
-            string[] vTargetMail = txRecipient.Text.ToString().Split(',');
+            string[] vTargetMail = txRecipient.Text.Split(',');
 
             for(int i=0; i< vTargetMail.Count(); i++)
             {

@@ -191,13 +191,13 @@ namespace ManagerAP.View
                 return;
             }
             QueryDBSizeTask task = new QueryDBSizeTask();
-            task.TaskNotify = this.AfterCheckUpgrade;
+            task.TaskNotify = this.AfterQueryDBSize;
             TaskAgent.Instance.Add(task);
 
             m_bLoaded = true;
         }
 
-        private void AfterCheckUpgrade(OTask task)
+        private void AfterQueryDBSize(OTask task)
         {
             QueryDBSizeTask check = (task as QueryDBSizeTask);
             if (check == null)
@@ -434,11 +434,11 @@ namespace ManagerAP.View
 
             DownloadDatabaseTask task = new DownloadDatabaseTask();
             task.TaskNotify = this.AfterDownloadDatabase;
-            task.TaskProgress = this.DownloadUpgradeProgress;
+            task.TaskProgress = this.DownloadDatabaseProgress;
             TaskAgent.Instance.Add(task);
         }
 
-        public void DownloadUpgradeProgress(OTask task)
+        public void DownloadDatabaseProgress(OTask task)
         {
             DownloadDatabaseTask check = (task as DownloadDatabaseTask);
             if (check == null)
@@ -466,7 +466,7 @@ namespace ManagerAP.View
                 {
                     // The path is quoted so that explorer's /select argument still works when the
                     // data folder contains spaces.
-                    string strCommand = (string)info.ToString();
+                    string strCommand = info.ToString();
                     string strParam = "/select, \"" + strCommand + "\"";
                     System.Diagnostics.Process.Start("explorer.exe", strParam); 
                 }
@@ -555,7 +555,7 @@ namespace ManagerAP.View
         public QueryDBSizeTask()
             : base()
         {
-            // The task name is "CheckUpgradeTask", and AfterCheckUpgrade handles its completion.
+            // The task name is "CheckUpgradeTask", and AfterQueryDBSize handles its completion.
             // If the query throws, DBSize stays 0 and the view shows "0 KB".
             base.Name = "CheckUpgradeTask";
         }

@@ -182,7 +182,7 @@ namespace ManagerAP.View
                 newPoint = new DataPoint()
                 {
                     AxisXLabel = bufferPoint.AxisXLabel,
-                    YValue = average(bufferPoint.YValue,target.state.uintLV),
+                    YValue = scaleToUnitLevel(bufferPoint.YValue,target.state.uintLV),
                     LabelEnabled = bufferPoint.LabelEnabled,
                     LabelFontColor= bufferPoint.LabelFontColor,
                     LabelText = bufferPoint.LabelText,
@@ -193,7 +193,7 @@ namespace ManagerAP.View
                 newPoint = new DataPoint()
                 {
                     AxisXLabel = bufferPoint.AxisXLabel,
-                    YValue = average(bufferPoint.YValue, target.state.uintLV)
+                    YValue = scaleToUnitLevel(bufferPoint.YValue, target.state.uintLV)
                 };
             }
             target.reports.Add(newPoint);
@@ -249,10 +249,10 @@ namespace ManagerAP.View
                 int highestValue = compareMaxValue(disk_read, disk_wrt);
                 int uintLV = (highestValue > 0) ? TranslateUtil.Measure1024Uint(highestValue, 0) : 0;
                 // When values are small and the level is at most K, the interval is fixed at 100.
-                if (average(highestValue, uintLV) <= 100 && uintLV <= 1)
+                if (scaleToUnitLevel(highestValue, uintLV) <= 100 && uintLV <= 1)
                     src.AxesY[0].Interval = 100;
                 else
-                    src.AxesY[0].Interval = measureInterval(average(highestValue, uintLV));
+                    src.AxesY[0].Interval = measureInterval(scaleToUnitLevel(highestValue, uintLV));
             }
 
             if (src.Series[2].Enabled == true)
@@ -264,10 +264,10 @@ namespace ManagerAP.View
 
                 int highestValue = compareMaxValue(net_dw, net_up);
                 int uintLV = (highestValue > 0) ? TranslateUtil.Measure1024Uint(highestValue, 0) : 0;
-                if (average(highestValue, uintLV) <= 100 && uintLV <= 1)
+                if (scaleToUnitLevel(highestValue, uintLV) <= 100 && uintLV <= 1)
                     src.AxesY[AxesYIndex].Interval = 100;
                 else
-                    src.AxesY[AxesYIndex].Interval = measureInterval(average(highestValue, uintLV));
+                    src.AxesY[AxesYIndex].Interval = measureInterval(scaleToUnitLevel(highestValue, uintLV));
             }
         }
 
@@ -308,7 +308,7 @@ namespace ManagerAP.View
         /// <summary>
         /// Divides by 1024 raised to the unit level. For example, 3,145,728 at level 2 gives 3.
         /// </summary>
-        double average(double value, int lv)
+        double scaleToUnitLevel(double value, int lv)
         {
             return value / Math.Pow(1024, lv);
         }
