@@ -77,12 +77,12 @@ namespace ClientAP.View
                 {
                     // 检测Command状态是否被终止
                     ClientCommandStatus status = CommandTracker.Instance.GetCommandStatus(exeTask.cmdId);
-                    // Any status other than WaitConfirm closes the popup, yet the tick continues below
-                    // in the same call.
+                    // Any status other than WaitConfirm closes the popup and ends the tick.
                     if (status != ClientCommandStatus.WaitConfirm)
                     {
                         RuntimeLog.Instance.Log(LogStatus.Success, "Count down update task terminated by server");
                         BtnClosePopup_Click(null, null);                // 取消倒数
+                        return;
                     }
 
                     // 检测是否进入锁屏模式
@@ -122,8 +122,7 @@ namespace ClientAP.View
             }
 
             m_countDownTime.Stop();
-            // A second close in the same call, such as after the server check above, would throw
-            // on the null timer.
+            // A second close would throw on the null timer.
             m_countDownTime = null;
         }
 
