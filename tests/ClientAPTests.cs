@@ -114,6 +114,12 @@ namespace Tests
             Assert.Equal(computer.Monitor.Capacity, monitor.Capacity);
             Assert.Equal(OperateStatus.Online, monitor.RunStatus);
             Assert.Equal(vBattery[0].LastMonitor.Voltage, OClient.Instance.Info.QueryBatteryMonitor(vBattery[0].BatteryID).Voltage);
+
+            // The server's UpdateInfo command marks the reported batteries to be sent again.
+            computer.MarkReport(true);
+            List<BatteryInfo> vReport = new List<BatteryInfo>();
+            computer.QueryReportInfo(vReport);
+            Assert.Equal(2, vReport.Count);
         }
 
         [Fact]

@@ -556,8 +556,7 @@ namespace ClientAP.Hardware
         }
 
         /// <summary>
-        /// For batteries, this can only clear flags that are already set, because true is written
-        /// only where NeedReport is already true. Only the computer's flag can be raised here.
+        /// Sets the report flag of the computer and of every present battery.
         /// </summary>
         public void MarkReport(bool bReport)
         {
@@ -567,8 +566,7 @@ namespace ClientAP.Hardware
             }
             foreach (var data in m_vAllBatteryData)
             {
-                if (data.Info.Status == BatteryStatus.Present &&
-                    data.NeedReport)
+                if (data.Info.Status == BatteryStatus.Present)
                 {
                     data.NeedReport = bReport;
                 }
