@@ -123,6 +123,31 @@ namespace Tests
         }
 
         [Fact]
+        public void BatteryEventOfModelWithoutLimitsIsKept()
+        {
+            BatteryInfo battery = null;
+            AsClient(() =>
+            {
+                HardwareSampler computer = Computer();
+                computer.DoSampler();
+                Run(new ReportTask(computer));
+                List<BatteryInfo> vBattery = new List<BatteryInfo>();
+                computer.QueryAllBatteryInfo(vBattery);
+                battery = vBattery[0];
+
+                // The simulated serial names no model, so the server lists no current limit for it.
+                Alarm2ClientAction action = new Alarm2ClientAction(new Alarm2Collector());
+                action.SetupDevice(computer.Info);
+                Alarm2EventItem item = new Alarm2EventItem { AlertType = AlertMessageType.CurrentError, Status = AlarmEventStatus.Open, Remark = "9000" };
+                Alarm2Passport device = new Alarm2Passport(action) { TargetType = DeviceType.Battery, ComputerInfo = computer.Info, BatteryInfo = battery };
+                device.SetupEvent(item);
+                Assert.True(action.SendEventToServer(new List<Alarm2EventItem> { item }));
+            });
+
+            Assert.True(CoreServiceFixture.WaitFor(() => OClient.Instance.Info.QueryAlarm2Event().Any(e => e.ObjectID == battery.BatteryID && e.AlertType == AlertMessageType.CurrentError), 90));
+        }
+
+        [Fact]
         public void MqReportReachesBrokerAndServer()
         {
             int port = CoreServiceFixture.FreePort();

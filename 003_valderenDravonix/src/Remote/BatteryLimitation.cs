@@ -41,6 +41,17 @@ namespace valderen.Dravonix.Remote
         }
 
         /// <summary>
+        /// False while neither bound is set, as for a battery model that has no limits.
+        /// </summary>
+        public bool HasBound
+        {
+            get
+            {
+                return m_bSetHighBound || m_bSetLowBound;
+            }
+        }
+
+        /// <summary>
         /// Clears the flags after the setters, because the setters mark the bounds as set.
         /// </summary>
         public void Reset()

@@ -121,7 +121,7 @@ namespace valderen.Dravonix.Remote
             spec = CollectUtil.ConvertBatterySpec(item.DeviceSN);
             // Other alert types map to Default and get no limits, so they are always kept.
             temp = Limitation(type, power, spec);
-            if (temp != null && !temp.CheckOutBound(value))
+            if (temp != null && temp.HasBound && !temp.CheckOutBound(value))
             {
                 // 不符合數值範圍時不新增事件
                 ret = false;

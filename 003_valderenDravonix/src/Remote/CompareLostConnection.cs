@@ -324,7 +324,7 @@ namespace valderen.Dravonix.Remote
 			bool bSatisfy = false;
 			BatteryMonitor monitor = info.LastMonitor;
 			BatteryLimitation limit = BatterySpecManager.Instance.Limitation(BatteryThresholdType.Temperature, monitor.PowerStatus, info.GetSpecType());
-			if (limit != null)
+			if (limit != null && limit.HasBound)
 			{
 				if (bCheckEnter)
 				{
@@ -544,7 +544,7 @@ namespace valderen.Dravonix.Remote
 			bool bSatisfy = false;
 			BatteryMonitor monitor = info.LastMonitor;
 			BatteryLimitation limit = BatterySpecManager.Instance.Limitation(BatteryThresholdType.Current, monitor.PowerStatus, info.GetSpecType());
-			if (limit != null)
+			if (limit != null && limit.HasBound)
 			{
 				if (bCheckEnter)
 				{
@@ -586,7 +586,7 @@ namespace valderen.Dravonix.Remote
 			bool bSatisfy = false;
 			BatteryMonitor monitor = info.LastMonitor;
 			BatteryLimitation limit = BatterySpecManager.Instance.Limitation(BatteryThresholdType.Voltage, monitor.PowerStatus, info.GetSpecType());
-			if (limit != null)
+			if (limit != null && limit.HasBound)
 			{
 				if (bCheckEnter)
 				{
