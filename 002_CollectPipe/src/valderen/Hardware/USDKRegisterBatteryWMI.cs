@@ -77,12 +77,9 @@ namespace valderen.Hardware
             PowerDeviceProperty type = m_vDynamicBatteryProp[m_dynamicIndex];
             RemoveEntity(type);
             DoBatterySample(type);
-            if(FindEntity(type)!=null)
-            {
-                // The index advances only after a successful read, so a failing property is
-                // retried on every call and blocks the others.
-                m_dynamicIndex++;
-            }
+            // The index advances after a failed read too, so one failing property does not block
+            // the others.
+            m_dynamicIndex++;
 
             if (m_dynamicIndex >= m_vDynamicBatteryProp.Count)
             {
