@@ -21,7 +21,7 @@ namespace ClientAP.Hardware
         protected override void ScanSDK()
         {
             //Previous worker thread has not finished yet. Don't disturb it.
-            if (m_currentDevice != null)
+            if (m_currentDevice != null && m_currentDevice.SyncStatus < DeviceSync.Finished)
             {
                 RuntimeLog.Instance.Log(LogStatus.Warning, "Previous UPSKit background sync is running");
                 return;
@@ -64,9 +64,12 @@ namespace ClientAP.Hardware
                     m_csFirmwareVersion = m_currentDevice.FirmwareVersion;
                     RuntimeLog.Instance.Log(LogStatus.Default, "UPSKit firmware version: " + m_csFirmwareVersion);
                 }
-                // Release resets the worker's values while its pool thread may still be running.
-                m_currentDevice.Release();
-                m_currentDevice = null;
+                // A worker still running is kept, so the next scan waits for it.
+                if (m_currentDevice.SyncStatus >= DeviceSync.Finished)
+                {
+                    m_currentDevice.Release();
+                    m_currentDevice = null;
+                }
             }
         }
 
