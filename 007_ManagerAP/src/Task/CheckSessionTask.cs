@@ -29,6 +29,9 @@ namespace ManagerAP.Task
             try
             {
                 SessionValid = false;
+                // A call that throws no exception means the connection is valid; the database
+                // check below may still replace this.
+                ConnectValid = true;
 
                 if (session.SessionValid)
                 {
@@ -46,10 +49,6 @@ namespace ManagerAP.Task
                         ConnectValid = OClient.Instance.Info.CheckDatabase();
                     }
                 }
-
-                // This sets ConnectValid to true whenever no exception was thrown, which replaces
-                // the database check result above.
-                ConnectValid = true;
             }
             catch (Exception exception)
             {
