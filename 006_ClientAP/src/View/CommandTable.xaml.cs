@@ -121,9 +121,9 @@ namespace ClientAP.View
                 RefreshCommandTask refreshTask = task as RefreshCommandTask;
                 if (refreshTask == null) return;
 
-                // A null or empty result leaves the table unchanged rather than clearing it, so a
-                // failed query does not wipe the rows.
-                if (refreshTask.AllCommand != null && refreshTask.AllCommand.Count > 0)
+                // A null result leaves the table unchanged rather than clearing it, so a failed
+                // query does not wipe the rows.
+                if (refreshTask.AllCommand != null)
                 {
                     CompareResult(refreshTask.AllCommand);
                 }
