@@ -20,9 +20,9 @@ namespace valderen.Dravonix.Model
         }
         public List<int> Devices
         {
-            // Returns the live list rather than a copy, so a later Reset clears what the caller is
-            // holding.
-            get { lock (_propertyKey) { return m_vDeviceIDList; } }
+            // Returns a copy taken under the sync lock, so a running or later Sync does not change
+            // what the caller is holding.
+            get { lock (_accessKey) { return new List<int>(m_vDeviceIDList); } }
         }
         public bool Plugged
         {
@@ -34,7 +34,7 @@ namespace valderen.Dravonix.Model
         }
         public List<int> Batteries
         {
-            get { lock (_propertyKey) { return m_vBatteryIDList; } }
+            get { lock (_accessKey) { return new List<int>(m_vBatteryIDList); } }
         }
         public DeviceSync SyncStatus
         {
