@@ -15,11 +15,14 @@ namespace charger_116_api
         bool AutoTrigger;
 
         private List<Dev> _devices;
+        // Guards the static device list, which every Collection shares and refills.
+        static readonly object _devicesKey = new object();
         public Collection(bool AutoDetection)
         {
             winapi = new libraries();
             AutoTrigger = AutoDetection;
-            _devices = charger_116_api.Dev.Installation(winapi);
+            lock (_devicesKey)
+                _devices = charger_116_api.Dev.Installation(winapi);
 
             try
             {
@@ -48,8 +51,7 @@ namespace charger_116_api
         }
 
         /// <summary>
-        /// Runs on a WMI thread with no lock held, so the device list can change while a caller is
-        /// enumerating it.
+        /// Runs on a WMI thread; the refill holds the device lock, and callers hold copies.
         /// </summary>
         public void USB_Change(object sender, EventArrivedEventArgs e)
         {
@@ -77,6 +79,7 @@ namespace charger_116_api
 
                 if (Dev.Match(tempVID, tempPID, tempUsage))
                 {
+                    lock (_devicesKey)
                     if (_devices != null)
                     {
                         _devices.Clear();
@@ -108,6 +111,7 @@ namespace charger_116_api
         {
             if (!AutoTrigger)
             {
+                lock (_devicesKey)
                 if (_devices != null)
                 {
                     _devices.Clear();
@@ -119,13 +123,16 @@ namespace charger_116_api
 
 
         /// <summary>
-        /// This is the static list shared by every Collection, so any rescan refills it in place.
+        /// A copy of the static list shared by every Collection, which any rescan refills in place.
         /// </summary>
         public List<Dev> devices
         {
             get
             {
-                return _devices;
+                lock (_devicesKey)
+                {
+                    return new List<Dev>(_devices);
+                }
             }
 
         }
