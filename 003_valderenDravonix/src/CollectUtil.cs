@@ -20,7 +20,7 @@ namespace valderen.Dravonix
 
     public static class CollectUtil
     {
-        public static void CheckAdaptorStatus(AdaptorStatus status, int capacity)
+        public static void CheckAdaptorStatus(ref AdaptorStatus status, int capacity)
         {
             if (capacity == 100)
             {
