@@ -22,7 +22,9 @@ namespace charger_116_api
             winapi = new libraries();
             AutoTrigger = AutoDetection;
             lock (_devicesKey)
+            {
                 _devices = charger_116_api.Dev.Installation(winapi);
+            }
 
             try
             {
@@ -80,12 +82,14 @@ namespace charger_116_api
                 if (Dev.Match(tempVID, tempPID, tempUsage))
                 {
                     lock (_devicesKey)
-                    if (_devices != null)
                     {
-                        _devices.Clear();
-                        // Installation returns the same static list it just cleared, so _devices
-                        // is the same object before and after.
-                        _devices = charger_116_api.Dev.Installation(winapi);
+                        if (_devices != null)
+                        {
+                            _devices.Clear();
+                            // Installation returns the same static list it just cleared, so
+                            // _devices is the same object before and after.
+                            _devices = charger_116_api.Dev.Installation(winapi);
+                        }
                     }
                 }
 
@@ -112,10 +116,12 @@ namespace charger_116_api
             if (!AutoTrigger)
             {
                 lock (_devicesKey)
-                if (_devices != null)
                 {
-                    _devices.Clear();
-                    _devices = charger_116_api.Dev.Installation(winapi);
+                    if (_devices != null)
+                    {
+                        _devices.Clear();
+                        _devices = charger_116_api.Dev.Installation(winapi);
+                    }
                 }
             }
         }
